@@ -1,0 +1,22 @@
+using DorviTec.Items;
+
+namespace DorviTec.Combat;
+
+/// <summary>
+/// Values follow declaration order, so inserting a kind shifts every later value.
+/// </summary>
+public enum DamageType : byte
+{
+    Bullet,
+    Arrow,
+    Melee,
+    Explosion,
+    Fall,
+    Zone,
+    Bleed,
+    Trap,
+    Drown,
+    Suicide,
+    Burn,
+    Radiation,
+}
