@@ -114,7 +114,7 @@ public sealed partial class GameServer : INetEventListener
     private void TickEdgeRadiation(ServerPlayer p, float dt)
     {
         if (!p.Alive || !p.InMatch) return;
-        if (p.Move.Mode is MoveMode.Noclip or MoveMode.Spectating or MoveMode.Mounted or MoveMode.Dead) return;
+        if (p.Move.Noclip || p.Move.Mode is MoveMode.Spectate or MoveMode.InPlane or MoveMode.Dead) return;
         float outside = this.Map.OutsideDistance(p.Move.Pos.X, p.Move.Pos.Z);
         float dps = GameMap.RadiationDps(outside);
         if (dps <= 0f)
@@ -275,7 +275,7 @@ public sealed partial class GameServer : INetEventListener
             case EntKind.Block: return 1;
             default:
                 bool attached = e.Kind == EntKind.Deployable
-                    && ItemDefs.Get(e.Net.Def)?.Deploy?.Kind is DeployKind.Door or DeployKind.Ladder;
+                    && ItemDefs.Get(e.Net.Def)?.Deploy?.Kind is DeployKind.Door or DeployKind.WindowBars;
                 return attached ? 3 : 2;
         }
     }
@@ -385,7 +385,7 @@ public sealed partial class GameServer : INetEventListener
         e.Net.Health -= dmg;
         e.LastDamaged = Time;
         if (by != null)
-            Event(by, new GameEvent { Kind = EvKind.HitMarker, A = by.Id, B = 0, Value = dmg, Flags = 4 });
+            Event(by, new GameEvent { Kind = EvKind.Hit, A = by.Id, B = 0, Value = dmg, Flags = 4 });
         if (e.Net.Health > 0f)
         {
             MarkUpdated(e);
@@ -476,7 +476,7 @@ public sealed partial class GameServer : INetEventListener
             if (e.Kind != EntKind.Deployable) return false;
             ItemDef? def = ItemDefs.Get(e.Net.Def);
             if (def == null) return false;
-            return def.Deploy?.Kind == DeployKind.GunTrap;
+            return def.Deploy?.Kind == DeployKind.ShotgunTrap;
         }).ToList();
         foreach (SEntity e in gunTraps)
         {
@@ -485,7 +485,7 @@ public sealed partial class GameServer : INetEventListener
             // Takes the first matching player in dictionary order, not the nearest.
             ServerPlayer? target = Players.Values.FirstOrDefault(p =>
                 p.Alive && p.Team != e.Net.Team
-                && p.Move.Mode is MoveMode.Walking or MoveMode.Crouching or MoveMode.Swimming
+                && p.Move.Mode is MoveMode.Walk or MoveMode.Swim
                 && Vector3.Distance(p.Move.Pos, e.Net.Pos) < 6f
                 && World.LineOfSight(origin, p.Move.Pos + new Vector3(0f, 1f, 0f), e.Id));
             if (target == null) continue;

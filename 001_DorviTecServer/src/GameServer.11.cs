@@ -95,7 +95,7 @@ public sealed partial class GameServer : INetEventListener
     void CheckBarricades(ServerPlayer p)
     {
         // Only walking, crouching and crawling players are checked.
-        if (!p.Alive || (p.Move.Mode != MoveMode.Walk && p.Move.Mode != MoveMode.Crouch && p.Move.Mode != MoveMode.Crawl)) return;
+        if (!p.Alive || (p.Move.Mode != MoveMode.Walk && p.Move.Mode != MoveMode.Downed)) return;
         // A player with no entry gets 0 here, so the first contact always passes.
         if (Time < _barricadeNext.GetValueOrDefault(p.Id)) return;
         foreach (var n in EntitiesNear(p.Move.Pos, 2.5f))
@@ -105,7 +105,7 @@ public sealed partial class GameServer : INetEventListener
             if (!Spiked(d)) continue;
             // the barricade's box, resting on its anchor
             Vector3 half = d!.Deploy!.Half;
-            var b = Box.Make(n.Net.Pos + new Vector3(0, half.Y, 0), half, n.Net.Yaw);
+            var b = Box.Make(n.Net.Pos + new Vector3(0, half.Y, 0), half, n.Net.Yaw, 0, ColLayer.Deployable);
             // The player counts as 1.8 tall from the feet, with 0.1 of slack above the barricade's
             // top.
             if (p.Move.Pos.Y > b.Top + 0.1f || p.Move.Pos.Y + 1.8f < b.Bottom) continue;
@@ -120,10 +120,10 @@ public sealed partial class GameServer : INetEventListener
             // count as unowned damage.
             ApplyDamage(p, DamageModel.Player(DamageModel.OneType(15, 5f), HitArea.Arm, null, p.Inv, 1f),
                 owner != null && owner.Team != p.Team ? owner : null,
-                n.Net.Def, DamageType.Stab, false, Vector3.Normalize(outward));
+                n.Net.Def, DamageType.Trap, false, Vector3.Normalize(outward));
             // Crawling players take the stab but don't bleed. Each hit adds 0.15 bleed, capped at
             // 3, so 20 hits reach the cap.
-            if (p.Alive && p.Move.Mode is not MoveMode.Crawl) { p.Bleeding = true; p.BleedRate = MathF.Min(3f, p.BleedRate + 0.15f); }
+            if (p.Alive && p.Move.Mode is not MoveMode.Downed) { p.Bleeding = true; p.BleedRate = MathF.Min(3f, p.BleedRate + 0.15f); }
             Event(p, new GameEvent { Kind = EvKind.Nail, A = p.Id, Pos = p.Move.Pos, Flags = (byte)(metal ? 0 : 2) });
             // Only the first barricade touched per check hurts, and the half-second wait then
             // starts.
@@ -137,7 +137,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (!Spiked(ItemDefs.Get(e.Net.Def))) return;
         // Base 5 scaled by 0.75 to 1.25 gives 3.75 to 6.25 damage.
-        ApplyDamage(p, 5f * _rng.Range(0.75f, 1.25f), null, e.Net.Def, DamageType.Stab, false, Vector3.UnitY);
+        ApplyDamage(p, 5f * _rng.Range(0.75f, 1.25f), null, e.Net.Def, DamageType.Trap, false, Vector3.UnitY);
         Event(p, new GameEvent { Kind = EvKind.Nail, A = p.Id, Pos = p.Move.Pos, Flags = 2 });
     }
 
@@ -225,7 +225,7 @@ public sealed partial class GameServer : INetEventListener
                     // The given id must name an NPC player.
                     var sci = a.Length > 3 && ushort.TryParse(a[3], out var nsid) && Players.TryGetValue(nsid, out var ns) && ns.Npc ? ns : null;
                     if (t == null || sci == null || a.Length < 5) { reply("fix scihit <player> <scientist id> <damage>"); return; }
-                    ApplyDamage(sci, float.Parse(a[4], CultureInfo.InvariantCulture), t, 0, DamageType.Generic, false,
+                    ApplyDamage(sci, float.Parse(a[4], CultureInfo.InvariantCulture), t, 0, DamageType.Bullet, false,
                         Vector3.Normalize(sci.Move.Pos - t.Move.Pos));
                     reply($"scientist #{sci.Id}: {sci.Health:F0} hp");
                     return;
@@ -297,7 +297,7 @@ public sealed partial class GameServer : INetEventListener
                 Kind = EntKind.Gadget, Sub = (byte)g.Kind, Ref = (uint)g.Index, Pos = g.Pos, Yaw = g.Yaw, Name = g.Name
             }, null);
             if (g.Kind == GadgetKind.LightSwitch) sw++;
-            else if (g.Kind == GadgetKind.LiftCallButton) erb++;
+            else if (g.Kind == GadgetKind.ElevatorButton) erb++;
             else sb++;
         }
         foreach (var e in Gadgets.Elevators)
@@ -446,7 +446,7 @@ public sealed partial class GameServer : INetEventListener
                 if (e.Net.State != open) { e.Net.State = open; MarkUpdated(e); }
                 EventAll(new GameEvent { Kind = EvKind.LiftCall, Pos = e.Net.Pos, Flags = 2 }, e.Net.Pos, 25);
                 break;
-            case GadgetKind.LiftCallButton:
+            case GadgetKind.ElevatorButton:
                 if (GadgetCooldown(e, 1.0)) break;
                 CallElevator(p, g.Elevator, g.Floor);
                 EventAll(new GameEvent { Kind = EvKind.LiftCall, Pos = e.Net.Pos, Flags = 3 }, e.Net.Pos, 20);

@@ -84,7 +84,7 @@ public sealed partial class GameServer : INetEventListener
 
     void EnforceSpectate(ServerPlayer p)
     {
-        if (p.Alive || !p.InMatch || p.Spectating == 0 || _phase is not (MatchPhase.Playing or MatchPhase.Final)) return;
+        if (p.Alive || !p.InMatch || p.Spectating == 0 || _phase is not (MatchPhase.Playing or MatchPhase.Plane)) return;
         // The current target is kept while it is a living teammate. Otherwise the first living
         // non-NPC teammate is picked; with none, the choice stays as it is.
         if (Players.TryGetValue(p.Spectating, out var w) && w.Team == p.Team && w.Alive) return;
@@ -131,8 +131,8 @@ public sealed partial class GameServer : INetEventListener
             Array.Resize(ref g.VisibleUntil, Math.Max(g.VisibleUntil.Length * 2, p.Id + 1));
         ref double until = ref g.VisibleUntil[p.Id];
         bool always = dist < CullMinDist || p.Npc
-            || p.Move.Mode is not (MoveMode.Walk or MoveMode.Crouch or MoveMode.Downed)
-            || (to.Move.Mode is MoveMode.Parachute or MoveMode.Climb or MoveMode.Tele)
+            || p.Move.Mode is not (MoveMode.Walk or MoveMode.Downed)
+            || (to.Move.Mode is MoveMode.Parachute or MoveMode.VineClimb or MoveMode.Freefall)
             || p.SimTime - p.Aim.LastShot < 5 || to.Esp || to.Vanish;
         if (always)
         {
@@ -225,7 +225,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (_forest == null) return;
         var sw = Stopwatch.StartNew();
-        int weak = _forest.ApplyTo(World, withColliders: _prefabCol != null);
+        int weak = _forest.ApplyTo(World, withTrunks: _prefabCol != null);
         if (_prefabCol != null && _popTrees is { Count: > 0 } && !_forestLogged)
             Log.Info($"population trees: {weak} of {_popTrees.Count} had no trunk collider{(weak > 0 ? ", boxes added" : "")}; " +
                 $"{World.RemovedByDensity} colliders of trees left out removed; to bullets {World.TrunkBoxes.Mesh} trunks are their collision mesh, {World.TrunkBoxes.Cylinder} a cylinder ({sw.ElapsedMilliseconds} ms)");
@@ -251,8 +251,8 @@ public sealed partial class GameServer : INetEventListener
         int wires = 0, cacti = 0;
         void add(Hazards.Vol v)
         {
-            if (v.Kind == Hazards.Kind.Spikes) wires++;
-            if (v.Kind == Hazards.Kind.Hot) cacti++;
+            if (v.Kind == Hazards.Kind.Wire) wires++;
+            if (v.Kind == Hazards.Kind.Cactus) cacti++;
             // A volume goes into every cell its reach square overlaps, because lookups only search
             // the cell under the feet. Floor keeps negative coordinates in the correct cell.
             int x0 = (int)MathF.Floor((v.C.X - v.Reach) / HazardCell), x1 = (int)MathF.Floor((v.C.X + v.Reach) / HazardCell);
@@ -278,7 +278,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     // Volumes from cactus prefabs are forced to Hot so they count and hurt as
                     // cactus. Prefabs without entries get a generic cactus volume.
-                    foreach (var v in vols) { var pv = Hazards.Place(v, s.Pos, s.Rot, s.Scale); pv.Kind = Hazards.Kind.Hot; add(pv); }
+                    foreach (var v in vols) { var pv = Hazards.Place(v, s.Pos, s.Rot, s.Scale); pv.Kind = Hazards.Kind.Cactus; add(pv); }
                     continue;
                 }
                 add(Hazards.Cactus(s.Pos, s.Rot, s.Scale));
@@ -305,7 +305,7 @@ public sealed partial class GameServer : INetEventListener
 
     void CheckHazards(ServerPlayer p)
     {
-        if (!p.Alive || p.Move.Mode is not (MoveMode.Walk or MoveMode.Crouch or MoveMode.Downed))
+        if (!p.Alive || p.Move.Mode is not (MoveMode.Walk or MoveMode.Downed))
         {
             _hazState.Remove(p.Id);
             return;
@@ -324,7 +324,7 @@ public sealed partial class GameServer : INetEventListener
         // its square). Standing still inside hurts once.
         if ((!inside || moving) && Time >= next)
         {
-            bool cactus = v.Kind == Hazards.Kind.Hot;
+            bool cactus = v.Kind == Hazards.Kind.Cactus;
             float dmg = cactus ? 2 : 5, bleed = cactus ? 2 : 5;
             var away = p.Move.Pos - v.C;
             // The small Y keeps the push direction from being a zero vector when the feet sit
@@ -349,9 +349,9 @@ public sealed partial class GameServer : INetEventListener
     void TickHolster(ServerPlayer p)
     {
         bool safe, away;
-        safe = Cfg.SafeZoneHolster && !p.Npc && _mode != GameMode.Tutorial
-            && (_phase is MatchPhase.Playing or MatchPhase.Final)
-            && (p.Move.Mode is MoveMode.Walk or MoveMode.Crouch or MoveMode.Downed or MoveMode.Sit)
+        safe = Cfg.SafeZoneHolster && !p.Npc && _mode != GameMode.Training
+            && (_phase is MatchPhase.Playing or MatchPhase.Plane)
+            && (p.Move.Mode is MoveMode.Walk or MoveMode.Downed or MoveMode.Driving)
             && ProtectingSafeZone(p.Move.Pos) != null;
         // Refreshed every tick inside the zone, so weapons stay away for SafeZoneRearm seconds
         // after leaving. A negative setting counts as 0.
@@ -406,7 +406,7 @@ public sealed partial class GameServer : INetEventListener
         if (!Cfg.HouseDoors) return null;
         if (!Buildings.Blocks.TryGetValue(doorway, out var b) || b.Type != BlockType.Doorway || Buildings.DoorOn.ContainsKey(doorway)) return null;
         if (!Buildings.Buildings.TryGetValue(b.Building, out var bld)) return null;
-        var def = ItemDefs.Get(grade == Grade.TopTier ? "door.hinged.metal" : "door.hinged.wood");
+        var def = ItemDefs.Get(grade == Grade.Metal ? "door.hinged.metal" : "door.hinged.wood");
         if (def?.Deploy == null) return null;
         var part = BuildGeo.DoorPart(bld, b);
         // The door sits 1.1 m below the doorway centre, and edge 1 doorways turn 90°. State 0 is

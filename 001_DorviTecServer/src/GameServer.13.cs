@@ -31,7 +31,7 @@ public sealed partial class GameServer : INetEventListener
         if ((id & PlayerRef) != 0)
         {
             if (!Players.TryGetValue((ushort)(id & 0xFFFF), out var mate)
-                || mate.Move.Mode != MoveMode.Crawl || mate.Team != p.Team
+                || mate.Move.Mode != MoveMode.Downed || mate.Team != p.Team
                 || Vector3.Distance(mate.Move.Pos, p.Move.Pos) >= 2.6f
                 || !PlayerMovement.ReachClear(World, p.Eye,
                     mate.Move.Pos + new Vector3(0, 0.4f, 0), 2.6f))
@@ -82,7 +82,7 @@ public sealed partial class GameServer : INetEventListener
             case EntKind.Deployable:
             {
                 var dep = ItemDefs.Get(e.Net.Def)?.Deploy;
-                if (dep?.Kind == DeployKind.GarageDoor)
+                if (dep?.Kind == DeployKind.Door)
                 {
                     if (!DoorMayOpen(p, e)) break;
                     e.Net.State = e.Net.State == 0 ? DoorOpenState(e, p) : (byte)0;
@@ -114,7 +114,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (!p.Connected) return;
         _w.Reset();
-        _w.Put((byte)S2C.Container);
+        _w.Put((byte)Msg.Container);
         _w.Put(e.Id);
         // A world BOX is titled by its definition, a world container by its kind.
         _w.Put(e.Kind == EntKind.Deployable ? (ItemDefs.Get(e.Net.Def)?.Name ?? "Box")
@@ -136,7 +136,7 @@ public sealed partial class GameServer : INetEventListener
         if (e == null) return;
         e.Looters.Remove(p);
         p.Looting = null;
-        if (p.Connected) { _w.Reset(); _w.Put((byte)S2C.ContainerClose); p.Peer.Send(_w, DeliveryMethod.ReliableOrdered); }
+        if (p.Connected) { _w.Reset(); _w.Put((byte)Msg.ContainerClosed); p.Peer.Send(_w, DeliveryMethod.ReliableOrdered); }
         // A shop container settles its trade when it is closed.
         if (e.Net.Sub is >= (byte)LootKind.ShopNode and <= (byte)LootKind.ShopCopy
             && e.Kind == EntKind.Loot) { TradeClosed(e); return; }
@@ -150,7 +150,7 @@ public sealed partial class GameServer : INetEventListener
     /// on every move (again at the eye, a container must not be movable from afar).</summary>
     private ItemContainer? ContainerFor(ServerPlayer p, ContainerId cid)
     {
-        if (cid == ContainerId.World)
+        if (cid == ContainerId.Loot)
         {
             var e = p.Looting;
             if (e == null || !_entities.ContainsKey(e.Id)) return null;
@@ -162,7 +162,7 @@ public sealed partial class GameServer : INetEventListener
 
     private void OnInvMove(ServerPlayer p, ContainerId sc, int ss, ContainerId dc, int ds, int amount)
     {
-        if (!p.InMatch || !p.Alive && !p.Vanish || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive && !p.Vanish || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var src = ContainerFor(p, sc); var dst = ContainerFor(p, dc);
         if (src == null || dst == null) return;
         // No item may be PUT INTO the items it lives inside.
@@ -177,11 +177,11 @@ public sealed partial class GameServer : INetEventListener
         if (RefineryRefuses(p, sc, ss, dc, ref ds)) return;
         var before = p.Held;
         // Moving the held item voids the reload or use in flight.
-        if ((sc == ContainerId.Inventory && ss == p.ActiveSlot) || (dc == ContainerId.Inventory && ds == p.ActiveSlot))
+        if ((sc == ContainerId.Belt && ss == p.ActiveSlot) || (dc == ContainerId.Belt && ds == p.ActiveSlot))
         { p.ReloadEnd = -1; p.UseEnd = -1; }
         // WORLD -> INVENTORY with no target slot: the stack goes wherever it fits, and an
         // amount of 0 means all of it.
-        if (sc == ContainerId.World && dc is ContainerId.Main or ContainerId.Inventory && ds == 255
+        if (sc == ContainerId.Loot && dc is ContainerId.Main or ContainerId.Belt && ds == 255
             && src[ss] is { } wall && ItemDefs.BackpackSlots(wall.DefId) == 0)
         {
             int wmove = amount <= 0 || amount > wall.Amount ? wall.Amount : amount;
@@ -197,8 +197,8 @@ public sealed partial class GameServer : INetEventListener
         // pieces come back on failure, or go to the inventory (or the ground) on success.
         # nullable disable
         var displaced = WearMakeRoom(src, ss, dst, ds, dc, sc);
-        if (!PlayerInventory.Move(src, ss, dst, ds, amount, toWorn: dc == ContainerId.Wear,
-                fromWorn: sc == ContainerId.Wear, out var refuse))
+        if (!PlayerInventory.Move(src, ss, dst, ds, amount, dstIsWear: dc == ContainerId.Wear,
+                srcIsWear: sc == ContainerId.Wear, out var refuse))
         {
             if (displaced != null) foreach (var (it, i) in displaced) dst[i] = it;
             if (refuse != null && refuse != "empty slot") Notice(p, refuse);
@@ -212,7 +212,7 @@ public sealed partial class GameServer : INetEventListener
         // Switching the held item costs the draw time.
         if (p.Held != null && !ReferenceEquals(p.Held, before))
             p.NextAttack = Math.Max(p.NextAttack, p.SimTime + 0.35);
-        if (sc == ContainerId.World || dc == ContainerId.World)
+        if (sc == ContainerId.Loot || dc == ContainerId.Loot)
         {
             var e = p.Looting!;
             foreach (var lp in e.Looters) SendContainer(lp, e);
@@ -244,7 +244,7 @@ public sealed partial class GameServer : INetEventListener
 
     private void OnModAttach(ServerPlayer p, ContainerId mc, int ms, ContainerId gc, int gs)
     {
-        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var src = ContainerFor(p, mc); var dst = ContainerFor(p, gc);
         var mod = src?[ms]; var gun = dst?[gs];
         if (mod == null || gun == null) return;
@@ -254,18 +254,18 @@ public sealed partial class GameServer : INetEventListener
         (gun.Mods ??= new()).Add(mod.DefId);
         dst!.Version++;
         // A mod on the weapon in hand moves the marks map: the reload in flight is void.
-        if (gc == ContainerId.Inventory && gs == p.ActiveSlot) p.ReloadEnd = -1;
+        if (gc == ContainerId.Belt && gs == p.ActiveSlot) p.ReloadEnd = -1;
         // Rounds above the weapon's magazine size after the change go back to the inventory.
         int cap1 = gun.Weapon?.MagSize ?? 0;
         if (gun.Ammo > cap1)
         { p.Inv.Give(new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap1, 0)); gun.Ammo = cap1; }
-        if (mc == ContainerId.World || gc == ContainerId.World)
+        if (mc == ContainerId.Loot || gc == ContainerId.Loot)
             foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
     }
 
     private void OnModMove(ServerPlayer p, ContainerId gc, int gs, int index, ContainerId tc, int ts)
     {
-        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var src = ContainerFor(p, gc); var dst = ContainerFor(p, tc);
         var gun = src?[gs];
         var target = dst?[ts];
@@ -276,7 +276,7 @@ public sealed partial class GameServer : INetEventListener
         gun.Mods.RemoveAt(index); if (gun.Mods.Count == 0) gun.Mods = null; src!.Version++;
         (target.Mods ??= new()).Add(moving); dst!.Version++;
         // A moved mod on the weapon in hand moves the marks map: the reload in flight is void.
-        if ((gc == ContainerId.Inventory && gs == p.ActiveSlot) || (tc == ContainerId.Inventory && ts == p.ActiveSlot))
+        if ((gc == ContainerId.Belt && gs == p.ActiveSlot) || (tc == ContainerId.Belt && ts == p.ActiveSlot))
             p.ReloadEnd = -1;
         // BOTH weapons pour their surplus rounds back into the inventory.
         foreach (var g in new[] { gun, target })
@@ -285,13 +285,13 @@ public sealed partial class GameServer : INetEventListener
             if (g.Ammo > cap && g.Def?.Weapon != null)
             { p.Inv.Give(new Item(AmmoTypes.Loaded(g), g.Ammo - cap, 0)); g.Ammo = cap; }
         }
-        if (gc == ContainerId.World || tc == ContainerId.World)
+        if (gc == ContainerId.Loot || tc == ContainerId.Loot)
             foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
     }
 
     private void OnModDetach(ServerPlayer p, ContainerId gc, int gs, int index)
     {
-        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var cont = ContainerFor(p, gc);
         var gun = cont?[gs];
         if (gun?.Mods == null || index < 0 || index >= gun.Mods.Count) return;
@@ -299,17 +299,17 @@ public sealed partial class GameServer : INetEventListener
         gun.Mods.RemoveAt(index); if (gun.Mods.Count == 0) gun.Mods = null;
         cont!.Version++;
         // The reload the weapon was mid-way through is void: the mod map changed under it.
-        if (gc == ContainerId.Inventory && gs == p.ActiveSlot) p.ReloadEnd = -1;
+        if (gc == ContainerId.Belt && gs == p.ActiveSlot) p.ReloadEnd = -1;
         int cap = gun.Weapon?.MagSize ?? 0;
         if (gun.Ammo > cap) { p.Inv.Give(new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap, 0)); gun.Ammo = cap; }
         if (p.Inv.Give(mod) > 0) DropItem(mod, p.Move.Pos + MathX.FlatForward(p.Yaw) * 0.9f + new Vector3(0, 0.5f, 0));
-        if (gc == ContainerId.World) foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
+        if (gc == ContainerId.Loot) foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
     }
 
     /// <summary>The item context actions: eat, unload and split.</summary>
     private void OnItemAction(ServerPlayer p, ContainerId c, int slot, byte action)
     {
-        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var cont = ContainerFor(p, c); var item = cont?[slot];
         if (item == null) return;
         var def = item.Def;
@@ -336,7 +336,7 @@ public sealed partial class GameServer : INetEventListener
                         if (p.Inv.Give(back) > 0) DropItem(back, p.Move.Pos + MathX.FlatForward(p.Yaw) * 0.9f + new Vector3(0, 0.5f, 0));
                     }
                     item.Ammo = 0; cont.Version++;
-                    if (c == ContainerId.Inventory && slot == p.ActiveSlot) p.ReloadEnd = -1;
+                    if (c == ContainerId.Belt && slot == p.ActiveSlot) p.ReloadEnd = -1;
                 }
                 break;
             case 3: // SPLIT: half the stack into a free slot of the same container
@@ -352,7 +352,7 @@ public sealed partial class GameServer : INetEventListener
                 }
                 break;
         }
-        if (c == ContainerId.World && p.Looting != null)
+        if (c == ContainerId.Loot && p.Looting != null)
             foreach (var lp in p.Looting.Looters) SendContainer(lp, p.Looting);
     }
 
@@ -360,18 +360,18 @@ public sealed partial class GameServer : INetEventListener
     /// container the item lands around the player instead.</summary>
     private void OnDrop(ServerPlayer p, ContainerId c, int slot, int amount)
     {
-        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swimming or MoveMode.Crawl) return;
+        if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var cont = ContainerFor(p, c); if (cont == null) return;
         // Only loot containers drop from the world slot, and not the kept kinds.
-        if (c == ContainerId.World && (p.Looting == null || p.Looting.Kind != EntKind.Loot
+        if (c == ContainerId.Loot && (p.Looting == null || p.Looting.Kind != EntKind.Loot
             || p.Looting.Net.Sub is >= (byte)LootKind.Satchel and <= (byte)LootKind.Watch)) return;
         if (slot < 0 || slot >= cont.Size) return;
         var item = cont[slot]; if (item == null) return;
         if (amount <= 0 || amount >= item.Amount) cont[slot] = null;
         else { item.Amount -= amount; cont.Version++;
                item = new Item(item.DefId, amount, 0); }
-        if (c == ContainerId.Inventory && slot == p.ActiveSlot) { p.ReloadEnd = -1; p.UseEnd = -1; } // a mid-reload MUST NOT complete into the next stack
-        if (c == ContainerId.World)
+        if (c == ContainerId.Belt && slot == p.ActiveSlot) { p.ReloadEnd = -1; p.UseEnd = -1; } // a mid-reload MUST NOT complete into the next stack
+        if (c == ContainerId.Loot)
         {
             // Out of the loot container: spread around the player by slot.
             float dir = slot * 2.399f % 6.2831855f;
@@ -385,7 +385,7 @@ public sealed partial class GameServer : INetEventListener
 
     /// <summary>An io node's state in one int: a fuel cell's fill percent, any other node's
     /// level with its timer in the bits above.</summary>
-    private static int IoInfo(IoNode n) => n.Kind == IoKind.FuelCell
+    private static int IoInfo(IoNode n) => n.Kind == IoKind.Wheel
         ? Math.Clamp((int)(n.Turn * 100), 0, 100)
         : n.Level | (Math.Clamp((int)MathF.Round(n.Timer), 0, 9999) << 8);
 }

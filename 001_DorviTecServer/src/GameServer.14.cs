@@ -51,7 +51,7 @@ public sealed partial class GameServer : INetEventListener
         // Controllers claim doors in node order. A door already taken leaves the later controller
         // unpaired; it does not fall back to the next nearest door.
         foreach (IoNode n in net.Nodes)
-            if (n.Kind is IoKind.DoorCtl or IoKind.ElevatorCtl)
+            if (n.Kind is IoKind.Slide or IoKind.Door)
             {
                 var list = _prefabCol?.Doors;
                 SEntity? near = null; float dist = float.MaxValue;
@@ -70,7 +70,7 @@ public sealed partial class GameServer : INetEventListener
                 if (near == null || dist > ownReach || _ioDoors.Contains(near.Id)) { unpaired++; continue; }
                 _ioDoor[n] = near; _ioDoors.Add(near.Id);
                 taken++;
-                if (n.Kind == IoKind.DoorCtl)
+                if (n.Kind == IoKind.Slide)
                 {
                     _ioSlideDoors.Add(near.Id);
                     // The open time is clamped: 0.2 s becomes 1 s and 45 s becomes 30 s.
@@ -141,7 +141,7 @@ public sealed partial class GameServer : INetEventListener
                 }
             }
             // the controller's slide goes to clients as the door entity's state, and its collider follows
-            if (n.Kind == IoKind.DoorCtl && _ioDoor.TryGetValue(n, out var wdoor) && wdoor.Net.State != n.Slide)
+            if (n.Kind == IoKind.Slide && _ioDoor.TryGetValue(n, out var wdoor) && wdoor.Net.State != n.Slide)
             {
                 wdoor.Net.State = n.Slide;
                 _doorUsed[wdoor.Id] = Time;
@@ -208,7 +208,7 @@ public sealed partial class GameServer : INetEventListener
 
         switch (n.Kind)
         {
-            case IoKind.CardReader:
+            case IoKind.Card:
                 if (n.On) return;        // already open
                 var card = ItemDefs.Get(IoNode.CardItems[n.Level]);
                 if (!n.Powered)
@@ -226,7 +226,7 @@ public sealed partial class GameServer : INetEventListener
                     return;
                 }
                 break;
-            case IoKind.FuseBox:
+            case IoKind.Fuse:
                 var fuse = ItemDefs.Get("fuse");
                 if (fuse == null) return;
                 if (!n.Fuse)
@@ -253,7 +253,7 @@ public sealed partial class GameServer : INetEventListener
         IoApply(_io.Step(0f));
         // The part's state is synced even when Step did not report it as changed.
         if (e.Net.State != n.StateBits) { e.Net.State = n.StateBits; MarkUpdated(e); }
-        if (n.Kind == IoKind.CardReader) { Notice(p, "Access granted."); MissionSwiped(n); if (!p.Bot && !p.God)
+        if (n.Kind == IoKind.Card) { Notice(p, "Access granted."); MissionSwiped(n); if (!p.Bot && !p.God)
             {
                 // the keycard in the hand wears a little with every swipe
                 Item? held = p.Held;
@@ -273,7 +273,7 @@ public sealed partial class GameServer : INetEventListener
                     else p.Inv.Belt.Version++;             // so the client sees the new condition
                 }
             } }
-        else if (n.Kind == IoKind.FuseBox) { Notice(p, n.Fuse ? "Fuse in." : "Fuse out."); MissionFused(n); }
+        else if (n.Kind == IoKind.Fuse) { Notice(p, n.Fuse ? "Fuse in." : "Fuse out."); MissionFused(n); }
         // a switch says nothing: its lights coming on is the answer
     }
 
@@ -304,7 +304,7 @@ public sealed partial class GameServer : INetEventListener
         {
             bool hidden = p.Vanish || !p.InMatch || HiddenDead(p);
             // Swimmers are left out as well.
-            if (!hidden && p.Move.Mode is MoveMode.Plane or MoveMode.Swim or MoveMode.Dead) hidden = true;
+            if (!hidden && p.Move.Mode is MoveMode.InPlane or MoveMode.Swim or MoveMode.Dead) hidden = true;
             if (hidden) continue;
             snaps.Add(new PlayerSnap { Id = p.Id, Pos = p.Move.Pos, Yaw = p.Yaw, Pitch = p.Pitch,
                 Mode = p.Move.Mode, Flags = Flags(p), Held = p.Held?.DefId ?? 0, Mods = p.Held?.Mods,
@@ -324,7 +324,7 @@ public sealed partial class GameServer : INetEventListener
     void ReplayNote(GameEvent e)
     {
         // only from the plane on, and after the round only while the replay is still due
-        if (_phase is not (MatchPhase.Plane or MatchPhase.Match or MatchPhase.Ended)) return;
+        if (_phase is not (MatchPhase.Plane or MatchPhase.Playing or MatchPhase.Ended)) return;
         if (_phase == MatchPhase.Ended && !_replayDue) return;
         // Only these event kinds are kept for the replay.
         if (e.Kind is EvKind.Impact or EvKind.Shot or EvKind.Flash or EvKind.Airstrike or EvKind.Explosion) _replayEvents.Add((Tick, e));
@@ -438,7 +438,7 @@ public sealed partial class GameServer : INetEventListener
         {
             // Players who are done loading lose their zone record.
             if (!StillLoading(p)) { _lateZone.Remove(p.Id); continue; }
-            if (p.Move.Mode == MoveMode.Plane && p.Ride == null && planeDone)
+            if (p.Move.Mode == MoveMode.InPlane && p.Ride == null && planeDone)
                 LateDrop(p, new Vector2(_planeEnd.X, _planeEnd.Z), except: -1);
         }
 
@@ -448,7 +448,7 @@ public sealed partial class GameServer : INetEventListener
         foreach (ServerPlayer p in Players.Values)
         {
             if (!StillLoading(p) || !_lateZone.TryGetValue(p.Id, out int zone)) continue;
-            if (p.Move.Mode is not (MoveMode.Walking or MoveMode.Running)) continue;   // only those standing on the ground
+            if (p.Move.Mode is not MoveMode.Walk) continue;   // only those standing on the ground
             // Zone -1, a centre drop, is never re-dropped. The closed zone is passed as except.
             if (zone >= 0 && zone < _safeState.Length && _safeState[zone] != 0) LateDrop(p, new Vector2(p.Move.Pos.X, p.Move.Pos.Z), zone);
         }
@@ -507,7 +507,7 @@ public sealed partial class GameServer : INetEventListener
 
     string StatusJson()
     {
-        string state = _phase switch { MatchPhase.Lobby => "Lobby", MatchPhase.Starting => "Starting", MatchPhase.Plane => "In match (plane)", MatchPhase.Match => "In match", _ => "Round over" };
+        string state = _phase switch { MatchPhase.Lobby => "Lobby", MatchPhase.Countdown => "Starting", MatchPhase.Plane => "In match (plane)", MatchPhase.Playing => "In match", _ => "Round over" };
         // Bots count in both players and bots. Only humans with a peer count as players, and NPCs
         // never do.
         return JsonSerializer.Serialize(new { name = Cfg.ServerName, description = Cfg.Description, port = Cfg.Port, query = QueryPort,

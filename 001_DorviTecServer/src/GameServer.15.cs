@@ -65,7 +65,7 @@ public sealed partial class GameServer : INetEventListener
     void SendLockPrompt(ServerPlayer p, uint door, bool @set)
     {
         if (!p.Connected) return;
-        _w.Reset(); _w.Put((byte)S2C.LockPrompt); _w.Put(door); _w.Put(@set);
+        _w.Reset(); _w.Put((byte)Msg.LockPrompt); _w.Put(door); _w.Put(@set);
         p.Peer.Send(_w, DeliveryMethod.ReliableOrdered);
     }
 
@@ -154,14 +154,14 @@ public sealed partial class GameServer : INetEventListener
                     // the new state.
                     EntityColliders.Refresh(door.Net, World, Buildings);
                     MarkUpdated(door);
-                    EventAll(new GameEvent { Kind = EvKind.DoorSwing, Pos = door.Net.Pos, Flags = door.Net.State },
+                    EventAll(new GameEvent { Kind = EvKind.Door, Pos = door.Net.Pos, Flags = door.Net.State },
                              door.Net.Pos, 50f);
                 }
                 break;
             case DoorLock.CodeResult.Wrong:
                 LockFx(door, 2);
                 LockFx(door, 1);
-                ApplyDamage(p, openFor, null, 551, DamageType.Shock, false);
+                ApplyDamage(p, openFor, null, 551, DamageType.Trap, false, Vector3.Zero);
                 Notice(p, "Wrong code.");
                 break;
             case DoorLock.CodeResult.LockedOut:
@@ -336,8 +336,8 @@ public sealed partial class GameServer : INetEventListener
             if (spot.Y - fl.Y < 2f) spot = fl;
         }
         else spot.Y = MathF.Max(spot.Y, Map.Height(spot.X, spot.Z));
-        var p = AddScientist(spot, boss: s.Type == 2, gun, hp,
-                             roam: MathF.Max(4f, MathF.Min(s.Roam > 0 ? s.Roam : roam, 50f) * 0.5f), _rng);
+        var p = AddScientist(spot, heavy: s.Type == 2, gun, hp,
+                             patrol: MathF.Max(4f, MathF.Min(s.Roam > 0 ? s.Roam : roam, 50f) * 0.5f), _rng);
         p.Name = name;
         var sc = _scientists.LastOrDefault(q => q.P == p);
         // Without a scientist record the NPC keeps AddScientist's defaults.
@@ -385,7 +385,7 @@ public sealed partial class GameServer : INetEventListener
     void TickMapNpcs()
     {
         // This runs every 2 seconds, and only while the match runs.
-        if (_mapNpcs.Count == 0 || Time - _mapNpcTick < 2.0 || _phase != MatchPhase.Running) return;
+        if (_mapNpcs.Count == 0 || Time - _mapNpcTick < 2.0 || _phase != MatchPhase.Playing) return;
         _mapNpcTick = Time;
         foreach (var n in _mapNpcs)
         {
@@ -410,16 +410,16 @@ public sealed partial class GameServer : INetEventListener
         // Only the lowercase file name is matched, and the first hit wins. For example,
         // "motorbike_sidecar" gives SidecarModule because sidecar is tested before motorbike.
         string s = Path.GetFileNameWithoutExtension(path ?? "").ToLowerInvariant();
-        if (s.Contains("scraptransport")) return VehicleType.Cargo;
-        if (s.Contains("minicopter") || s.Contains("attackhelicopter")) return VehicleType.Heli;
-        if (s.Contains("rhib")) return VehicleType.Rhib;
-        if (s.Contains("rowboat") || s.Contains("tugboat")) return VehicleType.Boat;
+        if (s.Contains("scraptransport")) return VehicleType.ScrapHeli;
+        if (s.Contains("minicopter") || s.Contains("attackhelicopter")) return VehicleType.Minicopter;
+        if (s.Contains("rhib")) return VehicleType.RHIB;
+        if (s.Contains("rowboat") || s.Contains("tugboat")) return VehicleType.Rowboat;
         if (s.Contains("kayak")) return VehicleType.Kayak;
         if (s.Contains("snowmobile")) return VehicleType.Snowmobile;
         if (s.Contains("horse")) return VehicleType.Horse;
-        if (s.Contains("pedalbike") || s.Contains("pedaltrike")) return VehicleType.Pedal;
-        if (s.Contains("sidecar")) return VehicleType.SidecarModule;
-        return s.Contains("motorbike") ? VehicleType.Bike : null;
+        if (s.Contains("pedalbike") || s.Contains("pedaltrike")) return VehicleType.PedalBike;
+        if (s.Contains("sidecar")) return VehicleType.Sidecar;
+        return s.Contains("motorbike") ? VehicleType.Motorbike : null;
     }
 
     int SpawnMapVehicles()

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using DorviTec.Building;
-using DorviTec.Core;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -30,7 +29,7 @@ public sealed partial class GameServer : INetEventListener {
                 to = t.A;
             }
             if (to != null) {
-                if (p.Move.Mode is not (MoveMode.Walk or MoveMode.Run)) {
+                if (p.Move.Mode is not MoveMode.Walk) {
                     // The press is still used up here, so the caller won't treat it as a normal
                     // door use.
                     return true;    // on the pad, but not on foot: nothing moves
@@ -130,7 +129,7 @@ public sealed partial class GameServer : INetEventListener {
         Kind = EvKind.MapLock,
         Pos = door.Net.Pos + new Vector3(0f, 1f, 0f),
         Flags = what,
-        A = (ushort)(Locks.Sub(LockKind.Keypad, true) & 3)
+        A = (ushort)(Locks.Sub(LockKind.Code, true) & 3)
     }, door.Net.Pos, 30f);
     /// <summary>A keypad code arrived: open the door on the right code, count a wrong one, or
     /// keep the keypad locked out after too many wrong codes.</summary>
@@ -185,7 +184,7 @@ public sealed partial class GameServer : INetEventListener {
     }
     /// <summary>(door entity, keyed, code) for every map door with a lock - the board row per door.</summary>
     public IEnumerable<(uint id, bool keyed, string code)> MapLockStates() => _mapLocks.Select(kv => (kv.Key, kv.Value.Key, kv.Value.Code));
-    bool MatchRunning => _phase is MatchPhase.Playing or MatchPhase.Terminated;
+    bool MatchRunning => _phase is MatchPhase.Playing or MatchPhase.Plane;
 
     /// <summary>Bytes/s for map transfer right now: 0 = unlimited (no match underway), -1 =
     /// paused (a match is running and MapUploadMatchKbps is 0).</summary>
@@ -394,7 +393,7 @@ public sealed partial class GameServer : INetEventListener {
     public ZoneController Zone => _zone;
     bool InLobby => _phase is MatchPhase.Lobby or MatchPhase.Countdown;
     /// <summary>A player on foot in the lobby this exact tick.</summary>
-    bool LobbyWalker(ServerPlayer p) => !p.InMatch && InLobby && p.Move.Mode is MoveMode.Walk or MoveMode.Run;
+    bool LobbyWalker(ServerPlayer p) => !p.InMatch && InLobby && p.Move.Mode is MoveMode.Walk;
 
     /// <summary>A dry, flat, open pad near the land's centre for lobby spawns, searched in rings
     /// outward; flatness and distance from the centre score it.</summary>
@@ -609,16 +608,16 @@ public sealed partial class GameServer : INetEventListener {
                 }
                 break;
             case MatchPhase.Playing:
-            case MatchPhase.Terminated:
+            case MatchPhase.Plane:
                 TickPlaying();
                 TrainingTick();
                 // Checked again because the tick above can end the match.
-                if (_phase is MatchPhase.Playing or MatchPhase.Terminated) {
+                if (_phase is MatchPhase.Playing or MatchPhase.Plane) {
                     ReplayRecord();
                     DemoTick();
                 }
                 break;
-            case MatchPhase.GameOver:
+            case MatchPhase.Ended:
                 MissionAfterEnd();
                 ReplayAfterEnd();
                 DemoAfterEnd();
@@ -671,7 +670,7 @@ public sealed partial class GameServer : INetEventListener {
     }
     /// <summary>Admin: end the match now.</summary>
     public void ForceEnd() {
-        if (_phase is MatchPhase.Playing or MatchPhase.Terminated) {
+        if (_phase is MatchPhase.Playing or MatchPhase.Plane) {
             EndMatch();
         }
     }

@@ -49,7 +49,7 @@ public sealed partial class GameServer
             int team = -1;
             // With two teams, players go to the smaller side and ties go to team 0. Team size is
             // not checked here.
-            if (_mode == GameMode.TwoTeams)
+            if (_mode == GameMode.Team)
                 team = filled.GetValueOrDefault(0) > filled.GetValueOrDefault(1) ? 1 : 0;
             else
             {
@@ -119,7 +119,7 @@ public sealed partial class GameServer
         foreach (var p in ps)
         {
             p.InMatch = true;
-            p.Move = new MoveState { Mode = MoveMode.Plane, Pos = _planeStart };
+            p.Move = new MoveState { Mode = MoveMode.InPlane, Pos = _planeStart };
             p.Health = 100f;
             p.Inv.Clear(); p.Crafts.Clear();
             p.MatchStart = Time;
@@ -130,7 +130,7 @@ public sealed partial class GameServer
             p.Oxygen = 1.0f;
         }
         // Players left out of the match wait for the next plane.
-        foreach (var p in Players.Values.Except(ps)) { p.InMatch = false; p.Move.Mode = MoveMode.WaitPlane; }
+        foreach (var p in Players.Values.Except(ps)) { p.InMatch = false; p.Move.Mode = MoveMode.Lobby; }
         if (Training) TrainingStart(ps);
         else { SpawnScientists(new Rng(_rng.NextU64())); SpawnMapNpcs(); SpawnBradley(false); MissionStart(); }
         BeginMatchStats(ps);
@@ -212,7 +212,7 @@ public sealed partial class GameServer
         {
             if (!p.InMatch) continue;
             // Players riding something keep the position their ride gives them.
-            if (p.Move.Mode == MoveMode.Plane && p.Ride == null)
+            if (p.Move.Mode == MoveMode.InPlane && p.Ride == null)
             {
                 p.Move.Pos = PlanePos();
                 // Anyone still aboard at the end of the route is thrown out.
@@ -220,15 +220,15 @@ public sealed partial class GameServer
             }
             // No zone damage while on the plane or still loading. Dps is per second, so each 1/30
             // s tick deals a thirtieth.
-            if (p.Alive && p.Move.Mode != MoveMode.Plane && _zone.Outside(p.Move.Pos) && !StillLoading(p))
-                ApplyDamage(p, z.Dps * (1f / 30f), null, 0, DorviTec.Combat.DamageType.Generic, false, Vector3.Zero);
+            if (p.Alive && p.Move.Mode != MoveMode.InPlane && _zone.Outside(p.Move.Pos) && !StillLoading(p))
+                ApplyDamage(p, z.Dps * (1f / 30f), null, 0, DorviTec.Combat.DamageType.Zone, false, Vector3.Zero);
         }
         TickPlaneCount();
 
         if (_phase == MatchPhase.Plane && planeDone)
         {
             // Plane becomes Playing only once nobody is left in plane mode.
-            if (Players.Values.All(p => p.Move.Mode != MoveMode.Plane)) { _phase = MatchPhase.Playing; BroadcastMatch(); }
+            if (Players.Values.All(p => p.Move.Mode != MoveMode.InPlane)) { _phase = MatchPhase.Playing; BroadcastMatch(); }
         }
 
         CheckEnd();
@@ -237,8 +237,8 @@ public sealed partial class GameServer
     private void Eject(ServerPlayer p)
     {
         // Repeated calls do nothing once the player has left the plane.
-        if (p.Move.Mode != MoveMode.Plane) return;
-        p.Move.Mode = MoveMode.Air;
+        if (p.Move.Mode != MoveMode.InPlane) return;
+        p.Move.Mode = MoveMode.Freefall;
         p.Move.Pos = PlaneDoor.Exit(PlanePos(), PlaneDir);
         p.Move.Vel = PlaneDir * 25f;
         p.Move.AirPeakY = p.Move.Pos.Y;
@@ -252,12 +252,12 @@ public sealed partial class GameServer
         if (_phase is not (MatchPhase.Playing or MatchPhase.Plane)) return;
         // Last team standing ends the match - knocked-down players of an eliminated team bleed out now
         // rather than hanging around as spectators while the survivors wait (and time runs).
-        var standing = Players.Values.Where(p => p.Alive && !p.Npc && p.Move.Mode != MoveMode.Knocked)
+        var standing = Players.Values.Where(p => p.Alive && !p.Npc && p.Move.Mode != MoveMode.Downed)
             .Select(p => p.Team).Distinct().ToList();
         // Only when one or no team is left on its feet: knocked players of the other teams die
         // here.
         if (standing.Count <= 1 && _startingTeams > 1)
-            foreach (var p in Players.Values.Where(p => p.Alive && !p.Npc && p.Move.Mode == MoveMode.Knocked && !standing.Contains(p.Team)).ToList())
+            foreach (var p in Players.Values.Where(p => p.Alive && !p.Npc && p.Move.Mode == MoveMode.Downed && !standing.Contains(p.Team)).ToList())
                 Kill(p, Players.GetValueOrDefault(p.Knocker), p.LastAttackWeapon, Combat.DamageType.Bleed, false, "bled out");
         var alive = AliveTeams().ToList();
         if (alive.Count <= 1 && _startingTeams > 1)
@@ -325,7 +325,7 @@ public sealed partial class GameServer
             ? (_mode == GameMode.Solo ? "WINNER WINNER: " + names : $"{Modes.TeamName(_mode, _winnerTeam)} wins: {names}")
             : "Match over - no survivors");
 
-        _w.Reset(); _w.Put((byte)MsgType.MatchResult);
+        _w.Reset(); _w.Put((byte)Msg.Results);
         // No winner (-1) is sent as 0 to fit the unsigned field.
         _w.Put((ushort)Math.Max(0, _winnerTeam)); _w.Put((ushort)players.Count);
         foreach (var p in players)

@@ -10,7 +10,6 @@ using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Player;
 using DorviTec.Vehicles;
 using DorviTec.Zone;
 using Wire = DorviTec.Net.Wire;
@@ -53,7 +52,7 @@ public sealed partial class GameServer : INetEventListener
             if (p.Vanish && p != to) continue;
             // Up to and including Loading the team the player asked for is shown, afterwards the
             // assigned one; this relies on MatchPhase's order.
-            int effTeam = _phase <= MatchPhase.Loading ? p.RequestedTeam : p.Team;
+            int effTeam = _phase <= MatchPhase.Countdown ? p.RequestedTeam : p.Team;
             _w.Put(p.Id); _w.Put(p.Name); _w.Put((short)effTeam);
             // Bits: 1 ready, 2 bot, 4 alive, 8 present (connected, or a bot). A connected, ready,
             // living human gives 1|4|8 = 13.
@@ -77,7 +76,7 @@ public sealed partial class GameServer : INetEventListener
         TotalPlayers = _phase >= MatchPhase.Playing ? _startingPlayers : ConnectedCount,
         PlaneStart = _planeStart, PlaneEnd = _planeEnd,
         PlaneSpeed = Cfg.PlaneSpeed, PlaneTime = (float)(Time - _planeStartTime),
-        Loading = _phase == MatchPhase.Loading && _countdown <= 0f ? _loading : 0,
+        Loading = _phase == MatchPhase.Countdown && _countdown <= 0f ? _loading : 0,
         InPlane = PlaneRiders(),
         DayHour = SkyHour, Weather = (byte)SkyWeather,
         SafeStates = _phase >= MatchPhase.Playing ? (byte[])_safeState.Clone() : new byte[_safeState.Length],
@@ -107,7 +106,7 @@ public sealed partial class GameServer : INetEventListener
     void BroadcastPeriodic()
     {
         BroadcastMatch();
-        if (_zone != null && _phase >= MatchPhase.Loading)
+        if (_zone != null && _phase >= MatchPhase.Countdown)
         {
             _w.Reset(); var z = WireZone(); Wire.PutZone(_w, ref z);
             Broadcast(_w, DeliveryMethod.ReliableOrdered);
@@ -116,7 +115,7 @@ public sealed partial class GameServer : INetEventListener
         foreach (var p in Players.Values.Where(p => p.Disconnected && Time - p.DisconnectedAt > Cfg.ReconnectGrace).ToList())
         {
             // Kill runs while the player is still in Players; only then is the entry removed.
-            if (p.Alive) Kill(p, null, 0, DamageType.Generic, false, "disconnected");
+            if (p.Alive) Kill(p, null, 0, DamageType.Suicide, false, "disconnected");
             Players.Remove(p.Id);
             RosterDirty();
         }
@@ -148,7 +147,7 @@ public sealed partial class GameServer : INetEventListener
     bool MateHealable(ServerPlayer p, ServerPlayer t) =>
         t != null && t != p && !t.Npc && t.Alive && _mode != GameMode.Solo && t.Team >= 0
         && t.Team == p.Team
-        && (t.Move.Mode == MoveMode.Stand || t.Move.Mode == MoveMode.Crouch);
+        && t.Move.Mode == MoveMode.Walk;
 
     void TryStartMateHeal(ServerPlayer p, ItemDef def, in InputCmd cmd)
     {
@@ -189,7 +188,7 @@ public sealed partial class GameServer : INetEventListener
     bool TryKick(ServerPlayer p, Buttons pressed)
     {
         if ((pressed & Buttons.Fire) == 0) return false;
-        if (p.Move.Mode != MoveMode.Stand || !p.Move.Grounded || p.Move.ProneT > 0 || p.Move.Crouched) return false;
+        if (p.Move.Mode != MoveMode.Walk || !p.Move.Grounded || p.Move.ProneT > 0 || p.Move.Crouched) return false;
         if (p.SimTime < p.NextKick || p.SimTime < p.NextAttack || p.ReloadEnd > 0 || p.UseEnd > 0) return false;
         // next kick after 1 s, next attack after 0.5 s, both scaled by stamina
         var kw = ItemDefs.KickDef; float stam = SwingStamina(p, 19, kw);
@@ -209,7 +208,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (World.LineOfSight(eye, eye + dir * dist)) return true;
         // Prone wins over swimming and swimming over crouched; a NaN pronePitch means not prone.
-        float torso = !float.IsNaN(pronePitch) ? 0.35f : mode == MoveMode.Swimming ? 0.40f : crouched ? 0.8f : 1.1f;
+        float torso = !float.IsNaN(pronePitch) ? 0.35f : mode == MoveMode.Swim ? 0.40f : crouched ? 0.8f : 1.1f;
         return World.LineOfSight(eye, victimFeet + new Vector3(0f, torso, 0f));
     }
 
@@ -340,8 +339,8 @@ public sealed partial class GameServer : INetEventListener
             if (string.Equals(t.ToString(), key, StringComparison.OrdinalIgnoreCase)) return t;
         return key.ToLowerInvariant() switch
         {
-            "crane" => VehicleType.Magnet,
-            "wreck" => VehicleType.Pedalbike,
+            "crane" => VehicleType.MagnetCrane,
+            "wreck" => VehicleType.CarWreck,
             _ => null,
         };
     }
@@ -411,7 +410,7 @@ public sealed partial class GameServer : INetEventListener
             Bot = true, Npc = true, Team = 0, InMatch = true, Ready = true, MapReady = false,
             God = true,
         };
-        p.Move = new MoveState { Mode = MoveMode.Stand, Pos = spot, Grounded = true };
+        p.Move = new MoveState { Mode = MoveMode.Walk, Pos = spot, Grounded = true };
         p.Health = 100f; p.Calories = 400; p.Hydration = 200;
         foreach (var d in new[] { "jacket.snow", "pants", "shoes.boots", "hat.beenie" })
             if (ItemDefs.Get(d) is { } def)
@@ -509,7 +508,7 @@ public sealed partial class GameServer : INetEventListener
             if (o.Npc || !o.Alive || !o.InMatch || o.Vanish) continue;
             // Players in any mode from Crawling to Mounted are skipped; this relies on MoveMode's
             // order.
-            if (o.Move.Mode is >= MoveMode.Crawling and <= MoveMode.Mounted) continue;
+            if (o.Move.Mode is >= MoveMode.Downed and <= MoveMode.Driving) continue;
             float dd = Vector3.DistanceSquared(o.Move.Pos, me);
             if (dd < bestD) { bestD = dd; near = o; }
         }

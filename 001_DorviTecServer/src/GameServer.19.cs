@@ -21,7 +21,7 @@ public sealed partial class GameServer : INetEventListener
         ServerPlayer npc = s.P;
         if (Quarry(chaser) is not { } quarry)
         {
-            if (npc.Move.Mode == MoveMode.Vehicle)
+            if (npc.Move.Mode == MoveMode.Driving)
             {
                 npc.Inputs.Enqueue(new InputCmd { Seq = npc.LastSeq + 1, Yaw = npc.Yaw });
                 return true;
@@ -51,7 +51,7 @@ public sealed partial class GameServer : INetEventListener
             s.Home = spot;
             return true;
         }
-        if (npc.Move.Mode == MoveMode.Vehicle && npc.Vehicle is { } veh && veh.Driver == npc)
+        if (npc.Move.Mode == MoveMode.Driving && npc.Vehicle is { } veh && veh.Driver == npc)
         {
             float preySpeed = preyVel.Length();
             // Each clause leaves the sled: prey within 12 m, within 28 m and slower than 3 m/s,
@@ -359,7 +359,7 @@ public sealed partial class GameServer : INetEventListener
                 }
                 SEntity door = doors[Math.Clamp(n, 0, doors.Count - 1)];
                 IoNode? reader = _ioEnts
-                    .Where(kv => kv.Key.Kind == IoKind.CardReader)
+                    .Where(kv => kv.Key.Kind == IoKind.Card)
                     .OrderBy(kv => Vector3.DistanceSquared(kv.Value.Net.Pos, door.Net.Pos))
                     .Select(kv => kv.Key)
                     .FirstOrDefault();
@@ -470,7 +470,7 @@ public sealed partial class GameServer : INetEventListener
                 reply($"garage doors: {string.Join("; ", doors.Select(e => DoorText(e, inv)))}"
                     + $" | snowmobile places: {string.Join("; ", spots.Select(sp => SpotText(sp, inv)))}"
                     + $" | snowmobiles: {string.Join("; ", _vehicles.Where(x => x.Def.Type == VehicleType.Snowmobile).Select(x => SledText(x, inv)))}"
-                    + $" | chasers: {_mChasers.Values.Count(c => c.P.Alive)} alive, {_mChasers.Values.Count(c => c.P.Alive && c.P.Move.Mode == MoveMode.Vehicle)} riding");
+                    + $" | chasers: {_mChasers.Values.Count(c => c.P.Alive)} alive, {_mChasers.Values.Count(c => c.P.Alive && c.P.Move.Mode == MoveMode.Driving)} riding");
                 return;
         }
     }

@@ -6,18 +6,14 @@ using System.Text.Json.Nodes;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using DorviTec.Animals;
-using DorviTec.Atmosphere;
 using DorviTec.Building;
 using DorviTec.Combat;
 using DorviTec.Items;
-using DorviTec.Locomotion;
 using DorviTec.Map;
-using DorviTec.Modding;
 using DorviTec.Net;
 using DorviTec.Physics;
 using DorviTec.Server.Plugins;
 using DorviTec.Vehicles;
-using DorviTec.World;
 using DorviTec.Zone;
 
 namespace DorviTec.Server;
@@ -377,14 +373,14 @@ public sealed partial class GameServer : INetEventListener
         {
             // Only on foot, swimming or downed. In any other mode, such as in a vehicle, the call
             // does nothing.
-            if (_p.Move.Mode is MoveMode.OnFoot or MoveMode.Swim
+            if (_p.Move.Mode is MoveMode.Walk or MoveMode.Swim
                 || _p.Move.Mode == MoveMode.Downed)
             { _p.Move.Pos = pos; _p.Move.Vel = Vector3.Zero; }
         }
         public void Kill()
         {
             // A dead player is left alone. The death is credited to "a plugin" with no killer.
-            if (_p.Alive) _g.Kill(_p, null, 0, DamageType.Generic, false, "a plugin");
+            if (_p.Alive) _g.Kill(_p, null, 0, DamageType.Suicide, false, "a plugin");
         }
         public void Kick(string reason) => _g.Kick(_p, reason);
     }
@@ -412,7 +408,7 @@ public sealed partial class GameServer : INetEventListener
         {
             var sb = new StringBuilder();
             // Every output line is collected, and the final newline is trimmed off.
-            _g.ExecCommand(command, s => sb.AppendLine(s), fromRcon: false);
+            _g.ExecCommand(command, s => sb.AppendLine(s), network: false);
             return sb.ToString().TrimEnd();
         }
         public void AddChatCommand(RoyalePlugin owner, string name, Action<IPlayer, string[]> handler)

@@ -99,7 +99,7 @@ public sealed partial class GameServer : INetEventListener
                 break;
             case "map":
                 // A map change is refused once a match is past Starting.
-                if (_phase is not (MatchPhase.Lobby or MatchPhase.Starting))
+                if (_phase is not (MatchPhase.Lobby or MatchPhase.Countdown))
                 {
                     reply("only in the lobby");
                     break;
@@ -220,7 +220,7 @@ public sealed partial class GameServer : INetEventListener
                 // The spawn point clears the vehicle's radius plus 1.5 m ahead of the player; a
                 // radius of 2 puts it 3.5 m out.
                 var vp2 = vp.Move.Pos + MathX.FlatForward(vp.Yaw) * (vdef.Radius + 1.5f);
-                if (vdef.Class == VehicleClass.Boat)
+                if (vdef.Class == VehicleClass.Water)
                 {
                     // A boat goes on the water where there is any
                     var wat = Map.WaterLevel(vp2.X, vp2.Z);
@@ -233,7 +233,7 @@ public sealed partial class GameServer : INetEventListener
                         World.GroundHeight(vp2.X, vp2.Z, 0.5f, vp.Move.Pos.Y + 2f, new List<Box>()));
 
                 // The train goes on the rails, near the player
-                if (vdef.Class == VehicleClass.Train)
+                if (vdef.Class == VehicleClass.Rail)
                 {
                     reply(PlaceTrainNear(vp.Move.Pos, vp.Yaw) ?? "this map has no rails");
                     break;
@@ -258,7 +258,7 @@ public sealed partial class GameServer : INetEventListener
             case "fuel":
                 // Set a vehicle's tank as a fraction of full
                 var fid = a.Length > 2 && uint.TryParse(a[1], out var fobj)
-                    ? _vehicles.FirstOrDefault(x => x.Net.Obj == fobj) : null;
+                    ? _vehicles.FirstOrDefault(x => x.Obj.Id == fobj) : null;
                 if (fid == null || !float.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var fuelFrac))
                 {
                     reply("fuel <vehicleObj> <low grade>");
@@ -320,7 +320,7 @@ public sealed partial class GameServer : INetEventListener
             case "scispots":
                 // Who the map's scientists are
                 var spots = 0;
-                foreach (var l in SciSpotReport())
+                foreach (var l in SciReport())
                 {
                     reply(l);
                     spots++;
@@ -506,7 +506,7 @@ public sealed partial class GameServer : INetEventListener
                 var on = a.Length > 2 ? a[2] is "on" or "1" or "true" : !np.Move.Noclip;
                 // The on-foot check applies only when turning noclip on; it can be turned off in
                 // any mode.
-                if (on && np.Move.Mode is not (MoveMode.Walk or MoveMode.Ladder))
+                if (on && np.Move.Mode is not (MoveMode.Walk or MoveMode.Swim))
                 {
                     reply($"{np.Name} must be on foot");
                     break;
@@ -530,7 +530,7 @@ public sealed partial class GameServer : INetEventListener
                 }
 
                 // The reply shows the movement mode the hit left, not whether it killed.
-                ApplyDamage(dp, 10000f, null, 0, DamageType.Environment, false, Vector3.UnitY);
+                ApplyDamage(dp, 10000f, null, 0, DamageType.Suicide, false, Vector3.UnitY);
                 reply($"{dp.Name}: {dp.Move.Mode}");
                 break;
             }
@@ -581,7 +581,7 @@ public sealed partial class GameServer : INetEventListener
                 tp.Move.Vel = Vector3.Zero;
                 // Teleporting is landing, so the mid-air mode must not survive it: a
                 // glider still open would fly the player back up.
-                if (tp.InMatch && tp.Move.Mode is MoveMode.Air or MoveMode.Gliding or MoveMode.Parachute or MoveMode.Mounted)
+                if (tp.InMatch && tp.Move.Mode is MoveMode.Freefall or MoveMode.Parachute or MoveMode.InPlane)
                 {
                     tp.Move.Mode = MoveMode.Walk;
                     tp.Move.ChuteCut = false;
@@ -616,7 +616,7 @@ public sealed partial class GameServer : INetEventListener
                     var worst = 0f;
                     var floors = _entities.Values
                         .Where(e => e.Net.World && e.Kind == EntKind.Construction &&
-                                    e.Net.Type is BlockType.Floor or BlockType.FloorTriangle)
+                                    e.Net.Type is BlockType.Floor or BlockType.FloorFrame)
                         .Select(e => e.Net).ToList();
 
                     foreach (var it in _entities.Values)

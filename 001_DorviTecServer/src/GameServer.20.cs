@@ -7,8 +7,6 @@ using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Weapons;
-using DorviTec.World;
 
 namespace DorviTec.Server;
 
@@ -180,7 +178,7 @@ public sealed partial class GameServer : INetEventListener
             // stops only the digging, and the engine keeps running.
             if (result == Excavator.Result.OutOfFuel)
                 ExcavatorEngine(site, false, "The excavator has run out of diesel and stopped.");
-            else if (result == Excavator.Result.PileFull)
+            else if (result == Excavator.Result.OutputFull)
                 ExcavatorDig(site, false, "The excavator's output pile is full: it has stopped digging.");
             if (site.Engine.Items.Version != engineVersion)
                 foreach (var p in site.Engine.Looters) SendContainer(p, site.Engine);
@@ -399,7 +397,7 @@ public sealed partial class GameServer : INetEventListener
         // The fall is measured from the new spot, not from where the player was before.
         p.Move.AirPeakY = pos.Y;
         // A player still in the drop is put on foot.
-        if (p.InMatch && p.Move.Mode is MoveMode.Plane or MoveMode.Freefall or MoveMode.Chute or MoveMode.Landing)
+        if (p.InMatch && p.Move.Mode is MoveMode.InPlane or MoveMode.Freefall or MoveMode.Parachute)
         {
             p.Move.Mode = MoveMode.Walk;
             p.Move.ChuteCut = false;

@@ -3,8 +3,6 @@ using System.Numerics;
 using System.Text.Json.Nodes;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using DorviTec.Content;
-using DorviTec.Generation;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -176,7 +174,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (what == "crane")
         {
-            if (PlaceOf(o["at"], allowPos: true) is not { } @at)
+            if (PlaceOf(o["at"], random: true) is not { } @at)
             {
                 Log.Warn($"mission {_missionId}: the crane {t.Id} has no place");
                 // Returns true: the kind is handled even though nothing spawned.
@@ -221,7 +219,7 @@ public sealed partial class GameServer : INetEventListener
                 // Without a monument, the wrecks sit evenly on a circle of radius 9 (four wrecks
                 // are 90 degrees apart), at map height, with no check for room.
                 spots = [];
-                if (PlaceOf(o["at"], allowPos: false) is { } a)
+                if (PlaceOf(o["at"], random: false) is { } a)
                 {
                     for (var i = 0; i < count; i++)
                     {
@@ -280,7 +278,7 @@ public sealed partial class GameServer : INetEventListener
 
     private SVehicle AddCrane(Vector3 at, float yaw, ushort key)
     {
-        var v = AddVehicle(VehicleDefs.Get(VehicleType.Crane), at, yaw);
+        var v = AddVehicle(VehicleDefs.Get(VehicleType.MagnetCrane), at, yaw);
         // The magnet's height at the boom's tip.
         v.State.Stamina = 1.75f;
         _cranes[v] = new CraneState { Key = key };
@@ -333,9 +331,9 @@ public sealed partial class GameServer : INetEventListener
 
         // A bot gets true at a crane, with no key check. Any other vehicle gives false and is left
         // to the caller.
-        if (v.Def.Type != VehicleType.Crane || p.Bot)
+        if (v.Def.Type != VehicleType.MagnetCrane || p.Bot)
         {
-            return v.Def.Type == VehicleType.Crane;
+            return v.Def.Type == VehicleType.MagnetCrane;
         }
 
         // The cab stays closed to a player without at least one key item. The notice is shown only
@@ -388,7 +386,7 @@ public sealed partial class GameServer : INetEventListener
 
         if (input is { } k && driver != null)
         {
-            var tele = (k.Has(Buttons.Jump) ? 1f : 0f) - (k.Has(Buttons.Duck) ? 1f : 0f);
+            var tele = (k.Has(Buttons.Jump) ? 1f : 0f) - (k.Has(Buttons.Crouch) ? 1f : 0f);
             // Height moves 2.2 per second within 1.2 to 12.5, so the full travel takes about 5
             // seconds.
             v.State.Stamina = Math.Clamp(v.State.Stamina + tele * 2.2f * dt, 1.2f, 12.5f);
@@ -396,7 +394,7 @@ public sealed partial class GameServer : INetEventListener
             var went = k.Buttons & ~c.Prev;
             c.Prev = k.Buttons;
             // Clicks in the first 0.4 after mounting are ignored.
-            if ((went & Buttons.Attack) != 0 && Time - v.MountedAt > 0.4)
+            if ((went & Buttons.Fire) != 0 && Time - v.MountedAt > 0.4)
             {
                 MagnetSwitch(v, c, !c.On, driver);
             }

@@ -36,9 +36,9 @@ namespace DorviTec.Server
             if (p == null) { reply("junk <player> here | cab | wreck [n] | lift | drop | hopper | wave [n] | status"); return; }
             var inv = CultureInfo.InvariantCulture;
             // Every subcommand but "here" works on the live crane nearest the player in 2D.
-            SVehicle crane = _cranes.Keys.Where(c => c.Alive).OrderBy(c => MathX.Dist2D(c.State.Pos, p.Move.Pos)).FirstOrDefault();
+            SVehicle crane = _cranes.Keys.Where(c => _vehicles.Contains(c)).OrderBy(c => MathX.Dist2D(c.State.Pos, p.Move.Pos)).FirstOrDefault();
             // Ordered by id so "wreck n" picks the same wreck on every call.
-            var wrecks = _wrecks.Keys.Where(w => w.Alive).OrderBy(w => w.Obj.Id).ToList();
+            var wrecks = _wrecks.Keys.Where(w => _vehicles.Contains(w)).OrderBy(w => w.Obj.Id).ToList();
             // Casting to a nullable tuple makes FirstOrDefault give null when the map has no
             // junkyard, not a zeroed tuple.
             var junkyard = FindMonuments("junkyard").Cast<(string Name, Vector3 Pos, Quaternion Rot, float Width, MapMonument Mon, MapPrefab Prefab)?>().FirstOrDefault();
@@ -59,7 +59,7 @@ namespace DorviTec.Server
                     // sideways.
                     Vector3 spot = site + fwd * (10f + i * 7f) + MathX.FlatRight(p.Yaw) * (i - 1) * 6f;
                     spot.Y = Map.Height(spot.X, spot.Z);
-                    var wreck = AddVehicle(DorviTec.Vehicles.VehicleDefs.Get(VehicleType.Scrap), spot, i * 1.1f);
+                    var wreck = AddVehicle(DorviTec.Vehicles.VehicleDefs.Get(VehicleType.CarWreck), spot, i * 1.1f);
                     _mVehicles.Add(wreck);
                     _wrecks[wreck] = new WreckState { Group = key };
                     g.All.Add(wreck);
@@ -172,7 +172,7 @@ namespace DorviTec.Server
             {
                 if (_io == null || PlaceOf(fu, false) is not { } at) return false;
                 float r = o["radius"]?.GetValue<float>() ?? PlaceRadius(fu);
-                return _io.Nodes.Count(n => n.Kind == IoKind.PowerBank && n.Fuse && MathX.Dist2D(n.Pos, at) <= r)
+                return _io.Nodes.Count(n => n.Kind == IoKind.Fuse && n.Fuse && MathX.Dist2D(n.Pos, at) <= r)
                     >= MissionNumber(o["count"], 1);
             }
             if (o["deposited"] is JsonValue dv && dv.TryGetValue<string>(out string def) &&
@@ -206,7 +206,7 @@ namespace DorviTec.Server
                 // Only trainyard monuments. Powered towers rank first, then the tallest. NaN yaw
                 // means no facing.
                 if (path.Contains("trainyard", StringComparison.OrdinalIgnoreCase) && _io != null
-                    && _io.Nodes.Where(n => n.Kind == IoKind.NewTower
+                    && _io.Nodes.Where(n => n.Kind == IoKind.FuelGen
                             && MathX.Dist2D(n.Pos, mon.Pos) < mon.Width)
                         .OrderByDescending(n => n.Powered).ThenByDescending(n => n.Pos.Y).FirstOrDefault() is { } tw)
                     return (StandBeside(tw), float.NaN);
@@ -217,7 +217,7 @@ namespace DorviTec.Server
                 // The search centres on the tower's standing spot, with a 20 m radius.
                 if (path.Contains("trainyard", StringComparison.OrdinalIgnoreCase) && _io != null
                     && RailPoint(mon, "tower") is { } tw
-                    && _io.Nodes.Where(n => n.Kind == IoKind.PowerBank && n.Powered
+                    && _io.Nodes.Where(n => n.Kind == IoKind.Fuse && n.Powered
                             && MathX.Dist2D(n.Pos, tw.Pos) < 20f)
                         .OrderBy(n => MathX.Dist2D(n.Pos, tw.Pos)).FirstOrDefault() is { } box)
                     return (StandBeside(box), float.NaN);

@@ -62,7 +62,7 @@ public sealed partial class GameServer : INetEventListener
         int line, sign;
         float at;
         if (o["ahead_of"] is System.Text.Json.Nodes.JsonValue av && _mThings.TryGetValue((string)av, out var at0)
-            && at0.Veh is { } q && q.Def?.Class == VehicleClass.Train && _vehicles.Contains(q) && q.State.RailLine >= 0)
+            && at0.Veh is { } q && q.Def?.Class == VehicleClass.Rail && _vehicles.Contains(q) && q.State.RailLine >= 0)
         {
             float by = (float?)o["distance"] ?? 260;
             (line, at, sign) = AheadOnRails(q, by, toward);
@@ -81,7 +81,7 @@ public sealed partial class GameServer : INetEventListener
             bool asked = toward is { } tw && MathX.Dist2D(RailNetwork.Point(l0, at + 30), tw) > MathX.Dist2D(RailNetwork.Point(l0, at - 30), tw);
             sign = asked ? -1 : 1;
         }
-        var tr = AddTrain(VehicleDefs.Get(VehicleType.Train), line, at, sign);
+        var tr = AddTrain(VehicleDefs.Get(VehicleType.Workcart), line, at, sign);
         _mVehicles.Add(tr);
         if ((float?)o["fuel"] is { } fuel) tr.State.FuelLeft = MathF.Max(0, fuel) * tr.Def.FuelSeconds;
         t.Veh = tr;

@@ -145,9 +145,9 @@ public sealed partial class GameServer : INetEventListener
         foreach (var p in Players.Values)
         {
             bool afloat = p.Alive && !p.Npc && p.InMatch && p.Vehicle is null
-                && (p.Move.Mode is MoveMode.Walking or MoveMode.Swimming);
+                && (p.Move.Mode is MoveMode.Walk or MoveMode.Swim);
             // Only counts below -3, while swimming or airborne, and not while crouch is also held.
-            bool jumping = afloat && p.Move.Pos.Y <= -3f && (p.Move.Mode != MoveMode.Walking || !p.Move.Grounded)
+            bool jumping = afloat && p.Move.Pos.Y <= -3f && (p.Move.Mode != MoveMode.Walk || !p.Move.Grounded)
                 && (p.LastInput.Buttons & InputButtons.Jump) != 0 && (p.LastInput.Buttons & InputButtons.Crouch) == 0;
             UnderwaterLab.MoonPool? inPool = null;
             if (jumping)
@@ -164,7 +164,7 @@ public sealed partial class GameServer : INetEventListener
                 // The 0.05 rise keeps the lifted player from starting inside the rim surface.
                 Vector3 rim = UnderwaterLab.RimSpot(Map, World, pool, p.Move.Pos, p.Yaw) + new Vector3(0f, 0.05f, 0f);
                 // AirPeakY starts from the rim height rather than the depth the player came from.
-                p.Move.Pos = rim; p.Move.Vel = Vector3.Zero; p.Move.Mode = MoveMode.Walking; p.Move.Grounded = false; p.Move.AirPeakY = rim.Y;
+                p.Move.Pos = rim; p.Move.Vel = Vector3.Zero; p.Move.Mode = MoveMode.Walk; p.Move.Grounded = false; p.Move.AirPeakY = rim.Y;
                 Notice(p, "You climb out of the moon pool.");
                 _mCheckAt = 0;
             }
@@ -267,7 +267,7 @@ public sealed partial class GameServer : INetEventListener
         if (v.Driver is not null || v.AnyPassenger)
         {
             // An occupied submarine is shared only with teammates, and never in free-for-all.
-            if (_mode == GameMode.FreeForAll || !AllSameTeam(v, p)) { Notice(p, "Someone is in the submarine."); return; }
+            if (_mode == GameMode.Solo || !AllSameTeam(v, p)) { Notice(p, "Someone is in the submarine."); return; }
         }
         if (p.Looting is not null) StopLooting(p);
         // An AI driver gives the driver's seat up to a person.
@@ -313,7 +313,7 @@ public sealed partial class GameServer : INetEventListener
         // Deeper than a step under water and outside a lab means swimming.
         float dryBelow = Map.WaterLevel(spot.X, spot.Z);
         bool upper = dryBelow > float.MinValue && dryBelow - spot.Y > DoorStepMax && !UnderwaterLab.Inside(Map, spot);
-        p.Move.Pos = spot; p.Move.Vel = Vector3.Zero; p.Move.Mode = upper ? MoveMode.Swimming : MoveMode.Walking; p.Move.Grounded = false; p.Move.AirPeakY = spot.Y;
+        p.Move.Pos = spot; p.Move.Vel = Vector3.Zero; p.Move.Mode = upper ? MoveMode.Swim : MoveMode.Walk; p.Move.Grounded = false; p.Move.AirPeakY = spot.Y;
     }
 
     /// <summary>Anyone aboard a submarine breathes inside it.</summary>

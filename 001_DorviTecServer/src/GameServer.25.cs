@@ -2,13 +2,10 @@ using System.Globalization;
 using System.Numerics;
 using System.Text.Json.Nodes;
 using DorviTec.Building;
-using DorviTec.Crafting;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Physics;
-using DorviTec.Player;
 using DorviTec.Combat;
-using DorviTec.Npc;
 using DorviTec.Vehicles;
 using DorviTec.Net;
 using LiteNetLib;
@@ -51,7 +48,7 @@ public sealed partial class GameServer : INetEventListener
             foreach (var other in Players.Values.Where(q => q.Alive && q.InMatch && q != p && new Vector3(q.Move.Pos.X, Map.WaterLevel(q.Move.Pos.X, q.Move.Pos.Z), q.Move.Pos.Z) is var w &&
                 w.Y - Map.Height(w.X, w.Z) > 0.5f && Map.OutsideDistance(w.X, w.Z) == 0 &&
                 UnderwaterLab.Inside(Map, new Vector3(q.Move.Pos.X, Map.Height(q.Move.Pos.X, q.Move.Pos.Z), q.Move.Pos.Z))).ToList())
-            { Kill(other, p, 0, DamageType.Generic, false, "admin"); killed++; }
+            { Kill(other, p, 0, DamageType.Suicide, false, "admin"); killed++; }
             return $"{killed} scientists in the lab killed";
         }
         if (what == "sub")
@@ -132,7 +129,7 @@ public sealed partial class GameServer : INetEventListener
                     p.Move.Vel = Vector3.Zero;
                     p.Move.Grounded = false;
                     p.Move.AirPeakY = step.Y;
-                    p.Move.Mode = MoveMode.Land;
+                    p.Move.Mode = MoveMode.Walk;
                     return $"door #{d.Id} {(d.Net.State == 0 ? "shut" : "open")}: {p.Name} in front of it at {step.X.ToString("F1", inv)} {step.Y.ToString("F2", inv)} {step.Z.ToString("F1", inv)}, {Vector3.Distance(d.Net.Pos, pool.Top).ToString("F0", inv)} m from the pool";
                 }
             }
@@ -192,9 +189,9 @@ public sealed partial class GameServer : INetEventListener
         p.Move.AirPeakY = after.Y;
         // Movement mode is only overwritten for in-match players already on land or in water, so
         // other modes are kept.
-        if (p.InMatch && p.Move.Mode is MoveMode.Land or MoveMode.Water or MoveMode.Dive or MoveMode.Sink)
+        if (p.InMatch && p.Move.Mode is MoveMode.Walk or MoveMode.Swim)
         {
-            p.Move.Mode = what == "under" ? MoveMode.Dive : MoveMode.Land;
+            p.Move.Mode = what == "under" ? MoveMode.Swim : MoveMode.Walk;
             p.Move.ChuteCut = false;
         }
         return $"{p.Name} {(what == "under" ? "in the sea under" : what == "floor" ? "on a floor of the lab at" : "beside / on")} the moon pool at {after.X.ToString("F1", inv)} {after.Y.ToString("F2", inv)} {after.Z.ToString("F1", inv)}";

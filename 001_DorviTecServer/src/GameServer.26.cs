@@ -6,9 +6,6 @@ using DorviTec.Net;
 using DorviTec.Physics;
 using DorviTec.Items;
 using DorviTec.Vehicles;
-using DorviTec.World;
-using DorviTec.Entities;
-using DorviTec.Movement;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Text.Json;
@@ -190,7 +187,7 @@ public sealed partial class GameServer : INetEventListener
         if (MissionPlayers().Count() >= Cfg.MaxPlayers) return;
 
         // Step in at a crew member who is still up, or above the entry point.
-        var alive = MissionPlayers().Where(o => o.Alive && o.Move.Mode is MoveMode.Ground or MoveMode.Dead).ToList();
+        var alive = MissionPlayers().Where(o => o.Alive && o.Move.Mode is MoveMode.Walk or MoveMode.Swim).ToList();
         p.InMatch = true;
         p.Team = 0;
         p.MatchStart = Time;
@@ -203,11 +200,11 @@ public sealed partial class GameServer : INetEventListener
             // Places the joiner beside the first standing crew member. AirPeakY starts at the
             // spawn height, so the 0.3 m drop is measured from there.
             var up = alive[0].Move.Pos + new Vector3(1.5f, 0.3f, 1.5f);
-            p.Move = new MoveState { Mode = MoveMode.Ground, Pos = up, Grounded = false, AirPeakY = up.Y };
+            p.Move = new MoveState { Mode = MoveMode.Walk, Pos = up, Grounded = false, AirPeakY = up.Y };
             NudgeOutOfRock(ref p.Move);
         }
         else
-            p.Move = new MoveState { Mode = MoveMode.Falling, Pos = _planeStart };
+            p.Move = new MoveState { Mode = MoveMode.Freefall, Pos = _planeStart };
         Notice(p, "You joined the mission: " + (string)_mission["name"] + ".");
         RosterDirty();
     }

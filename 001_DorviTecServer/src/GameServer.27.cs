@@ -1,4 +1,4 @@
-using LiteNetLib; using LiteNetLib.Utils; using RoyaleCore; using System.Collections.Generic; using System.Linq; using System.Numerics; using DorviTec.Items; using DorviTec.Physics; using DorviTec.Map; using DorviTec.Vehicles; using System.Text.Json.Nodes;
+using LiteNetLib; using LiteNetLib.Utils; using System.Collections.Generic; using System.Linq; using System.Numerics; using DorviTec.Items; using DorviTec.Physics; using DorviTec.Map; using DorviTec.Vehicles; using System.Text.Json.Nodes;
 namespace DorviTec.Server;
 
 public sealed partial class GameServer : INetEventListener

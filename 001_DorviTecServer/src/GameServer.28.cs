@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using DorviTec.Core;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -156,7 +155,7 @@ public sealed partial class GameServer : INetEventListener
         if (!Map.IsLand(x, z) || !Map.InBounds(x, z, 25)) return false;
         // The ray runs from 90 m above to 10 m below map height. Any listed layer hit before
         // terrain, or terrain more than 0.5 m off map height, fails the test.
-        var r = World.Raycast(new(x, h + 90, z), -Vector3.UnitY, 100, ColLayer.Terrain | ColLayer.Bunker | ColLayer.PrefabMesh | ColLayer.MapMesh | ColLayer.Wall);
+        var r = World.Raycast(new(x, h + 90, z), -Vector3.UnitY, 100, ColLayer.Terrain | ColLayer.World | ColLayer.Prefab | ColLayer.Wall);
         return r.Hit && r.Terrain && MathF.Abs(r.Point.Y - h) < 0.5f;
     }
 
@@ -356,7 +355,7 @@ public sealed partial class GameServer : INetEventListener
         {
             if (_mThings.TryGetValue((string)ground, out var gt) && gt.Ship != null) CargoGround(gt.Ship);
         }
-        else if (o["win"] != null) MissionEnd(true);
+        else if (o["win"] != null) MissionEnd(true, "");
         else if (o["fail"] is JsonValue fail)
             MissionEnd(false, Text(fail.TryGetValue<string>(out var fs) ? fs : ""));
         // a map pin: "marker" is its label, "id" names it, "at" is the place it shows (resolved now), "keep"

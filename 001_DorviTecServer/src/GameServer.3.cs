@@ -6,7 +6,6 @@ using LiteNetLib.Utils;
 using DorviTec.Animals;
 using DorviTec.Building;
 using DorviTec.Combat;
-using DorviTec.Data;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -26,9 +25,9 @@ public sealed partial class GameServer : INetEventListener
             if (!(a.Esp && a.Admin) || a.Peer == null) continue;
             var w = _espW;
             w.Reset();
-            w.Put((byte)(int)S2C.AdminEsp);
+            w.Put((byte)(int)Msg.AdminEsp);
             // Capped at 1000 so the count fits the ushort and the packet stays bounded.
-            var list = Players.Values.Where(p => p != a && p.Move.Mode != MoveMode.Dead && p.Move.Mode != MoveMode.Spectator && (p.InMatch || LobbyWalker(p) || p.Npc)).Take(1000).ToList();
+            var list = Players.Values.Where(p => p != a && p.Move.Mode != MoveMode.Dead && p.Move.Mode != MoveMode.Spectate && (p.InMatch || LobbyWalker(p) || p.Npc)).Take(1000).ToList();
             w.Put((ushort)list.Count);
             foreach (var p in list)
             {
@@ -65,7 +64,7 @@ public sealed partial class GameServer : INetEventListener
     {
         ServerPlayer t = null;
         // Null when nothing is watched, the id is gone, or the target is dead or spectating.
-        bool has = a.Watching != 0 && Players.TryGetValue(a.Watching, out t) && t.Move.Mode != MoveMode.Dead && t.Move.Mode != MoveMode.Spectator;
+        bool has = a.Watching != 0 && Players.TryGetValue(a.Watching, out t) && t.Move.Mode != MoveMode.Dead && t.Move.Mode != MoveMode.Spectate;
         return has ? t : null;
     }
 
@@ -79,7 +78,7 @@ public sealed partial class GameServer : INetEventListener
         bool on = a.Length > 2 ? a[2] == "on" || a[2] == "1" || a[2] == "true" : !p.Vanish;
         if (on == p.Vanish) { reply("vanish " + (on ? "on" : "off") + " for " + p.Name); return; }
         // Only turning vanish on requires being on foot.
-        if (on && (p.Ride != null || p.Vehicle != null || p.Move.Mode is MoveMode.Seat or MoveMode.Parachute or MoveMode.Helider or MoveMode.Heli or MoveMode.Glider))
+        if (on && (p.Ride != null || p.Vehicle != null || p.Move.Mode is MoveMode.Driving or MoveMode.Parachute or MoveMode.InPlane or MoveMode.Freefall))
         { reply(p.Name + " must be on foot"); return; }
         SetVanish(p, on);
         reply("vanish " + (on ? "on" : "off") + " for " + p.Name);
@@ -102,10 +101,10 @@ public sealed partial class GameServer : INetEventListener
             if (p.Looting != null) StopLooting(p);
             if (p.Move.Mode == MoveMode.Downed)
             {
-                p.Move.Mode = MoveMode.Walking; p.Health = 100;
+                p.Move.Mode = MoveMode.Walk; p.Health = 100;
                 p.DownedHp = 0; p.ReviveProgress = 0; p.RevivedBy = null;
             }
-            if ((_phase == MatchPhase.Playing || _phase == MatchPhase.Ending) && p.Move.Mode is MoveMode.Dead or MoveMode.Spectator)
+            if ((_phase == MatchPhase.Playing || _phase == MatchPhase.Plane) && p.Move.Mode is MoveMode.Dead or MoveMode.Spectate)
             {
                 var spot = ViewPos(p) + new Vector3(0, 3, 0);
                 // Recording the match start ties the ghost to this match, so a later match never
@@ -113,7 +112,7 @@ public sealed partial class GameServer : INetEventListener
                 p.VanishGhostOf = _matchStart;
                 p.VanishOldMode = p.Move.Mode;
                 p.VanishOldInMatch = p.InMatch;
-                p.Move.Mode = MoveMode.Walking;
+                p.Move.Mode = MoveMode.Walk;
                 p.Move.Pos = spot;
                 p.Move.Vel = Vector3.Zero;
                 p.Move.Noclip = true;
@@ -130,7 +129,7 @@ public sealed partial class GameServer : INetEventListener
             // Restore only if the ghost was made in this same match and that match is still
             // running. Otherwise just clear the marker.
             if (p.VanishGhostOf >= 0 && p.VanishGhostOf == _matchStart
-                && (_phase == MatchPhase.Playing || _phase == MatchPhase.Ending))
+                && (_phase == MatchPhase.Playing || _phase == MatchPhase.Plane))
             {
                 p.Move.Noclip = false;
                 p.Move.Mode = p.VanishOldMode;
@@ -146,7 +145,7 @@ public sealed partial class GameServer : INetEventListener
 
     void VanishMove(ServerPlayer p, InputCmd cmd)
     {
-        if (p.Move.Mode is MoveMode.Lobby or MoveMode.Dead or MoveMode.Spectator or MoveMode.HeliCrash or MoveMode.Seat) return;
+        if (p.Move.Mode is MoveMode.Lobby or MoveMode.Dead or MoveMode.Spectate or MoveMode.InPlane or MoveMode.Driving) return;
         p.ActiveSlot = cmd.Slot;
         // Stamina is filled both before and after simulating, so sprinting never drains it while
         // vanished.
@@ -176,7 +175,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (p.Peer == null) return;
         _w.Reset();
-        _w.Put((byte)(int)S2C.AdminRules);
+        _w.Put((byte)(int)Msg.PlayerRules);
         // Bit 32 is set when the minimap is off, which is the reverse of the other flags.
         _w.Put((byte)((Cfg.ForceFirstPerson ? 1 : 0) | (p.Vanish ? 2 : 0) | (p.InfStamina ? 4 : 0)
                     | (Cfg.ManualStart ? 8 : 0)
@@ -242,10 +241,10 @@ public sealed partial class GameServer : INetEventListener
         if (p.BurnLeft <= 0) return;
         p.BurnLeft -= dt;
         // Crawling or dying puts the fire out.
-        if (p.Move.Mode == MoveMode.Crawling || !p.Alive) { p.BurnLeft = 0; p.BurnBy = null; return; }
+        if (p.Move.Mode == MoveMode.Downed || !p.Alive) { p.BurnLeft = 0; p.BurnBy = null; return; }
         // Kill credit is dropped once the igniter has left the server.
         var by = p.BurnBy != null && Players.ContainsKey(p.BurnBy.Id) ? p.BurnBy : null;
-        ApplyDamage(p, 3f * dt, by, p.BurnWeapon, DamageType.Heat, false, Vector3.Zero);
+        ApplyDamage(p, 3f * dt, by, p.BurnWeapon, DamageType.Burn, false, Vector3.Zero);
         if (p.BurnLeft <= 0) p.BurnBy = null;
     }
 
@@ -302,11 +301,11 @@ public sealed partial class GameServer : INetEventListener
         // Splat layer 1 above 0.45 counts as beach. Water animals live only there, and all others
         // never do.
         bool beach = Map.SplatWeight(x, z, 1) > 0.45f;
-        if (d.Habitat == AnimalHabitat.Water) return beach;
+        if (d.Habitat == AnimalHabitat.Snow) return beach;
         if (beach) return false;
-        bool sand = (Map.TopologyAt(x, z) & TerrainTopology.Riversand) != 0 || Map.SplatWeight(x, z, 5) > 0.35f;
-        if ((d.Habitat & AnimalHabitat.Shore) != 0 && sand) return true;
-        if ((d.Habitat & AnimalHabitat.Forest) != 0 && !sand && Map.SplatWeight(x, z, 4) + Map.SplatWeight(x, z, 0) > 0.4f) return true;
+        bool sand = (Map.TopologyAt(x, z) & (int)Topo.Riverside) != 0 || Map.SplatWeight(x, z, 5) > 0.35f;
+        if ((d.Habitat & AnimalHabitat.Forest) != 0 && sand) return true;
+        if ((d.Habitat & AnimalHabitat.Grass) != 0 && !sand && Map.SplatWeight(x, z, 4) + Map.SplatWeight(x, z, 0) > 0.4f) return true;
         return false;
     }
 
@@ -334,7 +333,7 @@ public sealed partial class GameServer : INetEventListener
 
     void TickAnimals()
     {
-        if (_animals.Count == 0 || _phase is not (MatchPhase.Playing or MatchPhase.Ending or MatchPhase.PostMatch)) return;
+        if (_animals.Count == 0 || _phase is not (MatchPhase.Playing or MatchPhase.Plane or MatchPhase.Ended)) return;
         long t0 = Stopwatch.GetTimestamp();
         TickAnimalsTimed();
         _animalCost += Stopwatch.GetTimestamp() - t0; _animalCostTicks++;
@@ -387,7 +386,7 @@ public sealed partial class GameServer : INetEventListener
     }
 
     bool AnimalCanTarget(ServerPlayer o)
-        => o.Alive && o.InMatch && o.Move.Mode is (MoveMode.Walking or MoveMode.Crawling or MoveMode.Downed or MoveMode.Seat)
+        => o.Alive && o.InMatch && o.Move.Mode is (MoveMode.Walk or MoveMode.Swim or MoveMode.Downed or MoveMode.Driving)
            && ProtectingSafeZone(o.Move.Pos) == null;
 
     void ThinkAnimal(SAnimal a)
@@ -411,7 +410,7 @@ public sealed partial class GameServer : INetEventListener
         RefreshAnimalSolids(a);
         // Example: Health 100 and FleeBelow 0.3 mean the animal is hurt below 30. Passive animals
         // are never treated as hurt.
-        bool hurt = a.Health < d.Health * d.FleeBelow && d.Temper != AnimalTemper.Passive;
+        bool hurt = a.Health < d.Health * d.FleeBelow && d.Temper != AnimalTemper.Timid;
 
         if (Time > a.NextCall)
         {
@@ -433,19 +432,19 @@ public sealed partial class GameServer : INetEventListener
         // The target is dropped when it becomes untargetable, moves beyond 2.5 × Sense, or, for
         // non-hostile animals only, when the anger time runs out.
         if (t != null && (!AnimalCanTarget(t) || Vector3.Distance(t.Move.Pos, a.Pos) > d.Sense * 2.5f
-                          || (Time > a.AngryUntil && d.Temper != AnimalTemper.Hostile)))
+                          || (Time > a.AngryUntil && d.Temper != AnimalTemper.Hunter)))
             t = a.Target = null;
         if (t == null && near != null)
         {
             // Line of sight is skipped when the player is within 40% of Sense.
-            if (d.Temper == AnimalTemper.Hostile && nearD < d.Sense && !hurt
+            if (d.Temper == AnimalTemper.Hunter && nearD < d.Sense && !hurt
                 && (nearD < d.Sense * 0.4f
                     || World.LineOfSight(a.Pos + new Vector3(0, d.Height, 0), near.Move.Pos + new Vector3(0, 1.2f, 0))))
             {
                 t = a.Target = near; a.AngryUntil = Time + 20;
                 EventAll(new GameEvent { Kind = EvKind.AnimalCall, A = a.Id, Def = (ushort)d.Type, Pos = a.Pos, Flags = 1 }, a.Pos, 80);
             }
-            else if (d.Temper == AnimalTemper.Passive && nearD < d.Sense * (near.LastInput.Has(Buttons.Walk) ? 1f : 0.6f) && !near.Move.Crouched)
+            else if (d.Temper == AnimalTemper.Timid && nearD < d.Sense * (near.LastInput.Has(Buttons.Sprint) ? 1f : 0.6f) && !near.Move.Crouched)
             { a.FleeFrom = near.Move.Pos; a.FleeUntil = Time + _rng.Range(5f, 9f); a.Anim = AnimalAnim.Run; a.Speed = d.RunSpeed; return; }
             else if (d.Temper == AnimalTemper.Defensive && nearD < 3.5f && _rng.Chance(SwingStrike))
             { t = a.Target = near; a.AngryUntil = Time + 8; }

@@ -78,7 +78,7 @@ public sealed partial class GameServer : INetEventListener
                 && dmn.TryGetValue(out string? dmon))
             {
                 float dmr = (float?)o["radius"] ?? 30f;
-                return FindMonuments(VarText(dmon)).Any(mm => CargoAtDock(th.Ship, mm.Pos, mm.Height, dmr));
+                return FindMonuments(VarText(dmon)).Any(mm => CargoAtDock(th.Ship, mm.Pos, mm.Radius, dmr));
             }
             float mr = (float?)o["radius"] ?? PlaceRadius(o["at"]);
             // The radius is measured on the ground, from a point on the deck or from the ship's position.
@@ -88,7 +88,7 @@ public sealed partial class GameServer : INetEventListener
             if (o["at"] is JsonObject a && a["offset"] == null && a["point"] == null
                 && a["monument"] is JsonValue am && am.TryGetValue(out string? amon))
                 spots.AddRange(FindMonuments(VarText(amon)).Select(f => f.Pos));
-            else if (PlaceOf(o["at"], reachable: false) is { } sp1)
+            else if (PlaceOf(o["at"], random: false) is { } sp1)
                 spots.Add(sp1);
             foreach (var s in spots)
                 if (MathX.Dist2D(anchor, s) <= mr || MathX.Dist2D(th.Ship.State.Pos, s) <= mr)
@@ -103,7 +103,7 @@ public sealed partial class GameServer : INetEventListener
             if (o["at"] != null)
             {
                 // An "at" that resolves to no place fails the clause instead of meaning anywhere.
-                if (PlaceOf(o["at"], reachable: false) is not { } p) return false;
+                if (PlaceOf(o["at"], random: false) is not { } p) return false;
                 at = p; r = (float?)o["radius"] ?? PlaceRadius(o["at"]);
             }
             foreach (var (item, pos, _) in _mThrown)
@@ -112,7 +112,7 @@ public sealed partial class GameServer : INetEventListener
         }
         if (o["near"] != null) // someone is at the place ("who": "all" = everyone)
         {
-            if (PlaceOf(o["near"], reachable: false) is not { } at) return false;
+            if (PlaceOf(o["near"], random: false) is not { } at) return false;
             float r = (float?)o["radius"] ?? 20;
             var alive = MissionPlayers().Where(p => p.Alive).ToList();
             // This uses 3D distance, so height counts here, unlike the 2D distances used for ships
@@ -229,7 +229,7 @@ public sealed partial class GameServer : INetEventListener
     /// <summary>Opens the doors within "radius" of "at".</summary>
     private void MissionOpenDoors(JsonObject o)
     {
-        if (PlaceOf(o["at"], reachable: false) is not { } p) { Log.Warn($"mission {_missionId}: open: no place"); return; }
+        if (PlaceOf(o["at"], random: false) is not { } p) { Log.Warn($"mission {_missionId}: open: no place"); return; }
         float r = (float?)o["radius"] ?? 6f;
         int n = 0;
         // The matching doors are copied to a list first, because the loop changes their state.
@@ -260,7 +260,7 @@ public sealed partial class GameServer : INetEventListener
         _mBoardedFrom[p.Id] = p.Move.Pos;
         p.Ride = f;
         if (!f.Riders.Contains(p)) f.Riders.Add(p);
-        p.Move = new MoveState { Mode = MoveMode.Mounted, Pos = f.Obj.Pos + new Vector3(0, 1.5f, 0) };
+        p.Move = new MoveState { Mode = MoveMode.InPlane, Pos = f.Obj.Pos + new Vector3(0, 1.5f, 0) };
         // Any reload, use or revive in progress is cancelled on boarding.
         p.ReloadEnd = p.UseEnd = -1; p.ReviveTarget = 0;
         Announce($"{p.Name} is aboard the Chinook.");
@@ -278,7 +278,7 @@ public sealed partial class GameServer : INetEventListener
         f.Riders.Remove(p);
         Vector3 at = _mBoardedFrom.Remove(p.Id, out var was) ? was : f.LandAt + new Vector3(4, OrderInterval, 0);
         // The player starts airborne 0.1 above the spot, with AirPeakY set to that height.
-        p.Move = new MoveState { Mode = MoveMode.Stand, Pos = at + new Vector3(0, 0.1f, 0), Grounded = false, AirPeakY = at.Y + 0.1f };
+        p.Move = new MoveState { Mode = MoveMode.Walk, Pos = at + new Vector3(0, 0.1f, 0), Grounded = false, AirPeakY = at.Y + 0.1f };
         _mDirty = true;
     }
 
@@ -373,7 +373,7 @@ public sealed partial class GameServer : INetEventListener
     {
         if (!p.Connected || p.Peer == null) return;
         var w = new LiteNetLib.Utils.NetDataWriter();
-        w.Put((byte)MsgTag.MissionVideoInfo);
+        w.Put((byte)Msg.MissionVideo);
         // Empty strings and a size of 0 mean there is no video.
         w.Put(_mv?.Mission ?? "");
         w.Put(_mv?.Name ?? "");
@@ -427,7 +427,7 @@ public sealed partial class GameServer : INetEventListener
             {
                 int n = Math.Min(32768, _mv.Bytes - at);
                 var w = new LiteNetLib.Utils.NetDataWriter();
-                w.Put((byte)MsgTag.MissionVideoChunk);
+                w.Put((byte)Msg.MissionVideoChunk);
                 w.Put(at);
                 w.Put(_mv.Bytes);
                 w.Put(_mv.Data, at, n);

@@ -243,7 +243,7 @@ public sealed partial class GameServer : INetEventListener
     /// goes to the trade handling; orders sent faster than the order interval, or off the map, are ignored.</summary>
     private void OnOrder(ServerPlayer p, byte kindByte, Vector3 at, ushort target)
     {
-        if (!p.InMatch || !p.Alive || p.Bot || kindByte > (byte)BotOrderKind.GoHold || Time - p.OrderAt < OrderInterval) return;
+        if (!p.InMatch || !p.Alive || p.Bot || kindByte > (byte)BotOrderKind.Hold || Time - p.OrderAt < OrderInterval) return;
         if (!float.IsFinite(at.X) || !float.IsFinite(at.Y) || !float.IsFinite(at.Z)
             || MathF.Abs(at.X) > Map.Half || MathF.Abs(at.Z) > Map.Half) return;
         // OrderAt is set before the Solo and no-bots checks, so those answers and trade requests
@@ -252,12 +252,12 @@ public sealed partial class GameServer : INetEventListener
         var kind = (BotOrderKind)kindByte;
         // A trade request is handled before the Solo check, because trading with players works in
         // every mode.
-        if (kind == BotOrderKind.GoTrade) { TradeAsk(p, target); return; }
+        if (kind == BotOrderKind.Trade) { TradeAsk(p, target); return; }
         if (_mode == GameMode.Solo) { Notice(p, "Solo: there are no bots on your side to tell."); return; }
         var bots = TeamBots(p).ToList();
         if (bots.Count == 0) { Notice(p, "There are no bots alive on your team."); return; }
         ushort enemy = 0;
-        if (kind == BotOrderKind.GoAttack) {
+        if (kind == BotOrderKind.Attack) {
             // The named enemy while still alive, else the enemy nearest the point (within 18 m).
             if (target != 0 && Players.TryGetValue(target, out ServerPlayer? named) && named.Alive && named.Team != p.Team) enemy = named.Id;
             else enemy = Players.Values.Where(o => o.Alive && o.InMatch && !o.Vanish
@@ -270,16 +270,16 @@ public sealed partial class GameServer : INetEventListener
             // next pass, because the box is then no longer in _entities.
             if (_botBoxes.TryGetValue(b.Id, out SEntity? key)) DropHidden(key);
             b.Order = new BotOrder {
-                Kind = kind, Pos = kind == BotOrderKind.GoHold ? b.Move.Pos : at, Target = enemy, By = p.Id, At = Time,
+                Kind = kind, Pos = kind == BotOrderKind.Hold ? b.Move.Pos : at, Target = enemy, By = p.Id, At = Time,
             };
         }
         // A new order abandons a bot walking over to trade.
         p.TradeBot = 0;
         string who = bots.Count == 1 ? bots[0].Name : $"{bots.Count} bots";
         Notice(p, kind switch {
-            BotOrderKind.GoPoint => $"{who}: moving to the spot.", BotOrderKind.GoDefend => $"{who}: defending the spot.",
-            BotOrderKind.GoAttack => enemy != 0 ? $"{who}: attacking {Players[enemy].Name}." : $"{who}: attacking the spot.",
-            BotOrderKind.GoLoot => $"{who}: off to find items; back in about a minute.", BotOrderKind.GoHold => $"{who}: holding position.", _ => $"{who}: following you.",
+            BotOrderKind.Move => $"{who}: moving to the spot.", BotOrderKind.Defend => $"{who}: defending the spot.",
+            BotOrderKind.Attack => enemy != 0 ? $"{who}: attacking {Players[enemy].Name}." : $"{who}: attacking the spot.",
+            BotOrderKind.Loot => $"{who}: off to find items; back in about a minute.", BotOrderKind.Hold => $"{who}: holding position.", _ => $"{who}: following you.",
         });
         Log.Game($"{p.Name} orders {bots.Count} bot(s): {kind}{(enemy != 0 ? " " + Players[enemy].Name : "")}");
     }
@@ -299,7 +299,7 @@ public sealed partial class GameServer : INetEventListener
             foreach (ServerPlayer p in Players.Values) {
                 if (p.TradeBot == 0) continue;
                 if (!Players.TryGetValue(p.TradeBot, out ServerPlayer? b) || !b.Alive || !p.Alive
-                    || b.Order.Kind != BotOrderKind.GoTrade || b.Order.By != p.Id) { p.TradeBot = 0; continue; }
+                    || b.Order.Kind != BotOrderKind.Trade || b.Order.By != p.Id) { p.TradeBot = 0; continue; }
                 // TradeBot is cleared before the box opens, so it opens only once.
                 if (Vector3.Distance(b.Move.Pos, p.Move.Pos) < 3.5f) { p.TradeBot = 0; OpenBotBox(p, b); }
             }
@@ -307,7 +307,7 @@ public sealed partial class GameServer : INetEventListener
         foreach ((ushort botId, SEntity box) in _botBoxes.ToList()) {
             if (!Players.TryGetValue(botId, out ServerPlayer? b) || !b.Alive || box.Looters.Count == 0 || !_entities.ContainsKey(box.Id)) {
                 DropHidden(box); _botBoxes.Remove(botId);   // the box closes, and a bot waiting to trade is released
-                if (b != null && b.Order.Kind == BotOrderKind.GoTrade) b.Order = default;
+                if (b != null && b.Order.Kind == BotOrderKind.Trade) b.Order = default;
                 continue;
             }
             box.Net.Pos = b.Move.Pos + new Vector3(0f, 1f, 0f);
@@ -335,7 +335,7 @@ public sealed partial class GameServer : INetEventListener
         // This sets the baseline, so the next tick does not resend an unchanged box.
         box.Ammo = box.Items.Version;
         // The GoTrade order keeps the bot waiting while its box is open.
-        if (bot.Order.Kind != BotOrderKind.GoTrade) bot.Order = new BotOrder { Kind = BotOrderKind.GoTrade, Pos = p.Move.Pos, By = p.Id, At = Time };
+        if (bot.Order.Kind != BotOrderKind.Trade) bot.Order = new BotOrder { Kind = BotOrderKind.Trade, Pos = p.Move.Pos, By = p.Id, At = Time };
         StartLooting(p, box);
     }
 
@@ -356,7 +356,7 @@ public sealed partial class GameServer : INetEventListener
             // The Solo check comes after the search, so with nobody near in Solo the plain notice
             // is shown.
             if (bot == null || _mode == GameMode.Solo) { Notice(p, "Nobody to trade with here. Stand next to a player (or a bot of your team) and choose Trade."); return; }
-            bot.Order = new BotOrder { Kind = BotOrderKind.GoTrade, Pos = p.Move.Pos, By = p.Id, At = Time };
+            bot.Order = new BotOrder { Kind = BotOrderKind.Trade, Pos = p.Move.Pos, By = p.Id, At = Time };
             p.TradeBot = bot.Id;
             Notice(p, $"{bot.Name} is coming over to trade.");
             return;
@@ -402,15 +402,15 @@ public sealed partial class GameServer : INetEventListener
     /// without a slot (255) goes to the first free slot of their row. True if the move was refused.</summary>
     private bool TradeRefuses(ServerPlayer p, ContainerId sc, int ss, ContainerId dc, ref int ds)
     {
-        if (sc != ContainerId.Trade && dc != ContainerId.Trade) return false;
+        if (sc != ContainerId.Loot && dc != ContainerId.Loot) return false;
         Trade? t = TradeOf(p.Looting);
         if (t == null) return false;
         // A owns slots 0-5 and B owns 6-11. For example, B putting into slot 3 is refused, and B
         // taking from slot 8 is allowed.
         int mine = p == t.A ? 0 : 6;
         string? refuse = null;
-        if (sc == ContainerId.Trade && (ss < mine || ss >= mine + 6)) refuse = "That is the other player's offer: it is yours once you have both accepted.";
-        if (refuse == null && dc == ContainerId.Trade) {
+        if (sc == ContainerId.Loot && (ss < mine || ss >= mine + 6)) refuse = "That is the other player's offer: it is yours once you have both accepted.";
+        if (refuse == null && dc == ContainerId.Loot) {
             // 255 means no slot was given. ds becomes the first empty slot of the player's own
             // row, or stays -1 when that row is full.
             if (ds == 255) { ds = -1; for (int i = mine; i < mine + 6 && ds < 0; i++) if (t.E.Items[i] == null) ds = i; if (ds < 0) refuse = "Your row is full."; }

@@ -22,7 +22,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // Only a fetch order given by this same player is handed over. Otherwise the call returns
         // and leaves the order in place.
-        if (bot.Order.Kind != BotOrderKind.Fetch || bot.Order.By != toId) return;
+        if (bot.Order.Kind != BotOrderKind.Loot || bot.Order.By != toId) return;
         if (!Players.TryGetValue(toId, out ServerPlayer to) || !to.Alive || Vector3.Distance(to.Move.Pos, bot.Move.Pos) > TradeReach) return;
 
         // Ammo ids used by belt weapons stay with the bot. An id of 0 means the weapon has no ammo
@@ -147,7 +147,7 @@ public sealed partial class GameServer : INetEventListener
     void TickPatrolHeli()
     {
         SPatrolHeli heli = _heli;
-        if (heli == null || _phase is not (MatchPhase.Playing or MatchPhase.Blast)) return;
+        if (heli == null || _phase is not (MatchPhase.Playing or MatchPhase.Plane)) return;
         // Fixed step, so this must run once per 30 Hz tick.
         const float dt = 1f / 30f;
         if (heli.Dying)
@@ -167,7 +167,7 @@ public sealed partial class GameServer : INetEventListener
             foreach (ServerPlayer r in Players.Values)
             {
                 if (r.Npc || r.Vanish || !r.Alive || !r.InMatch) continue;
-                if (r.Move.Mode is MoveMode.Plane or MoveMode.Freefall or MoveMode.Parachute) continue;
+                if (r.Move.Mode is MoveMode.InPlane or MoveMode.Freefall or MoveMode.Parachute) continue;
                 float dist = Vector3.Distance(r.Move.Pos, heli.Pos);
                 if (dist > 260f || dist >= bestDist) continue;
                 if (ProtectingSafeZone(r.Move.Pos) is not null) continue;
@@ -255,7 +255,7 @@ public sealed partial class GameServer : INetEventListener
         // About 2.8 degrees of random spread on each axis.
         float spread = 0.04886922f;
         Vector3 dir = Vector3.Normalize(toTarget / dist + new Vector3(_rng.Range(-spread, spread), _rng.Range(-spread, spread), _rng.Range(-spread, spread)));
-        RayHit hit = World.Raycast(muzzle, dir, dist + 8f, ColLayer.Shootable, h.Obj.Id, false);
+        RayHit hit = World.Raycast(muzzle, dir, dist + 8f, ColLayer.All, h.Obj.Id, false);
         // A shot counts if nothing blocks it short of the target (0.4 tolerance) and the ray
         // passes within 0.65 of the chest point.
         float miss = Vector3.Cross(target.Move.Pos + new Vector3(0f, 1.1f, 0f) - muzzle, dir).Length();
@@ -499,8 +499,8 @@ public sealed partial class GameServer : INetEventListener
 
     int PlaneRiders()
     {
-        if (_phase is not (MatchPhase.Playing or MatchPhase.Blast)) return 0;
-        return Players.Values.Count(p => p.InMatch && !p.Npc && p.Ride == null && p.Move.Mode == MoveMode.Plane);
+        if (_phase is not (MatchPhase.Playing or MatchPhase.Plane)) return 0;
+        return Players.Values.Count(p => p.InMatch && !p.Npc && p.Ride == null && p.Move.Mode == MoveMode.InPlane);
     }
 
     void TickPlaneCount()
@@ -518,7 +518,7 @@ public sealed partial class GameServer : INetEventListener
         bool jump = (held & Buttons.Jump) != 0;
         // Bots, and followers whose teammate leader has already left the plane, jump on a plain
         // press without any hold.
-        if (p.Bot || p.Following != 0 && Players.TryGetValue(p.Following, out ServerPlayer leader) && leader.Team == p.Team && leader.Move.Mode != MoveMode.Plane)
+        if (p.Bot || p.Following != 0 && Players.TryGetValue(p.Following, out ServerPlayer leader) && leader.Team == p.Team && leader.Move.Mode != MoveMode.InPlane)
         {
             p.PlaneJumpHeld = jump ? p.PlaneJumpHeld + 1f / 30f : 0f;
             return jump || (pressed & Buttons.Jump) != 0;
@@ -557,8 +557,8 @@ public sealed partial class GameServer : INetEventListener
     {
         if (!p.LightsOn) return 0;
         MoveMode mode = p.Move.Mode;
-        bool shown = !(mode is MoveMode.Plane or MoveMode.Dive or MoveMode.Spectate or MoveMode.Dead);
-        bool onFoot = mode is MoveMode.Walk or MoveMode.Crouch || mode == MoveMode.Mounted && IsPassenger(p);
+        bool shown = !(mode is MoveMode.InPlane or MoveMode.Swim or MoveMode.Spectate or MoveMode.Dead);
+        bool onFoot = mode is MoveMode.Walk || mode == MoveMode.Driving && IsPassenger(p);
         Item held = p.Held;
         byte lights = PlayerLights.OfHeld(held?.Def, held?.Mods);
         for (int slot = 0; slot < 9; slot++) lights |= PlayerLights.OfWorn(p.Inv.Wear[slot]);

@@ -7,7 +7,6 @@ using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Util;
 
 namespace DorviTec.Server;
 
@@ -24,7 +23,7 @@ public sealed partial class GameServer : INetEventListener
         p.SimTime += InputCmd.Dt;
         p.Aim.NoteAim((cmd.Buttons & Buttons.Aim) != 0, p.SimTime);
         p.Yaw = cmd.Yaw; p.Pitch = cmd.Pitch; p.LastInput = cmd;
-        if (!simulateOnly) p.LightsOn = (cmd.Buttons & Buttons.Light) != 0;
+        if (!simulateOnly) p.LightsOn = (cmd.Buttons & Buttons.Lights) != 0;
         // Pressed holds only the buttons that went down this tick. PrevButtons is updated before
         // any early return, so a button held through the plane, lobby or death does not count as a
         // fresh press later.
@@ -33,7 +32,7 @@ public sealed partial class GameServer : INetEventListener
 
         if (!p.InMatch) { LobbyMove(p, cmd); return; }
 
-        if (p.Move.Mode == MoveMode.Airborne)
+        if (p.Move.Mode == MoveMode.InPlane)
         {
             if (p.Ride != null) // on a chopper
             {
@@ -72,14 +71,14 @@ public sealed partial class GameServer : INetEventListener
         if (cmd.Kicking) p.KickTicks--;
         var evs = PlayerMovement.Simulate(ref p.Move, ref cmd, InputCmd.Dt, World);
         if (p.InfStamina) FillStamina(p);
-        if (p.Move.Mode is MoveMode.Falling or MoveMode.Swimming) TrackAirOpen(p);
-        if (prevMode is MoveMode.Falling or MoveMode.Swimming && p.Move.Mode is MoveMode.Standing or MoveMode.Gliding)
+        if (p.Move.Mode is MoveMode.Freefall or MoveMode.Parachute) TrackAirOpen(p);
+        if (prevMode is MoveMode.Freefall or MoveMode.Parachute && p.Move.Mode is MoveMode.Walk or MoveMode.Swim)
         {
             NudgeOutOfRock(ref p.Move); // bottoming out between boulders shoves you up: no embed on land
             LandedSealedIn(p);
             HookLanded(p);
         }
-        if (evs.Landed && evs.LandingSpeed > 0 && prevMode is MoveMode.Standing or MoveMode.Gliding or MoveMode.Falling)
+        if (evs.Landed && evs.LandingSpeed > 0 && prevMode is MoveMode.Walk or MoveMode.Swim or MoveMode.Freefall)
         {
             float dmg = PlayerMovement.FallDamage(evs.LandingSpeed);
             if (dmg > 0 && !p.Npc) ApplyDamage(p, dmg, null, 0, DamageType.Fall, false, Vector3.UnitY);
@@ -87,10 +86,10 @@ public sealed partial class GameServer : INetEventListener
         // A fatal fall is handled by the not-alive branch near the top on the next tick.
         if (!p.Alive) return; // hurt off a ledge: dead-body branch above next tick
 
-        if (p.Move.Mode == MoveMode.Vehicle)
+        if (p.Move.Mode == MoveMode.Driving)
         {
             if ((pressed & Buttons.Use) != 0) { UseWhileDriving(p); return; }
-            if ((pressed & Buttons.SwitchSeat) != 0) { ChangeSeat(p); return; }
+            if ((pressed & Buttons.SwapSeat) != 0) { ChangeSeat(p); return; }
             if (!IsPassenger(p)) return; // pilot/gunner drives, not on foot
         }
         else
@@ -104,7 +103,7 @@ public sealed partial class GameServer : INetEventListener
         }
 
         if (p.Move.Mode == MoveMode.Downed) { p.ReviveTarget = 0; return; }
-        if (p.Move.Mode is MoveMode.Falling or MoveMode.Swimming) return;
+        if (p.Move.Mode is MoveMode.Freefall or MoveMode.Parachute) return;
         if (OnTraversal(p)) { p.ReviveTarget = 0; return; }
 
         // Reviving takes 6 s of held Use within 2.6 m while the target stays downed.
@@ -129,7 +128,7 @@ public sealed partial class GameServer : INetEventListener
 
         var held = p.Held;
         var def = held?.Def;
-        bool hopping = p.Move.Mode == MoveMode.Gliding; // gliding = mid-hop
+        bool hopping = p.Move.Mode == MoveMode.Swim; // gliding = mid-hop
         if (p.ReloadEnd > 0 && p.SimTime >= p.ReloadEnd) FinishReload(p);
         if (p.UseEnd > 0 && p.SimTime >= p.UseEnd) FinishUse(p);
         if (p.SwingAt > 0 && p.SimTime >= p.SwingAt) // the swing lands mid-arc, not at the tick
@@ -142,14 +141,14 @@ public sealed partial class GameServer : INetEventListener
         }
 
         float hspeed = new Vector3(p.Move.Vel.X, 0, p.Move.Vel.Z).Length();
-        p.Aim.Tick(held?.Weapon, p.SimTime, InputCmd.Dt, p.Move.Grounded | (p.Move.Mode == MoveMode.Vehicle), p.Move.Mode == MoveMode.Vehicle ? 0 : hspeed, p.Move.Crouched);
+        p.Aim.Tick(held?.Weapon, p.SimTime, InputCmd.Dt, p.Move.Grounded | (p.Move.Mode == MoveMode.Driving), p.Move.Mode == MoveMode.Driving ? 0 : hspeed, p.Move.Crouched);
         // The burst resets after a gap longer than 2.5 repeat delays plus 0.1 s. With a 0.1 s
         // delay, that is a 0.35 s gap.
         if (held?.Weapon is { } wR && p.SimTime - p.Aim.LastShot > wR.RepeatDelay * 2.5 + 0.1) p.BurstShots = 0; // a pause ends the burst
         p.Aim.TickSpin(held?.Weapon, (cmd.Buttons & (Buttons.Fire | Buttons.Aim)) != 0 && p.ReloadEnd <= 0 && p.UseEnd <= 0 && !hopping, InputCmd.Dt);
 
         bool fire = (cmd.Buttons & Buttons.Fire) != 0, tap = (pressed & Buttons.Fire) != 0;
-        if (p.Move.Mode != MoveMode.Vehicle && TryKick(p, pressed)) return;
+        if (p.Move.Mode != MoveMode.Driving && TryKick(p, pressed)) return;
 
         if (def == null)
         {
@@ -181,7 +180,7 @@ public sealed partial class GameServer : INetEventListener
             {
                 p.UseEnd = p.SimTime + def.Med.UseTime; p.UseSlot = p.ActiveSlot; p.UseOther = 0;
             }
-            else if ((pressed & Buttons.Shoot) != 0) TryStartMateHeal(p, def, cmd); // aimed at a friend > heal theirs
+            else if ((pressed & Buttons.AltFire) != 0) TryStartMateHeal(p, def, cmd); // aimed at a friend > heal theirs
             // Meds never reach the weapon code below.
             return;
         }
@@ -216,7 +215,7 @@ public sealed partial class GameServer : INetEventListener
                 if (!fed || !AmmoPack.TakeRound(p.Inv, held)) held.Ammo--; p.Inv.Belt.Version++; // a worn ammo pack feeds the round when it can
                 Wear(p, held);
                 Shoot(p, held, w, cmd); break;
-            case WeaponKind.Throw:
+            case WeaponKind.Throwable:
                 if (!tap) break;
                 p.NextAttack = p.SimTime + w.RepeatDelay;
                 Throw(p, held, def, cmd); break;
@@ -245,9 +244,9 @@ public sealed partial class GameServer : INetEventListener
             }
             return;
         }
-        if (p.Move.Mode is MoveMode.Standing or MoveMode.Gliding or MoveMode.Vehicle or MoveMode.Ladder or MoveMode.Climbing or MoveMode.Zipline or MoveMode.Rope)
+        if (p.Move.Mode is MoveMode.Walk or MoveMode.Swim or MoveMode.Driving or MoveMode.Vault or MoveMode.VineClimb or MoveMode.Zipline or MoveMode.VineSwing)
         {
-            bool sprinting = p.Move.Mode == MoveMode.Standing && (p.LastInput.Buttons & Buttons.Sprint) != 0;
+            bool sprinting = p.Move.Mode == MoveMode.Walk && (p.LastInput.Buttons & Buttons.Sprint) != 0;
             bool exert = sprinting && new Vector3(p.Move.Vel.X, 0, p.Move.Vel.Z).LengthSquared() > 9f; // sprinting faster than 3 m/s
             // These are snapshots taken before this tick's drain, so unhurt players can be put
             // back to at least half stores below.
@@ -266,11 +265,11 @@ public sealed partial class GameServer : INetEventListener
             float overMul = Metabolism.Tick(ref p.Calories, ref p.Hydration, dt, exert);
             // Unhurt players never drop below half of the calorie and hydration maximums.
             if (unhurt) { p.Calories = MathF.Max(exE, Metabolism.CaloriesMax * 0.5f); p.Hydration = MathF.Max(exH, Metabolism.HydrationMax * 0.5f); }
-            else if (overMul > 0) ApplyDamage(p, overMul, null, 0, DamageType.Starvation, false);
+            else if (overMul > 0) ApplyDamage(p, overMul, null, 0, DamageType.Starvation, false, Vector3.Zero);
         }
 
         float wy = World.WaterAt(p.Move.Pos, 1f);
-        bool breathes = p.Move.Mode is MoveMode.Standing or MoveMode.Gliding or MoveMode.Downed or MoveMode.Vehicle;
+        bool breathes = p.Move.Mode is MoveMode.Walk or MoveMode.Swim or MoveMode.Downed or MoveMode.Driving;
         // A result of float.MinValue means there is no water here. The eye must sit more than 0.05
         // below the surface to count as under.
         bool under = breathes && wy > float.MinValue && p.Move.Pos.Y + MoveParams.EyeOf(ref p.Move) < wy - 0.05f && !BreathesAboard(p);
@@ -280,8 +279,8 @@ public sealed partial class GameServer : INetEventListener
         }
         // Oxygen stays in 0..1. Out of water it refills from empty in 4 s.
         p.Oxygen = under ? MathF.Max(0, p.Oxygen - dt / BreathSeconds(p)) : MathF.Min(1, p.Oxygen + dt / 4f);
-        if (under && p.Oxygen <= 0) ApplyDamage(p, 12f * dt, null, 0, DamageType.Drown, false); // hypoxia: 12 hp per second
-        if (p.LightsOn && p.Move.Mode is not (MoveMode.Airborne or MoveMode.Ragdoll or MoveMode.Stunned or MoveMode.Spectating))
+        if (under && p.Oxygen <= 0) ApplyDamage(p, 12f * dt, null, 0, DamageType.Drown, false, Vector3.Zero); // hypoxia: 12 hp per second
+        if (p.LightsOn && p.Move.Mode is not (MoveMode.InPlane or MoveMode.Dead or MoveMode.Downed or MoveMode.Spectate))
         {
             var nvg = PlayerLights.WornNvg(p.Inv); float condBefore = nvg?.Condition ?? 0;
             // When the durability rate is zero, the battery does not drain.
@@ -293,7 +292,7 @@ public sealed partial class GameServer : INetEventListener
         TickCrafting(p, dt);
         if (p.Bleeding && Unhurt(p)) { p.Bleeding = false; p.BleedRate = 0; }
         // Bleeding never drains slower than OrderInterval per second, whatever BleedRate says.
-        if (p.Bleeding) ApplyDamage(p, MathF.Max(OrderInterval, p.BleedRate) * dt, null, 0, DamageType.Bleed, false);
+        if (p.Bleeding) ApplyDamage(p, MathF.Max(OrderInterval, p.BleedRate) * dt, null, 0, DamageType.Bleed, false, Vector3.Zero);
         TickBurn(p, dt);
         TickEdgeRadiation(p, dt);
         TickRadiation(p, dt);
@@ -314,7 +313,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var it = p.Held; var w = it?.Weapon;
         // Melee and throwables have nothing to reload, and a reload in progress is not restarted.
-        if (w == null || w.Kind is WeaponKind.Melee or WeaponKind.Throw || p.ReloadEnd > 0) return;
+        if (w == null || w.Kind is WeaponKind.Melee or WeaponKind.Throwable || p.ReloadEnd > 0) return;
         // A full magazine needs no reload.
         if (it.Ammo >= w.MagSize) return;
         ushort ammo = AmmoTypes.Loaded(it);
@@ -403,12 +402,12 @@ public sealed partial class GameServer : INetEventListener
         p.Aim.OnShot(w, p.SimTime);
         p.BurstShots++;
         var pat = w.Gun?.Recoil is { OverrideAimconeWithCurve: true } r ? r.AimconeProbabilityCurve : null; // weapon's own aim cone curve, when set
-        ShotEvent(p, new GameEvent { Kind = EvKind.Shoot, A = p.Id, B = w.AmmoItem, Def = it.DefId, Pos = eye, Dir = fwd, Seed = seed, Value = cone,
+        ShotEvent(p, new GameEvent { Kind = EvKind.Shot, A = p.Id, B = w.AmmoItem, Def = it.DefId, Pos = eye, Dir = fwd, Seed = seed, Value = cone,
             Flags = (byte)(w.Silenced ? 1 : 0) },
             w.Silenced ? 250f : 900f);
         if (w.Kind == WeaponKind.Launcher) // launcher: fires a rocket object, not bullets
         {
-            var dir = Spread.Apply(fwd, cone, seed);
+            var dir = Spread.Apply(fwd, cone, seed, 0);
             ushort rk = w.AmmoItem != 0 && ItemDefs.Get(w.AmmoItem)?.Explosive != null ? w.AmmoItem
                 : ItemDefs.AmmoItem(w.Ammo);
             // If neither the weapon's ammo item nor the ammo kind is explosive, the rocket falls
@@ -432,7 +431,7 @@ public sealed partial class GameServer : INetEventListener
                 Pos = eye, Vel = dir * Ballistics.Speed(w, seed, i), Owner = p, Weapon = it.DefId,
                 Damage = w.Damage, HeadMul = w.HeadMul, Rewind = rewind,
                 GravityMul = w.GravityMul, Drag = w.Drag, DamageTypes = w.DamageTypes, Bones = w.Bones,
-                Life = Time + 8, Arrow = w.Ammo == AmmoKind.StuckArrow,
+                Life = Time + 8, Arrow = w.Ammo == AmmoKind.Arrow,
                 W = w, Burns = w.Burns, Blast = w.Blast, Ammo = w.AmmoItem,
             });
         }

@@ -20,12 +20,12 @@ public sealed partial class GameServer : INetEventListener
         float attackRadius = w.RMelee?.AttackRadius ?? OrderInterval;
         float meleeRange = w.Reach + attackRadius;
         uint rw = RewindTicks(p);
-        ServerPlayer victim = null; float vDist = meleeRange + 0.4f; HitArea hb = HitArea.Miss;
+        ServerPlayer victim = null; float vDist = meleeRange + 0.4f; HitArea hb = default;
         (Vector3 at, MoveMode mode, bool ducked, float pitch) hit = default;
         foreach (var o in Players.Values)
         {
-            if (o == p || !o.Alive || o.Move.Mode == MoveMode.Submerged) continue;
-            if (!Cfg.FriendlyFire && o.Team == p.Team && _mode != GameMode.FFA) continue;
+            if (o == p || !o.Alive || o.Move.Mode == MoveMode.InPlane) continue;
+            if (!Cfg.FriendlyFire && o.Team == p.Team && _mode != GameMode.Solo) continue;
             // Targets are tested where they stood rw ticks ago, so a lagged attacker hits what it
             // saw; the range check below still uses the attacker's current position.
             var (at, mode, ducked) = o.At(Tick - rw);
@@ -33,14 +33,14 @@ public sealed partial class GameServer : INetEventListener
             float pitchNow = o.PronePitchAt(Tick - rw, out float atcm);
             // Prone (pitch not NaN) or swimming targets lie lower and longer, so reach grows by
             // 0.4 m for them; vDist starts at range plus 0.4 to admit those hits.
-            float height = !float.IsNaN(pitchNow) || mode == MoveMode.Swimming ? 0.4f : 0f;
+            float height = !float.IsNaN(pitchNow) || mode == MoveMode.Swim ? 0.4f : 0f;
             HitArea ph = default;
             float t = Hitbox.Ray(from, dir, w.Reach + height, at, mode, ducked,
                                  ref ph, atcm, pitchNow, attackRadius);
             if (t >= 0 && t < vDist) { vDist = t; victim = o; hb = ph; hit = (at, mode, ducked, pitchNow); }
         }
 
-        var rh = World.Raycast(from, dir, meleeRange, ColLayer.Architecture | ColLayer.Prop | ColLayer.Static);
+        var rh = World.Raycast(from, dir, meleeRange, ColLayer.Construction | ColLayer.Prop | ColLayer.Static);
 
         // Animals get the first claim, limited to the nearer of the player hit and the world hit,
         // so an animal behind either is never struck.
@@ -64,7 +64,7 @@ public sealed partial class GameServer : INetEventListener
         var e = _entities.GetValueOrDefault(rh.Entity);
         // Resource nodes get their own smoke from Gather, so none is sent here.
         if (e == null || e.Kind != EntKind.ResourceNode)
-            EventAll(new GameEvent { Kind = EvKind.HitSmoke, Pos = rh.Point, Dir = rh.Normal, Flags = 4, Def = MeleeMaterial(e, rh.Terrain) },
+            EventAll(new GameEvent { Kind = EvKind.Impact, Pos = rh.Point, Dir = rh.Normal, Flags = 4, Def = MeleeMaterial(e, rh.Terrain) },
                      rh.Point, SciHealth, null);
 
         if (rh.Terrain) { DigHit(p, rh.Point); return; }
@@ -102,8 +102,8 @@ public sealed partial class GameServer : INetEventListener
         if (e == null) return (ushort)EffectMat.Stone;
         switch (e.Kind)
         {
-            case EntKind.Building: return (ushort)(e.Net.Grade is Grade.TopTier or Grade.Armored ? EffectMat.Metal
-                : e.Net.Grade == Grade.HighQuality ? EffectMat.Concrete : EffectMat.Wood);
+            case EntKind.Building: return (ushort)(e.Net.Grade is Grade.Metal or Grade.Armored ? EffectMat.Metal
+                : e.Net.Grade == Grade.Stone ? EffectMat.Concrete : EffectMat.Wood);
             case EntKind.Deployable:
                 return DeployMaterial(ItemDefs.Get(e.Net.Def)?.Short ?? "");
             case EntKind.Animal:
@@ -116,10 +116,10 @@ public sealed partial class GameServer : INetEventListener
                              : sh.Contains("concrete") ? (ushort)EffectMat.Concrete : (ushort)EffectMat.Wood;
     void PushOutOfPlayers(ServerPlayer p)
     {
-        if (p.Move.Mode is not (MoveMode.Walk or MoveMode.Fall or MoveMode.Swimming)) return;
+        if (p.Move.Mode is not (MoveMode.Walk or MoveMode.Swim)) return;
         foreach (var o in Players.Values)
         {
-            if (o == p || !o.Alive || o.Move.Mode is not (MoveMode.Walk or MoveMode.Fall or MoveMode.Swimming)) continue;
+            if (o == p || !o.Alive || o.Move.Mode is not (MoveMode.Walk or MoveMode.Swim)) continue;
             var d = p.Move.Pos - o.Move.Pos;
             // Players more than about 1.62 m apart vertically don't overlap.
             if (MathF.Abs(d.Y) > 1.6199999f) continue;
@@ -195,7 +195,7 @@ public sealed partial class GameServer : INetEventListener
         int given = p.Inv.Give(new Item(ItemDefs.Wood, wanted));
         if (given > 0) DropItem(new Item(ItemDefs.Wood, given), p.Move.Pos + MathX.FlatForward(p.Yaw));
         Event(p, new GameEvent { Kind = EvKind.Gather, Def = ItemDefs.Wood, Value = wanted - given, Pos = at });
-        EventAll(new GameEvent { Kind = EvKind.HitSmoke, Pos = at, Flags = 2, Def = (ushort)NodeType.Tree, A = HitStyle(p) },
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Flags = 2, Def = (ushort)NodeType.Tree, A = HitStyle(p) },
                  at, SciHealth, null);
         return true;
     }
@@ -224,7 +224,7 @@ public sealed partial class GameServer : INetEventListener
         int left = p.Inv.Give(new Item(res, want));
         if (left > 0) DropItem(new Item(res, left), p.Move.Pos + MathX.FlatForward(p.Yaw));
         Event(p, new GameEvent { Kind = EvKind.Gather, Def = res, Value = want - left, Pos = at });
-        EventAll(new GameEvent { Kind = EvKind.HitSmoke, Pos = at, Flags = 2, Def = node.Net.Sub, A = HitStyle(p) },
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Flags = 2, Def = node.Net.Sub, A = HitStyle(p) },
                  at, SciHealth, null);
         if (node.Net.Health <= 0)
         {
@@ -285,11 +285,11 @@ public sealed partial class GameServer : INetEventListener
         // wrap when Rewind exceeds Tick.
         uint rw = (uint)Math.Max(0, (int)Tick - pr.Rewind);
         ServerPlayer victim = null; float vDist = len;
-        HitArea hb = HitArea.Miss;
+        HitArea hb = default;
         foreach (var p in Players.Values)
         {
-            if (p == owner || !p.Alive || p.Move.Mode == MoveMode.Submerged) continue;
-            if (!Cfg.FriendlyFire && owner != null && p.Team == owner.Team && _mode != GameMode.FFA) continue;
+            if (p == owner || !p.Alive || p.Move.Mode == MoveMode.InPlane) continue;
+            if (!Cfg.FriendlyFire && owner != null && p.Team == owner.Team && _mode != GameMode.Solo) continue;
             var (at, mode, ducked) = p.At(rw);
             // Broad phase: sphere around the step's midpoint with radius half the step plus 2.5 m,
             // measured from 1 m above the player's feet.
@@ -300,7 +300,7 @@ public sealed partial class GameServer : INetEventListener
             float t = Hitbox.Ray(o, dir, vDist, at, mode, ducked, ref ph, pitch, atcm, 0f);
             if (t >= 0 && t < vDist) { vDist = t; victim = p; hb = ph; }
         }
-        var hit = World.BulletRay(o, dir, len, ColLayer.ServerWorld | ColLayer.AnimalBody, pr.IgnoreEntity);
+        var hit = World.BulletRay(o, dir, len, ColLayer.All | ColLayer.Animal, pr.IgnoreEntity);
         if (ProjectileAnimal(pr, o, dir, len, rw,
                              MathF.Min(victim != null ? vDist : float.MaxValue, hit.Hit ? hit.Dist : float.MaxValue))) return true;
 
@@ -315,7 +315,7 @@ public sealed partial class GameServer : INetEventListener
                                                : DamageModel.Player(pr.Damage * fall, hb, pr.HeadMul, victim.Inv, pr.Arrow ? DamageType.Arrow : DamageType.Bullet);
             var at = o + dir * vDist;
             ApplyDamage(victim, dmg, owner, pr.Weapon, pr.Arrow ? DamageType.Arrow : DamageType.Bullet, hb == HitArea.Head, dir);
-            EventAll(new GameEvent { Kind = EvKind.HitSmoke, Pos = at, Dir = -dir, Flags = 1, Value = pr.Burns ? 1 : 0 },
+            EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = -dir, Flags = 1, Value = pr.Burns ? 1 : 0 },
                      at, 200, null, owner);
             LandThrown(pr, at, -dir);
             AmmoHit(pr, at, victim);
@@ -324,7 +324,7 @@ public sealed partial class GameServer : INetEventListener
         if (hit.Hit)
         {
             _entities.TryGetValue(hit.Entity, out var e);
-            EventAll(new GameEvent { Kind = EvKind.HitSmoke, Pos = hit.Point, Dir = hit.Normal, Flags = (byte)(hit.Terrain ? 0 : 3), Def = BulletMaterial(e, hit.Terrain), Value = pr.Burns ? 1 : 0 },
+            EventAll(new GameEvent { Kind = EvKind.Impact, Pos = hit.Point, Dir = hit.Normal, Flags = (byte)(hit.Terrain ? 0 : 3), Def = BulletMaterial(e, hit.Terrain), Value = pr.Burns ? 1 : 0 },
                      hit.Point, 200, null, owner);
             LandThrown(pr, hit.Point, hit.Normal);
             // Bradley and patrol heli handle their own bullet hits and end the projectile.
@@ -368,7 +368,7 @@ public sealed partial class GameServer : INetEventListener
                 var step = (v0 + o.Vel) * 0.5f * dt;
                 float len = step.Length();
                 var dir = step / MathF.Max(len, 1e-5f);
-                var rh = World.Raycast(o.Pos, dir, len, ColLayer.ServerWorld | ColLayer.AnimalBody, o.IgnoreEntity, true);
+                var rh = World.Raycast(o.Pos, dir, len, ColLayer.All | ColLayer.Animal, o.IgnoreEntity, true);
                 // Passing within 1 m of a live non-owner's chest detonates it.
                 bool touched = Players.Values.Any(p => p.Alive && p != o.Owner
                                                        && Vector3.Distance(p.Move.Pos + new Vector3(0, 1f, 0), o.Pos) < 1f);
@@ -394,7 +394,7 @@ public sealed partial class GameServer : INetEventListener
                 if (len > 1e-5f)
                 {
                     var dir = step / len;
-                    var rh = World.Raycast(o.Pos, dir, len + 0.05f, ColLayer.ServerWorld | ColLayer.AnimalBody);
+                    var rh = World.Raycast(o.Pos, dir, len + 0.05f, ColLayer.All | ColLayer.Animal);
                     var def = ItemDefs.Get(o.Def);
                     if (rh.Hit)
                     {

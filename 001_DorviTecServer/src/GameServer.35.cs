@@ -14,13 +14,10 @@ using System.Threading.Tasks;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using DorviTec.Combat;
-using DorviTec.Fixtures;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Scripting;
-using static DorviTec.Net.MsgId;
 
 namespace DorviTec.Server;
 
@@ -96,7 +93,7 @@ public sealed partial class GameServer : INetEventListener
         r.GetBytes(_voicePayload, 243);
         if (!VoiceCodec.Valid(_voicePayload)) { Strike(p, "bad voice packet"); return; }
         // The dead stay silent while the match is on.
-        if ((_phase is MatchPhase.Running or MatchPhase.Ending) && !p.Alive) return;
+        if ((_phase is MatchPhase.Playing or MatchPhase.Plane) && !p.Alive) return;
         // The clamp keeps a bad `voicerange` from making a radius that reaches across the whole map.
         float range = Math.Clamp(Cfg.VoiceRange, 1f, 500f);
         // One shared writer builds the packet once, and the same packet goes to every listener in
@@ -198,7 +195,7 @@ public sealed partial class GameServer : INetEventListener
             int before = e.Items.Version;
             var r = PumpJack.Cycle(e.Items, state);
             // Any result other than Nothing stops the unit once the loop is done.
-            if (r != PumpJack.Result.Nothing) (drums ??= new()).Add(e);
+            if (r != PumpJack.Result.Running) (drums ??= new()).Add(e);
             else if (e.Items.Version != before) foreach (var viewer in e.Looters) SendContainer(viewer, e);
         }
         if (gone != null) foreach (var id in gone) _pumps.Remove(id);
@@ -233,13 +230,13 @@ public sealed partial class GameServer : INetEventListener
     {
         var e = p.Looting;
         if (e == null || !PumpJack.IsPumpJack(e.Net)) return false;
-        if (sc != ContainerId.Entity && dc != ContainerId.Entity) return false;
+        if (sc != ContainerId.Loot && dc != ContainerId.Loot) return false;
         var src = ContainerFor(p, sc); var dst = ContainerFor(p, dc);
         if (src?[ss] is not { } moving || dst == null) return false;
         string why = null;
         // Moving between the outlet slots of the unit is always allowed.
-        bool takesOut = sc == ContainerId.Entity && dc == ContainerId.Entity && ss >= 1 && ds >= 1 && ds != 255;
-        if (dc == ContainerId.Entity && !takesOut)
+        bool takesOut = sc == ContainerId.Loot && dc == ContainerId.Loot && ss >= 1 && ds >= 1 && ds != 255;
+        if (dc == ContainerId.Loot && !takesOut)
         {
             // ds is passed by ref. 255 means no slot was chosen, and the slot picked here goes
             // back to the caller. A negative result refuses the move.
@@ -248,7 +245,7 @@ public sealed partial class GameServer : INetEventListener
         }
         // When taking out of the unit onto an occupied slot holding a different item, that item
         // swaps back into the source slot, so it must be allowed there.
-        if (why == null && sc == ContainerId.Entity && ds != 255 && ds >= 0 && dst[ds] is { } n) { if (n.DefId != moving.DefId && !takesOut && !PumpJack.CanPlace(ss, n.DefId)) why = "That can't go into the pump jack."; }
+        if (why == null && sc == ContainerId.Loot && ds != 255 && ds >= 0 && dst[ds] is { } n) { if (n.DefId != moving.DefId && !takesOut && !PumpJack.CanPlace(ss, n.DefId)) why = "That can't go into the pump jack."; }
         if (why == null) return false;
         Notice(p, why);
         p.InvSentVersion = -1;
@@ -276,7 +273,7 @@ public sealed partial class GameServer : INetEventListener
         if (!Cfg.Radiation) return;
         // `swimming` is true only for a living player in the match who is not in swim mode and is
         // not entering, inside or leaving a vehicle.
-        bool swimming = p.Alive && p.InMatch && p.Move.Mode != MoveMode.Swim && p.Move.Mode is not (MoveMode.EnterVehicle or MoveMode.InVehicle or MoveMode.ExitVehicle);
+        bool swimming = p.Alive && p.InMatch && p.Move.Mode != MoveMode.Swim && p.Move.Mode is not MoveMode.Driving;
         if (!swimming || p.God || Training)
         {
             // Leaving these conditions clears the level at once.
@@ -336,7 +333,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var e = p.Looting;
         // If something is open but has no entity container, the toggle does nothing.
-        if (e != null && ContainerFor(p, ContainerId.Entity) == null) return;
+        if (e != null && ContainerFor(p, ContainerId.Loot) == null) return;
         // The handlers run in this order and the first that takes the toggle ends it. The recycler
         // comes last.
         if (TradeToggle(p)) return;
@@ -393,7 +390,7 @@ public sealed partial class GameServer : INetEventListener
             var output = Recycling.Yield(item.Def, _rng);
             // Nothing is consumed unless every yielded stack fits. Otherwise the recycler stops
             // with its input intact.
-            if (!output.All(o => Fits(e.Items, o.Item1, o.Item2))) { RecyclerSwitch(e, false); continue; }
+            if (!output.All(o => HasRoom(e.Items, o.Item1, o.Item2))) { RecyclerSwitch(e, false); continue; }
             if (--item.Amount <= 0) e.Items[slot] = null;
             else e.Items.Version++;
             foreach (var (def, amount) in output) Put(e.Items, def, amount);
@@ -503,7 +500,7 @@ public sealed partial class GameServer : INetEventListener
             if (!_entities.TryGetValue(id, out var e) || e.Items == null || e.Net.State != 3) { (gone ??= new()).Add(id); continue; }
             int before = e.Items.Version;
             var r = Refining.Cycle(e.Items, state, _rng.Next());
-            if (r != Refining.Result.Nothing)
+            if (r != Refining.Result.Burning)
             {
                 (spent ??= new()).Add(e);
             }

@@ -12,7 +12,6 @@ using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Survival;
 
 namespace DorviTec.Server
 {
@@ -23,7 +22,7 @@ namespace DorviTec.Server
             SEntity r = p.Looting;
             // Only moves into or out of the refinery's own box are checked. Anything else is left
             // to the normal move rules.
-            if (r == null || !Refining.IsRefinery(r.Net) || sc != ContainerId.BoxOne && dc != ContainerId.BoxOne)
+            if (r == null || !Refining.IsRefinery(r.Net) || sc != ContainerId.Loot && dc != ContainerId.Loot)
             {
                 return false;
             }
@@ -36,8 +35,8 @@ namespace DorviTec.Server
             }
             string err = null;
             // Tidying what is already inside: refined fuel between the two refined slots.
-            bool sameBin = sc == ContainerId.BoxOne && dc == ContainerId.BoxOne && ss >= 2 && ds >= 2 && ds != 255;
-            if (dc == ContainerId.BoxOne && !sameBin)
+            bool sameBin = sc == ContainerId.Loot && dc == ContainerId.Loot && ss >= 2 && ds >= 2 && ds != 255;
+            if (dc == ContainerId.Loot && !sameBin)
             {
                 if (ds == 255)
                 {
@@ -56,7 +55,7 @@ namespace DorviTec.Server
             }
             // When the move starts in the refinery, whatever sits in the destination slot may be
             // swapped back into source slot ss. That item has to be allowed in ss too.
-            if (err == null && sc == ContainerId.BoxOne && ds != 255 && ds >= 0)
+            if (err == null && sc == ContainerId.Loot && ds != 255 && ds >= 0)
             {
                 Item existing = d[ds];
                 if (existing != null && existing.DefId != item.DefId && !sameBin && !Refining.CanPlace(ss, existing.DefId))
@@ -224,7 +223,7 @@ namespace DorviTec.Server
         private void OnRepair(ServerPlayer p)
         {
             SEntity ent = p.Looting;
-            if (ent != null && ContainerFor(p, ContainerId.BoxOne) == null)
+            if (ent != null && ContainerFor(p, ContainerId.Loot) == null)
             {
                 return;
             }
@@ -317,7 +316,7 @@ namespace DorviTec.Server
             _rockStuck[p.Id] = stuck;
             if (!(stuck < 1f))
             {
-                float dps = ((p.Move.Mode == MoveMode.Crawling) ? 30f : RockDps);
+                float dps = ((p.Move.Mode == MoveMode.Downed) ? 30f : RockDps);
                 // Turns a per-second rate into one check's share: three ticks of 1/30 s, so 30 dps
                 // while crawling costs 3 health per check.
                 float damage = dps * 3f * 0.033333335f;
@@ -353,7 +352,7 @@ namespace DorviTec.Server
             }
             MoveState s = p.Move;
             MoveMode mode = s.Mode;
-            bool on = mode == MoveMode.Standing || mode == MoveMode.Crawling;
+            bool on = mode == MoveMode.Walk || mode == MoveMode.Downed;
             if (!on || s.Noclip || s.Climbing || s.ProneT > 0f || PlayerMovement.RidingElevator(World, s.Pos))
             {
                 return false;
@@ -410,7 +409,7 @@ namespace DorviTec.Server
             // The saved open-sky spot is removed before the early returns, so it is used for at
             // most one landing.
             bool hadOpen = _airOpen.Remove(p.Id, out var open);
-            if (World == null || p.Move.Mode != MoveMode.Standing || p.Move.Noclip || p.Vehicle != null)
+            if (World == null || p.Move.Mode != MoveMode.Walk || p.Move.Noclip || p.Vehicle != null)
             {
                 return;
             }
@@ -479,7 +478,7 @@ namespace DorviTec.Server
                     };
                     ps.Move = new MoveState
                     {
-                        Mode = MoveMode.Standing,
+                        Mode = MoveMode.Walk,
                         Pos = pos,
                         Grounded = true
                     };
@@ -592,7 +591,7 @@ namespace DorviTec.Server
         }
         private bool LedgeAhead(ServerPlayer p, InputCmd cmd)
         {
-            if (p.Move.Mode != MoveMode.Standing || !p.Move.Grounded)
+            if (p.Move.Mode != MoveMode.Walk || !p.Move.Grounded)
             {
                 return false;
             }

@@ -2,13 +2,11 @@ using System.Numerics;
 using System.Text.Json.Nodes;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using DorviTec.Core;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
 using DorviTec.Vehicles;
-using DorviTec.Weapons;
 using DorviTec.Zone;
 
 namespace DorviTec.Server;
@@ -109,10 +107,10 @@ public sealed partial class GameServer : INetEventListener
             foreach (var machine in Shops.ProfileMachines(Map))
             {
                 // Machines with no offers at their position get no shop.
-                if (Shops.OffersOf(Map, ShopKind.Profile, machine.Pos).Length == 0) continue;
+                if (Shops.OffersOf(Map, ShopKind.MapProfile, machine.Pos).Length == 0) continue;
                 // Team -1 skips the sentry check in ShopNear. LaunchCh47 then flies to the shop
                 // position itself.
-                AddEntity(new NetEntity { Kind = EntKind.Shop, Pos = machine.Pos, Yaw = MapExtras.YawOf(machine.Euler.Y), Sub = (byte)ShopKind.Profile, Team = -1, World = true }, null);
+                AddEntity(new NetEntity { Kind = EntKind.Shop, Pos = machine.Pos, Yaw = MapExtras.YawOf(machine.Euler.Y), Sub = (byte)ShopKind.MapProfile, Team = -1, World = true }, null);
                 count++;
             }
         }
@@ -229,7 +227,7 @@ public sealed partial class GameServer : INetEventListener
 
         var heli = LaunchCh47(shop.Net.Team, shop.Net.Pos);
         // Plane mode makes TickCh47s carry the player under the helicopter until the drop.
-        t.Move = new MoveState { Mode = MoveMode.Plane, Pos = heli.Obj.Pos };
+        t.Move = new MoveState { Mode = MoveMode.InPlane, Pos = heli.Obj.Pos };
         t.Health = 100f;
         t.HealPending = 0f;
         t.Bleeding = false;
@@ -311,7 +309,7 @@ public sealed partial class GameServer : INetEventListener
                 float k = t < 0.85f ? t : 0.85f + (1f - MathF.Pow(1f - (t - 0.85f) / 0.15f, 2f)) * 0.15f;
                 f.Obj.Pos = Vector3.Lerp(f.From, f.To, k);
                 foreach (var r in f.Riders)
-                    if (r.Ride == f && r.Move.Mode == MoveMode.Plane)
+                    if (r.Ride == f && r.Move.Mode == MoveMode.InPlane)
                         r.Move.Pos = f.Obj.Pos - new Vector3(0f, 2.5f, 0f);
                 if (t >= 1f)
                 {
@@ -321,7 +319,7 @@ public sealed partial class GameServer : INetEventListener
                         // dropped.
                         if (r.Ride != f) continue;
                         r.Ride = null;
-                        if (r.Move.Mode != MoveMode.Plane) continue;
+                        if (r.Move.Mode != MoveMode.InPlane) continue;
                         r.Move.Mode = MoveMode.Freefall;
                         // Riders drop 4 m below and 3 m behind the helicopter, with 4 m/s of
                         // forward speed.
@@ -523,7 +521,7 @@ public sealed partial class GameServer : INetEventListener
         {
             SkyInit();
             // The clock runs from the later of the match start and the last change of the sky.
-            var elapsed = (double)(_phase >= MatchPhase.Countdown && _phase != MatchPhase.GameOver
+            var elapsed = (double)(_phase >= MatchPhase.Countdown && _phase != MatchPhase.Ended
                 ? Math.Max(0, Time - Math.Max(_skySetAt, _matchStart)) : 0);
             return SkyRules.HourAt(_skyStart, _skyDayLength, elapsed);
         }

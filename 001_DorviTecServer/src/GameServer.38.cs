@@ -298,7 +298,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // Nothing runs until SetupSafeZones has sized the state arrays for this map's zones.
         if (Map.SafeZones.Count == 0 || _safeState.Length != Map.SafeZones.Count) return;      
-        if (_phase != MatchPhase.Running || _zone == null) return;                            
+        if (_phase != MatchPhase.Playing || _zone == null) return;                            
         if (Pve) return;                                                                        
         // The check runs every 15th tick, so hostile sentries deal 9 damage per player at that
         // rate.
@@ -350,7 +350,7 @@ public sealed partial class GameServer : INetEventListener
                 // Shots from under 0.5 m are skipped, which also keeps the direction from dividing
                 // by a near-zero distance.
                 if (d >= bestD || d < 0.5f) continue;
-                var hit = World.Raycast(chest, (fire - chest) / d, d, ColLayer.Ground | ColLayer.Static | ColLayer.Cover, 0, false);
+                var hit = World.Raycast(chest, (fire - chest) / d, d, ColLayer.Terrain | ColLayer.Static | ColLayer.Construction, 0, false);
                 // Hits within 2 m of the sentry don't block the shot.
                 if (hit.Hit && hit.Dist < d - 2) continue;
                 bestD = d;
@@ -365,7 +365,7 @@ public sealed partial class GameServer : INetEventListener
                     var probes = z.Turrets.OrderBy(t => Vector3.Distance(t, chest)).Take(3).Select(t =>
                     {
                         var eye = t + new Vector3(0, 1.0f, 0);
-                        var hit = World.Raycast(eye, Vector3.Normalize(chest - eye), Vector3.Distance(eye, chest), ColLayer.Ground | ColLayer.Water | ColLayer.Static | ColLayer.Cover | ColLayer.Boat | ColLayer.Dynamic, 0, false);
+                        var hit = World.Raycast(eye, Vector3.Normalize(chest - eye), Vector3.Distance(eye, chest), ColLayer.Terrain | ColLayer.Water | ColLayer.Static | ColLayer.Construction | ColLayer.Vehicle | ColLayer.Prop, 0, false);
                         return $"{Vector3.Distance(t, chest):F0}m at {t} hit {(hit.Hit ? $"{hit.Dist:F1}m {(hit.Terrain ? "terrain" : hit.Layer.ToString())}" : "none")}";
                     });
                     Log.Info($"[safezone] {z.Name}: {p.Name} at {p.Move.Pos} hidden from all {z.Turrets.Count} sentries; nearest: {string.Join("; ", probes)}");
@@ -380,7 +380,7 @@ public sealed partial class GameServer : INetEventListener
                 ApplyDamage(p, 9f, null, rifleDef, DamageType.Bullet, false, aim);
                 // the shot is shown from the sentry that fired it
                 if (best.HasValue)
-                    EventAll(new GameEvent { Kind = EvKind.Rocket, A = 0, Def = rifleDef, Pos = from, Dir = aim, Seed = (uint)_rng.Next(), Value = 0.5f }, from, 300f);
+                    EventAll(new GameEvent { Kind = EvKind.Shot, A = 0, Def = rifleDef, Pos = from, Dir = aim, Seed = (uint)_rng.Next(), Value = 0.5f }, from, 300f);
             }
         }
     }
@@ -438,7 +438,7 @@ public sealed partial class GameServer : INetEventListener
         int left = p.Inv.Give(item);
         if (left > 0) { item.Amount = left; DropItem(item, e.Net.Pos + new Vector3(0, 0.3f, 0)); }
         // The event reports the stored Amount, not the at-least-1 value given.
-        Event(p, new GameEvent { Kind = EvKind.GatherPickup, Def = e.Net.Def, Value = e.Net.Amount, Pos = e.Net.Pos });
+        Event(p, new GameEvent { Kind = EvKind.Gather, Def = e.Net.Def, Value = e.Net.Amount, Pos = e.Net.Pos });
         DestroyEntity(e);
     }
 
@@ -480,7 +480,7 @@ public sealed partial class GameServer : INetEventListener
             if (n == 0) hash = 0;
             if (hash == viewer.BodiesSent) continue;
             viewer.BodiesSent = hash;
-            _w.Reset(); _w.Put((byte)MsgType.TeamBodies);
+            _w.Reset(); _w.Put((byte)Msg.TeamBodies);
             // This count must equal the entries written below, so both loops filter with the same
             // Shows check.
             _w.Put((ushort)n);
@@ -503,7 +503,7 @@ public sealed partial class GameServer : INetEventListener
 
     //shooting range
 
-    bool Training => _mode == GameMode.Range;
+    bool Training => _mode == GameMode.Training;
     Vector3 RangeForward => new(-MathF.Sin(_rangeYaw), 0, -MathF.Cos(_rangeYaw));
     Vector3 RangeRight => new(MathF.Cos(_rangeYaw), 0, -MathF.Sin(_rangeYaw));
 }

@@ -206,7 +206,7 @@ public sealed partial class GameServer : INetEventListener
     void TrainingJoin(ServerPlayer p)
     {
         // Only humans not yet in the match, and only while the phase is Drop or Live.
-        if (!Training || _phase is not (MatchPhase.Drop or MatchPhase.Live) || p.InMatch || p.Bot) return;
+        if (!Training || _phase is not (MatchPhase.Plane or MatchPhase.Playing) || p.InMatch || p.Bot) return;
         p.InMatch = true;
         p.Team = 0;
         p.MatchStart = Time;
@@ -261,7 +261,7 @@ public sealed partial class GameServer : INetEventListener
         var w = d.Weapon;
         // Stack size is 1 to MaxStack. Weapons come with a full magazine.
         var item = new Item(d.Id, d.Stackable ? Math.Max(1, Math.Min(d.MaxStack, TrainingMenu.StackOf(d))) : 1, w != null ? w.MagSize : 0);
-        if (w != null && w.Kind is WeaponKind.Pistol or WeaponKind.Rifle or WeaponKind.Shotgun)
+        if (w != null && w.Kind is WeaponKind.Gun)
         {
             // Guns go to the first empty belt slot. If none is empty, the active slot (kept within
             // 0..5) is overwritten.
@@ -304,17 +304,17 @@ public sealed partial class GameServer : INetEventListener
         var def = VehicleDefs.Get(t);
         // The default heading is side-on to the player's view.
         Vector3 pos; float yaw = MathX.WrapAngle(p.Yaw + MathF.PI / 2);
-        if (def.Class == VehicleClass.Train)
+        if (def.Class == VehicleClass.Rail)
         {
             string? onRails = PlaceTrainNear(p.Move.Pos, p.Yaw);
             Notice(p, onRails == null ? "This map has no rails for a train." : $"{def.Name}: on the nearest track ({onRails}). Its tank never runs dry here.");
             // Fuel is set only if the last vehicle in the list is a train.
-            if (onRails != null && _vehicles.Last() is { Def.Class: VehicleClass.Train } lt) lt.State.FuelLeft = TrainingFuel;
+            if (onRails != null && _vehicles.Last() is { Def.Class: VehicleClass.Rail } lt) lt.State.FuelLeft = TrainingFuel;
             return;
         }
-        else if (def.Class == VehicleClass.Boat)
+        else if (def.Class == VehicleClass.Water)
         {
-            float depth = t == VehicleType.Submarine ? 5f : t == VehicleType.Rhib ? 1.6f : 1f;
+            float depth = t == VehicleType.Submarine ? 5f : t == VehicleType.RHIB ? 1.6f : 1f;
             // Margin is the longer hull end plus 1 m.
             float reach = MathF.Max(VehicleDefs.HullFrontOf(def), VehicleDefs.HullBackOf(def)) + 1f;
             var spot = WaterNear(p.Move.Pos, depth, reach, VehicleDefs.HullHalfWidthOf(def));
@@ -333,7 +333,7 @@ public sealed partial class GameServer : INetEventListener
         {
             // Hull half-width plus 1.8 m of clearance. Heavy vehicles use their radius if it is
             // larger.
-            float width = MathF.Max(VehicleDefs.HullHalfWidthOf(def), def.Class == VehicleClass.Heavy ? def.Radius : 0) + 1.8f;
+            float width = MathF.Max(VehicleDefs.HullHalfWidthOf(def), def.Class == VehicleClass.Air ? def.Radius : 0) + 1.8f;
             pos = default; bool placed = false;
             // Up to 4 rings, each 2.5 m further out, trying ahead, both sides and behind: 16
             // candidates.
@@ -358,7 +358,7 @@ public sealed partial class GameServer : INetEventListener
         while (spare.Count >= 3) { var o = spare[0]; spare.RemoveAt(0); _vehicles.Remove(o); _objects.Remove(o.Obj); }
         var v = AddVehicle(def, pos, yaw); v.SpawnedBy = p;
         v.State.FuelLeft = def.FuelSeconds > 0 ? TrainingFuel : 0;
-        Notice(p, $"{def.Name}: {(def.Class == VehicleClass.Boat ? "on the water there" : "beside you")}. F gets on{(def.FuelSeconds > 0 ? "; its tank never runs dry here" : "")}.");
+        Notice(p, $"{def.Name}: {(def.Class == VehicleClass.Water ? "on the water there" : "beside you")}. F gets on{(def.FuelSeconds > 0 ? "; its tank never runs dry here" : "")}.");
         Log.Game($"training: {p.Name} called up a {def.Name} at {pos.X:F0} {pos.Z:F0}");
     }
 
@@ -420,7 +420,7 @@ public sealed partial class GameServer : INetEventListener
     int SpawnTrains(Rng rng)
     {
         var net = Map.RailNet;
-        var def = VehicleDefs.Get(VehicleType.Locomotive);
+        var def = VehicleDefs.Get(VehicleType.Workcart);
         int spawned = 0;
         float sideMin = def.HalfLength * 2f + 6f;
         // If any such line is long enough, trains go only on those lines; otherwise they go on
@@ -444,7 +444,7 @@ public sealed partial class GameServer : INetEventListener
                     // Even spacing: two trains on 100 m with a 14 m margin sit at 32 m and 68 m.
                     float at = margin + (line.Length - 2f * margin) * (count == 1 ? 0.5f : (i + 0.5f) / count);
                     var sp = RailNetwork.Point(line, at);
-                    if (_vehicles.Any(o => o.Def.Class == VehicleClass.Train && Vector3.Distance(o.State.Pos, sp) < def.HalfLength * 2f + 3f)) continue;
+                    if (_vehicles.Any(o => o.Def.Class == VehicleClass.Rail && Vector3.Distance(o.State.Pos, sp) < def.HalfLength * 2f + 3f)) continue;
                     AddTrain(def, line.Index, at, rng.Chance(0.5f) ? 1 : -1);
                     spawned++;
                 }
@@ -459,7 +459,7 @@ public sealed partial class GameServer : INetEventListener
                     // Keeps a locomotive length clear of branch points, and 80 m between trains.
                     if (line.Branches.Any(b => MathF.Abs(b.At - at) < def.HalfLength * 2f)) continue;
                     var pt = RailNetwork.Point(line, at);
-                    if (_vehicles.Any(o => o.Def.Class == VehicleClass.Train && Vector3.Distance(o.State.Pos, pt) < 80f)) continue;
+                    if (_vehicles.Any(o => o.Def.Class == VehicleClass.Rail && Vector3.Distance(o.State.Pos, pt) < 80f)) continue;
                     AddTrain(def, line.Index, at, rng.Chance(0.5f) ? 1 : -1);
                     n++;
                     spawned++;

@@ -6,15 +6,9 @@ using System.Linq;
 using System.Numerics;
 using LiteNetLib;
 using DorviTec.Animals;
-using DorviTec.Buildings;
 using DorviTec.Combat;
-using DorviTec.Core;
-using DorviTec.Crafting;
 using DorviTec.Items;
-using DorviTec.Logic;
 using DorviTec.Map;
-using DorviTec.Mounts;
-using DorviTec.Monuments;
 using DorviTec.Net;
 using DorviTec.Physics;
 
@@ -107,7 +101,7 @@ public sealed partial class GameServer : INetEventListener
         // to 2 above the head.
         World.Query(a.Pos.X - 6, a.Pos.Z - 6, a.Pos.X + 6, a.Pos.Z + 6, _probe);
         foreach (Box b in _probe)
-            if (b.Entity != 0 && (b.Layer & (ColLayer.Building | ColLayer.Baked)) != 0
+            if (b.Entity != 0 && (b.Layer & (ColLayer.Building | ColLayer.World)) != 0
                 && b.Bottom < a.Pos.Y + a.D.Height + 2 && b.Top > a.Pos.Y - 2) a.Solids.Add(b);
     }
 
@@ -164,7 +158,7 @@ public sealed partial class GameServer : INetEventListener
         foreach (Box b in _probe)
         {
             Box bb = b;
-            if (b.Entity != 0 && (b.Layer & (ColLayer.Building | ColLayer.Baked)) != 0 && ColliderWorld.CircleOverlapsBox(ref bb, p.X, p.Z, r))
+            if (b.Entity != 0 && (b.Layer & (ColLayer.Building | ColLayer.World)) != 0 && ColliderWorld.CircleOverlapsBox(ref bb, p.X, p.Z, r))
                 return true;
         }
         return false;
@@ -206,14 +200,14 @@ public sealed partial class GameServer : INetEventListener
         // Bites are never less than half a second apart.
         a.NextAttack = Time + MathF.Max(.5f, d.AttackRate);
         a.AttackUntil = Time + PoolLiftAfter;
-        float dmg = DamageModel.Player(d.Damage, HitArea.Head, 1f, t.Inv, DamageType.Bite);
+        float dmg = DamageModel.Player(d.Damage, HitArea.Head, 1f, t.Inv, DamageType.Melee);
         Vector3 push = t.Move.Pos - a.Pos; push.Y = 0;
         // When the two are stacked, the push falls back to +Z.
         push = push.LengthSquared() > 1e-4f ? Vector3.Normalize(push) : Vector3.UnitZ;
         EventAll(new GameEvent { Kind = EvKind.AnimalAttack, A = a.Id, B = t.Id, Def = (ushort)d.Type, Pos = a.Pos + new Vector3(0, d.Height, 0), Value = dmg }, a.Pos, 80f);
         _animalKiller = "a " + d.Name.ToLowerInvariant();
         // The killer name is set only for this call; finally clears it even if ApplyDamage throws.
-        try { ApplyDamage(t, dmg, null, 0, DamageType.Bite, false, push); } finally { _animalKiller = null; }
+        try { ApplyDamage(t, dmg, null, 0, DamageType.Melee, false, push); } finally { _animalKiller = null; }
         // Bleeding needs a live, non-swimming, non-god target and at least 2 damage. The rate
         // stacks per bite but caps at 3.
         if (t.Alive && t.Move.Mode != MoveMode.Swim && d.Bleed > 0 && dmg >= 2 && !t.God)
@@ -287,7 +281,7 @@ public sealed partial class GameServer : INetEventListener
         SAnimal? s = RayAnimal(o, dir, MathF.Min(len, before), atTick, out float d);
         if (s == null || d >= before) return false;
         Vector3 at = o + dir * d;
-        EventAll(new GameEvent { Kind = EvKind.ImpactSpark, Pos = at, Dir = -dir, Flags = 1 }, at, 200f);
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = -dir, Flags = 1 }, at, 200f);
         // Corpses stop the shot but take no damage.
         if (s.Dead) return true;
         WeaponDef? wep = ItemDefs.Get(pr.Weapon)?.Weapon;
@@ -309,7 +303,7 @@ public sealed partial class GameServer : INetEventListener
         // The hammer is absorbed by the animal and deals no damage.
         if (it.DefId == ItemDefs.Hammer) return true;
         float dmg = w.DamageTypes != null ? w.DamageTypes.Sum() : w.Damage;
-        EventAll(new GameEvent { Kind = EvKind.ImpactSpark, Pos = at, Dir = -dir, Flags = 1 }, at, SciHealth);
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = -dir, Flags = 1 }, at, SciHealth);
         DamageAnimal(s, dmg, p, at, dir);
         return true;
     }
@@ -342,7 +336,7 @@ public sealed partial class GameServer : INetEventListener
         if (s.Health <= 0) { KillAnimal(s, by); return; }
         EventAll(new GameEvent { Kind = EvKind.AnimalHurt, A = s.Id, Def = (ushort)s.D.Type, Pos = at, Value = dmg }, at, 80f);
         AnimalDef d = s.D;
-        bool shy = d.Temper == AnimalTemper.Passive || s.Health < d.Health * d.FleeBelow;
+        bool shy = d.Temper == AnimalTemper.Timid || s.Health < d.Health * d.FleeBelow;
         if (by == null || shy) { s.FleeFrom = by?.Move.Pos ?? at; s.FleeUntil = Time + _rng.Range(6, 12); s.Target = null; }
         else if (AnimalCanTarget(by)) { s.Target = by; s.AngryUntil = Time + 20; s.FleeUntil = 0; }
         // It rethinks at once to react to the hit.
@@ -360,7 +354,7 @@ public sealed partial class GameServer : INetEventListener
     void HarvestCorpse(ServerPlayer p, Item it, SAnimal s, Vector3 at)
     {
         RGather? flesh = AnimalHarvest.Flesh(it.DefId == 0 ? null : it.Def);
-        EventAll(new GameEvent { Kind = EvKind.ImpactSpark, Pos = at, Dir = Vector3.UnitY, Flags = 1 }, at, SciHealth);
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = Vector3.UnitY, Flags = 1 }, at, SciHealth);
         if (flesh == null)
         { Notice(p, $"Use a rock or a sharp tool (hatchet, pickaxe, machete, knife...) to harvest the {s.D.Name.ToLowerInvariant()}."); return; }
         if (!AnimalHarvest.Hit(s.D, s.Left, ref s.GatherHp, flesh, _gathered)) return;
@@ -370,7 +364,7 @@ public sealed partial class GameServer : INetEventListener
             if (d == null) continue;
             int left = p.Inv.Give(new Item(d.Id, amt));
             if (left > 0) DropItem(new Item(d.Id, left), p.Move.Pos + MathX.FlatForward(p.Yaw) + new Vector3(0, .5f, 0));
-            Event(p, new GameEvent { Kind = EvKind.ResourceGain, Def = d.Id, Value = amt - left, Pos = at });
+            Event(p, new GameEvent { Kind = EvKind.Gather, Def = d.Id, Value = amt - left, Pos = at });
         }
         // DiedAt is backdated past CorpseSeconds so an emptied corpse counts as expired.
         if (AnimalHarvest.Empty(s.Left)) s.DiedAt = Time - AnimalHarvest.CorpseSeconds - 1;

@@ -1,9 +1,7 @@
 using System.Numerics;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using DorviTec.Blueprints;
 using DorviTec.Combat;
-using DorviTec.Crafting;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -35,7 +33,7 @@ public sealed partial class GameServer : INetEventListener
         {
             if (q == driver || q.Vehicle == v || !q.Alive)
                 continue;
-            if (q.Move.Mode is not (MoveMode.Walk or MoveMode.Sprint or MoveMode.Slide))
+            if (q.Move.Mode is not MoveMode.Walk)
                 continue;
             if (v.Passengers.Contains(q))
                 continue;
@@ -120,7 +118,7 @@ public sealed partial class GameServer : INetEventListener
         // The train heads along the line's tangent if the yaw points within 90 degrees of it,
         // otherwise the opposite way.
         int dir = facing >= 0 ? +1 : -1;
-        var t = AddTrain(VehicleDefs.Get(VehicleType.Train), line, at, dir);
+        var t = AddTrain(VehicleDefs.Get(VehicleType.Workcart), line, at, dir);
         return $"Train placed on line {line} at {at:F0} m: " +
                $"{t.State.Pos.X:F1},{t.State.Pos.Y:F1},{t.State.Pos.Z:F1}";
     }
@@ -255,12 +253,12 @@ public sealed partial class GameServer : INetEventListener
         // The world is brought back in line with the current set before it is sent, in case the
         // map changed since SpawnTraversal.
         if (World != null && World.Traversal != Trav) World.Traversal = Trav;
-        _w.Reset(); _w.Put((byte)M.Traversal); Trav.Write(_w);
+        _w.Reset(); _w.Put((byte)Msg.Traversal); Trav.Write(_w);
         SendTo(p, _w, DeliveryMethod.ReliableOrdered);
     }
 
     /// <summary>Whether the player is in one of the traversal movement modes.</summary>
-    static bool OnTraversal(ServerPlayer p) => p.Move.Mode is MoveMode.Climb or MoveMode.Vault or MoveMode.Mantle or MoveMode.Hang;
+    static bool OnTraversal(ServerPlayer p) => p.Move.Mode is MoveMode.VineClimb or MoveMode.Vault or MoveMode.Zipline or MoveMode.VineSwing;
 
     /// <summary>Starts pushing a beached boat: the hull slides for a fixed distance
     /// (<see cref="StepBoatPush"/>). Bots don't push.</summary>
@@ -305,7 +303,7 @@ public sealed partial class GameServer : INetEventListener
         bool hull_from = pen_from > 0.01f,
             hull_to = pen_to > 0.01f;
         bool peek(Vector3 at) => World.Raycast(at + new Vector3(0, 1.2f, 0), v.PushDir, VehicleDefs.HullFrontOf(v.Def) + d,
-            ColLayer.Driving | ColLayer.Map, 0u) is var h && h.Hit && !h.Terrain;
+            ColLayer.Vehicle | ColLayer.World, 0u) is var h && h.Hit && !h.Terrain;
         // A free hull stops if the target spot would be inside something. A hull that already
         // overlaps something only stops when a non-terrain hit lies ahead, so it can still be
         // pushed out of terrain it is stuck in.
@@ -347,8 +345,8 @@ public sealed partial class GameServer : INetEventListener
             for (int tryN = 0; placed < n && tryN < n * 40; tryN++)
             {
                 var spot = d.Type == VehicleType.Snowmobile ? SnowSpot(rng)
-                    : d.Class == VehicleClass.Wheeled ? (Map.Roads.Count > 0 && rng.Chance(0.7f) ? RoadSpot(rng) : LandSpot(rng, d.Class == VehicleClass.Tracked ? 6 : 2.5f))
-                    : d.Class == VehicleClass.Boat ? ShoreSpot(rng) : LandSpot(rng, d.Class == VehicleClass.Tracked ? 6 : 2.5f);
+                    : d.Class == VehicleClass.Ground ? (Map.Roads.Count > 0 && rng.Chance(0.7f) ? RoadSpot(rng) : LandSpot(rng, d.Class == VehicleClass.Air ? 6 : 2.5f))
+                    : d.Class == VehicleClass.Water ? ShoreSpot(rng) : LandSpot(rng, d.Class == VehicleClass.Air ? 6 : 2.5f);
                 if (spot == null) continue;
                 AddVehicle(d, spot.Value, rng.Next() * MathF.PI * 2);
                 placed++; made++;
@@ -429,10 +427,10 @@ public sealed partial class GameServer : INetEventListener
     {
         var v = _vehicles.FirstOrDefault(x => x.Obj.Id == objId);
         if (v == null || p.Standing == false) return;
-        if (v.Def.Type == VehicleType.CargoTrain) { CargoUse(p, v); return; }
-        // `is ... or ...` binds tighter than `&&`, so JunkUse is only called for horses and work
-        // carts.
-        if (v.Def.Type is VehicleType.RidableHorse or VehicleType.WorkCart && JunkUse(p, v)) return;
+        if (v.Def.Type == VehicleType.CargoShip) { CargoUse(p, v); return; }
+        // `is ... or ...` binds tighter than `&&`, so JunkUse is only called for wrecks and
+        // cranes.
+        if (v.Def.Type is VehicleType.CarWreck or VehicleType.MagnetCrane && JunkUse(p, v)) return;
         // A submarine that is crewed or afloat is handled by SubUse.
         if (v.Def.Type == VehicleType.Submarine && (
             v.Driver != null || v.AnyPassenger || !VehicleDefs.Beached(v.Def, v.State.Pos, Map, null)))
@@ -451,11 +449,11 @@ public sealed partial class GameServer : INetEventListener
         // An occupied vehicle turns the player away in Battle mode or when anyone aboard is on
         // another team. Trains take everyone.
         if ((v.Driver != null || v.AnyPassenger) && v.Def.Class != VehicleClass.Rail
-            && (Mode == GameMode.Battle || AllSameTeam(v, p) == false))
+            && (Mode == GameMode.Solo || AllSameTeam(v, p) == false))
         { Notice(p, "Someone is on the " + v.Def.Name + "."); return; }
         if (p.Bot)
         {
-            if (v.Driver == null && p.Npc == false && v.Def.Class is VehicleClass.Wheeled or VehicleClass.Boat or VehicleClass.Animal
+            if (v.Driver == null && p.Npc == false && v.Def.Class is VehicleClass.Ground or VehicleClass.Water or VehicleClass.Animal
                 && v.Passengers.Any(q => q != null && q.Bot == false && q.Team == p.Team))
             { SeatDriver(p, v); return; } // a squad bot drives only while one of its humans rides along
             int bs = v.FreePassenger(); // otherwise bots take passenger seats only
@@ -535,7 +533,7 @@ public sealed partial class GameServer : INetEventListener
         // An empty tank is filled from the driver's low grade fuel, outside training.
         if (v.Def.FuelSeconds > 0 && v.State.FuelLeft <= 0 && Training == false && p.Bot == false && TakeFuel(v, p))
         { v.State.FuelLeft += v.Def.FuelSeconds; Log.Info($"[vehicle] {p.Name}: low grade fuel into the empty tank of the {v.Def.Name}"); }
-        Notice(p, v.Def.Class == VehicleClass.Tracked
+        Notice(p, v.Def.Class == VehicleClass.Air
             ? v.Def.Name + ": mouse turns · W / S forward / back · A / D slide · SPACE up · CTRL down" + pass + " · F get off · burns low grade fuel"
             : v.Def.Class == VehicleClass.Rail
             ? v.Def.Name + ": W / S drive along the rails · hold A or D at a junction to take that siding · burns low grade fuel from your inventory · F get off"

@@ -167,8 +167,8 @@ public sealed partial class GameServer : INetEventListener
             if (NearHouse(new Vector2(p.X, p.Z), 6f) || (Map.TopologyAt(p.X, p.Z) & 0x800) != 0 || InPrefab(p, 1.5f)) continue;
             float r = rng.Next();
             // This gives 55% stone, 37% metal and 8% sulfur.
-            var kind = r < 0.55f ? NodeType.OreStone : r < 0.92f ? NodeType.OreMetal : NodeType.OreSulfur;
-            float max = kind == NodeType.OreSulfur ? 40 : 500;
+            var kind = r < 0.55f ? NodeType.Stone : r < 0.92f ? NodeType.Metal : NodeType.Sulfur;
+            float max = kind == NodeType.Sulfur ? 40 : 500;
             AddEntity(new NetEntity { Kind = EntKind.Resource, Sub = (byte)kind, Pos = p - new Vector3(0, 0.3f, 0),
                 Yaw = rng.Next() * MathF.PI * 2, Health = max, MaxHealth = max }, null);
             ores++;
@@ -485,7 +485,7 @@ public sealed partial class GameServer : INetEventListener
                 pieces.AddRange(Perimeter(w, d, 0, n => n == door ? BlockType.Doorway : BlockType.Wall));
                 pieces.AddRange(Perimeter(w, d, 1, n => n % 2 == 0 ? BlockType.Window : BlockType.Wall));
                 pieces.AddRange(Perimeter(w, d, 2, n => BlockType.Window));
-                pieces.AddRange(Perimeter(w, d, 3, n => BlockType.HalfWall));
+                pieces.AddRange(Perimeter(w, d, 3, n => BlockType.LowWall));
                 break;
         }
         return pieces;

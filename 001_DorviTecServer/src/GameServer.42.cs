@@ -8,7 +8,7 @@ using DorviTec.Bots;
 using DorviTec.Building;
 using DorviTec.Physics;
 using DorviTec.Map;
-using DorviTec.Map.Hazards;
+using static DorviTec.Map.Hazards;
 using DorviTec.Items;
 using DorviTec.Net;
 using DorviTec.Vehicles;
@@ -113,7 +113,7 @@ public sealed partial class GameServer : INetEventListener
             var built = new List<SEntity> { found };
             // Adding the foundation must register a building under its id, or this lookup throws.
             var blds = Buildings.Buildings[found.Id];
-            var grade = tier >= 2 ? Grade.HqMetal : rng.Chance(.5f) ? Grade.Stone : Grade.Wood;
+            var grade = tier >= 2 ? Grade.Armored : rng.Chance(.5f) ? Grade.Stone : Grade.Wood;
             var doors = new List<uint>();
             // The order is fixed by K then I. OrderBy is stable, so ties keep template order.
             foreach (var s in pieces.OrderBy(p => p.K).ThenBy(p => p.I))
@@ -357,17 +357,6 @@ public sealed partial class GameServer : INetEventListener
         public bool HasCmd;
         public uint Seq;
         public readonly List<Action> Requests = new();
-    }
-
-    sealed class BotShard
-    {
-        public Thread T;
-        public double Ms;
-        public readonly List<SimBot> Bots = new();
-        /// <summary>
-        /// Starting at zero makes the shard thread wait until it is released.
-        /// </summary>
-        public readonly SemaphoreSlim Go = new(0);
     }
 
     sealed partial class ServerBotBody : BotBody

@@ -66,7 +66,7 @@ public sealed partial class GameServer
                     Mate = self.Team >= 0 && o.Team == self.Team,
                     Npc = o.Npc,
                     Firing = (o.LastInput.Buttons & Buttons.Fire) != 0
-                          && o.Held?.Def?.Weapon?.Kind is WeaponKind.GunRapid or WeaponKind.GunSemi,
+                          && o.Held?.Def?.Weapon?.Kind is WeaponKind.Gun,
                 });
             }
         }
@@ -143,7 +143,7 @@ public sealed partial class GameServer
                 bool human = !o.Bot && o.Connected;
                 // A mate following a bot does not count as its player - the whole team has to live
                 // on that one bot, so dying cannot end a match that is still being played (#19).
-                if (human && o.Following != 0 && o.Move.Mode is MoveMode.Dead or MoveMode.Spectate or MoveMode.Crawl
+                if (human && o.Following != 0 && o.Move.Mode is MoveMode.Dead or MoveMode.Spectate or MoveMode.Downed
                     && _g.Players.TryGetValue(o.Following, out var lead) && lead.Bot && lead.Team == o.Team && lead.Alive)
                     human = false;
                 // Recallable needs the mate dead and either a bot or still connected.

@@ -61,7 +61,7 @@ public sealed partial class GameServer : INetEventListener
         public ushort Target;
         public double TargetSince, NextLook, NextErr, BurstUntil, PauseUntil;
         public double WanderUntil; public Vector3 WanderTo;
-        public float Speed = 70f, Sight = 45f;
+        public float Speed = 70f, Sight = SciSight;
         public float ErrYaw, ErrPitch;
         public List<Vector3> Path;
         public int PathAt, PathDir = 1;

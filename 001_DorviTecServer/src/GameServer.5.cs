@@ -98,7 +98,7 @@ public sealed partial class GameServer : INetEventListener
             foreach (ServerPlayer p in Players.Values)
             {
                 if (!p.Alive || p.Team == e.Net.Team || p.Id == e.Owner) continue;
-                if (p.Move.Mode is not (MoveMode.Walking or MoveMode.Falling)) continue; // on foot only
+                if (p.Move.Mode is not MoveMode.Walk) continue; // on foot only
                 float d = Vector3.Distance(p.Move.Pos, e.Net.Pos);
                 if (d >= bestD || ProtectingSafeZone(p.Move.Pos) != null) continue;
                 if (!World.LineOfSight(eye, p.Move.Pos + new Vector3(0, p.Move.Crouched ? 0.7f : 1.1f, 0), e.Id)) continue;
@@ -119,7 +119,7 @@ public sealed partial class GameServer : INetEventListener
             var aim = Vector3.Normalize(who.Move.Pos + new Vector3(0, who.Move.Crouched ? 0.7f : 1.1f, 0)
                     + who.Move.Vel * (bestD / MathF.Max(1, w.ProjectileSpeed)) - eye);
             uint fseed = (uint)_rng.NextU64();
-            EventAll(new GameEvent { Kind = EvKind.MuzzleFlash, A = 0, Def = gun!.Id, Pos = eye, Dir = aim, Seed = fseed, Value = 3f }, eye, TrackPerTrain, null, null);
+            EventAll(new GameEvent { Kind = EvKind.Shot, A = 0, Def = gun!.Id, Pos = eye, Dir = aim, Seed = fseed, Value = 3f }, eye, TrackPerTrain, null, null);
             _projectiles.Add(new Projectile
             {
                 Pos = eye, Vel = Spread.Apply(aim, 3f, fseed, 0, null) * Ballistics.Speed(w, fseed, 0),
@@ -381,7 +381,7 @@ public sealed partial class GameServer : INetEventListener
     void TickBradley()
     {
         var b = _bradley;
-        if (b == null || _phase is not (MatchPhase.Running or MatchPhase.Final)) return;
+        if (b == null || _phase is not (MatchPhase.Playing or MatchPhase.Plane)) return;
         // Fixed step matching the 30 Hz simulation.
         float dt = 1f / 30;
 
@@ -394,7 +394,7 @@ public sealed partial class GameServer : INetEventListener
             ServerPlayer? best = null; float bestD = float.MaxValue;
             foreach (ServerPlayer p in Players.Values)
             {
-                if (p.Npc || !p.Alive || !p.InMatch || p.Move.Mode is MoveMode.Swimming or MoveMode.Ladder or MoveMode.Mounted) continue;
+                if (p.Npc || !p.Alive || !p.InMatch || p.Move.Mode is MoveMode.Swim or MoveMode.VineClimb or MoveMode.Driving) continue;
                 float d = Vector3.Distance(p.Move.Pos, b.Pos);
                 if (d > CullMinDist || d >= bestD || ProtectingSafeZone(p.Move.Pos) != null) continue; // the turret only reaches this far, and a protected body is not in the game to be shot
                 if (!World.LineOfSight(eye, p.Move.Pos + new Vector3(0, DoorStepMax, 0), b.Obj.Id)) continue;
@@ -436,7 +436,7 @@ public sealed partial class GameServer : INetEventListener
         {
             // Probes ahead from 1.1 up over the collider's reach plus this tick's travel, ignoring
             // its own box; terrain hits do not stop it.
-            var fromAbove = World.Raycast(b.Pos + new Vector3(0, 1.1f, 0), fwd, 3.2f + b.Speed * dt + 0.2f, ColLayer.Wood | ColLayer.Block, b.Obj.Id, false);
+            var fromAbove = World.Raycast(b.Pos + new Vector3(0, 1.1f, 0), fwd, 3.2f + b.Speed * dt + 0.2f, ColLayer.Tree | ColLayer.Building, b.Obj.Id, false);
             if ((fromAbove.Hit && !fromAbove.Terrain) || BodiesBlockBradley(b, np)) { b.Speed = 0; np = b.Pos; } // a wall, or a vehicle in the road
             else { float gy = World.GroundHeight(np.X, np.Z, 2.5f, b.Pos.Y + 2.4f, _bradScratch); np.Y = MathX.Lerp(b.Pos.Y, gy, MathF.Min(1f, dt * 8)); }
         }
@@ -491,7 +491,7 @@ public sealed partial class GameServer : INetEventListener
         // The old box is removed by id before the new one is added, so only one box with this id
         // is in the world.
         World.RemoveEntity(b.Obj.Id);
-        World.Add(Box.Make(BradleyBoxCentre(b.Pos, b.Yaw), BradleyData.HalfExtent, b.Yaw, b.Obj.Id, ColLayer.Debris));
+        World.Add(Box.Make(BradleyBoxCentre(b.Pos, b.Yaw), BradleyData.HalfExtent, b.Yaw, b.Obj.Id, ColLayer.Vehicle));
         b.ColliderPos = b.Pos; b.ColliderYaw = b.Yaw;
     }
 
@@ -508,7 +508,7 @@ public sealed partial class GameServer : INetEventListener
         float sp = 0.05235988f;
         var dir = Vector3.Normalize(to / d + new Vector3(_rng.Range(-sp, sp), _rng.Range(-sp, sp), _rng.Range(-sp, sp)));
         // The ray runs 6 past the target, but never more than 110.
-        var cast = World.Raycast(muzzle, dir, MathF.Min(d + 6, 110f), ColLayer.Wood | ColLayer.Block, b.Obj.Id, false);
+        var cast = World.Raycast(muzzle, dir, MathF.Min(d + 6, 110f), ColLayer.Tree | ColLayer.Building, b.Obj.Id, false);
         // The cross product with the unit direction is the target point's perpendicular distance
         // from the spread ray, so a round counts as reaching them when it passes within 0.65 of
         // that point.

@@ -20,7 +20,7 @@ public sealed partial class GameServer : INetEventListener
         var cg = CargoAdopt(v);
         if (cg == null || p.Vehicle != null) { return; }
         var near = CargoShipData.UseOf(v.State.Pos, v.State.Yaw, p.Move.Pos);
-        if (near == CargoShipData.Use.Ladder)
+        if (near == CargoShipData.Use.Board)
         {
             if (p.Move.Mode == MoveMode.Swim && !p.Bot)
             {
@@ -113,7 +113,7 @@ public sealed partial class GameServer : INetEventListener
             var fresh = inn.Buttons & ~cg.Prev;
             cg.Prev = inn.Buttons;
             // The horn sounds at most every 6 s, and not within 0.4 s of mounting.
-            if ((fresh & Buttons.Fire1) != 0 && Time - cg.HornAt >= 6d && Time - v.MountedAt > 0.4) // mount carries F1
+            if ((fresh & Buttons.Fire) != 0 && Time - cg.HornAt >= 6d && Time - v.MountedAt > 0.4) // mount carries F1
             {
                 cg.HornAt = Time;
                 CargoHorn(v);
@@ -152,7 +152,7 @@ public sealed partial class GameServer : INetEventListener
                 // are carried. The deck test uses the old pose, because their positions are still
                 // relative to it.
                 if (pl.Vehicle != null || pl.Move.Noclip
-                    || pl.Move.Mode is not (MoveMode.Walk or MoveMode.Crouch)) { continue; }
+                    || pl.Move.Mode is not MoveMode.Walk) { continue; }
                 if (!CargoShipData.OnDeck(before.Pos, before.Yaw, pl.Move.Pos)) { continue; }
                 pl.Move.Pos = CargoShipData.ToWorld(v.State.Pos, v.State.Yaw,
                     CargoShipData.ToLocal(before.Pos, before.Yaw, pl.Move.Pos));
@@ -175,7 +175,7 @@ public sealed partial class GameServer : INetEventListener
         {
             foreach (var o in _vehicles)
             {
-                if (o.Def.Class != VehicleClass.Naval || ReferenceEquals(o, v)) { continue; }
+                if (o.Def.Class != VehicleClass.Water || ReferenceEquals(o, v)) { continue; }
                 var oDr = o.Driver;
                 if (oDr == null || oDr.Bot) { continue; }
                 if (CargoShipData.HullDistance(v.State.Pos, v.State.Yaw, o.State.Pos) > SafeZoneBuildMargin) { continue; }
@@ -369,7 +369,7 @@ public sealed partial class GameServer : INetEventListener
             v.Obj.Pos = v.State.Pos;
             foreach (var o in Players.Values)
             {
-                if (o.Vehicle == null && o.Move.Mode is MoveMode.Walk or MoveMode.Crouch
+                if (o.Vehicle == null && o.Move.Mode is MoveMode.Walk
                     && CargoShipData.OnDeck(before.Pos, before.Yaw, o.Move.Pos))
                 {
                     o.Move.Pos = CargoShipData.ToWorld(v.State.Pos, v.State.Yaw,
@@ -412,7 +412,7 @@ public sealed partial class GameServer : INetEventListener
             p.Move.Grounded = false;
             p.Move.AirPeakY = sp.Y;
             // Only players in a match, and only in swim or air modes, are switched to walking.
-            if (p.InMatch && p.Move.Mode is MoveMode.Swim or MoveMode.Fall or MoveMode.Glide or MoveMode.LandingChute)
+            if (p.InMatch && p.Move.Mode is MoveMode.Swim or MoveMode.Freefall or MoveMode.Parachute)
             {
                 p.Move.Mode = MoveMode.Walk; // ground it
                 p.Move.ChuteCut = false;
@@ -462,7 +462,7 @@ public sealed partial class GameServer : INetEventListener
             // Riding ends for dead players, for players in a vehicle, for any mode other than
             // walking or crouching, and when the refresh fails. Local is cleared with it.
             bool valid = p.Alive && p.Vehicle == null
-                && p.Move.Mode is MoveMode.Walk or MoveMode.Crouch
+                && p.Move.Mode is MoveMode.Walk
                 && PlayerMovement.CarrierRefresh(ref p.Move, World);
             if (!valid) { p.Move.Carrier = 0; p.Move.Local = default; }
         }

@@ -94,7 +94,7 @@ public sealed partial class GameServer : INetEventListener
 
         if (_route47Next == -1d && _route47 == null && _dropCrates.Count == 0)
             return;
-        if (_phase != MatchPhase.Live)
+        if (_phase != MatchPhase.Playing)
             return;
 
         ExtCh47Route? route = Extras?.Ch47;

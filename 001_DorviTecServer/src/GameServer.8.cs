@@ -80,7 +80,7 @@ public sealed partial class GameServer : INetEventListener
     private byte[] _popBytes = Array.Empty<byte>(); private string _popHash = "";
     public readonly Dictionary<ushort, ServerPlayer> Players = new();
     private readonly Dictionary<NetPeer, ServerPlayer> _byPeer = new();
-    private readonly ConcurrentQueue<(string Peer, Action<string> Reply)> _commands = new();     // admin console commands (console thread → logic thread)
+    private readonly ConcurrentQueue<(string Cmd, Action<string> Reply)> _commands = new();     // admin console commands (console thread → logic thread)
     private readonly HashSet<string> _bans = new();
     /// <summary>
     /// The RNG is seeded from the clock, so each run differs and matches are not reproducible from
@@ -103,7 +103,7 @@ public sealed partial class GameServer : INetEventListener
     private byte[] _demoLooks = Array.Empty<byte>();
     public string LastDemoName = "";
 
-    private readonly Dictionary<long, (int Hits, double Since)> _digHits = new();
+    private readonly Dictionary<long, (int hits, double at)> _digHits = new();
     private readonly Dictionary<ushort, double> _digDenied = new();
     private readonly Dictionary<uint, double> _doorUsed = new();
     private readonly List<Box> _dropProbe = new();
@@ -140,15 +140,6 @@ public sealed partial class GameServer : INetEventListener
     /// </summary>
     private readonly ConditionalWeakTable<ServerPlayer, MoveGuard> _moveGuards = new();
 
-    private readonly Dictionary<IoNode, SEntity> _ioEnts = new();
-    private readonly Dictionary<uint, IoNode> _ioByEnt = new();
-    private readonly Dictionary<IoNode, SEntity> _ioDoor = new();
-    private readonly HashSet<uint> _ioDoors = new();
-    private readonly HashSet<uint> _ioSlideDoors = new();
-    private readonly Dictionary<ServerPlayer, IoNode> _wheelHold = new();
-
-    private readonly List<(uint Tick, Net.PlayerSnap[] Players)> _replayFrames = new();
-    private readonly List<(uint Tick, Net.GameEvent Event)> _replayEvents = new();
     private readonly List<Net.PlayerSnap> _replayScratch = new();
     private readonly Dictionary<string, int> _loadFailed = new();
 
@@ -184,18 +175,18 @@ public sealed partial class GameServer : INetEventListener
     private readonly HashSet<ushort> _mFriendly = new();
     private readonly List<ExcavatorSite> _excavators = new();
 
-    private readonly List<(string Spot, uint Id, string Name)> _mScatter = new();
+    private readonly List<(string Id, uint NetId, string Marker)> _mScatter = new();
     private readonly Dictionary<ExcavatorSite, List<Vector3>> _excGuardSpots = new();
     private readonly Dictionary<SVehicle, CraneState> _cranes = new();
     private readonly Dictionary<SVehicle, WreckState> _wrecks = new();
     private readonly Dictionary<string, WreckGroup> _wreckGroups = new();
-    private readonly Dictionary<uint, (Vector3 Pos, float Rot)> _wreckBoxAt = new();
+    private readonly Dictionary<uint, (Vector3 Pos, float Yaw)> _wreckBoxAt = new();
     private readonly Dictionary<string, MTrain> _mTrains = new();
     private readonly Dictionary<ushort, MTrain> _mTrainCrew = new();
-    private readonly List<(int Team, Vector3 Point, double Time)> _mSwipes = new();
+    private readonly List<(int Door, Vector3 Point, double Time)> _mSwipes = new();
     private readonly Dictionary<string, MSat> _mSats = new();
     private readonly Dictionary<string, List<SEntity>> _mUplinks = new();
-    private readonly List<(string Run, List<ServerPlayer> Crew)> _uCrewMarks = new();
+    private readonly List<(string Mark, List<ServerPlayer> Crew)> _uCrewMarks = new();
     private readonly Dictionary<string, MissionSubs> _mSubs = new();
     private readonly Dictionary<string, List<Vector3>> _labFloors = new();
     private readonly Dictionary<ushort, double> _poolJumpSince = new();
@@ -220,7 +211,7 @@ public sealed partial class GameServer : INetEventListener
     private double _mRefusedAt = -100;
     private string _mBossSent = "";
     private readonly Dictionary<ushort, int> _mvSending = new();
-    private readonly Dictionary<string, (long Size, DateTime Mtime, string Hash)> _mvHashes = new();
+    private readonly Dictionary<string, (long Length, DateTime Modified, string Hash)> _mvHashes = new();
     private readonly HashSet<string> _mvConverting = new();
     private readonly HashSet<string> _mvWarned = new();
     private readonly HashSet<string> _mvFailed = new();
@@ -246,12 +237,12 @@ public sealed partial class GameServer : INetEventListener
     /// <summary>
     /// Command names match case-insensitively, so "kit" and "KIT" resolve to the same entry.
     /// </summary>
-    private readonly Dictionary<string, (RoyalePlugin, Action<IPlayer, string[]>)> _chatCmds = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (RoyalePlugin Owner, Action<IPlayer, string[]> Action)> _chatCmds = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Console commands also match case-insensitively.
     /// </summary>
-    private readonly Dictionary<string, (RoyalePlugin, Func<string[], string>)> _consoleCmds = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(RoyalePlugin Of, double At, double RepeatS, Action Action)> _timers = new();
+    private readonly Dictionary<string, (RoyalePlugin Owner, Func<string[], string> Func)> _consoleCmds = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<(RoyalePlugin Owner, double Due, double Every, Action Action)> _timers = new();
     private readonly Dictionary<ServerPlayer, PlayerHandle> _handles = new();      // plugins' Player refs, one per peer
     /// <summary>
     /// Profiles are keyed weakly in the same way and never keep a departed player alive.
@@ -287,13 +278,13 @@ public sealed partial class GameServer : INetEventListener
     private readonly Dictionary<int, List<Vector3>> _safeBenches = new();
     private readonly List<Vector3> _monWorkbenches = new();
 
-    private readonly List<(ushort Id, uint BodyId, Vector3 At)> _bodies = new();
+    private readonly List<(ushort Owner, uint Body, Vector3 Pos)> _bodies = new();
     private readonly Dictionary<ushort, double> _targetNote = new();
     private readonly Dictionary<ushort, double> _trainDied = new();
     private readonly List<TrainDummy> _dummies = new();
 
     private readonly List<SVehicle> _vehicles = new();
-    private readonly List<(Vector2 Centre, float Rot)> _houseSpots = new();
+    private readonly List<(Vector2 C, float MaxR)> _houseSpots = new();
     private readonly List<Box> _probe = new();
 
     /// <summary>
@@ -355,7 +346,7 @@ public sealed partial class GameServer : INetEventListener
 
         Stats = DorviTec.Server.Stats.Load(PathIn(Cfg.StatsFile));
         LoadBans();
-        Modes.TryParse(Cfg.Mode, ref _mode);
+        if (Modes.TryParse(Cfg.Mode, out var cfgMode)) _mode = cfgMode;
         // The map has to be loaded before the network starts, because the listen log line below
         // reads _mapName and Map.Size.
         LoadMap(Cfg.Map);

@@ -141,7 +141,7 @@ public sealed partial class GameServer : INetEventListener
             while (_commands.TryDequeue(out var cmd))
             {
                 // A failing command is reported back to its caller and the loop keeps running.
-                try { ExecCommand(cmd.Cmd, cmd.Reply, server: false); }
+                try { ExecCommand(cmd.Cmd, cmd.Reply, network: false); }
                 catch (Exception e) { cmd.Reply("error: " + e.Message); }
             }
 
@@ -379,12 +379,12 @@ public sealed partial class GameServer : INetEventListener
                 while (Players.ContainsKey(id)) id++;
                 name = TextGuard.UniqueName(name, n => Players.Values.Any(p => p.Name.Equals(n, StringComparison.OrdinalIgnoreCase)), 24);
                 sp = new ServerPlayer { Peer = peer, Id = id, Name = name, Token = token, TokenHash = th, Address = addr };
-                sp.Move.Mode = MoveMode.Noclip;     // lobby
+                sp.Move.Mode = MoveMode.Lobby;     // lobby
                 Players[id] = sp;
                 Log.Info($"{name} (#{id}) connected from {addr} - {Players.Count} players");
                 HookConnected(sp);
                 // This relies on enum order: any phase after Building counts as a running match.
-                if (_phase > MatchPhase.Building)
+                if (_phase > MatchPhase.Countdown)
                 {
                     sp.Move.Mode = MoveMode.Spectate;   // late join: watch the fight, play next match
                     Notice(sp, "A match is running: you are spectating until the next one.");
@@ -510,53 +510,53 @@ public sealed partial class GameServer : INetEventListener
             var msg = (Msg)r.GetByte();
             // These three types are not counted against the 80-per-second cap. Every other type
             // counts before it is dispatched.
-            if (msg != Msg.Input && msg != Msg.MapChunkRequest && msg != Msg.PaintTattoo && !RateOk(p)) return;
+            if (msg != Msg.Input && msg != Msg.MapRequest && msg != Msg.TattooUp && !RateOk(p)) return;
             // Only the listed world-changing messages are blocked; everything else is still
             // handled.
             if (p.Vanish) switch (msg)      // a vanished player can't touch the world
             {
-                case Msg.UseItem: case Msg.Drop: case Msg.Build: case Msg.Upgrade: case Msg.Demolish: case Msg.Deploy:
-                case Msg.Craft: case Msg.ShopBuy: case Msg.CallBack: case Msg.ItemAction: case Msg.ToggleRecycler:
+                case Msg.Use: case Msg.InvDrop: case Msg.Build: case Msg.Upgrade: case Msg.Demolish: case Msg.Deploy:
+                case Msg.Craft: case Msg.ShopBuy: case Msg.CallBack: case Msg.ItemAction: case Msg.RecyclerToggle:
                 case Msg.Repair: case Msg.LockPlace: case Msg.LockCode:
                     return;
             }
             switch (msg)
             {
                 case Msg.Input: OnInput(p, r); break;
-                case Msg.MapChunkRequest: QueueMapChunk(p, r.GetLong()); break;
-                case Msg.Ready: OnReady(p); break;
-                case Msg.UseItem: OnUse(p, r.GetUInt()); break;
+                case Msg.MapRequest: QueueMapChunk(p, r.GetLong()); break;
+                case Msg.MapLoaded: OnReady(p); break;
+                case Msg.Use: OnUse(p, r.GetUInt()); break;
                 case Msg.InvMove: OnInvMove(p, (ContainerId)r.GetByte(), r.GetByte(), (ContainerId)r.GetByte(), r.GetByte(), r.GetUShort()); break;
-                case Msg.Drop: OnDrop(p, (ContainerId)r.GetByte(), r.GetByte(), r.GetUShort()); break;
-                case Msg.LootClose: StopLooting(p); break;
+                case Msg.InvDrop: OnDrop(p, (ContainerId)r.GetByte(), r.GetByte(), r.GetUShort()); break;
+                case Msg.CloseLoot: StopLooting(p); break;
                 case Msg.Build: OnBuild(p, (BlockType)r.GetByte(), r.GetByte(), r.GetFloat(), r.GetFloat()); break;
                 case Msg.Upgrade: OnUpgrade(p, r.GetUInt(), (Grade)r.GetByte()); break;
                 case Msg.Demolish: OnDemolish(p, r.GetUInt()); break;
                 case Msg.Deploy: OnDeploy(p, r.GetByte(), r.GetByte(), r.GetFloat(), r.GetFloat()); break;
-                case Msg.StationOpen: OnStation(p, r.GetByte()); break;
-                case Msg.RotateDesk: OnRotate(p, r.GetUInt()); break;
+                case Msg.Station: OnStation(p, r.GetByte()); break;
+                case Msg.Rotate: OnRotate(p, r.GetUInt()); break;
                 case Msg.Lobby: OnLobby(p, (LobbyOp)r.GetByte(), r.GetInt()); break;
                 case Msg.Chat: OnChat(p, r.GetBool(), r.GetString(256)); break;
                 case Msg.Spectate: OnSpectate(p, r.GetSByte()); break;
                 case Msg.Leave: Kick(p, "Left the server"); break;
-                case Msg.AdminCommand: OnAdmin(p, r.GetString(256), r.GetString(256)); break;
+                case Msg.Admin: OnAdmin(p, r.GetString(256), r.GetString(256)); break;
                 case Msg.Craft: OnCraft(p, r.GetUShort(), r.GetByte()); break;
                 case Msg.ShopBuy: OnShopBuy(p, r.GetUInt(), r.GetByte()); break;
                 case Msg.CallBack: OnCallBack(p, r.GetUInt(), r.GetUShort()); break;
                 case Msg.ModAttach: OnModAttach(p, (ContainerId)r.GetByte(), r.GetByte(), (ContainerId)r.GetByte(), r.GetByte()); break;
                 case Msg.ItemAction: OnItemAction(p, (ContainerId)r.GetByte(), r.GetByte(), r.GetByte()); break;
-                case Msg.ToggleRecycler: OnRecyclerToggle(p); break;
+                case Msg.RecyclerToggle: OnRecyclerToggle(p); break;
                 case Msg.DemoGet: OnDemoGet(p, r.GetInt()); break;
-                case Msg.MissionBest: { var file = r.GetString(256); OnMissionVideoGet(p, file, r.GetInt()); break; }
+                case Msg.MissionVideoGet: { var file = r.GetString(256); OnMissionVideoGet(p, file, r.GetInt()); break; }
                 case Msg.TrainPick: OnTrainPick(p, r.GetUShort()); break;
                 case Msg.AmmoPick: OnAmmoPick(p, r.GetUShort()); break;
                 case Msg.Skins: OnSkins(p, r); break;                 // reads its own framing
-                case Msg.PaintTattoo: OnTattoo(p, r); break;          // reads its own framing
+                case Msg.TattooUp: OnTattoo(p, r); break;          // reads its own framing
                 case Msg.SkinPackWant: OnSkinPackWant(p, r); break;
                 case Msg.SkinPack: OnSkinPack(p, r); break;           // reads its own framing
                 case Msg.Order: { byte t = r.GetByte(); var pt = NetEntity.GetV(r); OnOrder(p, t, pt, r.GetUShort()); break; }
                 // A position follows only when the flag is true.
-                case Msg.Grief: { bool c = r.GetBool(); OnMarker(p, c, c ? NetEntity.GetV(r) : default); break; }
+                case Msg.Marker: { bool c = r.GetBool(); OnMarker(p, c, c ? NetEntity.GetV(r) : default); break; }
                 case Msg.Repair: OnRepair(p); break;
                 case Msg.LockPlace: OnLockPlace(p, r.GetUInt(), r.GetByte()); break;
                 case Msg.LockCode: OnLockCode(p, r.GetUInt(), r.GetString(8), r.GetBool()); break;
@@ -564,7 +564,7 @@ public sealed partial class GameServer : INetEventListener
                 case Msg.ModMove: { var to = (ContainerId)r.GetByte(); byte tf = r.GetByte(), tt = r.GetByte();
                     var fromC = (ContainerId)r.GetByte(); byte fs = r.GetByte(); OnModMove(p, to, tf, tt, fromC, fs); break; }
                 case Msg.Voice: OnVoice(p, r); break;                 // own per-packet reads
-                case Msg.LeaderboardPage: OnLeaderboard(p, r.GetByte()); break;
+                case Msg.LeaderboardGet: OnLeaderboard(p, r.GetByte()); break;
                 // Unknown types count as a strike against the sender.
                 default: Strike(p, $"unknown message {msg}"); break;
             }

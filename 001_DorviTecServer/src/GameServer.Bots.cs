@@ -160,12 +160,7 @@ public sealed partial class GameServer : INetEventListener
     const float UseRange = 3.2f;
     public const uint PlayerRef = 2147483648u;
     const double EatCooldown = 0.75;
-    IoNet _io;
-    double _ioAt;
     const float WheelReach = 3.2f;
-    (uint, ushort, ushort, ushort, bool, string, string, string)? _lastKill;
-    bool _replayDue;
-    uint _replayEndTick;
     const float LoadProtectSeconds = 90f;
     const int LoadPlayInputs = 45;
     int _loadRound;
@@ -251,7 +246,7 @@ public sealed partial class GameServer : INetEventListener
     double _inPlaneSentAt;
     public const float SwingStrike = 0.2f;
     Dictionary<(int, int), List<int>> _popTreeGrid;
-    List<(Vector3, float)> _popTrees;
+    List<(Vector3 Pos, float Scale)> _popTrees;
     Plugins.PluginManager _plugins;
     double _nextPluginTick;
     bool _statsReportDue;
@@ -366,7 +361,7 @@ public sealed partial class GameServer : INetEventListener
         // In the lobby, every 90 ticks, top the room up to Cfg.FillBotsTo while
         // real players are connected: only connected humans count against the
         // target, and the bots already present are subtracted.
-        if (Cfg.FillBotsTo > 0 && _phase == MatchPhase.WaitingForPlayers && Tick % 90 == 0)
+        if (Cfg.FillBotsTo > 0 && _phase == MatchPhase.Lobby && Tick % 90 == 0)
         {
             int online = Players.Values.Count(p => !p.Bot && p.Connected);
             int bots = Players.Values.Count(p => p.Bot && !p.Npc);
@@ -428,7 +423,7 @@ public sealed partial class GameServer : INetEventListener
     void LogBotsArmed()
     {
         var ph = _phase;
-        if (ph != MatchPhase.InProgress && ph != MatchPhase.PlaneFlight) { _botsArmedNext = 0; return; }
+        if (ph != MatchPhase.Playing && ph != MatchPhase.Plane) { _botsArmedNext = 0; return; }
         // At most one entry of BotsArmedAt per tick, timed from the plane start. The index goes
         // back to 0 outside PlaneFlight and InProgress, so the next match logs again.
         if (_botsArmedNext >= BotsArmedAt.Length || Time - _planeStartTime < BotsArmedAt[_botsArmedNext]) return;
@@ -441,7 +436,7 @@ public sealed partial class GameServer : INetEventListener
             // Bots already removed from Players, out of the match or dead are not counted.
             if (!Players.ContainsKey(p.Id) || !p.InMatch || !p.Alive) continue;
             alive++;
-            if (p.Move.Mode is not (MoveMode.Freefall or MoveMode.Parachute or MoveMode.Landing)) grounded++;
+            if (p.Move.Mode is not (MoveMode.Freefall or MoveMode.Parachute or MoveMode.InPlane)) grounded++;
             bool Ammo(Item x) => x.Kind == ItemKind.Ammo && x.Amount > 0;
             bool Bow(Item x) => x.Weapon is { Kind: DorviTec.Items.WeaponKind.Bow };
             // The first matching branch wins, so each living bot falls into exactly one group and
@@ -450,7 +445,7 @@ public sealed partial class GameServer : INetEventListener
             else if (p.Inv.Belt.Items.Any(Ammo)) onBelt++;
             else if (p.Inv.AllItems().Any(Ammo)) inBag++;
             else if (p.Inv.AllItems().Any(Bow)) bowOnly++;
-            else if (p.Inv.AllItems().Any(x => x.Weapon is { Kind: DorviTec.Items.WeaponKind.Firearm })) gunNoAmmo++;
+            else if (p.Inv.AllItems().Any(x => x.Weapon is { Kind: DorviTec.Items.WeaponKind.Gun })) gunNoAmmo++;
             else unarmed++;
         }
         int armed = inHand + onBelt + inBag;
@@ -464,7 +459,7 @@ public sealed partial class GameServer : INetEventListener
     {
         foreach (var l in _botTeams.Values) l.Clear();
         // Outside the match, and in solo, there are no teams.
-        if (_mode == GameMode.Solo || _phase is not (MatchPhase.InProgress or MatchPhase.PlaneFlight)) return;
+        if (_mode == GameMode.Solo || _phase is not (MatchPhase.Playing or MatchPhase.Plane)) return;
         foreach (var p in Players.Values)
         {
             // NPCs and players without a team (negative Team) are never listed.
@@ -619,7 +614,7 @@ public sealed partial class GameServer : INetEventListener
             var p = new ServerPlayer { Id = id, Name = SanitizeName(name), Token = token,
                 TokenHash = HashToken(token), Address = "in-process", Bot = true };
             // Observing until the phase check below puts it in the lobby or the plane.
-            p.Move.Mode = MoveMode.Observing;
+            p.Move.Mode = MoveMode.Spectate;
             Players[id] = p;
             var look = RandomLook(_rng);
             Profile(p).Look = look;
@@ -627,7 +622,7 @@ public sealed partial class GameServer : INetEventListener
             HookConnected(p);
             // In the lobby a bot waits unready; into a match already running it
             // joins at the plane.
-            if (_phase is MatchPhase.WaitingForPlayers or MatchPhase.Countdown) p.Ready = false;
+            if (_phase is MatchPhase.Lobby or MatchPhase.Countdown) p.Ready = false;
             else p.Move.Mode = MoveMode.InPlane;
             var sb = new SimBot { P = p };
             sb.Body = new ServerBotBody(this, sb);

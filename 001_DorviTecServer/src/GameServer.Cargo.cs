@@ -1,6 +1,4 @@
 using System.Numerics;
-using DorviTec.Api;
-using DorviTec.Api.ServerHooks;
 using DorviTec.Building;
 using DorviTec.Combat;
 using DorviTec.Items;
@@ -173,7 +171,7 @@ public sealed partial class GameServer
     private double BuildCooldown(ServerPlayer p) => p.Bot ? 0.4 : 0.15;
 
     private bool CanAct(ServerPlayer p) =>
-        p.InMatch && p.Standing && (_phase is MatchPhase.Live or MatchPhase.Showdown);
+        p.InMatch && p.Standing && (_phase is MatchPhase.Playing or MatchPhase.Plane);
 
     /// <summary>The aim direction, falling back to the player's own view when the sent one is insane or strays too far from it.</summary>
     private Vector3 ValidatedAim(ServerPlayer p, ref float yaw, float pitch)
@@ -233,7 +231,7 @@ public sealed partial class GameServer
             var box = Box.Make(part.Center, part.Half, part.Yaw, 0u, ColLayer.Building);
             foreach (var other in Players.Values)
             {
-                if (other.Alive && other.Move.Mode != MoveMode.Noclip
+                if (other.Alive && !other.Move.Noclip
                     && box.Top > other.Move.Pos.Y + 0.1f && box.Bottom < other.Move.Pos.Y + 1.8f
                     && ColliderWorld.CircleOverlapsBox(ref box, other.Move.Pos.X, other.Move.Pos.Z, 0.35f))
                 {
@@ -379,7 +377,7 @@ public sealed partial class GameServer
                 var box = Box.Make(part.Center, part.Half, part.Yaw, 0u, ColLayer.Building);
                 foreach (var other in Players.Values)
                 {
-                    if (other.Alive && other.Move.Mode != MoveMode.Noclip
+                    if (other.Alive && !other.Move.Noclip
                         && box.Top > other.Move.Pos.Y + 0.1f && box.Bottom < other.Move.Pos.Y + 1.8f
                         && ColliderWorld.CircleOverlapsBox(ref box, other.Move.Pos.X, other.Move.Pos.Z, 0.35f))
                     {
@@ -441,7 +439,7 @@ public sealed partial class GameServer
             var box = Box.Make(part.Center, part.Half, part.Yaw, 0u, ColLayer.Deployable);
             foreach (var other in Players.Values)
             {
-                if (other.Alive && other.Move.Mode != MoveMode.Noclip
+                if (other.Alive && !other.Move.Noclip
                     && box.Top > other.Move.Pos.Y + 0.1f && box.Bottom < other.Move.Pos.Y + 1.8f
                     && ColliderWorld.CircleOverlapsBox(ref box, other.Move.Pos.X, other.Move.Pos.Z, 0.35f))
                     return true;
@@ -472,7 +470,7 @@ public sealed partial class GameServer
             return;
         }
         var dep = def.Deploy;
-        if (dep.Kind == DeployKind.Bars && Buildings.Blocks.TryGetValue(plan.Doorway, out var win)
+        if (dep.Kind == DeployKind.WindowBars && Buildings.Blocks.TryGetValue(plan.Doorway, out var win)
             && BarsBlockedByPlayer(win, def.Id == 524))
         {
             Notice(p, "A player is in the way.");
@@ -487,8 +485,8 @@ public sealed partial class GameServer
         var e = AddEntity(net, items);
         e.Owner = p.Id;
         // Gun traps start loaded with 30 rounds.
-        if (dep.Kind == DeployKind.GunTrap) e.Ammo = 30;
-        if (dep.Kind == DeployKind.Turret) TurretPlaced(e);
+        if (dep.Kind == DeployKind.ShotgunTrap) e.Ammo = 30;
+        if (dep.Kind == DeployKind.AutoTurret) TurretPlaced(e);
         held.Amount--;
         if (held.Amount <= 0) p.Inv.Belt[slot] = null;
         // Bumping the version makes the belt change get sent even when only the amount changed.

@@ -203,10 +203,10 @@ namespace DorviTec.Server
             if (StationViewPos(p) is Vector3 station) return station;
 
             var m = p.Move.Mode;
-            if ((m == MoveMode.Dead || m == MoveMode.Watching) && Players.TryGetValue(p.Spectating, out var sub))
+            if ((m == MoveMode.Dead || m == MoveMode.Spectate) && Players.TryGetValue(p.Spectating, out var sub))
                 return sub.Move.Pos;             // a subject who has since left does not strand the watcher in the middle of nowhere
             // In vehicle mode without a ride, the view is the plane.
-            if (p.Move.Mode == MoveMode.Vehicle) return p.Ride?.Obj.Pos ?? PlanePos();
+            if (p.Move.Mode == MoveMode.InPlane) return p.Ride?.Obj.Pos ?? PlanePos();
             return p.Move.Pos;
         }
 
@@ -303,7 +303,7 @@ namespace DorviTec.Server
                 foreach (var p in Players.Values)
                 {
                     // Skipped players are simply absent from that frame.
-                    if (p.Vanish || !p.InMatch || HiddenDead(p) || p.Move.Mode is MoveMode.Watching or MoveMode.Flying) continue;
+                    if (p.Vanish || !p.InMatch || HiddenDead(p) || p.Move.Mode is MoveMode.Spectate or MoveMode.InPlane) continue;
                     ps.Add(new PlayerSnap
                     {
                         Id = p.Id, Pos = p.Move.Pos, Yaw = p.Yaw, Pitch = p.Pitch,

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using DorviTec.BotAi;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
@@ -27,7 +26,7 @@ public sealed partial class GameServer
         if (spots == null) { spots = new List<Vector3> { dish[0].Pos }; }
         var name = (string?)o["name"] ?? UplinkName;
         // Each box gets a random yaw.
-        var boxes = spots.Select(sp => CreateContainer(LootKind.UplinkCrate, sp, (float)_mRng.Next() * MathF.PI * 2f, name).Ent).ToList();
+        var boxes = spots.Select(sp => CreateContainer(LootKind.UplinkCrate, sp, (float)_mRng.Next() * MathF.PI * 2f, name, 12)).ToList();
         _mUplinks[t.Id] = boxes;
         t.Entity = boxes[0];
         if (o["marker"] is JsonValue mk) for (var i = 0; i < boxes.Count; i++) _mMarkers.Add(new MissionMarker

@@ -160,7 +160,7 @@ public partial class GameServer
     /// <summary>Send one player's look to everyone else, for when it changes in the lobby.</summary>
     private void BroadcastLook(ServerPlayer p)
     {
-        _w.Reset(); _w.Put((byte)NetMsg.Looks); _w.Put((ushort)1); WriteLook(p);
+        _w.Reset(); _w.Put((byte)Msg.Looks); _w.Put((ushort)1); WriteLook(p);
         // The sender is left out here, unlike skins, which go back to the sender as well. Players
         // still loading get the look through SendLooks instead.
         foreach (var o in Players.Values) if (o != p && o.Connected && o.MapReady) o.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
@@ -177,7 +177,7 @@ public partial class GameServer
         var skins = PlayerSkins.Read(r);
         if (skins == null) { Log.Warn($"{p.Name} (#{p.Id}) sent an invalid skin list"); return; }
         prof.Skins = skins;
-        _w.Reset(); _w.Put((byte)NetMsg.PlayerSkins); _w.Put((ushort)1); _w.Put(p.Id);
+        _w.Reset(); _w.Put((byte)Msg.SkinsOf); _w.Put((ushort)1); _w.Put(p.Id);
         PlayerSkins.Write(_w, skins);
         foreach (var o in Players.Values) if (o.Connected && o.MapReady) o.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
         DemoBroadcast(_w);
@@ -189,7 +189,7 @@ public partial class GameServer
         if (!to.Connected) return;
         var have = Players.Values.Where(p => Profile(p).Skins.Count > 0).ToList();
         if (have.Count == 0) return;
-        _w.Reset(); _w.Put((byte)NetMsg.PlayerSkins); _w.Put((ushort)have.Count);
+        _w.Reset(); _w.Put((byte)Msg.SkinsOf); _w.Put((ushort)have.Count);
         foreach (var p in have) { _w.Put(p.Id); PlayerSkins.Write(_w, Profile(p).Skins); }
         to.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
     }
@@ -198,7 +198,7 @@ public partial class GameServer
         if (!to.Connected) return;
         // The count covers every player, including the recipient and those without a valid look,
         // since WriteLook always writes an id and a flag.
-        _w.Reset(); _w.Put((byte)NetMsg.Looks); _w.Put((ushort)Players.Count);
+        _w.Reset(); _w.Put((byte)Msg.Looks); _w.Put((ushort)Players.Count);
         foreach (var p in Players.Values) WriteLook(p);
         to.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
     }
@@ -241,7 +241,7 @@ public partial class GameServer
         {
             // A clear uses the same layout as a piece (total 0, offset 0, no bytes), which is
             // exactly what OnTattoo accepts as a clear.
-            _w.Reset(); _w.Put((byte)NetMsg.Tattoos); _w.Put(owner); _w.Put(part); _w.Put(0); _w.Put(0);
+            _w.Reset(); _w.Put((byte)Msg.Tattoo); _w.Put(owner); _w.Put(part); _w.Put(0); _w.Put(0);
             _w.PutBytesWithLength(Array.Empty<byte>());
             to.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
             return;
@@ -252,7 +252,7 @@ public partial class GameServer
         for (int off = 0; off < data.Length; off += SkinPackPiece)
         {
             int at = off, len = Math.Min(SkinPackPiece, data.Length - off);
-            _w.Reset(); _w.Put((byte)NetMsg.Tattoos); _w.Put(owner); _w.Put(part); _w.Put(data.Length); _w.Put(at);
+            _w.Reset(); _w.Put((byte)Msg.Tattoo); _w.Put(owner); _w.Put(part); _w.Put(data.Length); _w.Put(at);
             // The length is cast to ushort, so SkinPackPiece must fit in one.
             _w.PutBytesWithLength(data, at, (ushort)len);
             to.Peer.Send(_w, LiteNetLib.DeliveryMethod.ReliableOrdered);
@@ -330,9 +330,9 @@ public partial class GameServer
         // The stamp is set before the work. A request within 1 s gets no reply at all.
         if (Time - prof.LeaderboardAt < 1.0) return;
         prof.LeaderboardAt = Time;
-        // Any byte above Rating falls back to Wins, so only Sort values up to Rating can be asked
+        // Any byte above Longest falls back to Wins, so only Sort values up to Longest can be asked
         // for.
-        var by = sort <= (byte)StatsBook.Sort.Rating ? (StatsBook.Sort)sort : StatsBook.Sort.Wins;
+        var by = sort <= (byte)StatsBook.Sort.Longest ? (StatsBook.Sort)sort : StatsBook.Sort.Wins;
         var ranked = Stats.Ranked(by);
         var page = new Leaderboard { Sort = by, TotalPlayers = ranked.Count };
         // The rank is the position plus one, so tied careers still get distinct ranks.

@@ -9,17 +9,9 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using DorviTec.Animals;
 using DorviTec.Combat;
-using DorviTec.Config;
-using DorviTec.Core;
-using DorviTec.Core.Assets;
-using DorviTec.Ctf;
-using DorviTec.Dm;
 using DorviTec.Items;
-using DorviTec.Loot;
 using DorviTec.Map;
-using DorviTec.Mechanics;
 using DorviTec.Physics;
-using DorviTec.Tdm;
 using DorviTec.Vehicles;
 using DorviTec.Zone;
 

@@ -1,12 +1,9 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
 using DorviTec.Combat;
-using DorviTec.IO;
 using DorviTec.Items;
-using DorviTec.Items.Host;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Util;
 using DorviTec.Vehicles;
 
 namespace DorviTec.Server;
@@ -46,7 +43,7 @@ public partial class GameServer
     {
         var v = p.Vehicle;
         if (v == null) return;
-        if (v.Def.Type == VehicleType.Cargo) { CargoLeaveHelm(p, v); return; }
+        if (v.Def.Type == VehicleType.CargoShip) { CargoLeaveHelm(p, v); return; }
         if (v.Def.Type == VehicleType.Submarine) { SubLeave(p, v); return; }
         if (Environment.GetEnvironmentVariable("VEH_DEBUG") == "1")
             Log.Info($"[vehicle] {p.Name} off the {v.Def.Name}: {Environment.StackTrace}");
@@ -67,7 +64,7 @@ public partial class GameServer
         p.Move.Grounded = false;
         // Fall height is measured from the dismount spot.
         p.Move.AirPeakY = spot.Y;
-        if (v.Def.Class == VehicleClass.Ship && _cargos.Count > 0)
+        if (v.Def.Class == VehicleClass.Water && _cargos.Count > 0)
             CargoBoardFromBoat(p, s.Pos);
     }
 
@@ -103,7 +100,7 @@ public partial class GameServer
                 var i = input!.Value;
                 // A car held against a wall drops to idle rather than grinding into it.
                 bool driving = i.MoveZ != 0
-                    || def.Class == VehicleClass.Heli && (i.Has(Buttons.Jump) || i.MoveX != 0);
+                    || def.Class == VehicleClass.Air && (i.Has(Buttons.Jump) || i.MoveX != 0);
                 // Zero means not blocked. Otherwise this holds the time pushing first failed to
                 // reach 0.4 m/s.
                 v.BlockedSince = driving && MathF.Abs(v.State.Speed) < 0.4f
@@ -112,7 +109,7 @@ public partial class GameServer
                 {
                     // Rockets count whenever the tube is lit: idling against the ground
                     // draws as much as flying.
-                    bool burning = def.Class == VehicleClass.Heli
+                    bool burning = def.Class == VehicleClass.Air
                         ? i.Has(Buttons.Jump) || !VehicleDefs.OnGround(ref v.State, def, World)
                         : driving;
                     if (Training) v.State.FuelLeft = MathF.Max(v.State.FuelLeft, TrainingFuel);
@@ -150,9 +147,9 @@ public partial class GameServer
                     // Pedalling needs more than 1 stamina.
                     drive = rider!.Move.Stamina > 1f;
                 }
-                else if (def.Class == VehicleClass.Rig)
+                else if (def.Class == VehicleClass.Animal)
                 {
-                    bool lifting = i.Has(Buttons.Duck) && i.MoveZ > 0;
+                    bool lifting = i.Has(Buttons.Crouch) && i.MoveZ > 0;
                     // Lifting drains 9/s and rest refills 6/s, so a full 100 lasts about 11 s and
                     // refills in about 17 s.
                     v.State.Stamina = lifting
@@ -160,24 +157,24 @@ public partial class GameServer
                         : MathF.Min(100f, v.State.Stamina + 6f * dt);
                 }
             }
-            else if (def.Class == VehicleClass.Rig)
+            else if (def.Class == VehicleClass.Animal)
                 v.State.Stamina = MathF.Min(100f, v.State.Stamina + 6f * dt);
             if (rider == null) v.BlockedSince = 0;
             v.StoppedSince = MathF.Abs(v.State.Speed) < 0.5f
                 ? (v.StoppedSince == 0 ? Time : v.StoppedSince) : 0;
-            if (def.Class == VehicleClass.Train) BlockTrainsAhead(v);
+            if (def.Class == VehicleClass.Rail) BlockTrainsAhead(v);
 
             float prevSpeed = v.State.Speed;
             var from = v.State;
             // LastBlock is shared by every vehicle, so it is cleared here so that any message
             // belongs to this step.
             VehicleDefs.LastBlock = "";
-            bool ok = def.Type == VehicleType.Cargo ? CargoStep(v, input)
-                : def.Type is VehicleType.Junk or VehicleType.Raft ? JunkStep(v, input, drive)
+            bool ok = def.Type == VehicleType.CargoShip ? CargoStep(v, input)
+                : def.Type is VehicleType.MagnetCrane or VehicleType.CarWreck ? JunkStep(v, input, drive)
                 : VehicleDefs.Step(ref v.State, input, drive, dt, World);
             // A carriage may not run onto the one ahead; a blocked carriage is as
             // immovable as a wall.
-            if (def.Class == VehicleClass.Train && TrainsCollide(v, from, 0)) ok = false;
+            if (def.Class == VehicleClass.Rail && TrainsCollide(v, from, 0)) ok = false;
             if (rider != null && VehicleDefs.LastBlock != "" && Tick % 15 == 0
                 && Environment.GetEnvironmentVariable("VEH_DEBUG") == "1")
                 Log.Info($"[vehicle] {v.Def.Name} blocked: {VehicleDefs.LastBlock}");
@@ -199,12 +196,12 @@ public partial class GameServer
                 ApplyDamage(rider, MathF.Abs(prevSpeed) * 2.2f, null, 0, DamageType.Fall, false, Vector3.UnitY);
                 if (!rider.Alive) continue;
             }
-            if (def.Class == VehicleClass.Train) TrainRam(v, rider);
+            if (def.Class == VehicleClass.Rail) TrainRam(v, rider);
             else if (MathF.Abs(v.State.Speed) > 6f)
                 // Anything the wheels reach while it is actually moving.
                 foreach (var victim in Players.Values)
                     if (victim != rider && victim.Vehicle != v && victim.Move.Carrier != v.Obj.Id && victim.Alive
-                        && (victim.Move.Mode == MoveMode.Walk || victim.Move.Mode == MoveMode.Swim || victim.Move.Mode == MoveMode.Slide)
+                        && (victim.Move.Mode == MoveMode.Walk || victim.Move.Mode == MoveMode.Swim)
                         && VehicleDefs.DistanceTo(v.State.Pos, v.State.Yaw, def, victim.Move.Pos) < def.Radius + 0.4f
                         && Tick % 10 == 0)
                     {
@@ -242,10 +239,10 @@ public partial class GameServer
     ServerPlayer? DropGone(SVehicle v, ServerPlayer? p)
     {
         // A rider stays only while alive, still in vehicle mode, and either connected or a bot.
-        if (p == null || (p.Alive && p.Move.Mode == MoveMode.Vehicle && (p.Connected || p.Bot))) return p;
+        if (p == null || (p.Alive && p.Move.Mode == MoveMode.Driving && (p.Connected || p.Bot))) return p;
         // Someone still in vehicle mode gets the full dismount and spot. Otherwise only the seat
         // and the back-pointer are cleared.
-        if (p.Move.Mode == MoveMode.Vehicle) Dismount(p);
+        if (p.Move.Mode == MoveMode.Driving) Dismount(p);
         else
         {
             int seat = v.SeatOf(p);
@@ -303,8 +300,8 @@ public partial class GameServer
         Passengers = v.AnyPassenger ? v.PassengerIds : null,
         Hp = v.Def.MaxHealth > 0 ? (byte)Math.Clamp((int)MathF.Ceiling(100 * v.State.Health / v.Def.MaxHealth), 0, 100) : (byte)255,
         // Junk reuses the gauge byte for its platform height.
-        Gauge = v.Def.Type == VehicleType.Junk ? JunkData.PackHeight(v.State.Stamina)
-            : (byte)Math.Clamp(v.Def.Class == VehicleClass.Rig ? (int)v.State.Stamina
+        Gauge = v.Def.Type == VehicleType.MagnetCrane ? JunkData.PackHeight(v.State.Stamina)
+            : (byte)Math.Clamp(v.Def.Class == VehicleClass.Animal ? (int)v.State.Stamina
                 : (v.Def.FuelSeconds > 0 ? (int)MathF.Ceiling(v.State.FuelLeft) : 0), 0, 255),
         Running = v.State.Running,
     };
@@ -312,10 +309,10 @@ public partial class GameServer
     // A body inside a vehicle's hull is shoved out.
     void PushOutOfVehicles(ServerPlayer p)
     {
-        if (p.Move.Mode != MoveMode.Walk && p.Move.Mode != MoveMode.Swim && p.Move.Mode != MoveMode.Slide) return;
+        if (p.Move.Mode != MoveMode.Walk && p.Move.Mode != MoveMode.Swim) return;
         foreach (var v in _vehicles)
         {
-            if (v.Def.Type == VehicleType.Cargo) continue;
+            if (v.Def.Type == VehicleType.CargoShip) continue;
             if (CarrierOpen(p, v)) continue;
             var pt = VehicleDefs.ClosestOnBody(v.State.Pos, v.State.Yaw, v.Def, p.Move.Pos);
             // Only bodies within 2 m of the hull vertically are pushed.
@@ -323,7 +320,7 @@ public partial class GameServer
             off.Y = 0; float d = off.Length();
             // A train uses a fixed 1.65 m half-width. Anything else uses 0.7 of its radius, plus
             // 0.35 m for the body. Radius 2 gives 1.75 m.
-            float min = (v.Def.Class == VehicleClass.Train ? 1.65f : v.Def.Radius * 0.7f) + 0.35f;
+            float min = (v.Def.Class == VehicleClass.Rail ? 1.65f : v.Def.Radius * 0.7f) + 0.35f;
             if (d >= min) continue;
             // Standing exactly on the closest point pushes them out behind their facing.
             var dir = d > 0.001f ? off / d : MathX.FlatForward(p.Yaw + MathF.PI);
@@ -338,7 +335,7 @@ public partial class GameServer
     Vector3? VehiclePadSpot(VehicleDef d, Vector3 pad)
     {
         // Boats tie up at the surface of the water; the air vehicles land on the ground.
-        if (d.Class == VehicleClass.Ship)
+        if (d.Class == VehicleClass.Water)
         {
             float lake = Map.WaterLevel(pad.X, pad.Z);
             // Needs at least 0.45 m of water over the ground.
@@ -382,7 +379,7 @@ public partial class GameServer
         v.State.FuelLeft = MathF.Max(v.State.FuelLeft, Shops.BoughtFuelSeconds(def));
         MissionBought(type);
         string wet = fuel > 0 ? ", with " + fuel + " low grade fuel in the tank" : "";
-        Notice(p, def.Class == VehicleClass.Ship ? "Your " + def.Name + " is on the water at the dock" + wet + "."
+        Notice(p, def.Class == VehicleClass.Water ? "Your " + def.Name + " is on the water at the dock" + wet + "."
             : "Your " + def.Name + " is on the landing pad" + wet + ".");
         Log.Game($"{p.Name} bought a {def.Name} for {price} scrap");
     }

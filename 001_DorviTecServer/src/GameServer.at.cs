@@ -23,7 +23,7 @@ public sealed partial class GameServer : INetEventListener
         // while it runs.
         foreach (var st in Players.Values.ToList())
         {
-            if (!st.Alive || st.Move.Mode == MoveMode.Drone) continue;
+            if (!st.Alive || st.Move.Mode == MoveMode.InPlane) continue;
             // The target point is 1 m above the feet, so distance and line of sight are measured
             // to the body rather than the ground.
             var tc = st.Move.Pos + new Vector3(0, 1, 0);
@@ -33,7 +33,7 @@ public sealed partial class GameServer : INetEventListener
             if (d > ex.Radius || !World.LineOfSight(pos + new Vector3(0, .3f, 0), tc)) continue;
             // The owner is always hit by their own blast, and in Battle mode team membership gives
             // no protection.
-            if (owner != null && !Cfg.FriendlyFire && st.Team == owner.Team && st != owner && _mode != GameMode.Battle) continue;
+            if (owner != null && !Cfg.FriendlyFire && st.Team == owner.Team && st != owner && _mode != GameMode.Solo) continue;
             float fall = DamageModel.RadiusFalloff(d, ex.MinRadius, ex.Radius);
             float dmg = ex.DamageTypes != null
                 // per-type: through per-type armour
@@ -140,11 +140,11 @@ public sealed partial class GameServer : INetEventListener
         // Suicide passes the god, training and end-phase guards.
         if (v.God && type != DamageType.Suicide) return;
         if (Training && !v.Npc && type != DamageType.Suicide) return;                                  // training: you're invulnerable
-        if (_phase == MatchPhase.End && type != DamageType.Suicide) return;                            // arena frozen between rounds
+        if (_phase == MatchPhase.Ended && type != DamageType.Suicide) return;                            // arena frozen between rounds
         // No damage between fighters while either stands in a safe zone (an NPC attacker's own position doesn't count).
         if (attacker != null && attacker != v
             && (ProtectingSafeZone(v.Move.Pos) != null || (!attacker.Npc && ProtectingSafeZone(attacker.Move.Pos) != null))) return;
-        if (!v.Alive || dmg <= 0 || v.Move.Mode == MoveMode.Drone) return;
+        if (!v.Alive || dmg <= 0 || v.Move.Mode == MoveMode.InPlane) return;
         dmg = HookDamage(v, attacker, dmg, weapon, type, headshot);   // hooks may scale the hit
         if (dmg <= 0) return;                                                                           // a hook negated the hit
 
@@ -154,7 +154,7 @@ public sealed partial class GameServer : INetEventListener
             // Raw damage, overkill included, is accumulated here for assists.
             v.DamageFrom[attacker.Id] = v.DamageFrom.GetValueOrDefault(attacker.Id) + dmg;
             // Damage dealt credits the attacker for enemy hits only; raw `dmg` still feeds DamageFrom/assists above.
-            if (attacker.Team != v.Team || _mode == GameMode.Battle)
+            if (attacker.Team != v.Team || _mode == GameMode.Solo)
             {
                 // Credit is capped at the pool that was left. Example: 80 damage on 30 health
                 // credits 30.
@@ -163,16 +163,16 @@ public sealed partial class GameServer : INetEventListener
             }
             if (type is not DamageType.Zone and not DamageType.Bleed and not DamageType.Burn and not DamageType.Radiation)
                 // Zone/Bleed/Burn/Radiation are damage over time: no hit marker.
-                Event(attacker, new GameEvent { Kind = EvKind.HitFeedback, A = attacker.Id, B = v.Id, Value = dmg,
+                Event(attacker, new GameEvent { Kind = EvKind.Hit, A = attacker.Id, B = v.Id, Value = dmg,
                     Flags = (byte)((headshot ? 1 : 0) | (v.Move.Mode == MoveMode.Downed ? 2 : 0)) });
         }
         // This is set for every hit, self and friendly ones included.
         v.LastDamageTime = Time;
         // Direct damage feeds the red blood-screen overlay; damage over time doesn't.
         if (type is not DamageType.Zone and not DamageType.Bleed and not DamageType.Burn and not DamageType.Radiation)
-            Event(v, new GameEvent { Kind = EvKind.YouTookDamage, A = attacker?.Id ?? 0, Value = dmg, Dir = dir, Flags = (byte)type });
+            Event(v, new GameEvent { Kind = EvKind.Hurt, A = attacker?.Id ?? 0, Value = dmg, Dir = dir, Flags = (byte)type });
 
-        if (type is DamageType.Bullet or DamageType.Arrow || (type == DamageType.Slash && IsBlade(weapon)))   // a blade makes a gash, not a bruise
+        if (type is DamageType.Bullet or DamageType.Arrow || (type == DamageType.Melee && IsBlade(weapon)))   // a blade makes a gash, not a bruise
             if (dmg >= 2 && v.Alive && v.Move.Mode != MoveMode.Downed) { v.Bleeding = true; v.BleedRate = MathF.Min(3f, v.BleedRate + 0.25f + dmg * 0.02f); }
 
         if (v.Move.Mode == MoveMode.Downed) // a hit on a downed player eats into the downed pool
@@ -188,7 +188,7 @@ public sealed partial class GameServer : INetEventListener
         // Only a human who has gone down fewer than 3 times can be downed. Outside Battle the mode
         // must allow downing and a standing teammate must exist. Otherwise the hit kills.
         if (!v.Npc && type != DamageType.Suicide && v.KnockCount < 3 &&
-            (_mode == GameMode.Battle || (Modes.HasDowned(_mode) && Players.Values.Any(o => o != v && o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))))
+            (_mode == GameMode.Solo || (Modes.HasDowned(_mode) && Players.Values.Any(o => o != v && o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))))
         {
             v.Move.Mode = MoveMode.Downed; v.Move.Crouched = false;
             v.DownedHp = CullMinDist; v.KnockCount++;
@@ -200,7 +200,7 @@ public sealed partial class GameServer : INetEventListener
             EventAll(new GameEvent { Kind = EvKind.PlayerKnockedOut, A = attacker?.Id ?? 0, B = v.Id, Def = weapon, Flags = (byte)(headshot ? 1 : 0) });   // killfeed "downed"
             HookDowned(v, attacker);
             Log.Game($"{v.Name} downed by {attacker?.Name ?? type.ToString()}");
-            if (_mode != GameMode.Battle && !Players.Values.Any(o => o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))
+            if (_mode != GameMode.Solo && !Players.Values.Any(o => o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))
                 foreach (var k in Players.Values.Where(o => o.Team == v.Team && o.Move.Mode == MoveMode.Downed).ToList())  // whole squad down: the downed die
                     Kill(k, Players.GetValueOrDefault(k.Knocker), k.LastAttackWeapon, type, false, "team wiped");
             RosterDirty();
@@ -211,7 +211,7 @@ public sealed partial class GameServer : INetEventListener
     void Revive(ServerPlayer t, ServerPlayer by)
     {
         // A revive always restores exactly 15 health.
-        t.Move.Mode = MoveMode.Normal; t.Health = 15; t.ReviveProgress = 0; t.RevivedBy = null; by.ReviveTarget = 0;   // revived up
+        t.Move.Mode = MoveMode.Walk; t.Health = 15; t.ReviveProgress = 0; t.RevivedBy = null; by.ReviveTarget = 0;   // revived up
         EventAll(new GameEvent { Kind = EvKind.PlayerRevived, A = by.Id, B = t.Id });
         Log.Game($"{by.Name} revived {t.Name}");
     }
@@ -227,7 +227,7 @@ public sealed partial class GameServer : INetEventListener
         v.ReviveProgress = 0;    // death ends this downed stint
         if (v.Looting != null) StopLooting(v);
         // Only an enemy kill counts, except in Battle mode where any killer does.
-        bool byPlayer = killer != null && (killer.Team != v.Team || _mode == GameMode.Battle);
+        bool byPlayer = killer != null && (killer.Team != v.Team || _mode == GameMode.Solo);
         NoteKill(v, killer, byPlayer, type, headshot);
         // per-tier bot stats
         if (v.BotTier >= 0) System.Threading.Interlocked.Increment(ref Bots.BotBrain.TierDeaths[v.BotTier]);
@@ -269,7 +269,7 @@ public sealed partial class GameServer : INetEventListener
         // auto-follow
         v.Spectating = (killer != null && !killer.Npc ? killer
             : Players.Values.FirstOrDefault(o => o.Alive && !o.Npc && o.Team == v.Team) ?? Players.Values.FirstOrDefault(o => o.Alive && !o.Npc && o != v))?.Id ?? 0;
-        if (_mode != GameMode.Battle && !Players.Values.Any(o => o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))
+        if (_mode != GameMode.Solo && !Players.Values.Any(o => o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))
             foreach (var k in Players.Values.Where(o => o.Team == v.Team && o.Move.Mode == MoveMode.Downed).ToList())   // whole squad down: the downed bleed out
                 Kill(k, Players.GetValueOrDefault(k.Knocker), k.LastAttackWeapon, DamageType.Bleed, false, "team wiped");
         HookDeath(v, killer, weapon, headshot);
@@ -316,10 +316,10 @@ public sealed partial class GameServer : INetEventListener
         var eye = ViewPos(to);
         foreach (var o in Players.Values)
         {
-            if (o == to || o.Vanish || (!o.InMatch && !LobbyWalker(o)) || HiddenDead(o) || o.Move.Mode is MoveMode.Spectate or MoveMode.Queued) continue;  // spectators/queued aren't physical players; NPC corpses keep Mode=Dead (ragdoll), so they pass this gate and get drawn.
+            if (o == to || o.Vanish || (!o.InMatch && !LobbyWalker(o)) || HiddenDead(o) || o.Move.Mode is MoveMode.Spectate or MoveMode.Lobby) continue;  // spectators/queued aren't physical players; NPC corpses keep Mode=Dead (ragdoll), so they pass this gate and get drawn.
             bool teammate = o.Team == to.Team && to.InMatch;
             bool chased = o.Id == (watched?.Id ?? to.Spectating);
-            if (o.Move.Mode == MoveMode.Drone && !teammate && !chased) continue;   // enemy drones stay hidden
+            if (o.Move.Mode == MoveMode.InPlane && !teammate && !chased) continue;   // enemy drones stay hidden
             float dist = Vector3.Distance(o.Move.Pos, eye);
             bool walker = LobbyWalker(o);                                            // walking the lobby
             bool sameReq = walker && o.RequestedTeam >= 0 && o.RequestedTeam == to.RequestedTeam;  // same lobby team → full rate
@@ -334,7 +334,7 @@ public sealed partial class GameServer : INetEventListener
             _snapPlayers.Add(new PlayerSnap
             {
                 Id = o.Id, Pos = o.Move.Pos, Yaw = o.Yaw, Pitch = o.Pitch, Mode = o.Move.Mode,
-                Flags = alwaysOn ? Flags(o) : Flags(o) & (PFlags.Crouch | PFlags.Aim | PFlags.Grounded | PFlags.Reviving | PFlags.LeanL | PFlags.LeanR | PFlags.Prone),
+                Flags = alwaysOn ? Flags(o) : Flags(o) & (PFlags.Crouched | PFlags.Aiming | PFlags.Grounded | PFlags.Reviving | PFlags.LeanLeft | PFlags.LeanRight | PFlags.Prone),
                 Held = alwaysOn ? o.Held?.DefId ?? 0 : (ushort)0,
                 LookYaw = o.LastInput.LookYaw, LookPitch = o.LastInput.LookPitch, Lights = LightsOf(o),
                 Mods = dist < 300 ? o.Held?.Mods : null,
@@ -346,7 +346,7 @@ public sealed partial class GameServer : INetEventListener
         {
             var veh = o.Vehicle;
             // trains draw farthest, kind-5 def-1 objects next.
-            float range = veh != null && veh.Def.Type == VehicleType.Train ? 1800f : o.Kind == 5 && o.Def == 1 ? 1200f : 600f;
+            float range = veh != null && veh.Def.Type == VehicleType.Workcart ? 1800f : o.Kind == 5 && o.Def == 1 ? 1200f : 600f;
             // Squared distances avoid a square root per object.
             if (Vector3.DistanceSquared(o.Pos, eye) >= range * range) continue;
             // Parked means no driver, no passengers and no movement for over 15 ticks.
@@ -375,23 +375,23 @@ public sealed partial class GameServer : INetEventListener
     {
         var f = PFlags.None;
         var b = p.LastInput.Buttons;
-        if (p.Move.Crouched) f |= PFlags.Crouch;
+        if (p.Move.Crouched) f |= PFlags.Crouched;
         if (p.Move.Prone) f |= PFlags.Prone;
         if (p.God) f |= PFlags.God;
         // Lean has a deadband of ±0.3.
-        if (p.Move.Lean < -.3f) f |= PFlags.LeanL;
-        else if (p.Move.Lean > .3f) f |= PFlags.LeanR;
+        if (p.Move.Lean < -.3f) f |= PFlags.LeanLeft;
+        else if (p.Move.Lean > .3f) f |= PFlags.LeanRight;
         // Weapons that spin up don't raise Aim.
-        if ((b & Buttons.Attack2) != 0 && !AimConeState.SpinsUp(p.Held?.Weapon)) f |= PFlags.Aim;
-        if ((b & Buttons.RigCrates) != 0) f |= PFlags.RigWires;
-        if ((b & Buttons.Attack) != 0) f |= PFlags.Attack;
-        if (p.Ride != null) f |= PFlags.Mounted;
+        if ((b & Buttons.Aim) != 0 && !AimConeState.SpinsUp(p.Held?.Weapon)) f |= PFlags.Aiming;
+        if ((b & Buttons.Sprint) != 0) f |= PFlags.Sprinting;
+        if ((b & Buttons.Fire) != 0) f |= PFlags.Firing;
+        if (p.Ride != null) f |= PFlags.Chinook;
         if (p.ReloadEnd > 0) f |= PFlags.Reloading;
         if (p.Move.Grounded) f |= PFlags.Grounded;
         if (p.Bleeding) f |= PFlags.Bleeding;
-        if (p.UseEnd > 0 || p.HealPending > 0) f |= PFlags.HealAnim;
+        if (p.UseEnd > 0 || p.HealPending > 0) f |= PFlags.Healing;
         if (p.ReviveTarget != 0) f |= PFlags.Reviving;
-        if (p.Disconnected) f |= PFlags.NetLag;
+        if (p.Disconnected) f |= PFlags.Disconnected;
         return f;
     }
 

@@ -1,9 +1,6 @@
 using DorviTec.Bots;
-using DorviTec.Core;
-using DorviTec.Core.Gen;
 using DorviTec.Items;
 using DorviTec.Net;
-using WorldMap = DorviTec.Core.WorldMap;
 using LiteNetLib;
 using LiteNetLib.Utils;
 
@@ -50,7 +47,7 @@ public sealed partial class GameServer : INetEventListener
         {
             var p = b.P;
             // Only bots on the ground count; anyone in the air or in a jeep is left out.
-            if (!Players.ContainsKey(p.Id) || !p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Parachute or MoveMode.Dropping or MoveMode.Falling or MoveMode.Jeeping) continue;
+            if (!Players.ContainsKey(p.Id) || !p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Parachute or MoveMode.Freefall or MoveMode.InPlane or MoveMode.Driving) continue;
             alive++; sum += p.Health;
             if (p.Health < 50) low++; else if (p.Health < 80) mid++;
         }
@@ -119,7 +116,7 @@ public sealed partial class GameServer : INetEventListener
         _adminFails.Success(p.Address);
         p.Admin = true;
         Log.Warn("admin command from " + p.Name + ": " + command);
-        ExecCommand(command, s => Notice(p, s), fromAdmin: true);
+        ExecCommand(command, s => Notice(p, s), network: true);
     }
 
     // ----- sanitation for network-sourced map specs ------------------------------------

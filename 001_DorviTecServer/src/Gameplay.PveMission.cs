@@ -36,7 +36,7 @@ public sealed partial class GameServer
             // placement of that monument. Any other place gives a single spot.
             if (o["at"] is JsonObject near && near["offset"] == null && near["point"] == null
                 && near["monument"] is JsonValue mon && mon.TryGetValue(out string? what))
-                spots.AddRange(FindMonuments(VarText(what)).Select(f => f.Spot));
+                spots.AddRange(FindMonuments(VarText(what)).Select(f => f.Pos));
             else if (PlaceOf(o["at"], false) is Vector3 p)
                 spots.Add(p);
             foreach (var sv in ms.Vehicles)
@@ -338,7 +338,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>The monument placements whose game name or prefab contains the text.</summary>
-    private List<(string Name, Vector3 Spot, Quaternion Rotation, float Radius, MapMonument? Monument, MapPrefab? Prefab)> FindMonuments(string text)
+    private List<(string Name, Vector3 Pos, Quaternion Rot, float Radius, MapMonument? Monument, MapPrefab? Prefab)> FindMonuments(string text)
     {
         var hits = new List<(string, Vector3, Quaternion, float, MapMonument?, MapPrefab?)>();
         foreach (var m in Map.Monuments)
@@ -469,7 +469,7 @@ public sealed partial class GameServer
         }
         SendMission(null);
         // EndMatch is called only while the match is playing or ending.
-        if (_phase is MatchPhase.Playing or MatchPhase.Ending) EndMatch();
+        if (_phase is MatchPhase.Playing or MatchPhase.Plane) EndMatch();
     }
 
     private void MissionAfterEnd()
@@ -484,7 +484,7 @@ public sealed partial class GameServer
                 // forward at 7.5, and forward speed is capped at 45.
                 c.Obj.Pos += (new Vector3(0, MathF.Min(6f, age * 2f), 0) + c.Dir * Math.Clamp((age - 2.5f) * 5f, 0, 45f)) * (1f / 30f);
                 foreach (var r in c.Riders)
-                    if (r.Ride == c && r.Move.Mode == MoveMode.Occupied) r.Move.Pos = c.Obj.Pos + new Vector3(0, 1.5f, 0);
+                    if (r.Ride == c && r.Move.Mode == MoveMode.InPlane) r.Move.Pos = c.Obj.Pos + new Vector3(0, 1.5f, 0);
             }
         }
     }

@@ -13,12 +13,9 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using DorviTec.Map;
 using DorviTec.Physics;
-using DorviTec.Wiring;
 using DorviTec.Items;
-using DorviTec.Crafting;
 using DorviTec.Vehicles;
 using DorviTec.Net;
-using DorviTec.Arena;
 
 namespace DorviTec.Server;
 
@@ -41,7 +38,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
     var net = Map.RailNet;
     foreach (MapPrefab t in Map.Prefabs.Where(p => MathX.Dist2D(p.Pos, st.Track) < within).OrderBy(p => MathX.Dist2D(p.Pos, st.Track)))
     {
-        List<Vector3> rust = RustUndergroundNpcPoints(t, includeMaintenanceHall: false);
+        List<Vector3> rust = RustUndergroundNpcPoints(t, stationSpawner: false);
         if (rust.Count == 0) continue;
 
         var track = new List<Vector3>();
@@ -107,8 +104,8 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
             // Keeps stations, and stairwells whose path names a stairwell but not its bottom.
             // Gives null when no prefab qualifies.
             var k = DorviTec.Map.UndergroundRail.Classify(p.Path);
-            if (k != DorviTec.Map.UndergroundRail.Kind.Station &&
-                !(k == DorviTec.Map.UndergroundRail.Kind.Stairwell &&
+            if (k != DorviTec.Map.UndergroundRail.Kind.Entrance &&
+                !(k == DorviTec.Map.UndergroundRail.Kind.WayDown &&
                   p.Path.Contains("stairwell", StringComparison.OrdinalIgnoreCase) &&
                   !p.Path.Contains("bottom", StringComparison.OrdinalIgnoreCase))) continue;
             float d = MathX.Dist2D(p.Pos, near);
@@ -227,7 +224,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
             {
                 Vector3? sp2 = UNextSpot(s);
                 Vector3 at = sp2 ?? new Vector3(s.Pre.Pos.X, s.Floor, s.Pre.Pos.Z);
-                var sci = AddScientist(at, heavy, (string?)o["gun"], (float?)o["health"] ?? 0, (float?)o["roam"] ?? 6f, _mRng, idle: true);
+                var sci = AddScientist(at, heavy, (string?)o["gun"], (float?)o["health"] ?? 0, (float?)o["roam"] ?? 6f, _mRng, ledge: true);
                 // Carried items go only to the first scientist of the last station.
                 if (i == 0 && n == home.Count - 1 && o["carry"] is JsonArray carry)
                     foreach (JsonNode? ci in carry) { var (el, amt) = ItemSpec((string)ci!); if (el != null) sci.Inv.Give(new Item(el.Id, amt)); }
@@ -265,7 +262,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
                     // The used list spans all stations, so stations that share tunnel pieces do
                     // not stack scientists. HazardCell is compared against squared distance.
                     if (used.Any(u => Vector3.DistanceSquared(u, spot) < HazardCell)) continue;
-                    var sci = AddScientist(spot, heavy, (string?)o["gun"], (float?)o["health"] ?? 0, 4f, _mRng, idle: true);
+                    var sci = AddScientist(spot, heavy, (string?)o["gun"], (float?)o["health"] ?? 0, 4f, _mRng, ledge: true);
                     mtc.Npcs.Add(sci);
                     used.Add(spot); made++;
                 }

@@ -324,7 +324,7 @@ public sealed partial class BotBrain
     {
         var world = _b.World!;
         // Only one ladder attempt per goal id; a new goal allows another.
-        if (_ladderTried == ge.Id || st.Mode != LocomotionMode.Ground || world.Ladders.Count == 0) return false;
+        if (_ladderTried == ge.Id || st.Mode != MoveMode.Walk || world.Ladders.Count == 0) return false;
         _ladderTried = ge.Id;
         // Starting at FloorNear keeps only ladders whose centre is nearer than that to the goal.
         int found = -1; float best = FloorNear;

@@ -48,8 +48,8 @@ public sealed partial class BotBrain
         if (e.Kind == EntKind.Container)
         {
             var k = (LootKind)e.Sub;
-            return k == LootKind.Armory || k == LootKind.Military || k == LootKind.Locked || k == LootKind.Safe ||
-                   k == LootKind.Crate || k == LootKind.Ammo || k == LootKind.Tool;
+            return k == LootKind.Military || k == LootKind.Elite || k == LootKind.Storage ||
+                   k == LootKind.Crate;
         }
         if (e.Kind != EntKind.WorldItem) return false;
         var d = ItemDefs.Get(e.Def);

@@ -423,7 +423,7 @@ public sealed partial class BotBrain
         // A free driver seat on a car, bike or animal lets the bot board even when passenger seats
         // are full or the vehicle has long stood still.
         bool canDrive = vehicle.Driver == 0
-            && VehicleDefs.Get(vehicle.Type).Class is VehicleClass.Car or VehicleClass.Bike or VehicleClass.Animal;
+            && VehicleDefs.Get(vehicle.Type).Class is VehicleClass.Ground or VehicleClass.Animal;
         if (vehicle.FreeSeats <= 0 && !canDrive) return false;
         if (vehicle.StoppedFor > 20d && !canDrive) return false;
         if (_boardSkip.TryGetValue(vehicle.Id, out double skipUntil) && skipUntil > now) return false;
@@ -833,7 +833,7 @@ public sealed partial class BotBrain
             float nearest = float.MaxValue;
             foreach (NetEntity e in _ents)
             {
-                if (e.Kind != EntKind.Container || e.State != 0 || (LootKind)e.Sub > LootKind.Chest) continue;
+                if (e.Kind != EntKind.Container || e.State != 0 || (LootKind)e.Sub > LootKind.Ground) continue;
                 if (_ignore.TryGetValue(e.Id, out double ignoreUntil) && ignoreUntil > now) continue;
                 Vector3 off = new Vector3(e.Pos.X - st.Pos.X, 0f, e.Pos.Z - st.Pos.Z);
                 // The box must lie ahead, within 2.5 m of height, and within 9 m of the straight

@@ -22,10 +22,10 @@ public sealed partial class BotBrain
     public static readonly long[] TierKills = new long[3], TierDeaths = new long[3], TierBots = new long[3];
     /// <summary>Edges this process has already shown to be unreachable → the game clock. Shared by every bot.</summary>
     public static readonly ConcurrentDictionary<uint, double> NoWayUp = new();
-    /// <summary>The spot a climb was proved impossible from — edge → where the bot stood, what it was climbing, how high, how far it had got, and which team's.</summary>
-    public static readonly ConcurrentDictionary<uint, (Vector3 At, string What, float WallH, float Got, int Team)> NoWaySpots = new();
-    /// <summary>Doors found shut — door id → the edge it blocked, and when.</summary>
-    public static readonly ConcurrentDictionary<uint, (int Blocked, double At)> NoWayIn = new();
+    /// <summary>The nodes no way was found to — node id → where it is, what it is, the height and distance it was tried from last, and how often it failed.</summary>
+    public static readonly ConcurrentDictionary<uint, (Vector3 Pos, string Kind, float Dy, float From, int Fails)> NoWaySpots = new();
+    /// <summary>Nodes no way was found to — node id → how often, and the game clock until which it is left alone.</summary>
+    public static readonly ConcurrentDictionary<uint, (int Fails, double Until)> NoWayIn = new();
 
     /// <summary>
     /// Recall phases: walk to the skull, take it from the loot window, carry it to a shop.

@@ -125,7 +125,7 @@ public sealed partial class BotBrain
         foreach (var m in _mates)
         {
             if (m.Id == _b.MyId || !m.Alive || !m.PosKnown) continue;
-            if (m.Mode is MoveMode.InPlane or MoveMode.Skydive or MoveMode.Parachute or MoveMode.Mounted) continue;  // they are up to something else
+            if (m.Mode is MoveMode.InPlane or MoveMode.Freefall or MoveMode.Parachute or MoveMode.Driving) continue;  // they are up to something else
             float height = m.Mode == MoveMode.Downed ? 0.35f : 1f;
             // Aims at the mate's predicted position 0.15 s ahead, lower if downed.
             var to = m.Pos + m.Vel * 0.15f + new Vector3(0, height, 0) - eye;

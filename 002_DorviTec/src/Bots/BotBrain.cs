@@ -2,7 +2,6 @@ using System.Numerics;
 using DorviTec.Items;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Server;
 
 namespace DorviTec.Bots;
 
@@ -137,7 +136,7 @@ public sealed partial class BotBrain
         // A mate who is up comes first. In the fallback, the 0.01 x nudge keeps Normalize off a
         // zero vector (NaN) when she lies on the target's spot.
         foreach (var p in _players)
-            if (p.Mate && p.Mode == PlayerMode.Alive) { MoveTo(p.Pos, false, 0.4f); Doing = "downed"; return; }
+            if (p.Mate && p.Mode == MoveMode.Walk) { MoveTo(p.Pos, false, 0.4f); Doing = "downed"; return; }
         // Alone: crawl away from the last target.
         if (_target != 0) { var away = st.Pos + Vector3.Normalize(st.Pos - _targetPos + new Vector3(0.01f, 0, 0)) * 10; MoveTo(away, false, 0.4f); }
         _lastMz = _mz;
@@ -330,7 +329,7 @@ public sealed partial class BotBrain
             // Good food lying around counts too.
             else if (e.Kind == EntKind.Collectible && IsGoodFood(e.Def)) value = ItemValue(e.Def, e.Amount) * 1.2f;
             else if (e.Kind != EntKind.Container) continue;
-            else if (e.Sub is (byte)LootKind.NpcDead or (byte)LootKind.RigidBody) continue;
+            else if (e.Sub is (byte)LootKind.BotInventory or (byte)LootKind.Trade) continue;
             else if (e.State != 0 && e.Sub is not (byte)LootKind.Airdrop and not (byte)LootKind.Corpse) continue;
             else value = e.Sub switch
             {

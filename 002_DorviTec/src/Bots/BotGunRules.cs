@@ -45,7 +45,7 @@ public static class BotGunRules
             _ => 1f,
         },
         BotGunNeed.Upgrade => k is DorviTec.Items.LootKind.Barrel or DorviTec.Items.LootKind.Crate or DorviTec.Items.LootKind.Ground or
-                       DorviTec.Items.LootKind.Live or DorviTec.Items.LootKind.Corpse ? 1.3f : 1f,
+                       DorviTec.Items.LootKind.Storage or DorviTec.Items.LootKind.Corpse ? 1.3f : 1f,
         _ => 1f,
     };
 

@@ -23,7 +23,7 @@ public struct BotPlayer
 	public bool      Prone;
 }
 
-public enum BotOrderKind : byte { Follow, Move, Defend, Attack, Loot, Trade, Hold }
+public enum BotOrderKind : byte { Follow, Move, Defend, Attack, Loot, Trade, Hold, None = Follow }  // None: a cleared order (default) - to a bot the same as Follow
 
 /// <summary>Where a bot's frame went. One slot per Update stage.</summary>
 public enum BotStage

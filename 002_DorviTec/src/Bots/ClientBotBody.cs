@@ -90,7 +90,7 @@ public sealed class ClientBotBody : BotBody
 		{
 			// Skips ourselves and anyone with no sample at the render tick.
 			if (pid == _s.MyId || !_s.TryGetRemote(pid, out var p, now)) continue;
-			if (p.Mode is MoveMode.InPlane or MoveMode.Dead or MoveMode.Sleeping) continue;
+			if (p.Mode is MoveMode.InPlane or MoveMode.Dead or MoveMode.Spectate) continue;
 			if (Vector3.DistanceSquared(p.Pos, c) > r * r) continue;
 			var vel = Vector3.Zero;
 			// Velocity needs a second sample three ticks earlier. Without one it stays zero.

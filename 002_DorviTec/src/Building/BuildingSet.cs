@@ -557,7 +557,7 @@ public sealed partial class BuildingSet
             }
 
             Vector3 p = info.ToWorld(BuildGeo.CellLocal(b.I, b.K, 0));
-            if ((map.TopologyAt(p.X, p.Z) & TopologyType.Monument) != 0)
+            if ((map.TopologyAt(p.X, p.Z) & (int)Topo.Monument) != 0)
             {
                 return true;
             }
@@ -687,7 +687,7 @@ public sealed partial class BuildingSet
 
         // Only a raised foundation may be placed in a monument on its own. Other pieces must join
         // a building that already has a foundation in one.
-        if ((map.TopologyAt(at.X, at.Z) & TopologyType.Monument) != 0 && !onTerrain)
+        if ((map.TopologyAt(at.X, at.Z) & (int)Topo.Monument) != 0 && !onTerrain)
         {
             // Inside a monument only a building that already stands raised there may grow.
             if (plan.NewBuilding != null || !RaisedInMonument(b.Id, map))

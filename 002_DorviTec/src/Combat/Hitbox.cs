@@ -26,7 +26,7 @@ public static class Hitbox
     {
         // Prone uses the capsule only when both yaw and pitch are given; otherwise a prone player
         // is tested with the upright shape.
-        if (!float.IsNaN(pronePitch) && !float.IsNaN(yaw) && mode == MoveMode.Prone)
+        if (!float.IsNaN(pronePitch) && !float.IsNaN(yaw))
             return RayProne(o, d, maxDist, feet, yaw, pronePitch, out area, sweep);
         area = HitArea.Stomach;
         var (h, eye) = Dims(mode, crouched);

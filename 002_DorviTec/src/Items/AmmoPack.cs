@@ -1,6 +1,5 @@
 namespace DorviTec.Items;
 
-using DorviTec.Containers;
 
 /// <summary>The minigun ammo pack: a worn item that holds rifle rounds only and, while worn, feeds a
 /// spin-up rifle gun from its own container.</summary>

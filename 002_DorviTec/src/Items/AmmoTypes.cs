@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using DorviTec.Combat;
-using DorviTec.Creatures;
 
 namespace DorviTec.Items;
 

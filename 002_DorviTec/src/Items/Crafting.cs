@@ -1,5 +1,3 @@
-using DorviTec.Entities;
-
 namespace DorviTec.Items;
 
 /// <summary>

@@ -44,4 +44,5 @@ public enum DeployKind : byte
 {
 	None, Barricade, Box, Cupboard, Door, Landmine, BearTrap, ShotgunTrap,
 	Workbench, RepairBench, Refinery, WindowBars, Campfire, Target, AutoTurret, Decor,
+	DoorCloser, Lock,   // door attachments: they ride the door and keep no collider
 }

@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace DorviTec.Items;
 
-public enum LootKind { Barrel, Crate, Military, Elite, Airdrop, Ground }
 
 /// <summary>Data-driven loot profiles. Weights are per-table; items resolve by short name.</summary>
 public sealed class LootTables
@@ -331,7 +330,7 @@ public sealed class LootTables
             var item = new Item(def.Id, qty);
             // Only Pistol, Rifle and Launcher weapons come half-loaded with spare ammo. Other
             // weapon kinds and non-weapons are added as they are.
-            if (def.Weapon is { Kind: WeaponKind.Pistol or WeaponKind.Rifle or WeaponKind.Launcher })
+            if (def.Weapon is { Kind: WeaponKind.Gun or WeaponKind.Launcher })
             {
                 // Loads half a magazine, but never less than one round. MagSize 30 gives 15,
                 // MagSize 1 gives 1 instead of 0.

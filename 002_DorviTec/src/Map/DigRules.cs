@@ -60,7 +60,7 @@ public static class DigRules
         {
             return "water";
         }
-        if ((map.TopologyAt(cell.X, cell.Y) & Blocked) != 0)
+        if ((map.TopologyAt(cell.X, cell.Y) & (int)Blocked) != 0)
         {
             return "this kind of ground";
         }

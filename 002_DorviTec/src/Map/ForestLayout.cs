@@ -191,7 +191,7 @@ namespace DorviTec.Map
             {
                 // The spot must lie at least 30 inside the map's bounds.
                 if (!map.InBounds(p.X, p.Z, 30)) return false;      // off the island
-                if ((map.TopologyAt(p.X, p.Z) & NoPlants) != 0) return false;
+                if ((map.TopologyAt(p.X, p.Z) & (int)NoPlants) != 0) return false;
                 float w = map.WaterLevel(p.X, p.Z);
                 // Any water level other than float.MinValue counts as water at the spot.
                 if (w != float.MinValue || p.Y < 0.5f) return false; // water, shoreline, sea floor

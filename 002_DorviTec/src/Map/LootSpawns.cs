@@ -125,10 +125,10 @@ public static class LootSpawns
         // Order matters. "crate_elite" also contains "crate", so the elite and hackable test must
         // run before the generic crate test, and barrels win over every later test.
         if (n.Contains("barrel")) return LootKind.Barrel;
-        if (pathLower.Contains("/dmloot/")) return LootKind.SeaChest;
-        if (n.Contains("elite") || n.Contains("hackable")) return LootKind.Ctf;
+        if (pathLower.Contains("/dmloot/")) return LootKind.Crate;
+        if (n.Contains("elite") || n.Contains("hackable")) return LootKind.Elite;
         if (n is "crate_normal" or "crate_ammunition" or "crate_underwater_advanced" || n.StartsWith("crate_normal_underwater") ||
-            n.Contains("bradley") || n.Contains("heli")) return LootKind.Normal;
+            n.Contains("bradley") || n.Contains("heli")) return LootKind.Military;
         if (n.Contains("crate") || n.Contains("foodbox") || n.Contains("minecart") ||
             n.Contains("tech_parts") || n.Contains("vehicle_parts") || n.Contains("trash-pile") || n.Contains("food_cache")) return LootKind.Crate;
         return null;

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using RalleRex;
 using RalleRex.MapIO;
-using RalleRex.Placement;
 
 namespace DorviTec.Map;
 

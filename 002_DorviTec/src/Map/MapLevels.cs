@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
+using DorviTec.Physics;
 
 namespace DorviTec.Map;
 

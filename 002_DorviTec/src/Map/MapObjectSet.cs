@@ -155,7 +155,7 @@ public sealed class MapObjectSet
                     if (zip == null) zip = OpenZip();
                     byte[]? buf = ReadEntry(zip.GetEntry(used[i].file)!, 268435456L, out string? why);
                     if (buf == null) { results[i] = (null, why); return zip; }
-                    GlbModel? g = GlbModel.Parse(buf, bake: true, out string? pwhy);
+                    GlbModel? g = GlbModel.Parse(buf, geometryOnly: true, out string? pwhy);
                     // A reason from Parse counts as failure even when a model came back.
                     if (g == null || pwhy != null) { results[i] = (null, pwhy ?? "unreadable"); return zip; }
                     ColMesh? cm = BuildCollision(g, out string? cnote);
@@ -343,7 +343,7 @@ public sealed class MapObjectSet
         {
             using ZipArchive? z = reader == null ? OpenZip() : null;
             byte[]? buf = ReadEntry((reader ?? z)!.GetEntry(m.File), 268435456L, out why);
-            return buf == null ? null : GlbModel.Parse(buf, bake: false, out why);
+            return buf == null ? null : GlbModel.Parse(buf, geometryOnly: false, out why);
         }
         catch (Exception e) { why = e.Message; return null; }
     }

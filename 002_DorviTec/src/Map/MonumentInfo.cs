@@ -1,6 +1,5 @@
 using System.Numerics;
 using System.IO;
-using MapIO;
 
 namespace DorviTec.Map;
 

@@ -9,7 +9,7 @@ public static class ClientInputRules
 	{
 		// Returns the first vehicle the player drives or rides in, or null when there is none.
 		foreach (var (_, r) in s.Objects)
-			if (r.Item1.Kind == (byte)EntKind.Vehicle
+			if (r.Item1.Kind == 4   // object kind 4 is a vehicle (ObjSnap.Kind)
 				&& (r.Item1.Driver == s.MyId || r.Item1.IsPassenger(s.MyId))) return r.Item1;
 		return null;
 	}
@@ -22,14 +22,14 @@ public static class ClientInputRules
 		   && v.IsPassenger(s.MyId) && VehicleDefs.PassengersArmed((VehicleType)v.Def);
 	/// <summary>Only the driver, never a passenger, steers the crane.</summary>
 	public static bool DrivesCrane(ClientSession s)
-		=> s.Predicted.Mode == MoveMode.Driving && VehicleOf(s) is { Def: (byte)VehicleType.CargoMagnet } v && v.Driver == s.MyId;
+		=> s.Predicted.Mode == MoveMode.Driving && VehicleOf(s) is { Def: (byte)VehicleType.MagnetCrane } v && v.Driver == s.MyId;
 	private static bool Live(ClientSession s) => s.Match != null
-		&& s.Match.Phase is MatchPhase.Active or MatchPhase.Overtime && s.Health > 0;
+		&& s.Match.Phase == MatchPhase.Playing && s.Health > 0;
 	public static bool AttackAllowed(ClientSession s) => Live(s)
-		&& (s.Predicted.Mode is MoveMode.Normal or MoveMode.Driving
+		&& (s.Predicted.Mode is MoveMode.Walk or MoveMode.Driving
 			|| Passenger(s));
 	/// <summary>The left button's one meaning on every path, whichever thing the player holds in hand.</summary>
 	public static bool LeftMouseFires(ClientSession s, bool placer) => (Live(s) && (DrivesCrane(s) || DrivesCargoShip(s))) || (!placer && AttackAllowed(s));
 	public static bool DrivesCargoShip(ClientSession s)
-		=> s.Predicted.Mode == MoveMode.Driving && VehicleOf(s) is { Def: (byte)VehicleType.CargoShift } v && v.Driver == s.MyId;
+		=> s.Predicted.Mode == MoveMode.Driving && VehicleOf(s) is { Def: (byte)VehicleType.CargoShip } v && v.Driver == s.MyId;
 }

@@ -1103,8 +1103,8 @@ public sealed class ClientSession : INetEventListener, IDemoSink
         var server = s.Self;
         // Replay happens only in these movement modes. In any other mode the server state is taken
         // as it is and the pending inputs stay queued.
-        if (server.Mode is MoveMode.Walk or MoveMode.Crouch or MoveMode.Swim or MoveMode.Dive or MoveMode.Ladder
-                or MoveMode.Freefall or MoveMode.Parachute or MoveMode.Zipline or MoveMode.Mantle
+        if (server.Mode is MoveMode.Walk or MoveMode.Swim
+                or MoveMode.Freefall or MoveMode.Parachute or MoveMode.Zipline or MoveMode.Vault
             && World != null)
         {
             foreach (var c in _pending) PlayerMovement.Simulate(ref server, in c, 1f / 30f, World);
@@ -1121,8 +1121,8 @@ public sealed class ClientSession : INetEventListener, IDemoSink
         if (!float.IsFinite(err)) err = 999f;
         // Only same-mode differences over 1 cm count as corrections. Mode changes and tiny float
         // drift are not counted.
-        if (Predicted.Mode is MoveMode.Walk or MoveMode.Crouch or MoveMode.Swim or MoveMode.Dive or MoveMode.Ladder
-                or MoveMode.Freefall or MoveMode.Parachute or MoveMode.Zipline or MoveMode.Mantle
+        if (Predicted.Mode is MoveMode.Walk or MoveMode.Swim
+                or MoveMode.Freefall or MoveMode.Parachute or MoveMode.Zipline or MoveMode.Vault
             && Predicted.Mode == server.Mode && err > 0.01f)
         {
             Corrections++;
@@ -1628,7 +1628,7 @@ public sealed class ClientSession : INetEventListener, IDemoSink
         // Candidates are living, non-spectating players off the plane, on the roster and not in
         // team -2, sorted by id.
         var ids = Demo!.Players.Values
-            .Where(p => p.Mode is not (MoveMode.Dead or MoveMode.Spectate or MoveMode.Plane) && Roster.TryGetValue(p.Id, out var e) && e.Team != -2)
+            .Where(p => p.Mode is not (MoveMode.Dead or MoveMode.Spectate or MoveMode.InPlane) && Roster.TryGetValue(p.Id, out var e) && e.Team != -2)
             .Select(p => p.Id)
             .OrderBy(x => x)
             .ToList();

@@ -142,8 +142,8 @@ public static class EntityColliders
             {
                 var lk = (LootKind)e.Sub;
                 // These kinds keep no collider.
-                if (lk is LootKind.Fireball or LootKind.Heavy or LootKind.Minicopter or LootKind.Turret or
-                    LootKind.Stash)
+                if (lk is LootKind.Recycler or LootKind.Refinery or LootKind.PumpJack or LootKind.BotInventory or
+                    LootKind.Trade)
                     break;
                 if (lk == LootKind.Storage)
                 {

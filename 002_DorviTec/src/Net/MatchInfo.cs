@@ -31,6 +31,8 @@ public sealed class MatchInfo
     // plane track and the player limits.
     public Vector3 PlaneStart, PlaneEnd;
     public float PlaneSpeed, PlaneTime, MatchTime;
+    /// <summary>The plane's heading along its track, as MathX.FlatForward reads a yaw.</summary>
+    public float PlaneYaw => MathF.Atan2(-(PlaneEnd.X - PlaneStart.X), -(PlaneEnd.Z - PlaneStart.Z));
     public int MinPlayers, MaxPlayers;
     public int Loading;
     public byte[] SafeStates = Array.Empty<byte>();
@@ -49,7 +51,7 @@ public sealed class MatchInfo
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.Match);
+        w.Put((byte)Msg.Match);
         w.Put((byte)Phase); w.Put((byte)Mode);
         w.Put(Countdown); w.Put((short)AliveTeams);
         w.Put((short)AlivePlayers); w.Put((short)TotalPlayers);
@@ -134,7 +136,7 @@ public sealed class GameEvent
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.Event);
+        w.Put((byte)Msg.Event);
         w.Put((byte)Kind); w.Put(A); w.Put(B); w.Put(Def); w.Put(Value);
         NetEntity.PutV(w, Pos); NetEntity.PutV(w, Dir);
         // A null Text goes out as an empty string. Read must keep this order.

@@ -147,7 +147,7 @@ public sealed class Snapshot
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.Snapshot); w.Put(Tick); w.Put(LastSeq);
+        w.Put((byte)Msg.Snapshot); w.Put(Tick); w.Put(LastSeq);
         NetEntity.PutV(w, Self.Pos); NetEntity.PutV(w, Self.Vel);
         w.Put((byte)Self.Mode);
         // The bit positions must match the masks in Read.

@@ -12,6 +12,12 @@ namespace DorviTec.Net;
 /// </summary>
 public static class Wire
 {
+    /// <summary>Vector as three floats, the same layout as NetEntity.PutV.</summary>
+    public static void PutV(this NetDataWriter w, System.Numerics.Vector3 v) => NetEntity.PutV(w, v);
+
+    /// <summary>Reads a vector written by PutV.</summary>
+    public static System.Numerics.Vector3 GetV(this NetDataReader r) => NetEntity.GetV(r);
+
     public static void PutInput(NetDataWriter w, in InputCmd c)
     {
         w.Put(c.Seq); w.Put(c.Yaw); w.Put(c.Pitch); w.Put(c.MoveX); w.Put(c.MoveZ);
@@ -66,9 +72,9 @@ public static class Wire
         return a;
     }
 
-    public static void PutZone(NetDataWriter w, in ZoneState z)
+    public static void PutZone(this NetDataWriter w, in ZoneState z)
     {
-        w.Put((byte)MsgType.Zone);
+        w.Put((byte)Msg.Zone);
         // Phase travels as a short.
         w.Put((short)z.Phase); w.Put(z.Shrinking); w.Put(z.Final);
         w.Put(z.CurCenter.X); w.Put(z.CurCenter.Y); w.Put(z.CurRadius);

@@ -3,7 +3,6 @@ using System.Numerics;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
-using DorviTec.Systems;
 
 namespace DorviTec.Vehicles;
 
