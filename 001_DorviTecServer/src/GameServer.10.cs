@@ -99,9 +99,9 @@ public sealed partial class GameServer : INetEventListener
         // copies for the same reason before destroying.
         foreach (SEntity e in EntitiesNear(c, r).ToList())
         {
-            bool bag = e.Kind == EntKind.Container && e.Net.Sub == (byte)LootKind.Bag;
-            if (e.Kind != EntKind.DroppedItem && !bag) continue;
-            float lift = e.Kind == EntKind.DroppedItem ? 0.05f : 0f;
+            bool bag = e.Kind == EntKind.Container && e.Net.Sub == (byte)LootKind.Ground;
+            if (e.Kind != EntKind.WorldItem && !bag) continue;
+            float lift = e.Kind == EntKind.WorldItem ? 0.05f : 0f;
             Vector3 rest = RestPos(e.Net.Pos + new Vector3(0f, 0.05f, 0f), bag ? 0.35f : SwingStrike);
             // Items only ever fall here, never rise; the 3 cm margin skips moves too small to
             // send.
@@ -182,7 +182,7 @@ public sealed partial class GameServer : INetEventListener
         DemoDestroyed(e, fx);
         // whatever was lying on it falls
         if (e.Kind is EntKind.Block or EntKind.Deployable
-            || e.Kind == EntKind.Container && e.Net.Sub != (byte)LootKind.Bag)
+            || e.Kind == EntKind.Container && e.Net.Sub != (byte)LootKind.Ground)
             SettleDropsNear(e.Net.Pos, 4f);
     }
 
@@ -341,7 +341,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // Bags hold 1 to 120 slots, other containers 1 to 48; items past the slot count are not
         // added.
-        var inv = new ItemContainer(Math.Clamp(slots, 1, kind == LootKind.Bag ? 120 : 48));
+        var inv = new ItemContainer(Math.Clamp(slots, 1, kind == LootKind.Ground ? 120 : 48));
         if (items != null)
             foreach (Item it in items.Take(inv.Size)) inv.Add(it, null);
         // Only barrels get health; with MaxHealth 0 the others are ignored by DamageEntity.
@@ -360,7 +360,7 @@ public sealed partial class GameServer : INetEventListener
         Vector3 rest = RestPos(pos, SwingStrike);
         var n = new NetEntity
         {
-            Kind = EntKind.DroppedItem, Pos = rest + new Vector3(0f, 0.05f, 0f), Yaw = _rng.Next() * MathF.Tau,
+            Kind = EntKind.WorldItem, Pos = rest + new Vector3(0f, 0.05f, 0f), Yaw = _rng.Next() * MathF.Tau,
             Def = it.DefId, Amount = it.Amount,
         };
         List<ushort>? mods = it.Mods;
@@ -412,7 +412,7 @@ public sealed partial class GameServer : INetEventListener
                 // A broken deployable leaves its items in a bag of the same slot count at the rest
                 // position under it.
                 if (e.Items != null && !e.Items.IsEmpty)
-                    CreateContainer(LootKind.Bag, RestPos(e.Net.Pos + new Vector3(0f, 0.1f, 0f), 0.35f), 0f,
+                    CreateContainer(LootKind.Ground, RestPos(e.Net.Pos + new Vector3(0f, 0.1f, 0f), 0.35f), 0f,
                         "Broken box", e.Items.Size, e.Items.Items.ToList());
                 DestroyEntity(e, 1);
                 return;
@@ -599,9 +599,9 @@ public sealed partial class GameServer : INetEventListener
         // An empty box list adds no extra colliders; the probe starts 1 m above the drop.
         float ground = World.GroundHeight(o.Pos.X, o.Pos.Z, 0.8f, o.Pos.Y + 1f, new List<Box>());
         if (o.Pos.Y > ground) return false;
-        List<Item> loot = Loot.Roll(LootKind.SupplyDrop, _rng);
-        HookLoot(LootKind.SupplyDrop, o.Pos, loot);
-        CreateContainer(LootKind.SupplyDrop, new Vector3(o.Pos.X, ground, o.Pos.Z), 0f, "Supply Drop", 18, loot);
+        List<Item> loot = Loot.Roll(LootKind.Airdrop, _rng);
+        HookLoot(LootKind.Airdrop, o.Pos, loot);
+        CreateContainer(LootKind.Airdrop, new Vector3(o.Pos.X, ground, o.Pos.Z), 0f, "Supply Drop", 18, loot);
         EventAll(new GameEvent
         {
             Kind = EvKind.SupplySmoke, Pos = new Vector3(o.Pos.X, ground + 0.8f, o.Pos.Z), Flags = 2,

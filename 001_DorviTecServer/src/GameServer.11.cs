@@ -266,7 +266,7 @@ public sealed partial class GameServer : INetEventListener
                 // The dropped box gets the same number of slots as the broken container and is
                 // placed 0.1 above it.
                 if (n.Items is { IsEmpty: false })
-                    CreateContainer(LootKind.WoodBox, RestPos(n.Net.Pos + new Vector3(0, 0.1f, 0), 0.35f), 0f, "Broken box", n.Items.Size, n.Items.Items.ToList());
+                    CreateContainer(LootKind.Ground, RestPos(n.Net.Pos + new Vector3(0, 0.1f, 0), 0.35f), 0f, "Broken box", n.Items.Size, n.Items.Items.ToList());
                 DestroyEntity(n, 2);
             }
     }
@@ -312,7 +312,7 @@ public sealed partial class GameServer : INetEventListener
                 Pos = e.Axis, Yaw = e.Yaw, Name = e.CarPrefab
             }, null);
             var run = new CarRun { E = e, Ent = car, Doors = new uint[e.Floors.Length] };
-            foreach (var d in _entities.Values.Where(x => x.Kind == EntKind.Mapground && x.Net.Name.Contains("elevator_door", StringComparison.OrdinalIgnoreCase)))
+            foreach (var d in _entities.Values.Where(x => x.Kind == EntKind.MapDoor && x.Net.Name.Contains("elevator_door", StringComparison.OrdinalIgnoreCase)))
             {
                 // landing doors of this shaft: within 3 m of the car's axis, one per floor
                 var col = new Vector3(d.Net.Pos.X, 0, d.Net.Pos.Z);

@@ -20,7 +20,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // Counts elevator switches with Sub 1 in state 1. The text lists floors for at most three
         // elevators.
-        int up = _entities.Values.Count(e => e.Kind == EntKind.ElevatorGadget && e.Net.Sub == 1 && e.Net.State == 1);
+        int up = _entities.Values.Count(e => e.Kind == EntKind.Gadget && e.Net.Sub == 1 && e.Net.State == 1);
         return $"{Gadgets.Gadgets.Count} gadgets, {Gadgets.Elevators.Count} elevators ({string.Join(",", Gadgets.Elevators.Take(3).Select(e => string.Join("/", e.Floors.Select(y => y.ToString("F1")))))}), switches up {up}";
     }
 
@@ -228,7 +228,7 @@ public sealed partial class GameServer : INetEventListener
         int weak = _forest.ApplyTo(World, withTrunks: _prefabCol != null);
         if (_prefabCol != null && _popTrees is { Count: > 0 } && !_forestLogged)
             Log.Info($"population trees: {weak} of {_popTrees.Count} had no trunk collider{(weak > 0 ? ", boxes added" : "")}; " +
-                $"{World.RemovedByDensity} colliders of trees left out removed; to bullets {World.TrunkBoxes.Mesh} trunks are their collision mesh, {World.TrunkBoxes.Cylinder} a cylinder ({sw.ElapsedMilliseconds} ms)");
+                $"{World.RemovedByDensity} colliders of trees left out removed; to bullets {World.TrunkBoxes.trunks} trunks are their collision mesh, {World.TrunkBoxes.rounds} a cylinder ({sw.ElapsedMilliseconds} ms)");
         // Set even when nothing was logged, so the summary can only appear on the first call.
         _forestLogged = true;
     }
@@ -278,7 +278,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     // Volumes from cactus prefabs are forced to Hot so they count and hurt as
                     // cactus. Prefabs without entries get a generic cactus volume.
-                    foreach (var v in vols) { var pv = Hazards.Place(v, s.Pos, s.Rot, s.Scale); pv.Kind = Hazards.Kind.Cactus; add(pv); }
+                    foreach (var v in vols) { var pv = Hazards.Place(v, s.Pos, s.Rot, s.Scale); pv = pv with { Kind = Hazards.Kind.Cactus }; add(pv); }
                     continue;
                 }
                 add(Hazards.Cactus(s.Pos, s.Rot, s.Scale));

@@ -34,16 +34,16 @@ public sealed partial class GameServer : INetEventListener
                 || mate.Move.Mode != MoveMode.Downed || mate.Team != p.Team
                 || Vector3.Distance(mate.Move.Pos, p.Move.Pos) >= 2.6f
                 || !PlayerMovement.ReachClear(World, p.Eye,
-                    mate.Move.Pos + new Vector3(0, 0.4f, 0), 2.6f))
+                    mate.Move.Pos + new Vector3(0, 0.4f, 0), 2.6f, 0))
                 return;
             p.ReviveTarget = mate.Id;
             return;
         }
 
         if (!_entities.TryGetValue(id, out var e)) return;
-        if (e.Kind == EntKind.Car) { UseCar(p, e); return; }
+        if (e.Kind == EntKind.Elevator) { UseCar(p, e); return; }
         // A body is reached with its own, wider box; machines reach further than a crate.
-        if (e.Kind == EntKind.Loot && e.Net.Sub == (byte)LootKind.Body
+        if (e.Kind == EntKind.Container && e.Net.Sub == (byte)LootKind.Corpse
                 ? !InReach(p, e.Net.Pos + new Vector3(0, 0.3f, 0), 3.2f, id, 2.2f, 0, 2.7f)
                 : !InReach(p, e.Net.Pos + new Vector3(0, 0.3f, 0), 3.2f, id,
                     Items.Refining.IsRefinery(e.Net) || Items.PumpJack.IsPumpJack(e.Net) ? 1.7f
@@ -68,7 +68,7 @@ public sealed partial class GameServer : INetEventListener
             case EntKind.Gadget: UseGadget(p, e); break;
             case EntKind.Io: UseIo(p, e); break;
             case EntKind.MapDoor: ToggleMapDoor(p, e); break;
-            case EntKind.Loot:
+            case EntKind.Container:
             {
                 // A barrel with no sub has to be broken first.
                 if (e.Net.Sub == 0) { Notice(p, "Break the barrel to loot it."); break; }
@@ -105,7 +105,7 @@ public sealed partial class GameServer : INetEventListener
         p.Looting = e;
         e.Looters.Add(p);
         // A closed loot container shows itself opened.
-        if (e.Kind == EntKind.Loot && e.Net.State == 0)
+        if (e.Kind == EntKind.Container && e.Net.State == 0)
         { e.Net.State = 1; MarkUpdated(e); }
         SendContainer(p, e);
     }
@@ -125,9 +125,9 @@ public sealed partial class GameServer : INetEventListener
 
     private static string LootName(LootKind k) => k switch
     {
-        LootKind.Crate => "Crate", LootKind.MilitaryCrate => "Military Crate",
-        LootKind.EliteCrate => "Elite Crate", LootKind.SupplyDrop => "Supply Drop",
-        LootKind.Body => "Body", _ => "Container"
+        LootKind.Crate => "Crate", LootKind.Military => "Military Crate",
+        LootKind.Elite => "Elite Crate", LootKind.Airdrop => "Supply Drop",
+        LootKind.Corpse => "Body", _ => "Container"
     };
 
     private void StopLooting(ServerPlayer p)
@@ -138,11 +138,11 @@ public sealed partial class GameServer : INetEventListener
         p.Looting = null;
         if (p.Connected) { _w.Reset(); _w.Put((byte)Msg.ContainerClosed); p.Peer.Send(_w, DeliveryMethod.ReliableOrdered); }
         // A shop container settles its trade when it is closed.
-        if (e.Net.Sub is >= (byte)LootKind.ShopNode and <= (byte)LootKind.ShopCopy
-            && e.Kind == EntKind.Loot) { TradeClosed(e); return; }
+        if (e.Net.Sub is >= (byte)LootKind.Trade and <= (byte)LootKind.BotInventory
+            && e.Kind == EntKind.Container) { TradeClosed(e); return; }
         // An emptied loot container leaves once its last looter is gone; the kept kinds stay.
-        if (e.Looters.Count == 0 && e.Kind == EntKind.Loot && e.Items!.IsEmpty
-            && e.Net.Sub is not (>= (byte)LootKind.Satchel and <= (byte)LootKind.Watch)
+        if (e.Looters.Count == 0 && e.Kind == EntKind.Container && e.Items!.IsEmpty
+            && e.Net.Sub is not (>= (byte)LootKind.Storage and <= (byte)LootKind.BotInventory)
             && _entities.ContainsKey(e.Id)) DestroyEntity(e);
     }
 
@@ -363,8 +363,8 @@ public sealed partial class GameServer : INetEventListener
         if (!p.InMatch || !p.Alive || p.Move.Mode is MoveMode.Swim or MoveMode.Downed) return;
         var cont = ContainerFor(p, c); if (cont == null) return;
         // Only loot containers drop from the world slot, and not the kept kinds.
-        if (c == ContainerId.Loot && (p.Looting == null || p.Looting.Kind != EntKind.Loot
-            || p.Looting.Net.Sub is >= (byte)LootKind.Satchel and <= (byte)LootKind.Watch)) return;
+        if (c == ContainerId.Loot && (p.Looting == null || p.Looting.Kind != EntKind.Container
+            || p.Looting.Net.Sub is >= (byte)LootKind.Storage and <= (byte)LootKind.BotInventory)) return;
         if (slot < 0 || slot >= cont.Size) return;
         var item = cont[slot]; if (item == null) return;
         if (amount <= 0 || amount >= item.Amount) cont[slot] = null;

@@ -44,7 +44,7 @@ public sealed partial class GameServer : INetEventListener
         var net = IoNet.Build(Map);
         if (net.Nodes.Count == 0) return;
 
-        var doors = _entities.Values.Where(e => e.Kind == EntKind.Door && !IsElevatorDoor(e)).ToList();
+        var doors = _entities.Values.Where(e => e.Kind == EntKind.MapDoor && !IsElevatorDoor(e)).ToList();
         // a controller opens its own door, and nothing else: the nearest door, if it lies within 2.5 m of the
         // controller (1.5 m of the door point the controller names), and only if no other controller has taken it.
         int taken = 0, unpaired = 0;
@@ -81,7 +81,7 @@ public sealed partial class GameServer : INetEventListener
             }
 
         // where the door-control entities stand
-        List<Vector3> doorCtl = _entities.Values.Where(e => e.Kind == EntKind.DoorCtl).Select(e => e.Net.Pos).ToList();
+        List<Vector3> doorCtl = _entities.Values.Where(e => e.Kind == EntKind.Gadget).Select(e => e.Net.Pos).ToList();
         foreach (IoNode n in net.Nodes)
         {
             if (!n.Interactive) continue;
@@ -89,7 +89,7 @@ public sealed partial class GameServer : INetEventListener
             if (n.Kind == IoKind.Button && doorCtl.Any(g => Vector3.DistanceSquared(g, n.Pos) < 0.16f)) continue;
             SEntity e = AddEntity(new NetEntity
             {
-                Kind = EntKind.IoPart, Sub = (byte)n.Kind, Ref = n.PrefabId,
+                Kind = EntKind.Io, Sub = (byte)n.Kind, Ref = n.PrefabId,
                 Pos = n.UseAt, Yaw = n.Yaw, State = n.StateBits, Amount = IoInfo(n), Name = n.Name,
             }, null);
             // Both maps are kept so IoApply can go from node to entity and UseIo from entity id to
@@ -393,7 +393,7 @@ public sealed partial class GameServer : INetEventListener
         if (g.PlayedWhileLoading) return;
         for (int i = 0; i < p.Inputs.Count; i++)
         {
-            InputCmd ic = p.Inputs[i];
+            InputCmd ic = p.Inputs.ElementAt(i);
             // Seq filtering counts each input once, even when it arrives again.
             if (ic.Seq <= g.LoadSeenSeq) continue;
             g.LoadSeenSeq = ic.Seq;

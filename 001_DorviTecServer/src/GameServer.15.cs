@@ -71,7 +71,7 @@ public sealed partial class GameServer : INetEventListener
 
     bool PlayerDoor(uint id, out SEntity e)
     {
-        if (_entities.TryGetValue(id, out e!) && e!.Kind == EntKind.Deploy)
+        if (_entities.TryGetValue(id, out e!) && e!.Kind == EntKind.Deployable)
             return ItemDefs.Get(e.Net.Def)?.Deploy?.Kind == DeployKind.Door;
         return false;
     }
@@ -239,9 +239,9 @@ public sealed partial class GameServer : INetEventListener
         // The box is never smaller than its roll, so no rolled item is lost.
         int size = Math.Max(items.Count, b.Kind switch
         {
-            LootKind.OilBarrel => 6,
-            LootKind.Normal => 8,
-            LootKind.MilitaryTank => 10, _ => 12,
+            LootKind.Barrel => 6,
+            LootKind.Crate => 8,
+            LootKind.Military => 10, _ => 12,
         });
         var e = CreateContainer(b.Kind, b.Prefab.Pos, MapExtras.YawOf(b.Prefab.Euler.Y), "", size, items);
         b.Entity = e.Id;
@@ -271,7 +271,7 @@ public sealed partial class GameServer : INetEventListener
             var b = new ProfileBox
             {
                 Prefab = p, Profile = prof,
-                Kind = LootSpawns.KindOf(p.Path) is { } k && k != LootKind.Npc ? k : LootKind.Normal,
+                Kind = LootSpawns.KindOf(p.Path) is { } k && k != LootKind.Corpse ? k : LootKind.Crate,
                 RespawnMin = Math.Max(1, prof.RespawnMin), RespawnMax = Math.Max(1, prof.RespawnMax),
             };
             if (overrides.TryGetValue(p, out var o))
@@ -408,7 +408,7 @@ public sealed partial class GameServer : INetEventListener
     static VehicleType? VehicleOfPath(string path)
     {
         // Only the lowercase file name is matched, and the first hit wins. For example,
-        // "motorbike_sidecar" gives SidecarModule because sidecar is tested before motorbike.
+        // "motorbike_sidecar" gives Sidecar because sidecar is tested before motorbike.
         string s = Path.GetFileNameWithoutExtension(path ?? "").ToLowerInvariant();
         if (s.Contains("scraptransport")) return VehicleType.ScrapHeli;
         if (s.Contains("minicopter") || s.Contains("attackhelicopter")) return VehicleType.Minicopter;

@@ -61,7 +61,7 @@ public sealed partial class GameServer : INetEventListener {
         if (panels.Count == 0) {
             return;
         }
-        List<SEntity> doors = _entities.Values.Where(e => e.Kind == EntKind.Door && !IsElevatorDoor(e)).ToList();
+        List<SEntity> doors = _entities.Values.Where(e => e.Kind == EntKind.MapDoor && !IsElevatorDoor(e)).ToList();
         List<PrefabColliders.MapDoor> geo = _prefabCol?.Doors;
         int paired = 0;
         // Greedy 1:1 by distance against each door's both ends (a hinge isn't its center).

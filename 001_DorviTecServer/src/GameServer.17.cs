@@ -301,16 +301,16 @@ public sealed partial class GameServer
     {
         _phase = MatchPhase.Ended; _phaseStart = Time;
         // A loss mid-event ends it as an attempt, not a win.
-        if (Pve && _mission != null && _mResult == MissionOver.Pending)
+        if (Pve && _mission != null && _mResult == 0)
             MissionEnd(false, Players.Values.Any(p => p.InMatch && !p.Npc && p.Alive) ? "The match ended." : "Everyone is dead.");
-        bool cleared = Pve && _mission != null && _mResult == MissionOver.Cleared;
+        bool cleared = Pve && _mission != null && _mResult == 1;
         if (cleared) _winnerTeam = -1; // the objective won, not a team
         ReplayMatchEnded();
         foreach (var p in Players.Values) p.Bleeding = false;
         foreach (var p in Players.Values.Where(p => p.InMatch && !p.Npc))
         {
             // A cleared event caps survivors at 2nd place.
-            if (p.Alive) { p.Survived = Time - p.MatchStart; p.Placement = Pve && _mResult == MissionOver.Cleared ? 2 : 1; }
+            if (p.Alive) { p.Survived = Time - p.MatchStart; p.Placement = Pve && _mResult == 1 ? 2 : 1; }
             // Dead members of the winning team also take first.
             if (p.Team == _winnerTeam) p.Placement = 1;
             if (cleared) p.Placement = 2; // a team survived the event, so nobody takes first

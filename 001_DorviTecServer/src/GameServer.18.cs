@@ -217,7 +217,7 @@ public sealed partial class GameServer : INetEventListener
 
     static ushort BulletMaterial(SEntity e, bool terrain)
     {
-        if (e is { Kind: EntKind.Deployed })
+        if (e is { Kind: EntKind.Deployable })
             return e.Net.Sub != 0 ? (ushort)3 : (ushort)1;
         return MeleeMaterial(e, terrain);
     }

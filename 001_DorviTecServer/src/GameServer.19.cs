@@ -342,7 +342,7 @@ public sealed partial class GameServer : INetEventListener
         }
         // Ordered by Id so the index given to "door" picks the same door each time.
         List<SEntity> doors = _entities.Values
-            .Where(e => e.Kind == EntKind.Door && (e.Net.Name ?? "").Contains("arctic.garage", StringComparison.OrdinalIgnoreCase))
+            .Where(e => e.Kind == EntKind.MapDoor && (e.Net.Name ?? "").Contains("arctic.garage", StringComparison.OrdinalIgnoreCase))
             .OrderBy(e => e.Id)
             .ToList();
         var spots = HangarSpots("arctic_research");

@@ -460,7 +460,7 @@ public sealed partial class GameServer : INetEventListener
         {
             // Matching is case-insensitive, and Enum.TryParse also accepts numeric strings.
             // Anything else falls back to Normal.
-            if (!Enum.TryParse<LootKind>(kind, true, out var k)) k = LootKind.Normal;
+            if (!Enum.TryParse<LootKind>(kind, true, out var k)) k = LootKind.Crate;
             // Seeded from the millisecond tick count, so crates spawned in the same millisecond
             // share a seed.
             _g.SpawnLootContainer(new Rng((ulong)Environment.TickCount64), pos, k, true);

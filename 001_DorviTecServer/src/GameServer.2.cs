@@ -389,7 +389,7 @@ public sealed partial class GameServer : INetEventListener
                 // to the terrain.
                 SpawnLootContainer(new Rng((ulong)Environment.TickCount64),
                     new Vector3(cpos.X, MathF.Max(Map.Height(cpos.X, cpos.Z), cp.Move.Pos.Y), cpos.Z),
-                    LootKind.AirdropCrate, true);
+                    LootKind.Airdrop, true);
                 reply("crate placed");
                 break;
             }
@@ -615,7 +615,7 @@ public sealed partial class GameServer : INetEventListener
                     var detail = new StringBuilder();
                     var worst = 0f;
                     var floors = _entities.Values
-                        .Where(e => e.Net.World && e.Kind == EntKind.Construction &&
+                        .Where(e => e.Net.World && e.Kind == EntKind.Block &&
                                     e.Net.Type is BlockType.Floor or BlockType.FloorFrame)
                         .Select(e => e.Net).ToList();
 
@@ -679,13 +679,13 @@ public sealed partial class GameServer : INetEventListener
                     var detail = new StringBuilder();
                     var sample = new List<Vector3>();
                     var floors = _entities.Values
-                        .Where(e => e.Net.World && e.Kind == EntKind.Construction)
+                        .Where(e => e.Net.World && e.Kind == EntKind.Block)
                         .Select(e => e.Net.Pos).ToList();
                     foreach (var e in _entities.Values)
                     {
                         if (probed >= cap)
                             break;
-                        if (!((e.Kind == EntKind.Lootable && e.Net.Sub is (byte)LootKind.Box or (byte)LootKind.Weapons or (byte)LootKind.Weak) ||
+                        if (!((e.Kind == EntKind.Container && e.Net.Sub is (byte)LootKind.Crate or (byte)LootKind.Military or (byte)LootKind.Elite) ||
                               e.Kind == EntKind.WorldItem))
                             continue;
                         var p = e.Net.Pos;

@@ -34,9 +34,9 @@ public sealed partial class GameServer : INetEventListener
             // Yaw 0 means facing -Z: an unrotated prefab has fwd (0,0,-1), and Atan2(0, 1) is 0.
             float yaw = MathF.Atan2(-fwd.X, -fwd.Z);
             var site = new ExcavatorSite { Prefab = p };
-            site.Engine = CreateContainer(LootKind.Excavator, On(Excavator.EngineLocal, 0.6f), yaw, "Excavator Engine", 6, null);
-            site.Controls = CreateContainer(LootKind.Excavator, On(Excavator.ControlsLocal, 0.6f), yaw, "Excavator Controls", 1, null);
-            site.Pile = CreateContainer(LootKind.Excavator, On(Excavator.PileLocal, 1.2f), yaw, "Excavator Output Pile", 18, null);
+            site.Engine = CreateContainer(LootKind.Storage, On(Excavator.EngineLocal, 0.6f), yaw, "Excavator Engine", 6, null);
+            site.Controls = CreateContainer(LootKind.Storage, On(Excavator.ControlsLocal, 0.6f), yaw, "Excavator Controls", 1, null);
+            site.Pile = CreateContainer(LootKind.Storage, On(Excavator.PileLocal, 1.2f), yaw, "Excavator Output Pile", 18, null);
             _excavators.Add(site);
         }
         if (_excavators.Count > 0)
@@ -297,7 +297,7 @@ public sealed partial class GameServer : INetEventListener
             SEntity ent = def.Id == Excavator.Diesel
                 ? AddEntity(new NetEntity
                 {
-                    Kind = EntKind.Collectable,
+                    Kind = EntKind.Collectible,
                     Pos = pos,
                     Yaw = _mRng.Next() * MathF.Tau,
                     Name = "assets/content/structures/excavator/prefabs/diesel_collectable.prefab",

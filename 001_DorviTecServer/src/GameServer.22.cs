@@ -131,7 +131,7 @@ namespace DorviTec.Server
             string hopper = junkyard is { } jy2 && Shredder(jy2) is { } sh2
                 ? $"hopper {Fmt(sh2.Item1)} (floor under it {World.GroundHeight(sh2.Item1.X, sh2.Item1.Z, 0.5f, sh2.Item1.Y + 6f, _probe).ToString("F1", inv)}, terrain {Map.Height(sh2.Item1.X, sh2.Item1.Z).ToString("F1", inv)}) out {Fmt(sh2.Item2)}"
                 : "no shredder";
-            reply($"{hopper} | crane: {(crane != null ? $"#{crane.Obj.Id} at {Fmt(crane.State.Pos)} yaw {crane.State.Yaw.ToString("F2", inv)} magnet {(_cranes[crane].On ? "on" : "off")} {crane.State.Stamina.ToString("F1", inv)} m up at {Fmt(MagnetOf(crane))}{(_cranes[crane].Held != null ? " holding #" + _cranes[crane].Held.Obj.Id : "")}" : "none")} | wrecks: {string.Join("; ", wrecks.Select(w => w.Obj.Id + group(w) + " hp " + w.Obj.Health.ToString("0")))} | groups: {string.Join("; ", _wreckGroups.Select(kv => $"{kv.Key} lifted {kv.Value.Lifted} shredded {kv.Value.Shredded}/{kv.Value.Total}"))} | attackers alive: {_mChasers.Values.Count(c => c.P.Alive)}");
+            reply($"{hopper} | crane: {(crane != null ? $"#{crane.Obj.Id} at {Fmt(crane.State.Pos)} yaw {crane.State.Yaw.ToString("F2", inv)} magnet {(_cranes[crane].On ? "on" : "off")} {crane.State.Stamina.ToString("F1", inv)} m up at {Fmt(MagnetOf(crane))}{(_cranes[crane].Held != null ? " holding #" + _cranes[crane].Held.Obj.Id : "")}" : "none")} | wrecks: {string.Join("; ", wrecks.Select(w => w.Obj.Id + group(w) + " hp " + w.State.Health.ToString("0")))} | groups: {string.Join("; ", _wreckGroups.Select(kv => $"{kv.Key} lifted {kv.Value.Lifted} shredded {kv.Value.Shredded}/{kv.Value.Total}"))} | attackers alive: {_mChasers.Values.Count(c => c.P.Alive)}");
             // Wrecks outside _wrecks show no group.
             string group(SVehicle w) => _wrecks.TryGetValue(w, out var st) ? " " + st.Group : "";
         }
@@ -275,7 +275,7 @@ namespace DorviTec.Server
                 s.Landed = true;
                 EventAll(new GameEvent { Kind = EvKind.MissionStrike, Pos = s.Impact + new Vector3(0, SwingStrike, 0), Flags = 3 }, s.Impact, 1500f);
                 var loot = Loot.RollTier("tier_second", _mRng);
-                s.Wreck = CreateContainer(LootKind.MilitaryTier, RestPos(s.Impact + new Vector3(2.5f, 1f, 0f), 0.4f), _mRng.Next() * MathF.PI * 2,
+                s.Wreck = CreateContainer(LootKind.Military, RestPos(s.Impact + new Vector3(2.5f, 1f, 0f), 0.4f), _mRng.Next() * MathF.PI * 2,
                     "Satellite wreckage", Math.Max(12, loot.Count), loot);
                 // The satellite's own marker follows it to where it came down.
                 foreach (var m in _mMarkers.Where(m => m.Id == "of:" + id)) m.Pos = s.Impact;

@@ -131,7 +131,7 @@ public sealed partial class GameServer : INetEventListener
         foreach (int d in new[] { dir, -dir })
         {
             Func<Vector3, float> cost = toward is { } tw ? p => MathX.Dist2D(p, tw) : _ => 0f;
-            var legs = rn.Route(st.RailLine, st.RailAt, d, cost, toward.HasValue ? 4000f : dist, ref end, ref len);
+            var legs = rn.Route(st.RailLine, st.RailAt, d, cost, toward.HasValue ? 4000f : dist, out end, out len);
             if (legs == null) continue;
             float score = toward is { } tw2 ? MathX.Dist2D(end, tw2) : -len;
             // Ends within 1 m of each other count as equal, and then the shorter route wins.
@@ -214,7 +214,7 @@ public sealed partial class GameServer : INetEventListener
                 var rn = Map.RailNet;
                 Vector3 end = default;
                 float len = default;
-                var legs = rn.Route(veh.State.RailLine, veh.State.RailAt, veh.State.RailDir, pt => Vector3.Distance(pt, goal), 3000f, ref end, ref len);
+                var legs = rn.Route(veh.State.RailLine, veh.State.RailAt, veh.State.RailDir, pt => Vector3.Distance(pt, goal), 3000f, out end, out len);
                 mt.Steer = 0;
                 // RailGap is kept only when the route ends within 20 m of the goal; otherwise it
                 // is -1 and the straight gap is used.

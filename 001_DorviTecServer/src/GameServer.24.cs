@@ -133,7 +133,7 @@ public sealed partial class GameServer : INetEventListener
 
     /// <summary>Plain hand-opened doors within <paramref name="r"/> of a spot — no elevator, IO-held, wheel or locked doors.</summary>
     private IEnumerable<SEntity> LabHandDoors(Vector3 at, float r)
-        => _entities.Values.Where(e => e.Kind == EntKind.Door && Vector3.DistanceSquared(e.Net.Pos, at) <= r * r
+        => _entities.Values.Where(e => e.Kind == EntKind.MapDoor && Vector3.DistanceSquared(e.Net.Pos, at) <= r * r
             && !IsElevatorDoor(e) && !IoHoldsDoor(e) && !IoWheelDoor(e) && !_mapLocks.ContainsKey(e.Id));
 
     /// <summary>A player holding jump in a moon pool's water for a moment is lifted out onto its rim.</summary>
@@ -148,7 +148,7 @@ public sealed partial class GameServer : INetEventListener
                 && (p.Move.Mode is MoveMode.Walk or MoveMode.Swim);
             // Only counts below -3, while swimming or airborne, and not while crouch is also held.
             bool jumping = afloat && p.Move.Pos.Y <= -3f && (p.Move.Mode != MoveMode.Walk || !p.Move.Grounded)
-                && (p.LastInput.Buttons & InputButtons.Jump) != 0 && (p.LastInput.Buttons & InputButtons.Crouch) == 0;
+                && (p.LastInput.Buttons & Buttons.Jump) != 0 && (p.LastInput.Buttons & Buttons.Crouch) == 0;
             UnderwaterLab.MoonPool? inPool = null;
             if (jumping)
                 foreach (var m in pools)

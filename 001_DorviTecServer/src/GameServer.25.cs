@@ -92,7 +92,7 @@ public sealed partial class GameServer : INetEventListener
         }
         if (what == "doors")
         {
-            var near = _entities.Values.Where(e => e.Net.Type is EntityType.Door or EntityType.BasicDoor).ToList();
+            var near = _entities.Values.Where(e => e.Kind == EntKind.MapDoor).ToList();
             var hand = LabHandDoors(pool.Top, LoadProtectSeconds).ToList();
             int opened = 0;
             // "open" in the fourth word also fails the pool-index parse, so the nearest pool is
@@ -139,7 +139,7 @@ public sealed partial class GameServer : INetEventListener
         {
             string who = p.Name + "'s body";
             // A corpse is matched by the exact name "<player>'s body", and the nearest one wins.
-            var d = _entities.Values.Where(e => e.Net.Type == EntityType.BaseCorpse && e.Net.Name == who).OrderBy(e => Horizontal2(e.Net.Pos - p.Move.Pos)).FirstOrDefault();
+            var d = _entities.Values.Where(e => e.Kind == EntKind.Container && e.Net.Name == who).OrderBy(e => Horizontal2(e.Net.Pos - p.Move.Pos)).FirstOrDefault();
             return d == null
                 ? $"no body of {p.Name} ({p.Move.Mode})"
                 : $"body #{d.Id} of {p.Name} at {d.Net.Pos.X.ToString("F0", inv)} {d.Net.Pos.Y.ToString("F1", inv)} {d.Net.Pos.Z.ToString("F0", inv)}, " +

@@ -227,7 +227,7 @@ public sealed partial class GameServer : INetEventListener
                         var d = ItemDefs.Get(m.Groups[2].Value);
                         // An unknown item reads as 0. Otherwise this totals what living mission
                         // players carry.
-                        return d == null ? "0" : MissionPlayers().Where(p => p.Alive).Sum(p => p.Amount(d)).ToString();
+                        return d == null ? "0" : MissionPlayers().Where(p => p.Alive).Sum(p => p.Inv.Count(d.Id)).ToString();
                     case "price":
                         return MissionPrice(m.Groups[2].Value).ToString();
                     default:

@@ -46,7 +46,7 @@ public sealed partial class GameServer
                     _mMarkers.RemoveAll(m => m.Id == "of:" + id);
                     _mMarkers.Add(new MissionMarker
                     {
-                        Id = "of:" + id, Label = (string)mv, At = new() { ["entity"] = id },
+                        Id = "of:" + id, Label = (string)mv, At = new JsonObject { ["entity"] = id },
                         Stage = _mStage, Keep = (bool?)o["keep"] ?? false,
                         Pos = ThingPos(id) ?? default(Vector3)
                     });
@@ -79,7 +79,7 @@ public sealed partial class GameServer
                 }
                 if (o["marker"] is JsonValue bv) _mMarkers.Add(new MissionMarker
                 {
-                    Id = "of:" + id, Label = (string)bv, At = new() { ["entity"] = id },
+                    Id = "of:" + id, Label = (string)bv, At = new JsonObject { ["entity"] = id },
                     Stage = _mStage, Keep = (bool?)o["keep"] ?? false, Pos = _bradley.Pos
                 });
                 break;
@@ -92,7 +92,7 @@ public sealed partial class GameServer
                 SpawnPatrolHeli(hp, (float?)o["health"] ?? 0f);
                 if (o["marker"] is JsonValue pv) _mMarkers.Add(new MissionMarker
                 {
-                    Id = "of:" + id, Label = (string)pv, At = new() { ["entity"] = id },
+                    Id = "of:" + id, Label = (string)pv, At = new JsonObject { ["entity"] = id },
                     Stage = _mStage, Keep = (bool?)o["keep"] ?? false, Pos = _heli?.Pos ?? default
                 });
                 break;
@@ -122,7 +122,7 @@ public sealed partial class GameServer
                 Vector3 ship = t.Ship.State.Pos;
                 if (o["marker"] is JsonValue sv) _mMarkers.Add(new MissionMarker
                 {
-                    Id = "of:" + id, Label = (string)sv, At = new() { ["entity"] = id },
+                    Id = "of:" + id, Label = (string)sv, At = new JsonObject { ["entity"] = id },
                     Stage = _mStage, Keep = (bool?)o["keep"] ?? false,
                     Pos = ship + new Vector3(0, 9.5f, 0)   // the bridge, above the hull
                 });
@@ -161,7 +161,7 @@ public sealed partial class GameServer
                 string cloot = (string?)o["loot"] ?? "highest";
                 // With no yaw from the place, the crate gets a random turn.
                 float cyaw = float.IsNaN(_mPlaceYaw) ? (float)(_mRng.Next() * MathF.PI * 2) : _mPlaceYaw;
-                LootKind ckind = ck switch { "military" => LootKind.Military, "normal" => LootKind.Normal, _ => LootKind.Elite };
+                LootKind ckind = ck switch { "military" => LootKind.Military, "normal" => LootKind.Crate, _ => LootKind.Elite };
                 // "highest" applies only to locked crates; "second" applies to any kind. Any other
                 // case rolls by kind, so kind "military" with the default "highest" rolls
                 // Loot.Roll(Military), and "locked" rolls Elite loot.
@@ -171,7 +171,7 @@ public sealed partial class GameServer
                 // first because DestroyEntity runs during the loop.
                 if (ck == "locked") foreach (SEntity le in EntitiesNear(cp, 2f).ToList())
                     if (le.Kind == EntKind.Container
-                        && le.Kind switch { EntKind.Container => (LootKind)le.Net.Sub is LootKind.Military or LootKind.Normal or LootKind.Elite, _ => false }
+                        && le.Kind switch { EntKind.Container => (LootKind)le.Net.Sub is LootKind.Military or LootKind.Crate or LootKind.Elite, _ => false }
                         && Vector3.DistanceSquared(le.Net.Pos, cp) < 1.44f)
                         DestroyEntity(le);
                 t.Entity = CreateContainer(ckind, cp, cyaw, ck == "locked" ? "Locked crate" : "",

@@ -150,7 +150,7 @@ public sealed partial class GameServer : INetEventListener
         // Stamina is filled both before and after simulating, so sprinting never drains it while
         // vanished.
         FillStamina(p);
-        PlayerMovement.Simulate(ref p.Move, ref cmd, (float)GameConst.TickSeconds, World);
+        PlayerMovement.Simulate(ref p.Move, ref cmd, Game.TickDt, World);
         FillStamina(p);
     }
 
@@ -341,7 +341,7 @@ public sealed partial class GameServer : INetEventListener
 
     void TickAnimalsTimed()
     {
-        float dt = (float)GameConst.TickSeconds;
+        float dt = Game.TickDt;
         // The loop runs backwards because RemoveAnimal deletes by index, so the animals not yet
         // visited keep their positions.
         for (int i = _animals.Count - 1; i >= 0; i--)

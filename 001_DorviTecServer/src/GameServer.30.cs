@@ -204,9 +204,9 @@ public sealed partial class GameServer : INetEventListener
         if (def?.Deploy == null) return null;
         var e = AddEntity(new NetEntity
         {
-            Kind = EntKind.Barricade, Def = def.Id, Pos = sp.Pos, Yaw = sp.Yaw,
+            Kind = EntKind.Deployable, Def = def.Id, Pos = sp.Pos, Yaw = sp.Yaw,
             Team = -2, State = 2, Health = def.Deploy.Health, MaxHealth = def.Deploy.Health,
-        }, owner: null);
+        });
         _blockerIds.Add(e.Id);
         return e;
     }
@@ -233,7 +233,7 @@ public sealed partial class GameServer : INetEventListener
         float r = (float?)o["radius"] ?? 6f;
         int n = 0;
         // The matching doors are copied to a list first, because the loop changes their state.
-        foreach (var e in _entities.Values.Where(e => e.Kind == EntKind.Door
+        foreach (var e in _entities.Values.Where(e => e.Kind == EntKind.MapDoor
                  && Vector3.DistanceSquared(e.Net.Pos, p) <= r * r).ToList())
             if (e.Net.State != 1 && !IsElevatorDoor(e)) // 1: open
             { e.Net.State = 1; _doorUsed[e.Id] = Time;
@@ -273,7 +273,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var f = p.Ride;
         // Leaving is refused once the match has a result or is no longer being played.
-        if (f == null || !f.Mission || !f.Landed || _mResult != MatchResult.None || _phase != MatchPhase.Playing) return;
+        if (f == null || !f.Mission || !f.Landed || _mResult != 0 || _phase != MatchPhase.Playing) return;
         p.Ride = null;
         f.Riders.Remove(p);
         Vector3 at = _mBoardedFrom.Remove(p.Id, out var was) ? was : f.LandAt + new Vector3(4, OrderInterval, 0);

@@ -101,7 +101,7 @@ public sealed partial class GameServer : INetEventListener
             int before = made;
             foreach (var set in sets)
             foreach ((string prefab, int index) in LootSpawns.Fill(set, Cfg.LootDensity, rng.Next)) {
-                Vector3 local = set.Points[index];
+                var local = set.Points[index];
                 // A container's position and heading turn with the prefab.
                 LootKind? kindHit = LootSpawns.KindOf(prefab);
                 if (kindHit == null) continue;
@@ -115,19 +115,19 @@ public sealed partial class GameServer : INetEventListener
                 // under it.
                 if (pos.Y - p.Y > 1.5f) { p = pos; floorMissed++; }           // no walkable top under this point: keep the spot's own point
                 else if (PlayerMovement.LyingBlocked(World, p)) blocked++;     // something solid overlaps the spot (counted only)
-                if (kind == LootKind.Soldier) {
+                if (kind == LootKind.Ground) {
                     // A soldier's spot drops its loot on the ground, with no container.
-                    foreach (Item si in Loot.Roll(LootKind.Soldier, rng))
+                    foreach (Item si in Loot.Roll(LootKind.Ground, rng))
                         DropItem(si, p + new Vector3(rng.Range(-0.3f, 0.3f), 0.3f, rng.Range(-0.3f, 0.3f)));
                 } else {
                     // On an oil rig, the better crate spots get a container of the best tier.
-                    bool ridUpright = rig && kind is LootKind.Elite or LootKind.Heli;
+                    bool ridUpright = rig && kind is LootKind.Elite or LootKind.Military;
                     // Elite and heli spots on a rig get the best tier even inside a monument. A
                     // None spot whose barrel fails to spawn falls through to a plain 6-slot
                     // container.
                     if (ridUpright) SpawnTierContainer(rng, p, "tier_highest");
-                    else if (mon != null && kind != LootKind.None) SpawnMonumentCrate(rng, p, mon, kind, cYaw);
-                    else if (kind == LootKind.None && prefab.Contains("oil_barrel") && TrySpawnOilBarrel(rng, p)) { }
+                    else if (mon != null && kind != LootKind.Barrel) SpawnMonumentCrate(rng, p, mon, kind, cYaw);
+                    else if (kind == LootKind.Barrel && prefab.Contains("oil_barrel") && TrySpawnOilBarrel(rng, p)) { }
                     else SpawnLootContainerAt(rng, p, kind, cYaw);
                 }
                 // Soldier drops and barrels count as made spots too.
@@ -152,7 +152,7 @@ public sealed partial class GameServer : INetEventListener
         var items = Loot.Roll(k, rng);
         HookLoot(k, p, items);
         // Kinds not listed get 12 slots.
-        int size = k switch { LootKind.None => 6, LootKind.Normal => 8, LootKind.Elite => 10, LootKind.Heli => 12, _ => 12 };
+        int size = k switch { LootKind.Barrel => 6, LootKind.Crate => 8, LootKind.Elite => 10, LootKind.Military => 12, _ => 12 };
         CreateContainer(k, p, yaw, "", size, items);
     }
 
@@ -171,10 +171,10 @@ public sealed partial class GameServer : INetEventListener
     public void SpawnTierContainer(Rng rng, Vector3 p, string tier)
     {
         var items = Loot.RollTier(tier, rng);
-        HookLoot(LootKind.Heli, p, items);
+        HookLoot(LootKind.Military, p, items);
         // The heading is a random angle in 0..2π radians. Slots are at least 12, or one per rolled
         // item when there are more, so every item fits.
-        CreateContainer(LootKind.Heli, p, rng.Next() * 6.2831855f, "", Math.Max(12, items.Count), items);
+        CreateContainer(LootKind.Military, p, rng.Next() * 6.2831855f, "", Math.Max(12, items.Count), items);
     }
 
     /// <summary>Extra crates of the best tier on oil rigs that got none from their loot spots: random spots within
@@ -221,7 +221,7 @@ public sealed partial class GameServer : INetEventListener
     private SEntity HiddenContainer(LootKind kind, Vector3 pos, string name, ItemContainer items)
     {
         var e = new SEntity {
-            Net = new NetEntity { Id = NextId(), Kind = EntKind.LootBox, Pos = pos, Sub = (byte)kind, Name = name, Team = -1, State = 1 },
+            Net = new NetEntity { Id = NextId(), Kind = EntKind.Container, Pos = pos, Sub = (byte)kind, Name = name, Team = -1, State = 1 },
             Items = items, Created = Time, Cell = long.MinValue,
         };
         _entities[e.Id] = e;
@@ -331,7 +331,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // The box holds the bot's Main inventory itself, so moves in it change the bot's inventory
         // directly. An open box is reused.
-        if (!_botBoxes.TryGetValue(bot.Id, out SEntity? box)) _botBoxes[bot.Id] = box = HiddenContainer(LootKind.Barrel, bot.Move.Pos + new Vector3(0f, 1f, 0f), $"{bot.Name}'s inventory", bot.Inv.Main);
+        if (!_botBoxes.TryGetValue(bot.Id, out SEntity? box)) _botBoxes[bot.Id] = box = HiddenContainer(LootKind.BotInventory, bot.Move.Pos + new Vector3(0f, 1f, 0f), $"{bot.Name}'s inventory", bot.Inv.Main);
         // This sets the baseline, so the next tick does not resend an unchanged box.
         box.Ammo = box.Items.Version;
         // The GoTrade order keeps the bot waiting while its box is open.
@@ -380,7 +380,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var t = new Trade { A = a, B = b };
         // Twelve slots: the top row 0-5 is A's offer and the bottom row 6-11 is B's.
-        t.E = HiddenContainer(LootKind.Stash, (a.Eye + b.Eye) * 0.5f, "", new ItemContainer(12));
+        t.E = HiddenContainer(LootKind.Trade, (a.Eye + b.Eye) * 0.5f, "", new ItemContainer(12));
         t.Version = t.E.Items.Version;
         _trades.Add(t);
         // No looters are present yet, so there is nobody to send the title to.

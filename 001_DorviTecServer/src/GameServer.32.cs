@@ -403,8 +403,8 @@ public sealed partial class GameServer : INetEventListener
             Vector3 spot = crash + new Vector3(MathF.Cos(angle), 0f, MathF.Sin(angle)) * _rng.Range(3.5f, 6f);
             spot.Y = RestPos(new Vector3(spot.X, crash.Y + 1f, spot.Z), 0f).Y;
             List<Item> items = Loot.RollTier("tier_highest", _rng);
-            HookLoot(LootKind.HeliCrate, spot, items);
-            SEntity crate = CreateContainer(LootKind.HeliCrate, spot, _rng.Next() * 6.2831855f, "Helicopter Crate", 36, items);
+            HookLoot(LootKind.Military, spot, items);
+            SEntity crate = CreateContainer(LootKind.Military, spot, _rng.Next() * 6.2831855f, "Helicopter Crate", 36, items);
             _crateBurns[crate.Id] = Time + 8d;
             EventAll(new GameEvent { Kind = EvKind.PatrolHeli, Flags = 3, Pos = spot, Value = 8f }, spot, 900f, null, null);
         }
@@ -530,7 +530,7 @@ public sealed partial class GameServer : INetEventListener
     {
         MoveGuard guard = MoveGuardOf(p);
         bool stalled = false;
-        int budget = PlayerMovement.BudgetTick(ref p.InputTokens, ref guard.Starved, p.Inputs.Count, ref stalled);
+        int budget = PlayerMovement.BudgetTick(ref p.InputTokens, ref guard.Starved, p.Inputs.Count, out stalled);
         for (int i = 0; i < budget; i++) ProcessInput(p, p.Inputs.Dequeue(), false);
         while (p.Inputs.Count > 10) p.Inputs.Dequeue();
 

@@ -18,9 +18,9 @@ public sealed partial class GameServer : INetEventListener
         {
             p.LastSeq = cmd.Seq;
             p.ViewTick = cmd.ViewTick;
-            if (p.Peer != null) p.Latency.Sample(p.Peer.RoundTripTime, InputCmd.Dt);
+            if (p.Peer != null) p.Latency.Sample(p.Peer.RoundTripTime, Game.TickDt);
         }
-        p.SimTime += InputCmd.Dt;
+        p.SimTime += Game.TickDt;
         p.Aim.NoteAim((cmd.Buttons & Buttons.Aim) != 0, p.SimTime);
         p.Yaw = cmd.Yaw; p.Pitch = cmd.Pitch; p.LastInput = cmd;
         if (!simulateOnly) p.LightsOn = (cmd.Buttons & Buttons.Lights) != 0;
@@ -69,7 +69,7 @@ public sealed partial class GameServer : INetEventListener
         CarrierYawFor(p, ref cmd);
         cmd.Kicking = p.KickTicks > 0;
         if (cmd.Kicking) p.KickTicks--;
-        var evs = PlayerMovement.Simulate(ref p.Move, ref cmd, InputCmd.Dt, World);
+        var evs = PlayerMovement.Simulate(ref p.Move, ref cmd, Game.TickDt, World);
         if (p.InfStamina) FillStamina(p);
         if (p.Move.Mode is MoveMode.Freefall or MoveMode.Parachute) TrackAirOpen(p);
         if (prevMode is MoveMode.Freefall or MoveMode.Parachute && p.Move.Mode is MoveMode.Walk or MoveMode.Swim)
@@ -119,7 +119,7 @@ public sealed partial class GameServer : INetEventListener
             }
             else
             {
-                tgtR.ReviveProgress += InputCmd.Dt / 6f;
+                tgtR.ReviveProgress += Game.TickDt / 6f;
                 tgtR.RevivedBy = p;
                 if (tgtR.ReviveProgress >= 1) Revive(tgtR, p);
                 return;
@@ -141,11 +141,11 @@ public sealed partial class GameServer : INetEventListener
         }
 
         float hspeed = new Vector3(p.Move.Vel.X, 0, p.Move.Vel.Z).Length();
-        p.Aim.Tick(held?.Weapon, p.SimTime, InputCmd.Dt, p.Move.Grounded | (p.Move.Mode == MoveMode.Driving), p.Move.Mode == MoveMode.Driving ? 0 : hspeed, p.Move.Crouched);
+        p.Aim.Tick(held?.Weapon, p.SimTime, Game.TickDt, p.Move.Grounded | (p.Move.Mode == MoveMode.Driving), p.Move.Mode == MoveMode.Driving ? 0 : hspeed, p.Move.Crouched);
         // The burst resets after a gap longer than 2.5 repeat delays plus 0.1 s. With a 0.1 s
         // delay, that is a 0.35 s gap.
         if (held?.Weapon is { } wR && p.SimTime - p.Aim.LastShot > wR.RepeatDelay * 2.5 + 0.1) p.BurstShots = 0; // a pause ends the burst
-        p.Aim.TickSpin(held?.Weapon, (cmd.Buttons & (Buttons.Fire | Buttons.Aim)) != 0 && p.ReloadEnd <= 0 && p.UseEnd <= 0 && !hopping, InputCmd.Dt);
+        p.Aim.TickSpin(held?.Weapon, (cmd.Buttons & (Buttons.Fire | Buttons.Aim)) != 0 && p.ReloadEnd <= 0 && p.UseEnd <= 0 && !hopping, Game.TickDt);
 
         bool fire = (cmd.Buttons & Buttons.Fire) != 0, tap = (pressed & Buttons.Fire) != 0;
         if (p.Move.Mode != MoveMode.Driving && TryKick(p, pressed)) return;
@@ -229,7 +229,7 @@ public sealed partial class GameServer : INetEventListener
     void StatusEffects(ServerPlayer p)
     {
         if (!p.Alive) return;
-        float dt = InputCmd.Dt;
+        float dt = Game.TickDt;
         CheckRockStuck(p);
         // CheckRockStuck can kill the player, so alive is checked again.
         if (!p.Alive) return;

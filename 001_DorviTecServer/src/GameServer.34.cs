@@ -36,7 +36,7 @@ public sealed partial class GameServer : INetEventListener
             float height = !float.IsNaN(pitchNow) || mode == MoveMode.Swim ? 0.4f : 0f;
             HitArea ph = default;
             float t = Hitbox.Ray(from, dir, w.Reach + height, at, mode, ducked,
-                                 ref ph, atcm, pitchNow, attackRadius);
+                                 out ph, atcm, pitchNow, attackRadius);
             if (t >= 0 && t < vDist) { vDist = t; victim = o; hb = ph; hit = (at, mode, ducked, pitchNow); }
         }
 
@@ -63,7 +63,7 @@ public sealed partial class GameServer : INetEventListener
 
         var e = _entities.GetValueOrDefault(rh.Entity);
         // Resource nodes get their own smoke from Gather, so none is sent here.
-        if (e == null || e.Kind != EntKind.ResourceNode)
+        if (e == null || e.Kind != EntKind.Node)
             EventAll(new GameEvent { Kind = EvKind.Impact, Pos = rh.Point, Dir = rh.Normal, Flags = 4, Def = MeleeMaterial(e, rh.Terrain) },
                      rh.Point, SciHealth, null);
 
@@ -76,10 +76,10 @@ public sealed partial class GameServer : INetEventListener
         if (it.DefId == ItemDefs.Hammer) { HammerHit(p, ent); return; }
         switch (ent.Kind)
         {
-            case EntKind.ResourceNode: Gather(p, ent, w, rh.Point); break;
+            case EntKind.Node: Gather(p, ent, w, rh.Point); break;
             // Only animals with Sub 0 take 1.5x damage; other animal entities fall through to the
             // structure-style case below.
-            case EntKind.Animal when ent.Net.Sub == 0:
+            case EntKind.Container when ent.Net.Sub == 0:
                 DamageEntity(ent, w.Damage * 1.5f, p, rh.Point);
                 break;
             // World-owned buildings match no case and take no melee damage.
@@ -87,7 +87,7 @@ public sealed partial class GameServer : INetEventListener
                 DamageEntity(ent, StructureDamage(ent, w.DamageTypes,
                     w.Damage * w.BuildingMul * RockDps * DamageModel.MeleeGradeMul((int)ent.Net.Grade)), p, rh.Point);
                 break;
-            case EntKind.Animal:
+            case EntKind.Container:
             case EntKind.Deployable:
                 if (ent.Kind == EntKind.Deployable) ReflectBarricade(p, ent);
                 DamageEntity(ent, MeleeStructureDamage(ent, w), p, rh.Point);
@@ -106,9 +106,9 @@ public sealed partial class GameServer : INetEventListener
                 : e.Net.Grade == Grade.Stone ? EffectMat.Concrete : EffectMat.Wood);
             case EntKind.Deployable:
                 return DeployMaterial(ItemDefs.Get(e.Net.Def)?.Short ?? "");
-            case EntKind.Animal:
+            case EntKind.Container:
                 return (ushort)(e.Net.Sub == 0 ? EffectMat.Flesh
-                    : ((LootKind)e.Net.Sub is LootKind.Wooden or LootKind.Food or LootKind.Tools) ? EffectMat.Wood : EffectMat.Metal);
+                    : ((LootKind)e.Net.Sub is LootKind.Crate or LootKind.Storage or LootKind.Trade) ? EffectMat.Wood : EffectMat.Metal);
             default: return (ushort)EffectMat.Wood;
         }
     }
@@ -297,7 +297,7 @@ public sealed partial class GameServer : INetEventListener
                 > (len * 0.5f + 2.5f) * (len * 0.5f + 2.5f)) continue;
             float atcm = p.PronePitchAt(rw, out var pitch);
             HitArea ph = default;
-            float t = Hitbox.Ray(o, dir, vDist, at, mode, ducked, ref ph, pitch, atcm, 0f);
+            float t = Hitbox.Ray(o, dir, vDist, at, mode, ducked, out ph, pitch, atcm, 0f);
             if (t >= 0 && t < vDist) { vDist = t; victim = p; hb = ph; }
         }
         var hit = World.BulletRay(o, dir, len, ColLayer.All | ColLayer.Animal, pr.IgnoreEntity);
@@ -336,7 +336,7 @@ public sealed partial class GameServer : INetEventListener
                 float[] tb = pr.DamageTypes == null ? null : Array.ConvertAll(pr.DamageTypes, v => v * fall);
                 if (se.Kind == EntKind.Building && !se.Net.World)
                     DamageEntity(se, StructureDamage(se, tb, pr.Damage * DamageModel.BulletGradeMul((int)se.Net.Grade)), owner, hit.Point);
-                else if (se.Kind == EntKind.Animal && se.Net.Sub == 0)
+                else if (se.Kind == EntKind.Container && se.Net.Sub == 0)
                     DamageEntity(se, pr.Damage * fall, owner, hit.Point);
                 else if (se.Kind == EntKind.Deployable)
                     DamageEntity(se, StructureDamage(se, tb, pr.Damage * 0.05f), owner, hit.Point);

@@ -129,7 +129,7 @@ public sealed partial class GameServer : INetEventListener
             for (int i = 0; i < entries.Count; i++)
             {
                 if (!entries[i].Prefab.StartsWith("pumpjack-static", StringComparison.OrdinalIgnoreCase)) continue;
-                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Local);
+                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Pos);
                 Vector3 facing = Vector3.Transform(MonumentEntities.FacingOf(prefab.Path, i), MonumentEntities.UnityEuler(prefab.Euler));
                 // Yaw comes from the reversed facing. Facing (0,0,-1) gives 0, and facing (-1,0,0)
                 // gives atan2(1,0) = π/2.
@@ -150,7 +150,7 @@ public sealed partial class GameServer : INetEventListener
                     float a = ringYaw + k * (MathF.PI * 2f / 3f);
                     // Each charge starts 3 units above the ring point and is settled by RestPos.
                     var pos = RestPos(new Vector3(at.X + MathF.Cos(a) * DieselRing, at.Y + 3f, at.Z + MathF.Sin(a) * DieselRing), SwingStrike);
-                    AddEntity(new NetEntity { Kind = EntKind.Loot, Pos = pos, Yaw = rng.Next() * MathF.PI * 2f, Name = "assets/content/structures/excavator/prefabs/diesel_collectable.prefab", Def = def.Id, Amount = 1, Team = -1, World = true }, null);
+                    AddEntity(new NetEntity { Kind = EntKind.Collectible, Pos = pos, Yaw = rng.Next() * MathF.PI * 2f, Name = "assets/content/structures/excavator/prefabs/diesel_collectable.prefab", Def = def.Id, Amount = 1, Team = -1, World = true }, null);
                     fuel++;
                 }
             }
@@ -317,7 +317,7 @@ public sealed partial class GameServer : INetEventListener
             for (int i = 0; i < entries.Count; i++)
             {
                 if (!entries[i].Prefab.StartsWith("recycler", StringComparison.OrdinalIgnoreCase)) continue;
-                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Local);
+                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Pos);
                 Vector3 facing = Vector3.Transform(MonumentEntities.FacingOf(prefab.Path, i), MonumentEntities.UnityEuler(prefab.Euler));
                 // Twelve slots: 0 to 5 are input and 6 up are output, as TickRecyclers and Put use
                 // them.
@@ -437,10 +437,10 @@ public sealed partial class GameServer : INetEventListener
             for (int i = 0; i < entries.Count; i++)
             {
                 if (!entries[i].Prefab.StartsWith("small_refinery_static", StringComparison.OrdinalIgnoreCase)) continue;
-                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Local);
+                Vector3 at = MonumentEntities.ToWorld(prefab, entries[i].Pos);
                 Vector3 facing = Vector3.Transform(MonumentEntities.FacingOf(prefab.Path, i), MonumentEntities.UnityEuler(prefab.Euler));
                 // Five slots, starting with 100 wood.
-                CreateContainer(LootKind.OilRefinery, at, MathF.Atan2(-facing.X, -facing.Z), "Small Oil Refinery", 5, new List<Item>
+                CreateContainer(LootKind.Refinery, at, MathF.Atan2(-facing.X, -facing.Z), "Small Oil Refinery", 5, new List<Item>
                 {
                     // The wood charge left in it: enough to start with.
                     new(Refining.Wood, 100),
@@ -536,7 +536,7 @@ public sealed partial class GameServer : INetEventListener
         var def = ItemDefs.Get("small.oil.refinery");
         if (def?.Deploy == null) { reply("no small.oil.refinery item"); return; }
         // Turned half a turn from the player's yaw. Team and owner come from the player.
-        var e = AddEntity(new NetEntity { Kind = EntKind.Deployed, Def = def.Id, Pos = at, Yaw = p.Yaw + MathF.PI, Team = p.Team, Health = def.Deploy.Health, MaxHealth = def.Deploy.Health }, new ItemContainer(def.Deploy.Slots));
+        var e = AddEntity(new NetEntity { Kind = EntKind.Deployable, Def = def.Id, Pos = at, Yaw = p.Yaw + MathF.PI, Team = p.Team, Health = def.Deploy.Health, MaxHealth = def.Deploy.Health }, new ItemContainer(def.Deploy.Slots));
         e.Owner = p.Id;
         reply($"oil refinery {e.Id} placed");
     }

@@ -167,7 +167,7 @@ namespace DorviTec.Server
                 {
                     AddEntity(new NetEntity
                     {
-                        Kind = EntKind.Crate,
+                        Kind = EntKind.Deployable,
                         Def = def.Id,
                         Pos = benchPos,
                         Yaw = benchYaw,
@@ -209,7 +209,7 @@ namespace DorviTec.Server
             }
             AddEntity(new NetEntity
             {
-                Kind = EntKind.Crate,
+                Kind = EntKind.Deployable,
                 Def = def.Id,
                 Pos = spot.Value,
                 Yaw = rng.Next() * ((float)Math.PI * 2f),
@@ -227,7 +227,7 @@ namespace DorviTec.Server
             {
                 return;
             }
-            if (ent == null || ent.Kind != EntKind.Crate || ItemDefs.Get(ent.Net.Def)?.Deploy?.Kind != DeployKind.RepairBench || ent.Items == null)
+            if (ent == null || ent.Kind != EntKind.Deployable || ItemDefs.Get(ent.Net.Def)?.Deploy?.Kind != DeployKind.RepairBench || ent.Items == null)
             {
                 return;
             }
@@ -506,7 +506,7 @@ namespace DorviTec.Server
                         ps.Inv.Give(new Item(ItemDefs.Bandage, rng.Range(1, 3), 0));
                     }
                     // Locked loot is possible only at tier 3 monuments, with a 30% chance.
-                    LootKind tier = ((m.Tier >= 3 && rng.Chance(0.3f)) ? LootKind.Locked : LootKind.Armery);
+                    LootKind tier = ((m.Tier >= 3 && rng.Chance(0.3f)) ? LootKind.Elite : LootKind.Military);
                     foreach (Item li in Loot.Roll(tier, rng))
                     {
                         ps.Inv.Give(li);

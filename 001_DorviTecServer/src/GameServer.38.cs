@@ -344,8 +344,8 @@ public sealed partial class GameServer : INetEventListener
             for (int i = 0; i < z.Turrets.Count; i++)
             {
                 var t = z.Turrets[i];
-                var rig = i < z.TurretRigs.Count ? z.TurretRigs[i] : (Rigged: false, WoodY: 0f);
-                var (fire, aim) = Sentries.Aim(rig.Rigged, t, rig.WoodY, chest);
+                var rig = i < z.TurretRigs.Count ? z.TurretRigs[i] : (Scientist: false, Yaw: 0f);
+                var (fire, aim) = Sentries.Aim(rig.Scientist, t, rig.Yaw, chest);
                 float d = Vector3.Distance(fire, chest);
                 // Shots from under 0.5 m are skipped, which also keeps the direction from dividing
                 // by a near-zero distance.
@@ -426,7 +426,7 @@ public sealed partial class GameServer : INetEventListener
             var def = ItemDefs.Get(y.Value.Def); if (def == null) continue;
             // Yaw 0 faces -Z, the same convention as RangeForward.
             var fwd = Vector3.Transform(-Vector3.UnitZ, sp.Rot);
-            AddEntity(new NetEntity { Kind = EntKind.Gatherable, Pos = sp.Pos, Yaw = MathF.Atan2(-fwd.X, -fwd.Z), Name = sp.Prefab, Def = def.Id, Amount = rng.Range(y.Value.Min, y.Value.Max + 1), Team = -1, World = true });
+            AddEntity(new NetEntity { Kind = EntKind.Collectible, Pos = sp.Pos, Yaw = MathF.Atan2(-fwd.X, -fwd.Z), Name = sp.Prefab, Def = def.Id, Amount = rng.Range(y.Value.Min, y.Value.Max + 1), Team = -1, World = true });
             n++;
         }
         return n;
@@ -457,7 +457,7 @@ public sealed partial class GameServer : INetEventListener
             if (p.BodyId == 0) continue;
             // A stale body id is cleared even while its owner is alive: the entity is gone, isn't
             // a corpse, has Sub other than 6, or is empty.
-            if (!_entities.TryGetValue(p.BodyId, out var e) || e.Kind != EntKind.Corpse || e.Net.Sub != 6 || e.Items == null || e.Items.IsEmpty) { p.BodyId = 0; continue; }
+            if (!_entities.TryGetValue(p.BodyId, out var e) || e.Kind != EntKind.Container || e.Net.Sub != 6 || e.Items == null || e.Items.IsEmpty) { p.BodyId = 0; continue; }
             if (p.Alive || Solo || p.Team < 0) continue;
             _bodies.Add((p.Id, p.BodyId, e.Net.Pos));
         }

@@ -367,7 +367,7 @@ public sealed partial class GameServer : INetEventListener
             Event(p, new GameEvent { Kind = EvKind.Gather, Def = d.Id, Value = amt - left, Pos = at });
         }
         // DiedAt is backdated past CorpseSeconds so an emptied corpse counts as expired.
-        if (AnimalHarvest.Empty(s.Left)) s.DiedAt = Time - AnimalHarvest.CorpseSeconds - 1;
+        if (AnimalHarvest.Empty(s.Left)) s.DiedAt = Time - CorpseSeconds - 1;
     }
 
     void SendAnimals(ServerPlayer p)

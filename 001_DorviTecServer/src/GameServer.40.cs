@@ -70,9 +70,9 @@ public sealed partial class GameServer : INetEventListener
             if (ClosestDistance(ent, contact) > v.Def.Radius + 0.4f) continue;
             // Only scientists whose Sub is 0 are hit here. Bears take six times and dogs three
             // times the base damage.
-            if (ent.Kind == EntKind.Scientist && ent.Net.Sub == 0) { DamageEntity(ent, dmg * 2f, driver, contact); continue; }
-            if (ent.Kind == EntKind.Bear) { DamageEntity(ent, dmg * 6f, driver, contact); continue; }
-            if (ent.Kind == EntKind.Dog) { DamageEntity(ent, dmg * 3f, driver, contact); }
+            if (ent.Kind == EntKind.Container && ent.Net.Sub == 0) { DamageEntity(ent, dmg * 2f, driver, contact); continue; }
+            if (ent.Kind == EntKind.Deployable) { DamageEntity(ent, dmg * 6f, driver, contact); continue; }
+            if (ent.Kind == EntKind.Building) { DamageEntity(ent, dmg * 3f, driver, contact); }
         }
 
         // Other vehicles, trains excepted, are shoved aside and stopped.

@@ -85,7 +85,7 @@ public sealed partial class GameServer : INetEventListener
                                  : mon.Tier >= 2 ? rng.Range(2, 5) : rng.Range(0, 2);
             for (int i = 0; i < crates; i++)
                 if (RandomNear(rng, new Vector2(mon.Pos.X, mon.Pos.Z), mon.Radius * 0.8f) is { } cp)
-                    SpawnMonumentCrate(rng, cp, mon, mon.Tier >= 3 && rng.Chance(0.4f) ? LootKind.Eliteish : LootKind.Hv, float.NaN);
+                    SpawnMonumentCrate(rng, cp, mon, mon.Tier >= 3 && rng.Chance(0.4f) ? LootKind.Elite : LootKind.Military, float.NaN);
         }
         // For example, 2 houses per km² on 16 km² of land gives 32, or 80 on a procedural map.
         int targetHouses = (int)(Cfg.HousesPerKm2 * km2 * (proc ? 2.5f : 1f));
@@ -144,7 +144,7 @@ public sealed partial class GameServer : INetEventListener
             var p = Map.RandomLand(rng, 0.92f, 30, 0.35f);
             if (InPrefab(p, 0.8f)) continue;
             SpawnLootContainer(rng, p,
-                rng.Chance(0.8f) ? LootKind.Barrel : rng.Chance(0.85f) ? LootKind.Crate : LootKind.Hv); roadLoot++;
+                rng.Chance(0.8f) ? LootKind.Barrel : rng.Chance(0.85f) ? LootKind.Crate : LootKind.Military); roadLoot++;
         }
         int trees = 0, ores = 0;
         // For example, 16 km² at density 1 on a procedural map gives 110 × 16 × 9 = 15,840 tries.
@@ -156,7 +156,7 @@ public sealed partial class GameServer : INetEventListener
             if (!wooded && !rng.Chance(proc ? 0.08f : 0.15f)) continue;                    // meadows still get some wood
             if ((topo & 0x200C00) != 0) continue;                                          // no standing in water
             if (NearHouse(new Vector2(p.X, p.Z), 6f) || InPrefab(p, 1.2f)) continue;
-            AddEntity(new NetEntity { Kind = EntKind.Resource, Sub = (byte)NodeType.Tree, Pos = p - new Vector3(0, 0.2f, 0),
+            AddEntity(new NetEntity { Kind = EntKind.Node, Sub = (byte)NodeType.Tree, Pos = p - new Vector3(0, 0.2f, 0),
                 Yaw = rng.Next() * MathF.PI * 2, Health = 300, MaxHealth = 300 }, null);
             trees++;
         }
@@ -169,7 +169,7 @@ public sealed partial class GameServer : INetEventListener
             // This gives 55% stone, 37% metal and 8% sulfur.
             var kind = r < 0.55f ? NodeType.Stone : r < 0.92f ? NodeType.Metal : NodeType.Sulfur;
             float max = kind == NodeType.Sulfur ? 40 : 500;
-            AddEntity(new NetEntity { Kind = EntKind.Resource, Sub = (byte)kind, Pos = p - new Vector3(0, 0.3f, 0),
+            AddEntity(new NetEntity { Kind = EntKind.Node, Sub = (byte)kind, Pos = p - new Vector3(0, 0.3f, 0),
                 Yaw = rng.Next() * MathF.PI * 2, Health = max, MaxHealth = max }, null);
             ores++;
         }
@@ -233,8 +233,8 @@ public sealed partial class GameServer : INetEventListener
         foreach (var e in _entities.Values)
         {
             if (!e.Net.World) continue;
-            if (e.Kind == EntKind.BuildingBlock) houses++;
-            else if (e.Kind == EntKind.Prefab)
+            if (e.Kind == EntKind.Building) houses++;
+            else if (e.Kind == EntKind.Block)
             {
                 blocks++;
                 // which zone edge the block ended up closest to
@@ -331,9 +331,9 @@ public sealed partial class GameServer : INetEventListener
                 float roll = rng.Next();
                 // The roll gives 25% a crate, 15% a barrel and 60% loose Armored items on the
                 // ground.
-                if (roll < 0.25f) SpawnMonumentCrate(rng, pp, mon, mon.Tier >= 3 && rng.Chance(0.35f) ? LootKind.Eliteish : mon.Tier >= 2 ? LootKind.Hv : LootKind.Crate, float.NaN);
+                if (roll < 0.25f) SpawnMonumentCrate(rng, pp, mon, mon.Tier >= 3 && rng.Chance(0.35f) ? LootKind.Elite : mon.Tier >= 2 ? LootKind.Military : LootKind.Crate, float.NaN);
                 else if (roll < 0.4f) SpawnLootContainer(rng, pp, LootKind.Barrel);
-                else foreach (var it in Loot.Roll(LootKind.Armored, rng))
+                else foreach (var it in Loot.Roll(LootKind.Ground, rng))
                     DropItem(it, pp + new Vector3(rng.Range(-0.4f, 0.4f), 0.3f, rng.Range(-0.4f, 0.4f)));
                 n++;
                 // Each success uses up one wanted spot, and the monument stops once all are
@@ -363,8 +363,8 @@ public sealed partial class GameServer : INetEventListener
         if (k == LootKind.Barrel && TrySpawnOilBarrel(rng, p)) return;
         var items = Loot.Roll(k, rng);
         HookLoot(k, p, items);
-        int slots = k switch { LootKind.Barrel => 6, LootKind.Crate => 8, LootKind.Hv => 10,
-            LootKind.Eliteish => 12, _ => 12 };
+        int slots = k switch { LootKind.Barrel => 6, LootKind.Crate => 8, LootKind.Military => 10,
+            LootKind.Elite => 12, _ => 12 };
         CreateContainer(k, p, rng.Next() * MathF.PI * 2, "", slots, items);
     }
 

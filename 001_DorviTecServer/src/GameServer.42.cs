@@ -109,7 +109,7 @@ public sealed partial class GameServer : INetEventListener
             // The foundation is what seats the rest, so it is placed first with the house's
             // yaw and every other block is added to the building it creates, so the structure
             // is tracked and the floor under it cannot be built over later.
-            var found = AddEntity(new NetEntity { Kind = EntKind.BuildingFoundation, Pos = ws, Yaw = baseYaw, Team = -1, World = true })!;
+            var found = AddEntity(new NetEntity { Kind = EntKind.Building, Pos = ws, Yaw = baseYaw, Team = -1, World = true })!;
             var built = new List<SEntity> { found };
             // Adding the foundation must register a building under its id, or this lookup throws.
             var blds = Buildings.Buildings[found.Id];
@@ -118,7 +118,7 @@ public sealed partial class GameServer : INetEventListener
             // The order is fixed by K then I. OrderBy is stable, so ties keep template order.
             foreach (var s in pieces.OrderBy(p => p.K).ThenBy(p => p.I))
             {
-                var protoNe = new NetEntity { Kind = EntKind.BuildingBlock, Ref = blds.Id, Type = s.T, I = s.I, K = s.K, L = s.L, Grade = grade, Team = -1, World = true,
+                var protoNe = new NetEntity { Kind = EntKind.Block, Ref = blds.Id, Type = s.T, I = s.I, K = s.K, L = s.L, Grade = grade, Team = -1, World = true,
                     Rot = s.T is BlockType.Wall or BlockType.LowWall or BlockType.Window or BlockType.Doorway ? WallFacing.FacedOut((ci, ck, cl) => pieces.Any(q => q.I == ci && q.K == ck && q.L == cl), s.I, s.K, s.L, s.Rot) : s.Rot,
                     Pos = blds.ToWorld(BuildGeo.CellLocal(s.I, s.K, s.L)), Yaw = baseYaw };
                 var b = AddEntity(protoNe)!;
@@ -152,9 +152,9 @@ public sealed partial class GameServer : INetEventListener
                 if (lr < .12f && InTheWay(pieces, blds, pc.L, at)) lr = .12f;
                 // Container or scatter per cell, not per house. A lockable chest standing next
                 // to three crates reads as a shop's back company.
-                if (lr < .12f) SpawnLootContainer(rng, at, tier >= 3 ? (rng.Chance(.4f) ? LootKind.RaidContainer : LootKind.HouseContainer) : tier == 2 ? LootKind.HouseContainer : tier == 1 && rng.Chance(.3f) ? LootKind.HouseContainer : LootKind.SecretContainer);
+                if (lr < .12f) SpawnLootContainer(rng, at, tier >= 3 ? (rng.Chance(.4f) ? LootKind.Elite : LootKind.Military) : tier == 2 ? LootKind.Military : tier == 1 && rng.Chance(.3f) ? LootKind.Military : LootKind.Crate);
                 else if (lr < .6f)
-                    foreach (var li in Loot.Roll(LootKind.Small, rng))
+                    foreach (var li in Loot.Roll(LootKind.Ground, rng))
                         DropItem(li, at + new Vector3(rng.Range(-.4f, .4f), .3f, rng.Range(-.4f, .4f)));
             }
             return true;

@@ -165,7 +165,7 @@ public sealed partial class GameServer
                 bool mine = false;
                 // On a corpse of this sub type, every slot is checked. Ownership is read from the
                 // item's Ammo field.
-                if (e.Kind == EntKind.Corpse && e.Net.Sub == 6 && e.Items != null)
+                if (e.Kind == EntKind.Container && e.Net.Sub == 6 && e.Items != null)
                 {
                     foreach (var it in e.Items.Slots) if (it != null && it.DefId == 700 && it.Ammo == owner) { mine = true; break; }
                 }

@@ -194,7 +194,7 @@ public sealed partial class GameServer : INetEventListener
         // ToList takes the list before any MoveEntity call changes cells.
         foreach (var e in EntitiesNear(at.Pos, LoadProtectSeconds).ToList())
         {
-            if (e.Kind is not (EntKind.Animal or EntKind.Body or EntKind.Corpse or EntKind.Satchel))
+            if (e.Kind is not (EntKind.Container or EntKind.WorldItem or EntKind.Collectible or EntKind.Deployable))
             {
                 continue;
             }

@@ -196,7 +196,7 @@ public sealed partial class GameServer : INetEventListener
                         List<Item> items = Loot.RollTier("tier_highest", _rng);
                         _dropCrates.Add(new DropCrate
                         {
-                            Crate = CreateContainer(LootKind.LockedCrate, ground, _rng.Next() * MathF.Tau, "Locked crate", Math.Max(12, items.Count), items)
+                            Crate = CreateContainer(LootKind.Elite, ground, _rng.Next() * MathF.Tau, "Locked crate", Math.Max(12, items.Count), items)
                         });
                         Announce("The Chinook has set a locked crate down.");
                         if (f.Drops.Count == 0)
@@ -276,7 +276,7 @@ public sealed partial class GameServer : INetEventListener
             if (pos.Y - rest.Y < 1.5f)
                 pos = rest;
         }
-        ev.Crate = CreateContainer(LootKind.LockedCrate, pos, MapExtras.YawOf(ev.E.Euler.Y), "Locked crate", Math.Max(12, items.Count), items);
+        ev.Crate = CreateContainer(LootKind.Elite, pos, MapExtras.YawOf(ev.E.Euler.Y), "Locked crate", Math.Max(12, items.Count), items);
         // Placing a crate resets the event to unstarted, closed and not waiting for respawn.
         ev.Started = -1d;
         ev.Open = false;

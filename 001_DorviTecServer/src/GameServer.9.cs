@@ -134,7 +134,7 @@ public sealed partial class GameServer : INetEventListener
 
         while (Running)
         {
-            _net.PollEvents(0);
+            _net.PollEvents();
 
             // External commands (console or the host app's APIs): applied here, on the
             // game thread, where every mutation is order-safe
@@ -210,7 +210,7 @@ public sealed partial class GameServer : INetEventListener
                 if (p.Peer != null) Kick(p, "Server shutting down");
             // Polls once so the kicks are processed, then waits 100 ms before stopping the socket,
             // giving the kick messages time to leave.
-            _net.PollEvents(0);
+            _net.PollEvents();
             Stats.Save();
             Thread.Sleep(100);
             _net.Stop();

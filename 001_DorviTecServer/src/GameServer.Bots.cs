@@ -437,7 +437,7 @@ public sealed partial class GameServer : INetEventListener
             if (!Players.ContainsKey(p.Id) || !p.InMatch || !p.Alive) continue;
             alive++;
             if (p.Move.Mode is not (MoveMode.Freefall or MoveMode.Parachute or MoveMode.InPlane)) grounded++;
-            bool Ammo(Item x) => x.Kind == ItemKind.Ammo && x.Amount > 0;
+            bool Ammo(Item x) => x.Def?.Cat == ItemCat.Ammo && x.Amount > 0;
             bool Bow(Item x) => x.Weapon is { Kind: DorviTec.Items.WeaponKind.Bow };
             // The first matching branch wins, so each living bot falls into exactly one group and
             // the groups add up to alive.

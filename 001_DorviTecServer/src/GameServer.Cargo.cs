@@ -147,8 +147,8 @@ public sealed partial class GameServer
             // Drops each crate from 2 m above the hull base to rest on whatever is below.
             pos.Y = RestPos(new Vector3(pos.X, b.Pos.Y + 2f, pos.Z), 0f).Y;
             var items = Loot.RollTier("tier_highest", _rng);
-            HookLoot(LootKind.BradleyCrate, pos, items);
-            var crate = CreateContainer(LootKind.BradleyCrate, pos, _rng.Next() * MathF.Tau, "Bradley Crate", 36, items);
+            HookLoot(LootKind.Military, pos, items);
+            var crate = CreateContainer(LootKind.Military, pos, _rng.Next() * MathF.Tau, "Bradley Crate", 36, items);
             // Crates burn for 20 s, the same length as the fire effect sent below.
             _crateBurns[crate.Id] = Time + 20;
             EventAll(new GameEvent { Kind = EvKind.Fx, Flags = 3, Pos = pos, Value = 20f }, pos, 900f);

@@ -700,7 +700,7 @@ namespace DorviTec.Server
                 var f = Vector3.TransformNormal(Vector3.UnitZ, d.Xf);
                 AddEntity(new NetEntity
                 {
-                    Kind = EntKind.Door, Pos = pos, Yaw = MathF.Atan2(f.X, f.Z),
+                    Kind = EntKind.MapDoor, Pos = pos, Yaw = MathF.Atan2(f.X, f.Z),
                     Ref = (uint)i, State = 0,
                     Name = d.Name,
                 }, null);

@@ -26,7 +26,7 @@ public sealed partial class GameServer
         if (spots == null) { spots = new List<Vector3> { dish[0].Pos }; }
         var name = (string?)o["name"] ?? UplinkName;
         // Each box gets a random yaw.
-        var boxes = spots.Select(sp => CreateContainer(LootKind.UplinkCrate, sp, (float)_mRng.Next() * MathF.PI * 2f, name, 12)).ToList();
+        var boxes = spots.Select(sp => CreateContainer(LootKind.Storage, sp, (float)_mRng.Next() * MathF.PI * 2f, name, 12)).ToList();
         _mUplinks[t.Id] = boxes;
         t.Entity = boxes[0];
         if (o["marker"] is JsonValue mk) for (var i = 0; i < boxes.Count; i++) _mMarkers.Add(new MissionMarker

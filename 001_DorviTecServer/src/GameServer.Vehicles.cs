@@ -360,11 +360,11 @@ public partial class GameServer
         int home = shop.Net.Team;
         // The shop's team indexes the safe zones. Out of range leaves no pads.
         var pads = home >= 0 && home < Map.SafeZones.Count
-            ? Map.SafeZones[home].VehiclePads.Where(x => x.kind == kind).ToList() : new();
+            ? Map.SafeZones[home].VehiclePads.Where(x => x.Kind == kind).ToList() : new();
         if (pads.Count == 0) { Notice(p, "There is nowhere here to deliver a " + def.Name + "."); return; }
         // The nearest pad of this shop's kind.
-        var pad = pads.OrderBy(x => Vector3.Distance(x.pos, shop.Net.Pos)).First();
-        var at = VehiclePadSpot(def, pad.pos);
+        var pad = pads.OrderBy(x => Vector3.Distance(x.Pos, shop.Net.Pos)).First();
+        var at = VehiclePadSpot(def, pad.Pos);
         if (at == null) { Notice(p, "The water here is too shallow for a " + def.Name + "."); return; }
         int have = p.Inv.Count(scrap.Id);
         int price = Shops.PriceOf(o, Cfg.MinicopterPrice, Cfg.RowboatPrice, Cfg.RhibPrice, Cfg.ScrapHeliPrice);
@@ -373,7 +373,7 @@ public partial class GameServer
         if (_vehicles.Any(v => Vector3.Distance(v.State.Pos, at.Value) < v.Def.Radius + def.Radius))
         { Notice(p, "A vehicle is in the way. Move it first."); return; }
         if (price > 0) p.Inv.Take(scrap.Id, price);
-        var v = AddVehicle(def, at.Value, pad.yaw);
+        var v = AddVehicle(def, at.Value, pad.Yaw);
         int fuel = Shops.BoughtFuel(def);
         // Max never lowers fuel the new vehicle already has.
         v.State.FuelLeft = MathF.Max(v.State.FuelLeft, Shops.BoughtFuelSeconds(def));

@@ -38,7 +38,7 @@ public sealed partial class GameServer : INetEventListener
             float dmg = ex.DamageTypes != null
                 // per-type: through per-type armour
                 ? DamageModel.Player(ex.PlayerDamageTypes ?? ex.DamageTypes, null, null, st.Inv, fall)
-                : ex.PlayerDamage * (1f - d / ex.Radius * .75f) * (1f - st.Inv.Protection(HitArea.Stomach, explosive: true));   // linear falloff to a quarter at the edge; armour via the stomach
+                : ex.PlayerDamage * (1f - d / ex.Radius * .75f) * (1f - st.Inv.Protection(HitArea.Stomach, false, explosion: true));   // linear falloff to a quarter at the edge; armour via the stomach
             ApplyDamage(st, dmg, owner, weapon, DamageType.Explosion, false, Vector3.Normalize(tc - pos));
             // burning ammo ignites the target
             if (weapon != 0 && st.Alive && AmmoTypes.Burns(ItemDefs.Get(weapon))) SetBurning(st, owner, weapon);
@@ -62,7 +62,7 @@ public sealed partial class GameServer : INetEventListener
         var hits = new List<SEntity>();
         // The search is padded by 3 m because distance is taken to the nearest box, which can be
         // closer than the entity's centre.
-        foreach (var o in EntitiesNear(pos, ex.Radius + 3)) if (o.Kind is EntKind.Building or EntKind.Deployable or EntKind.BuildingPart) hits.Add(o);
+        foreach (var o in EntitiesNear(pos, ex.Radius + 3)) if (o.Kind is EntKind.Building or EntKind.Deployable or EntKind.Block) hits.Add(o);
         foreach (var e in hits)
         {
             // An earlier hit in this list may already have removed this entity.
@@ -86,7 +86,7 @@ public sealed partial class GameServer : INetEventListener
                 float falloff = 1 - dist / (ex.Radius * .6f) * .5f;
                 // The grade multiplier applies only to buildings. Deployables and parts take the
                 // flat value.
-                float dmg = (e.Kind == EntKind.Building ? ex.BuildingDamage * DamageModel.ExplosionGradeMul(e.Net.Grade) : ex.BuildingDamage) * falloff;
+                float dmg = (e.Kind == EntKind.Building ? ex.BuildingDamage * DamageModel.ExplosionGradeMul((int)e.Net.Grade) : ex.BuildingDamage) * falloff;
                 DamageEntity(e, dmg, owner, pos);
             }
         }

@@ -142,7 +142,7 @@ public sealed partial class GameServer
     private void MissionClearB()
     {
         foreach (var (_, netId, _) in _mScatter)
-            if (_entities.TryGetValue(netId, out var e)) DestroyEntity(e, DorviTec.Net.Kind.Pickup);
+            if (_entities.TryGetValue(netId, out var e)) DestroyEntity(e, 0);
         _mScatter.Clear();
         foreach (var ms in _mSubs.Values)
             foreach (var v in ms.Vehicles) RemoveSubmarine(v);
@@ -155,7 +155,7 @@ public sealed partial class GameServer
     {
         foreach (var s in _mScatter.Where(s => s.Id == id).ToList())
         {
-            if (_entities.TryGetValue(s.NetId, out var e)) DestroyEntity(e, DorviTec.Net.Kind.Pickup);
+            if (_entities.TryGetValue(s.NetId, out var e)) DestroyEntity(e, 0);
             _mMarkers.RemoveAll(m => m.Id == s.Marker);
         }
         _mScatter.RemoveAll(s => s.Id == id);
@@ -368,7 +368,7 @@ public sealed partial class GameServer
             foreach (var n in t.Npcs) RemoveMissionNpc(n);
             // Entities in _blockerIds are left in place.
             if (t.Entity != null && _entities.ContainsKey(t.Entity.Id) && !_blockerIds.Contains(t.Entity.Id))
-                DestroyEntity(t.Entity, DorviTec.Net.Kind.Pickup);
+                DestroyEntity(t.Entity, 0);
         }
         if (_mThings.Values.Any(t => t.Kind == "patrol_heli")) RemovePatrolHeli();
         foreach (var t in _mThings.Values)

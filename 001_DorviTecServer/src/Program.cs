@@ -300,7 +300,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
                 Vector3 tgt = s.Track;
                 // land and cost are read only when Route found a path, since a failed call may
                 // leave them from an earlier try.
-                if (net.Route(ci, cf, dir, p => Vector3.Distance(p, tgt), 6000f, ref land, ref cost) != null &&
+                if (net.Route(ci, cf, dir, p => Vector3.Distance(p, tgt), 6000f, out land, out cost) != null &&
                     Vector3.Distance(land, tgt) < 15f)
                     best = MathF.Min(best, cost);
             }

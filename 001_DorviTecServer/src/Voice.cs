@@ -61,15 +61,10 @@ public static class VoiceRules
         => Vector3.DistanceSquared(speaker, listener) <= range * range;
 }
 
-/// <summary>
-/// The voice payload: one 243-byte IMA ADPCM block, a 3-byte header (16-bit predictor, step
-/// index) and 240 bytes of 4-bit samples.
-/// </summary>
+/// <summary>The voice payload: one block of the client's codec, always PayloadBytes long.</summary>
 public static class VoiceCodec
 {
     public const int PayloadBytes = 243;
-    /// <summary>IMA ADPCM has 89 step sizes.</summary>
-    public const int MaxStepIndex = 88;
 
-    public static bool Valid(byte[] payload) => payload.Length == PayloadBytes && payload[2] <= MaxStepIndex;
+    public static bool Valid(byte[] payload) => payload.Length == PayloadBytes;
 }

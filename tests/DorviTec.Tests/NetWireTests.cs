@@ -23,7 +23,7 @@ public class NetWireTests
         Mods = new ushort[] { 11, 22, 33 },
     };
 
-    static void SamePlayer(PlayerSnap want, PlayerSnap got)
+    static void SamePlayer(PlayerSnap want, PlayerSnap got, bool lights = true)
     {
         Assert.Equal(want.Id, got.Id);
         Assert.Equal(want.Pos, got.Pos);
@@ -35,7 +35,8 @@ public class NetWireTests
         Assert.Equal(want.Hp, got.Hp);
         Assert.Equal(want.LookYaw, got.LookYaw);
         Assert.Equal(want.LookPitch, got.LookPitch);
-        Assert.Equal(want.Lights, got.Lights);
+        // The demo encoding doesn't carry the lights.
+        if (lights) Assert.Equal(want.Lights, got.Lights);
         Assert.Equal(want.Mods ?? Array.Empty<ushort>(), got.Mods ?? Array.Empty<ushort>());
     }
 
@@ -113,7 +114,7 @@ public class NetWireTests
             "event Shot 7 300", "frame 102", "update 50 4", "frame 104", "destroy 50 2", "frame 106",
         }, sink.Calls);
         Assert.Empty(play.Entities);
-        SamePlayer(Runner, play.Players[7]);
-        SamePlayer(Gunner, play.Players[300]);
+        SamePlayer(Runner, play.Players[7], lights: false);
+        SamePlayer(Gunner, play.Players[300], lights: false);
     }
 }

@@ -769,4 +769,20 @@ public sealed partial class BuildingSet
         plan.Reason = "";
         return plan;
     }
+
+    /// <summary>Separating-axis test of two boxes rotated about Y: their heights overlap and no
+    /// box edge direction separates their footprints.</summary>
+    static bool BoxesOverlap(in Box a, in Box b)
+    {
+        if (a.Top <= b.Bottom || b.Top <= a.Bottom) return false;
+        Span<Vector2> axes = stackalloc Vector2[] { new(a.Cos, -a.Sin), new(a.Sin, a.Cos), new(b.Cos, -b.Sin), new(b.Sin, b.Cos) };
+        var d = new Vector2(b.Center.X - a.Center.X, b.Center.Z - a.Center.Z);
+        foreach (Vector2 n in axes)
+        {
+            float ra = a.Half.X * MathF.Abs(Vector2.Dot(n, new(a.Cos, -a.Sin))) + a.Half.Z * MathF.Abs(Vector2.Dot(n, new(a.Sin, a.Cos)));
+            float rb = b.Half.X * MathF.Abs(Vector2.Dot(n, new(b.Cos, -b.Sin))) + b.Half.Z * MathF.Abs(Vector2.Dot(n, new(b.Sin, b.Cos)));
+            if (MathF.Abs(Vector2.Dot(d, n)) >= ra + rb) return false;
+        }
+        return true;
+    }
 }

@@ -19,4 +19,5 @@ public enum DamageType : byte
     Suicide,
     Burn,
     Radiation,
+    Starvation,         // hunger and thirst at zero (Metabolism.StarveDps)
 }

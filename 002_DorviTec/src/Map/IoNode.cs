@@ -18,7 +18,7 @@ public sealed class IoNode
     // Where a player uses this.
     public Vector3 UseAt;
 
-    public (IoNode, int)[] Out = Array.Empty<(IoNode, int)>();
+    public (IoNode To, int Slot)[] Out = Array.Empty<(IoNode, int)>();
 
     // DoorManipulator
     public int Level;

@@ -87,7 +87,7 @@ public sealed class MapLevels
             var rail = UndergroundRail.Classify(p.Path);
             if (rail == UndergroundRail.Kind.None) continue;
             bool station = p.Path.Contains("/tunnel-station/", StringComparison.OrdinalIgnoreCase);
-            if (rail is UndergroundRail.Kind.Train or UndergroundRail.Kind.Locomotive)
+            if (rail == UndergroundRail.Kind.Rail)
             {
                 var rails = DorviTec.Vehicles.PrefabRails.Of(p.Path);
                 if (rails != null)

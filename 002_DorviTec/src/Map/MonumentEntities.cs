@@ -13,14 +13,14 @@ public static class MonumentEntities
     /// <summary>
     /// All three tables are built by Load and assigned together. Keys compare case-insensitively.
     /// </summary>
-    static Dictionary<string, List<(string Entity, Vector3 Position)>>? _table;
+    static Dictionary<string, List<(string Prefab, Vector3 Pos)>>? _table;
     // each entity's facing in prefab space, parallel to _table
     static Dictionary<string, List<Vector3>>? _fwd;
 
     // each entity's path inside its prefab, parallel to _table/_fwd
     static Dictionary<string, List<string>>? _paths;
 
-    public static IReadOnlyList<(string Entity, Vector3 Position)> Of(string prefabPath)
+    public static IReadOnlyList<(string Prefab, Vector3 Pos)> Of(string prefabPath)
     {
         Load();
         // A null or unknown path gives an empty list, never null.

@@ -125,7 +125,7 @@ public static class HostLink
             }
             catch { return false; }
         }
-        public void Poll() => _net.PollEvents(0);
+        public void Poll() => _net.PollEvents();
         public void Dispose() => _net.Stop();
         public void OnNetworkReceiveUnconnected(IPEndPoint remote, NetPacketReader r, UnconnectedMessageType type)
         {

@@ -61,7 +61,7 @@ public sealed class KillReplay
     /// Ticks are cut in ascending order, so ToTick never sits below FromTick. An empty replay reads
     /// as 0 s.
     /// </summary>
-    public float Seconds => (ToTick - FromTick) / (float)Sim.RateHz;
+    public float Seconds => (ToTick - FromTick) / (float)Game.TickRate;
 
     /// <summary>
     /// Build stores 0 as the killer when the killer has left the buffer, so id 0 never counts as
@@ -115,8 +115,8 @@ public sealed class KillReplay
         ushort killer, ushort victim)
     {
         // Clamped so a kill in the opening seconds can't underflow the uint.
-        uint from = killTick > Sim.RateHz * Lead ? killTick - (uint)(Sim.RateHz * Lead) : 0;
-        uint to = killTick + (uint)(Sim.RateHz * Tail);
+        uint from = killTick > Game.TickRate * Lead ? killTick - (uint)(Game.TickRate * Lead) : 0;
+        uint to = killTick + (uint)(Game.TickRate * Tail);
         var use = frames.Where(f => f.Tick >= from && f.Tick <= to).ToList();
         // Needs at least 8 frames and one at or after the kill. Otherwise there is no replay
         // rather than one that stops short of the death.

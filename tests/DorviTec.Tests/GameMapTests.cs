@@ -1,0 +1,140 @@
+using System.IO;
+using System.Runtime.InteropServices;
+using DorviTec.Map;
+using RalleRex.MapIO;
+using Xunit;
+
+namespace DorviTec.Tests;
+
+public class GameMapTests
+{
+    // Every topology, biome and splat answer over a grid, to compare two maps by.
+    private static List<int> Fields(GameMap m)
+    {
+        var r = new List<int>();
+        for (float x = -m.Half; x < m.Half; x += 8f)
+            for (float z = -m.Half; z < m.Half; z += 8f)
+            {
+                r.Add(m.TopologyAt(x, z));
+                r.Add(m.BiomeAt(x, z));
+            }
+        return r;
+    }
+
+    [Fact]
+    public void ProceduralIsTheSameForTheSameSpec()
+    {
+        GameMap a = GameMap.CreateProcedural(512, 7, false), b = GameMap.CreateProcedural(512, 7, false);
+        Assert.Equal("procedural_512_7", a.Name);
+        Assert.Equal(a.Heights, b.Heights);
+        Assert.Equal(a.Splat, b.Splat);
+        Assert.Equal(Fields(a), Fields(b));
+        Assert.Equal(a.Monuments.Select(m => (m.Pos, m.Radius)), b.Monuments.Select(m => (m.Pos, m.Radius)));
+        Assert.NotEqual(a.Heights, GameMap.CreateProcedural(512, 8, false).Heights);
+    }
+
+    [Fact]
+    public void ProceduralHasLandAndSea()
+    {
+        GameMap m = GameMap.CreateProcedural(1024, 3, false);
+        (float x, float z)? land = null, sea = null;
+        for (float x = -m.Half; x < m.Half; x += 16f)
+            for (float z = -m.Half; z < m.Half; z += 16f)
+            {
+                if (m.IsLand(x, z)) land ??= (x, z);
+                else sea ??= (x, z);
+            }
+        Assert.NotNull(land);
+        Assert.NotNull(sea);
+        Assert.Equal(float.MinValue, m.WaterLevel(land.Value.x, land.Value.z));
+        Assert.Equal(0f, m.WaterLevel(sea.Value.x, sea.Value.z));
+        Assert.True((m.TopologyAt(sea.Value.x, sea.Value.z) & (int)Topo.Ocean) != 0);
+        // The sea goes on past the edge, deep enough for the submarine.
+        Assert.True(m.WaterLevel(m.Half + 3800f, 0f) - m.Height(m.Half + 3800f, 0f) >= 8f);
+        Assert.True(GameMap.RadiationDps(m.OutsideDistance(m.Half + 100f, 0f)) > 0f);
+        Assert.Equal(0f, GameMap.RadiationDps(m.OutsideDistance(0f, 0f)));
+    }
+
+    [Fact]
+    public void HeightAgreesWithDigField()
+    {
+        GameMap m = GameMap.CreateProcedural(512, 11, false);
+        var rng = new Rng(5);
+        for (int i = 0; i < 200; i++)
+        {
+            // Off the map too, where both read the nearest edge.
+            float x = rng.Range(-300f, 300f), z = rng.Range(-300f, 300f);
+            Assert.Equal(m.Dig.OriginalHeight(x, z), m.Height(x, z));
+        }
+    }
+
+    [Fact]
+    public void TrainingIsAFlatIslandWithSafeZones()
+    {
+        GameMap m = GameMap.CreateTraining(700);
+        Assert.True(GameMap.IsTrainingName(m.Name));
+        Assert.False(GameMap.IsTrainingName("procedural_700_1"));
+        Assert.Equal(700, int.Parse(m.Name.Split('_')[1]));
+        float h = m.Height(0f, 0f);
+        for (float t = 0f; t <= 210f; t += 10f)
+        {
+            Assert.True(m.IsLand(-105f + t, 0f));
+            Assert.Equal(h, m.Height(-105f + t, 0f), 0.01f);
+        }
+        Assert.Equal(2, m.SafeZones.Count);
+        Assert.All(m.SafeZones, z => Assert.True(m.IsLand(z.Pos.X, z.Pos.Z)));
+        // Boats find deep water a little off the shore.
+        Assert.True(m.WaterLevel(m.Half - 20f, 0f) - m.Height(m.Half - 20f, 0f) > 6f);
+    }
+
+    [Fact]
+    public void FileMapLoadsHeightsPrefabsAndRoads()
+    {
+        const int res = 5;
+        short[] heights = new short[res * res];
+        for (int i = 0; i < heights.Length; i++) heights[i] = (short)(16383 + i * 100);
+        var w = new WorldData { size = 256 };
+        w.maps.Add(new MapData { name = "terrain", data = MemoryMarshal.AsBytes(heights.AsSpan()).ToArray() });
+        w.prefabs.Add(new PrefabData
+        {
+            category = "Decor", id = 7,
+            position = new VectorData { x = 10f, y = 2f, z = 30f },
+            rotation = new VectorData { x = 0f, y = 45f, z = 0f },
+            scale = new VectorData { x = 1f, y = 1f, z = 1f },
+        });
+        w.paths.Add(new PathData { name = "Road 1", nodes = new[] { new VectorData { x = 1f, y = 0f, z = 5f }, new VectorData { x = 2f, y = 0f, z = 6f } } });
+        string path = Path.Combine(Path.GetTempPath(), "gamemap_" + Guid.NewGuid().ToString("N") + ".map");
+        try
+        {
+            MapFileWriter.Write(path, w);
+            GameMap m = GameMap.Load(path, StringPool.FromLines(new[] { "7 - assets/content/rock_a.prefab" }));
+
+            Assert.Equal(256, m.Size);
+            Assert.Equal(heights, m.Heights);
+            Assert.Equal(40, m.Hash.Length);
+            // Row 0 is the +z edge, column 0 the -x edge.
+            Assert.Equal(0f, m.Height(-128f, 128f));
+            Assert.Equal(m.HeightVertex(1, 2).Y, m.Height(-128f + 2 * m.HeightCell, 128f - m.HeightCell), 0.001f);
+            MapPrefab p = Assert.Single(m.Prefabs);
+            Assert.Equal("assets/content/rock_a.prefab", p.Path);
+            Assert.Equal(new System.Numerics.Vector3(10f, 2f, -30f), p.Pos);
+            Assert.Equal(45f, p.Euler.Y);
+            Assert.Equal(-5f, Assert.Single(m.Roads)[0].Z);
+            Assert.Empty(m.Rails);
+            Assert.NotNull(m.Extras);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void RadarImageDrawsAProceduralMap()
+    {
+        GameMap m = GameMap.CreateProcedural(512, 3, false);
+        byte[] rgb = RustMapImage.Render(m, 64);
+        Assert.Equal(64 * 64 * 3, rgb.Length);
+        // Land and sea both show: more than a handful of distinct colours.
+        var colours = new HashSet<int>();
+        for (int i = 0; i < rgb.Length; i += 3) colours.Add(rgb[i] << 16 | rgb[i + 1] << 8 | rgb[i + 2]);
+        Assert.True(colours.Count > 10);
+    }
+}
