@@ -7,9 +7,9 @@ namespace DorviTec.Bots;
 public static class BotTiming
 {
     /// <summary>
-    /// Sized Total + 1 so BotStage.Total, which is charged once per whole bot tick, has a slot.
+    /// One slot per stage, BotStage.Total (charged once per whole bot tick) included.
     /// </summary>
-    static readonly long[] _t = new long[(int)BotStage.Total + 1];
+    static readonly long[] _t = new long[(int)BotStage.Count];
     static long _ticks;
 
     /// <summary>

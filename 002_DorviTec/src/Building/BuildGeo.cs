@@ -39,6 +39,12 @@ public static class BuildGeo
     public static Vector3 CellLocal(int i, int k, int l)
         => new(i * 3f, l * 3f, k * 3f);
 
+    /// <summary>
+    /// The diagonal along which a triangular piece halves its cell, as a sign; 0 for a piece that
+    /// fills its whole square cell, which every BlockType does.
+    /// </summary>
+    public static int DiagonalTriangle(byte rot, BlockType t) => 0;
+
     /// <summary>Edge-slot centre local.</summary>
     public static Vector3 EdgeLocal(Block k) => k.Edge != 1
         ? new Vector3(k.I * 3f, k.L * 3f, k.K * 3f + 1.5f)

@@ -134,6 +134,9 @@ public sealed class GameEvent
     public string Text = "";
     public uint Seed;
 
+    /// <summary>The sound an EvKind.Audio event plays, carried in Flags.</summary>
+    public const byte AudClank = 1, AudBoom = 2;
+
     public void Write(NetDataWriter w)
     {
         w.Put((byte)Msg.Event);
