@@ -1,76 +1,81 @@
-using System.Reflection;
-using DorviTec.Server.Plugins;
+using DorviTec;
+using DorviTec.Net;
 using Xunit;
 
 namespace DorviTec.Tests;
 
-/// <summary>Stands in for the server's API: records the console commands plugins add; every other call does nothing.</summary>
-public class RecordingServer : DispatchProxy
-{
-    public readonly Dictionary<string, Func<string[], string>> ConsoleCmds = new();
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        if (method!.Name == nameof(IServer.AddConsoleCommand)) ConsoleCmds[(string)args![1]!] = (Func<string[], string>)args[2]!;
-        return null;
-    }
-}
-
+/// <summary>Plugins written into the server's plugins/ folder, driven through its console and a client.</summary>
 public class PluginTests
 {
     const string Greeter = """
         using DorviTec.Server.Plugins;
         public class Greeter : RoyalePlugin
         {
-            public override void OnLoad() => Server.AddConsoleCommand(this, "hello", a => "hi " + string.Join(" ", a));
-            public override void OnPlayerDamage(DamageInfo d) => d.Damage *= MUL;
+            readonly List<string> _seen = new();
+            int _ticks;
+            public override void OnLoad()
+            {
+                Server.AddConsoleCommand(this, "hello", a => "hi " + string.Join(" ", a));
+                Server.AddConsoleCommand(this, "seen", a => "seen " + string.Join(",", _seen) + " ticks " + _ticks);
+                Server.AddChatCommand(this, "greet", (p, a) => p.Message("greetings " + p.Name));
+            }
+            public override void OnTick() => _ticks++;
+            public override void OnPlayerConnected(IPlayer p) => _seen.Add(p.Name);
+            public override void OnPlayerDamage(DamageInfo d) => d.Cancel = true;
         }
         """;
 
-    [Fact]
-    public void PluginLoadsRunsHooksAnswersReloadsAndUnloads()
+    static ServerHarness Start(params (string File, string Code)[] plugins) => new(setup: cfg => { cfg.Mode = "training"; cfg.MinPlayers = 1; cfg.LoadWaitMax = 0; }, files: dir =>
     {
-        string dir = Directory.CreateTempSubdirectory("plugins-").FullName;
-        string file = Path.Combine(dir, "Greeter.cs");
-        File.WriteAllText(file, Greeter.Replace("MUL", "2"));
-        var api = DispatchProxy.Create<IServer, RecordingServer>();
-        var mgr = new PluginManager(dir, _ => api);
-        var unloaded = new List<string>();
-        mgr.Unloading += p => unloaded.Add(p.Name);
+        Directory.CreateDirectory(Path.Combine(dir, "plugins"));
+        foreach (var (f, code) in plugins) File.WriteAllText(Path.Combine(dir, "plugins", f), code);
+    });
 
-        mgr.LoadAll();
-        Assert.Equal("Greeter", Assert.Single(mgr.All).Name);
-        var info = new DamageInfo { Damage = 10 };
-        mgr.Call(p => p.OnPlayerDamage(info));
-        Assert.Equal(20, info.Damage);
-        Assert.Equal("hi Bob", ((RecordingServer)(object)api).ConsoleCmds["hello"](new[] { "Bob" }));
+    [Fact]
+    public void PluginLoadsAtStartAnswersUnloadsAndComesBack()
+    {
+        using var h = Start(("Greeter.cs", Greeter));
+        string list = h.Command("plugins");
+        Assert.Contains("Greeter (Greeter.cs)", list);
+        Assert.Contains("hello", list);
+        Assert.Equal("hi a b", h.Command("hello a b"));
 
-        // loading the edited file replaces the old plugin with the new code
-        File.WriteAllText(file, Greeter.Replace("MUL", "3"));
-        Assert.Contains("loaded Greeter", mgr.Load(file));
-        info.Damage = 10;
-        mgr.Call(p => p.OnPlayerDamage(info));
-        Assert.Equal(30, info.Damage);
-        Assert.Single(mgr.All);
+        Assert.Contains("unloaded Greeter", h.Command("plugins unload greeter"));
+        Assert.DoesNotContain("Greeter", h.Command("plugins"));
+        Assert.DoesNotContain("hi", h.Command("hello x"));
 
-        Assert.Contains("unloaded Greeter", mgr.UnloadByName("greeter"));
-        Assert.Empty(mgr.All);
-        Assert.Equal(new[] { "Greeter", "Greeter" }, unloaded);
-        Directory.Delete(dir, true);
+        Assert.Contains("loaded Greeter", h.Command("plugins load Greeter"));
+        Assert.Equal("hi y", h.Command("hello y"));
+        Assert.Contains("loaded Greeter", h.Command("plugins reload"));
+        Assert.Equal("hi z", h.Command("hello z"));
     }
 
     [Fact]
-    public void CompileErrorIsReportedAndTheOtherPluginsStillLoad()
+    public void HooksRunAndTheChatCommandAnswers()
     {
-        string dir = Directory.CreateTempSubdirectory("plugins-").FullName;
-        File.WriteAllText(Path.Combine(dir, "Bad.cs"), "public class Bad : DorviTec.Server.Plugins.RoyalePlugin { int X = \"text\"; }");
-        File.WriteAllText(Path.Combine(dir, "Good.cs"), "public class Good : DorviTec.Server.Plugins.RoyalePlugin { }");
-        var mgr = new PluginManager(dir, _ => DispatchProxy.Create<IServer, RecordingServer>());
+        using var h = Start(("Greeter.cs", Greeter));
+        var c = h.Connect("Bob", s => s.Match.Phase == MatchPhase.Playing, 8000);
+        Assert.True(ServerHarness.Wait(() => h.Command("seen").Contains("seen Bob ticks ") && !h.Command("seen").EndsWith(" 0"), 10000));
 
-        string reply = mgr.Reload(null);
-        Assert.Contains("Bad.cs", reply);
+        string? notice = null;
+        c.Notice += n => { if (n.StartsWith("greetings")) notice = n; };
+        c.Chat("/greet", false);
+        Assert.True(ServerHarness.Pump(c, _ => notice != null, 10000));
+        Assert.Equal("greetings Bob", notice);
+
+        // the plugin cancels every hit, so a heavy one leaves Bob on his feet
+        Assert.Equal(MatchPhase.Playing, c.Match.Phase);
+        Assert.Equal("Bob: Walk", h.Command("down Bob"));
+    }
+
+    [Fact]
+    public void ACompileErrorIsReportedAndTheServerGoesOn()
+    {
+        using var h = Start(("Bad.cs", "public class Bad : DorviTec.Server.Plugins.RoyalePlugin { int X = \"text\"; }"), ("Greeter.cs", Greeter));
+        string reply = h.Command("plugins reload");
+        Assert.Contains("Bad.cs: 1 compile error(s)", reply);
         Assert.Contains("CS0029", reply);
-        Assert.Contains("loaded Good", reply);
-        Assert.Equal("Good", Assert.Single(mgr.All).Name);
-        Directory.Delete(dir, true);
+        Assert.Contains("loaded Greeter", reply);
+        Assert.Equal("hi ok", h.Command("hello ok"));
     }
 }
