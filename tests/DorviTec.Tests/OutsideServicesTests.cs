@@ -89,7 +89,7 @@ public class OutsideServicesTests
         Assert.Equal(SessionState.InGame, c.State);
         // The client is in the game a moment before the server hears its map is ready; until then a start finds nobody.
         string st = "";
-        Assert.True(ServerHarness.Pump(c, _ => { h.Command("start", 500); return (st = h.Command("status", 500)).Contains("phase Playing"); }, 20000), st);
+        Assert.True(ServerHarness.Pump(c, _ => { h.Command("start", 500); st = h.Command("status", 500); return st.Contains("phase Plane") || st.Contains("phase Playing"); }, 20000), st);
         h.Command("end");
         Assert.True(ServerHarness.Pump(c, _ => System.IO.File.Exists(ms.File("reports.jsonl")), 15000), ms.Log);
         using var report = JsonDocument.Parse(System.IO.File.ReadAllLines(ms.File("reports.jsonl"))[0]);
@@ -128,5 +128,30 @@ public class OutsideServicesTests
         var c = h.Connect("Banned", s => s.State is SessionState.Failed or SessionState.Disconnected or SessionState.InGame, 10000);
         Assert.NotEqual(SessionState.InGame, c.State);
         Assert.Contains("banned", c.DisconnectReason);
+    }
+
+    [Fact]
+    public void AFileMapWithoutCollisionIsBakedLoadedAndFetchedOverHttp()
+    {
+        using var ms = new MasterStandIn();
+        // The map lies in the stand-in's folder, so the sidecar baked beside it is served by its hash too.
+        string map = ms.File("tiny.map");
+        var w = new WorldData { size = 256 };
+        w.maps.Add(new MapData { name = "terrain", data = new byte[5 * 5 * 2] });
+        MapFileWriter.Write(map, w);
+        Environment.SetEnvironmentVariable("ROYALE_BAKER", Path.Combine(AppContext.BaseDirectory, "Baker"));
+        using var h = new ServerHarness(map, c => { c.MapUrl = ms.Url + "{hash}.map"; c.MapColUrl = ms.Url + "{hash}.col"; });
+        Assert.True(PrefabColliders.IsCurrent(PrefabColliders.SidecarOf(map)));
+        var cache = Directory.CreateTempSubdirectory("dorvitec-cache-").FullName;
+        try
+        {
+            var c = h.Connect("Fetcher", s => s.State == SessionState.InGame, setup: s => s.MapCacheDir = cache);
+            Assert.Equal(SessionState.InGame, c.State);
+            // The server loaded the sidecar it had baked: it announces it to the joiner, who fetched both files over HTTP.
+            Assert.Equal(PrefabColliders.HashOf(File.ReadAllBytes(PrefabColliders.SidecarOf(map))), c.ColHash);
+            Assert.Equal(2, c.HttpMapResult.Split("; ").Count(n => n.StartsWith("ok ")));
+            c.Disconnect();
+        }
+        finally { Directory.Delete(cache, true); }
     }
 }
