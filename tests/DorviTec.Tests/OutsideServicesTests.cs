@@ -18,6 +18,9 @@ public class OutsideServicesTests
 {
     const string Key = "test-leaderboard-key";
 
+    /// <summary>A stand-in's program, built beside the tests through their project references.</summary>
+    static string Exe(string name) => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
+
     /// <summary>stubs/MasterServer on a free loopback port, with its own folder; ended on Dispose.</summary>
     sealed class MasterStandIn : IDisposable
     {
@@ -32,7 +35,7 @@ public class OutsideServicesTests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             Url = $"http://127.0.0.1:{port}/";
-            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MasterServer"))
+            var start = new ProcessStartInfo(Exe("MasterServer"))
             { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(port.ToString()); start.ArgumentList.Add(Dir); start.ArgumentList.Add(Key);
             _p = new Process { StartInfo = start };
@@ -68,8 +71,8 @@ public class OutsideServicesTests
     {
         using var ms = new MasterStandIn();
         using var h = new ServerHarness(setup: c => { c.Public = true; c.MasterUrl = ms.Url + "servers.php"; c.ServerName = "Heartbeat test"; });
-        Assert.True(ServerHarness.Wait(() => System.IO.File.Exists(ms.File("heartbeat.json")), 10000));
-        using var status = JsonDocument.Parse(System.IO.File.ReadAllText(ms.File("heartbeat.json")));
+        Assert.True(ServerHarness.Wait(() => File.Exists(ms.File("heartbeat.json")), 10000));
+        using var status = JsonDocument.Parse(File.ReadAllText(ms.File("heartbeat.json")));
         Assert.Equal("Heartbeat test", status.RootElement.GetProperty("name").GetString());
         Assert.Equal(h.Port, status.RootElement.GetProperty("port").GetInt32());
         Assert.Equal("procedural_1000_1", status.RootElement.GetProperty("map").GetString());
@@ -91,8 +94,8 @@ public class OutsideServicesTests
         string st = "";
         Assert.True(ServerHarness.Pump(c, _ => { h.Command("start", 500); st = h.Command("status", 500); return st.Contains("phase Plane") || st.Contains("phase Playing"); }, 20000), st);
         h.Command("end");
-        Assert.True(ServerHarness.Pump(c, _ => System.IO.File.Exists(ms.File("reports.jsonl")), 15000), ms.Log);
-        using var report = JsonDocument.Parse(System.IO.File.ReadAllLines(ms.File("reports.jsonl"))[0]);
+        Assert.True(ServerHarness.Pump(c, _ => File.Exists(ms.File("reports.jsonl")), 15000), ms.Log);
+        using var report = JsonDocument.Parse(File.ReadAllLines(ms.File("reports.jsonl"))[0]);
         Assert.Equal("Reporter", report.RootElement.GetProperty("players")[0].GetProperty("name").GetString());
         Assert.True(ServerHarness.Pump(c, _ => Directory.Exists(ms.File("demos")) && Directory.GetFiles(ms.File("demos")).Length > 0, 15000));
         c.Disconnect();
@@ -122,7 +125,7 @@ public class OutsideServicesTests
     public void AValueOnTheSharedBanListKeepsAClientOut()
     {
         using var ms = new MasterStandIn();
-        System.IO.File.WriteAllText(ms.File("bans.txt"), "127.0.0.1 # a test\n");
+        File.WriteAllText(ms.File("bans.txt"), "127.0.0.1 # a test\n");
         using var h = new ServerHarness(setup: c => c.BanListUrl = ms.Url + "bans.txt");
         Assert.True(ServerHarness.Wait(() => h.Command("bans").Contains("+1 from the shared list"), 10000));
         var c = h.Connect("Banned", s => s.State is SessionState.Failed or SessionState.Disconnected or SessionState.InGame, 10000);
@@ -139,7 +142,7 @@ public class OutsideServicesTests
         var w = new WorldData { size = 256 };
         w.maps.Add(new MapData { name = "terrain", data = new byte[5 * 5 * 2] });
         MapFileWriter.Write(map, w);
-        Environment.SetEnvironmentVariable("ROYALE_BAKER", Path.Combine(AppContext.BaseDirectory, "Baker"));
+        Environment.SetEnvironmentVariable("ROYALE_BAKER", Exe("Baker"));
         using var h = new ServerHarness(map, c => { c.MapUrl = ms.Url + "{hash}.map"; c.MapColUrl = ms.Url + "{hash}.col"; });
         Assert.True(PrefabColliders.IsCurrent(PrefabColliders.SidecarOf(map)));
         var cache = Directory.CreateTempSubdirectory("dorvitec-cache-").FullName;
