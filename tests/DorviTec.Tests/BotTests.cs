@@ -68,12 +68,14 @@ public class BotTests
     [Fact]
     public void A_brain_over_a_client_session_readies_and_moves()
     {
-        using var h = new ServerHarness(setup: c => { c.LobbyCountdown = 1; });
+        using var h = new ServerHarness(setup: c => { c.LobbyCountdown = 1; c.PlaneSpeed = 150; });
         var sent = new List<Sent>();
         var c = ClientBot(h, sent);
         h.Command("bots 1");
-        // The brain readies the client, so the match starts with it on board.
+        // The brain readies the client, so the match starts with it on board; it jumps (holding
+        // the button as a player must) before the plane's route ends.
         Assert.True(ServerHarness.Pump(c, s => s.Match.Phase >= MatchPhase.Plane && s.Predicted.Mode == MoveMode.InPlane, 15000));
+        Assert.True(ServerHarness.Pump(c, s => s.Predicted.Mode == MoveMode.Freefall && s.Match.PlanePos(s.PlaneClock) != s.Match.PlaneEnd, 15000));
         h.Command($"tp {c.MyId} 150 -130");
         var from = new Vector3(150, 0, -130);
         Assert.True(ServerHarness.Pump(c, s => s.Predicted.Mode == MoveMode.Walk && MathX.Dist2D(s.Predicted.Pos, from) > 3, 15000));

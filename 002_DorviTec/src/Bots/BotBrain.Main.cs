@@ -365,8 +365,9 @@ public sealed partial class BotBrain
         float len = track.Length();
         var dir = len > 1f ? track / len : Vector3.UnitX;
         _landing ??= PickLanding(here, dir, MathX.Dist2D(here, m.PlaneEnd), _rng);
-        // Jump only on even tenths, as PlaneFollow does, so the button is released between presses.
-        if (Vector3.Dot(_landing.Value - here, dir) <= 0 && ((int)(now * 10d) & 1) == 0) _btn |= Buttons.Jump;
+        // Held from then on: the server lets its own bots jump on a press, but a bot playing through a
+        // ClientSession must hold the button PlaneJump.HoldSeconds, as a player does.
+        if (Vector3.Dot(_landing.Value - here, dir) <= 0) _btn |= Buttons.Jump;
         Doing = "plane";
     }
 
