@@ -87,15 +87,21 @@ public class ClientJoinTests : IDisposable
         Assert.True(ServerHarness.Wait(() => !h.Server.Running, 5000));
     }
 
-    [Fact]
-    public void JoinBuildsTheServersProceduralMapAndListsThePlayer()
+    [Theory]
+    [InlineData("procedural:1000:1", "procedural_1000_1")]
+    [InlineData("training:600", "training_600")]
+    public void JoinBuildsTheServersGeneratedMapAndListsThePlayer(string spec, string name)
     {
-        using var h = new ServerHarness();
+        using var h = new ServerHarness(spec);
         bool welcomed = false;
         var c = Joined(h, "Tester", s => s.Welcomed += () => welcomed = true);
         Assert.True(welcomed);
-        Assert.Equal("procedural_1000_1", c.MapName);
-        Assert.Equal(h.Server.Map.Hash, c.Map!.Hash);
+        Assert.Equal(name, c.MapName);
+        // A generated map is named, not hashed: the client's own build must be the server's island.
+        Assert.Equal("procedural", c.MapHash);
+        Assert.Equal(h.Server.Map.Size, c.Map!.Size);
+        Assert.Equal(h.Server.Map.Heights, c.Map.Heights);
+        Assert.Equal(h.Server.Map.Monuments.Select(m => m.Pos), c.Map.Monuments.Select(m => m.Pos));
         Assert.True(ServerHarness.Pump(c, s => s.Me?.Name == "Tester" && s.Match.MaxPlayers == h.Cfg.MaxPlayers, 10000));
     }
 
@@ -127,7 +133,7 @@ public class ClientJoinTests : IDisposable
         for (int i = 0; i < heights.Length; i++) heights[i] = (short)(17000 + rng.Next(2000));
         var world = new WorldData { size = 512 };
         world.maps.Add(new MapData { name = "terrain", data = MemoryMarshal.AsBytes(heights.AsSpan()).ToArray() });
-        using var h = new ServerHarness("small.map", files: dir =>
+        using var h = new ServerHarness("small.map", c => c.LobbyCountdown = 1, dir =>
         {
             string map = Path.Combine(dir, "small.map");
             MapFileWriter.Write(map, world);
@@ -151,6 +157,17 @@ public class ClientJoinTests : IDisposable
             Assert.Equal(c.ColHash, c.PrefabCol!.Hash);
             Assert.Equal(File.ReadAllBytes(Path.Combine(h.Dir, "small.map")), File.ReadAllBytes(Path.Combine(cache, c.MapHash + ".map")));
             Assert.Equal(c.PopBytes, new FileInfo(Path.Combine(cache, c.PopHash + ".pop")).Length);
+
+            // While a match runs the upload pauses and a newcomer is told so; the map follows once it ends.
+            c.LobbyOp(LobbyOp.WorldLoaded);
+            c.LobbyOp(LobbyOp.StartNow);
+            Assert.True(ServerHarness.Pump(c, s => s.Match.Phase == MatchPhase.Plane, 10000));
+            var late = Connecting(h, "Late", s => s.MapCacheDir = Path.Combine(cache, "late"));
+            Assert.True(ServerHarness.Pump(late, s => s.Status.StartsWith("A match is running"), 10000, c));
+            Assert.Equal(SessionState.DownloadingMap, late.State);
+            h.Command("end");
+            Assert.True(ServerHarness.Pump(late, s => s.State == SessionState.InGame, 20000, c));
+            Assert.Equal(c.MapHash, late.Map!.Hash);
         }
         finally { Directory.Delete(cache, true); }
     }
@@ -191,6 +208,15 @@ public class ClientJoinTests : IDisposable
         var c = h.Connect(name, s => s.State is SessionState.InGame or SessionState.Failed or SessionState.Disconnected, 30000, setup);
         _clients.Add(c);
         Assert.Equal(SessionState.InGame, c.State);
+        return c;
+    }
+
+    private ClientSession Connecting(ServerHarness h, string name, Action<ClientSession> setup)
+    {
+        var c = new ClientSession { PlayerName = name };
+        setup(c);
+        _clients.Add(c);
+        Assert.True(c.Connect("127.0.0.1", h.Port));
         return c;
     }
 
