@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Numerics;
+using DorviTec.Building;
 using DorviTec.Items;
 using DorviTec.Net;
 using DorviTec.Physics;
@@ -59,6 +60,22 @@ public sealed class PlayFixture : IDisposable
         return i >= 0 ? (ContainerId.Belt, i) : (ContainerId.Main, Array.FindIndex(C.Main, x => x?.DefId == def));
     }
 
+    /// <summary>Sends the action each second until done holds: in the server's first 15 s every piece
+    /// still counts as recently damaged, and the hammer is refused.</summary>
+    public void Retry(Action act, Func<ClientSession, bool> done)
+    {
+        for (int i = 0; i < 30; i++) { act(); if (Pump(done, 1000)) return; }
+        Expect(done, 0);
+    }
+
+    /// <summary>Turns the view (the input's yaw and pitch) onto a point.</summary>
+    public void AimAt(Vector3 at)
+    {
+        var d = Vector3.Normalize(at - C.EyePos);
+        Aim.Yaw = MathF.Atan2(-d.X, -d.Z);
+        Aim.Pitch = MathF.Asin(d.Y);
+    }
+
     /// <summary>Holds the belt slot (the input's slot) until the server has it.</summary>
     public void Hold(int slot)
     {
@@ -78,7 +95,67 @@ public sealed class PlayFixture : IDisposable
         lock (Notices) Notices.Clear();
     }
 
-    public bool WaitNotice(string text) => Pump(_ => { lock (Notices) return Notices.Contains(text); });
+    public bool Saw(string text) { lock (Notices) return Notices.Contains(text); }
+    public bool WaitNotice(string text) => Pump(_ => Saw(text));
+
+    /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
+    public void Expect(Func<ClientSession, bool> done, int ms = 5000)
+    {
+        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices));
+    }
+
+    NetEntity? _foundation, _door, _lockedDoor;
+    public int HouseWood;
+    public readonly List<string> LockNotices = new();
+
+    /// <summary>A foundation behind the spot with a doorway on its near edge and a wooden door in it, built once.</summary>
+    public (NetEntity Foundation, NetEntity Door) House()
+    {
+        if (_door != null) return (_foundation!, _door);
+        Give("building.planner", 1);
+        Give("wood", 200);
+        Hold(Find(7).Item2);
+        var made = new List<NetEntity>();
+        Action<NetEntity> seen = e => made.Add(e);
+        C.EntitySpawned += seen;
+        Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
+        Pump(_ => false, 300);
+        C.Build(BlockType.Foundation, 0);
+        Assert.True(Pump(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null));
+        Aim.Pitch = -0.3f;
+        Pump(_ => false, 300);
+        C.Build(BlockType.Doorway, 0);
+        NetEntity? doorway = null;
+        Assert.True(Pump(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null));
+        HouseWood = 200 - Count(400);
+        Give("door.hinged.wood", 1);
+        Hold(Find(520).Item2);
+        var blk = C.Buildings.Blocks[doorway!.Id];
+        AimAt(C.Buildings.Buildings[blk.Building].ToWorld(BuildGeo.EdgeLocal(blk)) + new Vector3(0, 2.6f, 0));
+        Pump(_ => false, 300);
+        C.Deploy(Find(520).Item2, 0);
+        Assert.True(Pump(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null));
+        C.EntitySpawned -= seen;
+        Fresh();
+        return (_foundation!, _door!);
+    }
+
+    /// <summary>The house door with a code lock set to 1234, placed once.</summary>
+    public NetEntity LockedDoor()
+    {
+        if (_lockedDoor != null) return _lockedDoor;
+        var (_, door) = House();
+        Give("lock.code", 1);
+        var (_, slot) = Find(551);
+        (uint Door, bool Set)? prompt = null;
+        C.LockPrompt += (d, set) => prompt = (d, set);
+        C.LockPlace(door.Id, slot);
+        Assert.True(Pump(_ => prompt == (door.Id, true) && Count(551) == 0));
+        C.LockCode(door.Id, "1234", true);
+        Assert.True(WaitNotice("Code set: 1234. Anyone else must enter it to open this door."));
+        lock (Notices) LockNotices.AddRange(Notices);
+        return _lockedDoor = door;
+    }
 
     public void Dispose() => H.Dispose();
 }
@@ -99,9 +176,9 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     {
         F.Cmd("crate $me");
         NetEntity? crate = null;
-        Assert.True(F.Pump(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null));
+        F.Expect(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null);
         C.Use(crate!.Id);
-        Assert.True(F.Pump(s => s.LootEntity == crate.Id && s.Loot.Any(i => i != null)));
+        F.Expect(s => s.LootEntity == crate.Id && s.Loot.Any(i => i != null));
         return crate;
     }
 
@@ -114,9 +191,9 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         C.LootChanged += () => closed |= C.LootEntity == 0;
         C.CloseLoot();
         // The server's ContainerClosed reaches the client, and a second Use opens it again.
-        Assert.True(F.Pump(_ => closed));
+        F.Expect(_ => closed);
         C.Use(crate.Id);
-        Assert.True(F.Pump(s => s.LootEntity == crate.Id));
+        F.Expect(s => s.LootEntity == crate.Id);
     }
 
     [Fact]
@@ -124,11 +201,11 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     {
         F.Cmd("crate $me");
         NetEntity? crate = null;
-        Assert.True(F.Pump(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null));
+        F.Expect(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null);
         F.Tp(F.Spot + new Vector3(20, 0, 0));
-        Assert.True(F.Pump(s => Vector3.Distance(s.Predicted.Pos, F.Spot) > 15));
+        F.Expect(s => Vector3.Distance(s.Predicted.Pos, F.Spot) > 15);
         C.Use(crate!.Id);
-        Assert.True(F.WaitNotice("Too far away."));
+        F.Expect(_ => F.Saw("Too far away."));
         Assert.Equal(0u, C.LootEntity);
     }
 
@@ -140,7 +217,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         var it = C.Loot[slot]!;
         int had = F.Count(it.DefId);
         C.MoveItem(ContainerId.Loot, slot, ContainerId.Main, 255, 0);
-        Assert.True(F.Pump(s => s.Loot[slot] == null && F.Count(it.DefId) == had + it.Amount));
+        F.Expect(s => s.Loot[slot] == null && F.Count(it.DefId) == had + it.Amount);
     }
 
     [Fact]
@@ -150,7 +227,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         int from = Array.FindIndex(C.Main, i => i?.DefId == 400);
         int to = Array.FindIndex(C.Belt, i => i == null);
         C.MoveItem(ContainerId.Main, from, ContainerId.Belt, to, 20);
-        Assert.True(F.Pump(s => s.Belt[to]?.DefId == 400 && s.Belt[to]!.Amount == 20 && s.Main[from]!.Amount == 30));
+        F.Expect(s => s.Belt[to]?.DefId == 400 && s.Belt[to]!.Amount == 20 && s.Main[from]!.Amount == 30);
     }
 
     [Fact]
@@ -161,11 +238,11 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         NetEntity? dropped = null;
         C.EntitySpawned += e => { if (e.Kind == EntKind.WorldItem && e.Def == 401) dropped = e; };
         C.Drop(ContainerId.Main, slot, 10);
-        Assert.True(F.Pump(s => dropped != null && F.Count(401) == 20));
+        F.Expect(s => dropped != null && F.Count(401) == 20);
         bool gone = false;
         C.EntityDestroyed += e => gone |= e.Id == dropped!.Id;
         C.Use(dropped!.Id);
-        Assert.True(F.Pump(s => gone && F.Count(401) == 30));
+        F.Expect(s => gone && F.Count(401) == 30);
     }
 
     [Fact]
@@ -174,7 +251,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         F.Give("bandage", 3);
         var (c, slot) = F.Find(300);
         C.ItemAction(c, slot, 1);
-        Assert.True(F.Pump(s => F.Count(300) == 2));
+        F.Expect(s => F.Count(300) == 2);
     }
 
     [Fact]
@@ -182,7 +259,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     {
         F.Give("wood", 40);
         C.ItemAction(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == 400), 3);
-        Assert.True(F.Pump(s => s.Main.Count(i => i?.DefId == 400 && i.Amount == 20) == 2));
+        F.Expect(s => s.Main.Count(i => i?.DefId == 400 && i.Amount == 20) == 2);
     }
 
     [Fact]
@@ -192,7 +269,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         int slot = Array.FindIndex(C.Belt, i => i?.DefId == 30);
         Assert.Equal(8, C.Belt[slot]!.Ammo);
         C.ItemAction(ContainerId.Belt, slot, 2);
-        Assert.True(F.Pump(s => s.Belt[slot]?.Ammo == 0 && F.Count(101) == 8));
+        F.Expect(s => s.Belt[slot]?.Ammo == 0 && F.Count(101) == 8);
     }
 
     [Fact]
@@ -201,7 +278,7 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         F.Give("pistol.revolver", 1);
         F.Give("wood", 5);
         C.ModAttach(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == 400), ContainerId.Belt, Array.FindIndex(C.Belt, i => i?.DefId == 30));
-        Assert.True(F.WaitNotice("That isn't a weapon attachment."));
+        F.Expect(_ => F.Saw("That isn't a weapon attachment."));
         Assert.Equal(5, F.Count(400));
     }
 
@@ -212,17 +289,134 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
         int slot = Array.FindIndex(C.Belt, i => i?.DefId == 30);
         F.Hold(slot);
         C.AmmoPick(108);
-        Assert.True(F.WaitNotice("You have no HV Pistol Ammo."));
+        F.Expect(_ => F.Saw("You have no HV Pistol Ammo."));
         F.Give("ammo.pistol.hv", 20);
         C.AmmoPick(108);
         // The plain rounds come out into the pocket and the gun now takes HV rounds.
-        Assert.True(F.Pump(s => s.Belt[slot]?.AmmoDef == 108 && F.Count(101) == 8));
+        F.Expect(s => s.Belt[slot]?.AmmoDef == 108 && F.Count(101) == 8);
     }
 
     [Fact]
     public void CraftRefusesWhatHasNoRecipe()
     {
         C.Craft(400, 1);
-        Assert.True(F.WaitNotice("That can't be crafted."));
+        F.Expect(_ => F.Saw("That can't be crafted."));
+    }
+}
+
+public class PlayBuildTests : IClassFixture<PlayFixture>
+{
+    readonly PlayFixture F;
+    readonly ClientSession C;
+    public PlayBuildTests(PlayFixture f) { F = f; C = f.C; F.Fresh(); }
+
+    /// <summary>Builds a piece on the house foundation's edge nearest this offset from its centre and returns it.</summary>
+    NetEntity BuildOnEdge(BlockType t, Vector3 offset)
+    {
+        var (found, _) = F.House();
+        F.Give("building.planner", 1);
+        F.Give("wood", 100);
+        F.Hold(F.Find(7).Item2);
+        F.AimAt(found.Pos + offset + new Vector3(0, 0.1f, 0));
+        NetEntity? made = null;
+        C.EntitySpawned += e => { if (e.Kind == EntKind.Block && e.Type == t) made = e; };
+        F.Pump(_ => false, 300);
+        C.Build(t, 0);
+        F.Expect(_ => made != null);
+        return made!;
+    }
+
+    [Fact]
+    public void BuildPlacesAFoundationAndADoorway()
+    {
+        var (found, door) = F.House();
+        Assert.Equal(BlockType.Foundation, found.Type);
+        Assert.Contains(C.Entities.Values, e => e.Type == BlockType.Doorway && e.Ref == found.Ref);
+        Assert.Equal(85, F.HouseWood);      // 50 for the foundation, 35 for the doorway
+    }
+
+    [Fact]
+    public void DeployHangsADoorThatUseOpens()
+    {
+        var (_, door) = F.House();
+        Assert.Equal(520, door.Def);
+        byte was = C.Entities[door.Id].State;
+        C.Use(door.Id);
+        F.Expect(s => s.Entities[door.Id].State != was);
+    }
+
+    [Fact]
+    public void DeployPlacesABoxThatOpens()
+    {
+        F.Give("box.wooden", 1);
+        F.Hold(F.Find(510).Item2);
+        F.AimAt(F.Spot + new Vector3(2, 0, 0));
+        NetEntity? box = null;
+        C.EntitySpawned += e => { if (e.Kind == EntKind.Deployable && e.Def == 510) box = e; };
+        F.Pump(_ => false, 300);
+        C.Deploy(F.Find(510).Item2, 0);
+        F.Expect(_ => box != null && F.Count(510) == 0);
+        C.Use(box!.Id);
+        F.Expect(s => s.LootEntity == box.Id && s.Loot.Length > 0);
+    }
+
+    [Fact]
+    public void UpgradeRaisesTheGradeAndWantsItsCost()
+    {
+        var (found, _) = F.House();
+        F.Give("hammer", 1);
+        F.Give("wood", 300);
+        F.Hold(F.Find(6).Item2);
+        F.AimAt(found.Pos);
+        F.Retry(() => C.Upgrade(found.Id, Grade.Stone), _ => F.Saw("Need 300 Stones."));
+        C.Upgrade(found.Id, Grade.Wood);
+        F.Expect(s => s.Entities[found.Id].Grade == Grade.Wood && F.Count(400) == 100);
+    }
+
+    [Fact]
+    public void RotateTurnsAWall()
+    {
+        var wall = BuildOnEdge(BlockType.Wall, new Vector3(1.2f, 0, 0));
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        byte rot = wall.Rot;
+        F.Retry(() => C.Rotate(wall.Id), s => s.Entities[wall.Id].Rot == (rot ^ 2));
+    }
+
+    [Fact]
+    public void DemolishTakesAPieceDownWithARefund()
+    {
+        var low = BuildOnEdge(BlockType.LowWall, new Vector3(-1.2f, 0, 0));
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        int wood = F.Count(400);
+        bool gone = false;
+        C.EntityDestroyed += e => gone |= e.Id == low.Id;
+        C.Demolish(low.Id);
+        F.Expect(_ => gone && F.Count(400) > wood);
+    }
+
+    [Fact]
+    public void LockPlaceAsksForTheCodeAndLockCodeSetsIt()
+    {
+        var door = F.LockedDoor();
+        Assert.Contains("Code set: 1234. Anyone else must enter it to open this door.", F.LockNotices);
+        // The code's setter still opens it.
+        byte was = C.Entities[door.Id].State;
+        C.Use(door.Id);
+        F.Expect(s => s.Entities[door.Id].State != was);
+    }
+
+    [Fact]
+    public void WrongOrMalformedLockCodeIsAnswered()
+    {
+        var door = F.LockedDoor();
+        C.LockCode(door.Id, "12", false);
+        F.Expect(_ => F.Saw("The code is four digits."));
+        float hp = C.Health;
+        C.LockCode(door.Id, "9999", false);
+        F.Expect(_ => F.Saw("Wrong code."));
+        F.Expect(s => s.Health < hp);
+        F.Cmd("heal $me");
     }
 }
