@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Numerics;
 using DorviTec.Building;
 using DorviTec.Items;
+using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
 using Xunit;
@@ -10,7 +11,7 @@ using Xunit.Abstractions;
 namespace DorviTec.Tests;
 
 /// <summary>One server with one player landed in a running match, shared by the play tests.</summary>
-public sealed class PlayFixture : IDisposable
+public class PlayFixture : IDisposable
 {
     internal readonly ServerHarness H;
     public readonly ClientSession C;
@@ -18,13 +19,23 @@ public sealed class PlayFixture : IDisposable
     public Vector3 Spot;
     public InputCmd Aim;
 
-    public PlayFixture()
+    /// <summary>Other players' sessions, polled along with ours.</summary>
+    public readonly List<ClientSession> Others = new();
+
+    public PlayFixture() : this(new ServerHarness(), null) { }
+
+    private protected PlayFixture(ServerHarness h, StringPool? pool, Action<PlayFixture>? beforeStart = null)
     {
-        H = new ServerHarness();
-        C = H.Connect("Ann", s => s.State == SessionState.InGame);
+        H = h;
+        C = H.Connect("Ann", s => s.State == SessionState.InGame, setup: s =>
+        {
+            s.Pool = pool;
+            s.MapCacheDir = Directory.CreateDirectory(Path.Combine(h.Dir, "client")).FullName;
+        });
         C.Notice += n => { lock (Notices) Notices.Add(n); };
         C.InputProvider = () => Aim;
-        ServerHarness.Pump(C, _ => false, 500);
+        beforeStart?.Invoke(this);
+        ServerHarness.Pump(C, _ => false, 500, Others.ToArray());
         H.Command("start now");
         Assert.True(ServerHarness.Pump(C, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 10000));
         // A dry, flat spot near the middle of the island.
@@ -41,7 +52,7 @@ public sealed class PlayFixture : IDisposable
 
     public void Tp(Vector3 at) => H.Command(string.Format(CultureInfo.InvariantCulture, "tp {0} {1} {2}", C.MyId, at.X, at.Z));
     public string Cmd(string line) => H.Command(line.Replace("$me", C.MyId.ToString()));
-    public bool Pump(Func<ClientSession, bool> done, int ms = 5000) => ServerHarness.Pump(C, done, ms);
+    public bool Pump(Func<ClientSession, bool> done, int ms = 5000) => ServerHarness.Pump(C, done, ms, Others.ToArray());
     public int Count(ushort def) => C.Main.Concat(C.Belt).Concat(C.Pack).Where(i => i?.DefId == def).Sum(i => i!.Amount);
 
     /// <summary>Gives an item by its short name and waits until the client's inventory shows it.</summary>
@@ -297,6 +308,17 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
+    public void CraftMakesTheItemFromItsIngredients()
+    {
+        C.Craft(543, 1);
+        F.Expect(_ => F.Saw("Camp Fire: missing 100 Wood."));
+        F.Give("wood", 100);
+        C.Craft(543, 1);
+        F.Expect(_ => F.Count(400) == 0);
+        F.Expect(_ => F.Saw("Crafted Camp Fire") && F.Count(543) == 1);
+    }
+
+    [Fact]
     public void CraftRefusesWhatHasNoRecipe()
     {
         C.Craft(400, 1);
@@ -418,5 +440,137 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         F.Expect(_ => F.Saw("Wrong code."));
         F.Expect(s => s.Health < hp);
         F.Cmd("heal $me");
+    }
+}
+
+
+/// <summary>A flat file map with an Outpost (a safe zone with its workbench, repair bench and shop);
+/// the plane is over at once, so the match is playing.</summary>
+public sealed class OutpostFixture : PlayFixture
+{
+    const string Prefab = "assets/bundled/prefabs/autospawn/monument/medium/compound.prefab";
+
+    public ClientSession Bob => Others[0];
+
+    // Bob plays in Ann's team, so the match goes on while he is dead.
+    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "duo"; cfg.SafeZoneRearm = 0; }, Write),
+        StringPool.FromLines(new[] { "1 - " + Prefab }), f =>
+        {
+            f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
+            f.C.LobbyOp(LobbyOp.JoinTeam, 0);
+            f.Others[0].LobbyOp(LobbyOp.JoinTeam, 0);
+        }) { }
+
+    static void Write(string dir)
+    {
+        const int res = 129;
+        // 10 m above the sea everywhere.
+        short[] heights = Enumerable.Repeat((short)16711, res * res).ToArray();
+        var w = new RalleRex.MapIO.WorldData { size = 512 };
+        w.maps.Add(new RalleRex.MapIO.MapData { name = "terrain", data = System.Runtime.InteropServices.MemoryMarshal.AsBytes(heights.AsSpan()).ToArray() });
+        w.prefabs.Add(new RalleRex.MapIO.PrefabData
+        {
+            category = "Monument", id = 1,
+            position = new RalleRex.MapIO.VectorData { y = 10f },
+            rotation = new RalleRex.MapIO.VectorData(), scale = new RalleRex.MapIO.VectorData { x = 1f, y = 1f, z = 1f },
+        });
+        MapFileWriter.Write(Path.Combine(dir, "outpost.map"), w);
+        Directory.CreateDirectory(Path.Combine(dir, "data"));
+        File.WriteAllText(Path.Combine(dir, "data", "stringpool.txt"), "1 - " + Prefab + "\n");
+    }
+
+    /// <summary>Goes to the outpost and returns the nearest entity that matches.</summary>
+    public NetEntity At(Func<NetEntity, bool> which)
+    {
+        Tp(new Vector3(0, 0, 8));
+        NetEntity? e = null;
+        Expect(s => (e = s.Entities.Values.Where(which).OrderBy(x => Vector3.Distance(x.Pos, s.Predicted.Pos)).FirstOrDefault()) != null);
+        Tp(e!.Pos + new Vector3(0, 0, -1.5f));
+        Expect(s => Vector3.Distance(s.Predicted.Pos, e.Pos) < 2.5f);
+        return e;
+    }
+}
+
+public class PlayOutpostTests : IClassFixture<OutpostFixture>
+{
+    readonly OutpostFixture F;
+    readonly ClientSession C;
+    readonly ITestOutputHelper _out;
+    public PlayOutpostTests(OutpostFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+
+    [Fact]
+    public void CallBackHandsASkullToTheShop()
+    {
+        var shop = F.At(e => e.Kind == EntKind.Shop);
+        ushort bob = F.Bob.MyId;
+        C.CallBack(shop.Id, bob);
+        F.Expect(_ => F.Saw("Bob is still alive."));
+        F.Cmd($"kill {bob}");
+        C.CallBack(shop.Id, bob);
+        F.Expect(_ => F.Saw("You need Bob's skull."));
+        F.Cmd($"skull $me {bob}");
+        F.Expect(_ => F.Count(700) == 1);
+        string? said = null;
+        C.GameEventReceived += e => { if (e.Kind == EvKind.Announcement) said = e.Text; };
+        C.CallBack(shop.Id, bob);
+        // The skull is spent and Bob rides a Chinook back in.
+        F.Expect(_ => said == "Ann called Bob back: a Chinook is bringing them to the Outpost" && F.Count(700) == 0);
+        Assert.Contains("Bob", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+        Assert.Contains("InPlane", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+    }
+
+    [Fact]
+    public void ShopBuyFromAfarIsRefused()
+    {
+        var shop = F.At(e => e.Kind == EntKind.Shop);
+        F.Tp(shop.Pos + new Vector3(0, 0, -12));
+        F.Expect(s => Vector3.Distance(s.Predicted.Pos, shop.Pos) > 10);
+        C.ShopBuy(shop.Id, 0);
+        F.Expect(_ => F.Saw("Too far from the shop."));
+    }
+
+    [Fact]
+    public void RepairMendsTheItemOnTheBench()
+    {
+        F.Give("rock", 1);
+        var (_, slot) = F.Find(1);
+        F.Hold(slot);
+        // A few swings outside the safe zone (where it stays holstered) wear the rock.
+        F.Tp(new Vector3(0, 0, 150));
+        F.Expect(s => s.Predicted.Pos.Z > 140);
+        F.Aim.Buttons = Buttons.Fire;
+        F.Expect(s => s.Belt[slot]!.Condition < 1f);
+        F.Aim.Buttons = 0;
+        var bench = F.At(e => e.Def == 541);
+        C.Use(bench.Id);
+        F.Expect(s => s.LootEntity == bench.Id);
+        C.Repair();
+        F.Expect(_ => F.Saw("Put a worn weapon or tool on the bench."));
+        C.MoveItem(ContainerId.Belt, slot, ContainerId.Loot, 0, 1);
+        F.Expect(s => s.Loot[0]?.DefId == 1);
+        C.Repair();
+        F.Expect(s => s.Loot[0]?.Condition == 1f);
+        C.MoveItem(ContainerId.Loot, 0, ContainerId.Belt, slot, 1);
+        F.Expect(s => s.Belt[slot]?.DefId == 1);
+    }
+}
+
+public class PlayTrainingTests
+{
+    [Fact]
+    public void TrainPickHandsOutALoadedGun()
+    {
+        using var h = new ServerHarness("training:400", cfg => cfg.Mode = "training");
+        var c = h.Connect("Ann", s => s.State == SessionState.InGame);
+        var notices = new List<string>();
+        c.Notice += notices.Add;
+        ServerHarness.Pump(c, _ => false, 500);
+        h.Command("start now");
+        Assert.True(ServerHarness.Pump(c, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 10000));
+        h.Command($"tp {c.MyId} 0 0");
+        c.TrainPick(30);
+        Assert.True(ServerHarness.Pump(c, s => s.Belt.Any(i => i?.DefId == 30 && i.Ammo == 8) && s.Main.Concat(s.Belt).Any(i => i?.DefId == 101), 5000),
+            h.Command("players") + h.Command("status") + string.Join("|", notices) + string.Join(",", c.Main.Concat(c.Belt).Where(i => i != null).Select(i => i!.DefId)));
+        Assert.Contains(notices, n => n.StartsWith("Revolver: in slot ") && n.EndsWith(", loaded. Reloading is free here."));
     }
 }

@@ -151,7 +151,7 @@ namespace DorviTec.Items
         public float MeleeMul;
 
         /// <summary>Whether it can be opened for its contents.</summary>
-        public bool Opens => Kind == DeployKind.Box || Kind == DeployKind.Refinery;
+        public bool Opens => Kind == DeployKind.Box || Kind == DeployKind.Refinery || Kind == DeployKind.RepairBench;
     }
 
     /// <summary>
