@@ -383,6 +383,30 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
+    public void RecyclerToggleLightsAnOpenRefinery()
+    {
+        // The loot panel's switch runs whatever machine is open; Rust's recyclers stand only in monuments.
+        F.Give("small.oil.refinery", 1);
+        F.Hold(F.Find(542).Item2);
+        F.AimAt(F.Spot + new Vector3(-2.2f, 0, 0));
+        NetEntity? refinery = null;
+        C.EntitySpawned += e => { if (e.Def == 542) refinery = e; };
+        F.Pump(_ => false, 300);
+        C.Deploy(F.Find(542).Item2, 0);
+        F.Expect(_ => refinery != null);
+        C.Use(refinery!.Id);
+        F.Expect(s => s.LootEntity == refinery.Id);
+        C.RecyclerToggle();
+        F.Expect(_ => F.Saw("The refinery needs wood to burn."));
+        F.Give("wood", 50);
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400);
+        C.RecyclerToggle();
+        F.Expect(s => s.Entities[refinery.Id].State == 3);
+    }
+
+    [Fact]
     public void UpgradeRaisesTheGradeAndWantsItsCost()
     {
         var (found, _) = F.House();
