@@ -1,0 +1,600 @@
+using System.Globalization;
+using System.Numerics;
+using DorviTec.Building;
+using DorviTec.Items;
+using DorviTec.Map;
+using DorviTec.Net;
+using DorviTec.Physics;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace DorviTec.Tests;
+
+/// <summary>One server with one player landed in a running match, shared by the play tests.</summary>
+public class PlayFixture : IDisposable
+{
+    internal readonly ServerHarness H;
+    public readonly ClientSession C;
+    public readonly List<string> Notices = new();
+    public Vector3 Spot;
+    public InputCmd Aim;
+
+    /// <summary>Other players' sessions, polled along with ours.</summary>
+    public readonly List<ClientSession> Others = new();
+
+    public PlayFixture() : this(new ServerHarness(), null) { }
+
+    private protected PlayFixture(ServerHarness h, StringPool? pool, Action<PlayFixture>? beforeStart = null)
+    {
+        H = h;
+        C = H.Connect("Ann", s => s.State == SessionState.InGame, setup: s =>
+        {
+            s.Pool = pool;
+            s.MapCacheDir = Directory.CreateDirectory(Path.Combine(h.Dir, "client")).FullName;
+        });
+        C.Notice += n => { lock (Notices) Notices.Add(n); };
+        C.InputProvider = () => Aim;
+        beforeStart?.Invoke(this);
+        ServerHarness.Pump(C, _ => false, 500, Others.ToArray());
+        H.Command("start now");
+        Assert.True(ServerHarness.Pump(C, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 10000));
+        // A dry, flat spot near the middle of the island.
+        var map = C.Map!;
+        for (float r = 0; r < 400 && Spot == default; r += 10)
+            for (float a = 0; a < MathF.Tau && Spot == default; a += 0.5f)
+            {
+                float x = r * MathF.Cos(a), z = r * MathF.Sin(a), y = map.Height(x, z);
+                if (y > map.WaterLevel(x, z) + 2 && MathF.Abs(map.Height(x + 4, z) - y) < 0.3f && MathF.Abs(map.Height(x, z + 4) - y) < 0.3f)
+                    Spot = new Vector3(x, y, z);
+            }
+        Tp(Spot);
+    }
+
+    public void Tp(Vector3 at) => H.Command(string.Format(CultureInfo.InvariantCulture, "tp {0} {1} {2}", C.MyId, at.X, at.Z));
+    public string Cmd(string line) => H.Command(line.Replace("$me", C.MyId.ToString()));
+    public bool Pump(Func<ClientSession, bool> done, int ms = 5000) => ServerHarness.Pump(C, done, ms, Others.ToArray());
+    public int Count(ushort def) => C.Main.Concat(C.Belt).Concat(C.Pack).Where(i => i?.DefId == def).Sum(i => i!.Amount);
+
+    /// <summary>Gives an item by its short name and waits until the client's inventory shows it.</summary>
+    public void Give(string item, int n)
+    {
+        var d = ItemDefs.Get(item)!;
+        int had = Count(d.Id);
+        Cmd($"give $me {item} {n}");
+        Assert.True(Pump(_ => Count(d.Id) >= had + n));
+    }
+
+    /// <summary>Where the client sees the first stack of this item.</summary>
+    public (ContainerId, int) Find(ushort def)
+    {
+        int i = Array.FindIndex(C.Belt, x => x?.DefId == def);
+        return i >= 0 ? (ContainerId.Belt, i) : (ContainerId.Main, Array.FindIndex(C.Main, x => x?.DefId == def));
+    }
+
+    /// <summary>Sends the action each second until done holds: in the server's first 15 s every piece
+    /// still counts as recently damaged, and the hammer is refused.</summary>
+    public void Retry(Action act, Func<ClientSession, bool> done)
+    {
+        for (int i = 0; i < 30; i++) { act(); if (Pump(done, 1000)) return; }
+        Expect(done, 0);
+    }
+
+    /// <summary>Turns the view (the input's yaw and pitch) onto a point.</summary>
+    public void AimAt(Vector3 at)
+    {
+        var d = Vector3.Normalize(at - C.EyePos);
+        Aim.Yaw = MathF.Atan2(-d.X, -d.Z);
+        Aim.Pitch = MathF.Asin(d.Y);
+    }
+
+    /// <summary>Holds the belt slot (the input's slot) until the server has it.</summary>
+    public void Hold(int slot)
+    {
+        Aim.Slot = (byte)slot;
+        Pump(_ => false, 300);
+    }
+
+    /// <summary>Back on the spot with empty hands, no loot open and no notices.</summary>
+    public void Fresh()
+    {
+        if (C.LootEntity != 0) C.CloseLoot();
+        Aim = default;
+        Tp(Spot);
+        for (int i = 0; i < C.Main.Length; i++) if (C.Main[i] != null) C.Drop(ContainerId.Main, i, 0);
+        for (int i = 0; i < C.Belt.Length; i++) if (C.Belt[i] != null) C.Drop(ContainerId.Belt, i, 0);
+        Assert.True(Pump(s => s.Main.All(i => i == null) && s.Belt.All(i => i == null)));
+        lock (Notices) Notices.Clear();
+    }
+
+    public bool Saw(string text) { lock (Notices) return Notices.Contains(text); }
+    public bool WaitNotice(string text) => Pump(_ => Saw(text));
+
+    /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
+    public void Expect(Func<ClientSession, bool> done, int ms = 5000)
+    {
+        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices));
+    }
+
+    NetEntity? _foundation, _door, _lockedDoor;
+    public int HouseWood;
+    public readonly List<string> LockNotices = new();
+
+    /// <summary>A foundation behind the spot with a doorway on its near edge and a wooden door in it, built once.</summary>
+    public (NetEntity Foundation, NetEntity Door) House()
+    {
+        if (_door != null) return (_foundation!, _door);
+        Give("building.planner", 1);
+        Give("wood", 200);
+        Hold(Find(7).Item2);
+        var made = new List<NetEntity>();
+        Action<NetEntity> seen = e => made.Add(e);
+        C.EntitySpawned += seen;
+        Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
+        Pump(_ => false, 300);
+        C.Build(BlockType.Foundation, 0);
+        Assert.True(Pump(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null));
+        Aim.Pitch = -0.3f;
+        Pump(_ => false, 300);
+        C.Build(BlockType.Doorway, 0);
+        NetEntity? doorway = null;
+        Assert.True(Pump(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null));
+        HouseWood = 200 - Count(400);
+        Give("door.hinged.wood", 1);
+        Hold(Find(520).Item2);
+        var blk = C.Buildings.Blocks[doorway!.Id];
+        AimAt(C.Buildings.Buildings[blk.Building].ToWorld(BuildGeo.EdgeLocal(blk)) + new Vector3(0, 2.6f, 0));
+        Pump(_ => false, 300);
+        C.Deploy(Find(520).Item2, 0);
+        Assert.True(Pump(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null));
+        C.EntitySpawned -= seen;
+        Fresh();
+        return (_foundation!, _door!);
+    }
+
+    /// <summary>The house door with a code lock set to 1234, placed once.</summary>
+    public NetEntity LockedDoor()
+    {
+        if (_lockedDoor != null) return _lockedDoor;
+        var (_, door) = House();
+        Give("lock.code", 1);
+        var (_, slot) = Find(551);
+        (uint Door, bool Set)? prompt = null;
+        C.LockPrompt += (d, set) => prompt = (d, set);
+        C.LockPlace(door.Id, slot);
+        Assert.True(Pump(_ => prompt == (door.Id, true) && Count(551) == 0));
+        C.LockCode(door.Id, "1234", true);
+        Assert.True(WaitNotice("Code set: 1234. Anyone else must enter it to open this door."));
+        lock (Notices) LockNotices.AddRange(Notices);
+        return _lockedDoor = door;
+    }
+
+    public void Dispose() => H.Dispose();
+}
+
+public class PlayItemsTests : IClassFixture<PlayFixture>
+{
+    readonly ITestOutputHelper _out;
+    readonly PlayFixture F;
+    readonly ClientSession C;
+    public PlayItemsTests(PlayFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+
+    /// <summary>The newest entity of this kind within 6 m, seen by the client.</summary>
+    NetEntity? Near(EntKind k, Func<NetEntity, bool>? also = null)
+        => C.Entities.Values.Where(e => e.Kind == k && Vector3.Distance(e.Pos, C.Predicted.Pos) < 6 && (also?.Invoke(e) ?? true))
+            .OrderByDescending(e => e.Id).FirstOrDefault();
+
+    NetEntity OpenCrate()
+    {
+        F.Cmd("crate $me");
+        NetEntity? crate = null;
+        F.Expect(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null);
+        C.Use(crate!.Id);
+        F.Expect(s => s.LootEntity == crate.Id && s.Loot.Any(i => i != null));
+        return crate;
+    }
+
+    [Fact]
+    public void UseOpensCrateAndCloseLootClosesIt()
+    {
+        var crate = OpenCrate();
+        Assert.Equal("Supply Drop", C.LootName);
+        bool closed = false;
+        C.LootChanged += () => closed |= C.LootEntity == 0;
+        C.CloseLoot();
+        // The server's ContainerClosed reaches the client, and a second Use opens it again.
+        F.Expect(_ => closed);
+        C.Use(crate.Id);
+        F.Expect(s => s.LootEntity == crate.Id);
+    }
+
+    [Fact]
+    public void UseFromAfarIsRefused()
+    {
+        F.Cmd("crate $me");
+        NetEntity? crate = null;
+        F.Expect(_ => (crate = Near(EntKind.Container, e => e.Sub == (byte)LootKind.Airdrop)) != null);
+        F.Tp(F.Spot + new Vector3(20, 0, 0));
+        F.Expect(s => Vector3.Distance(s.Predicted.Pos, F.Spot) > 15);
+        C.Use(crate!.Id);
+        F.Expect(_ => F.Saw("Too far away."));
+        Assert.Equal(0u, C.LootEntity);
+    }
+
+    [Fact]
+    public void InvMoveTakesFromLootIntoTheInventory()
+    {
+        OpenCrate();
+        int slot = Array.FindIndex(C.Loot, i => i != null);
+        var it = C.Loot[slot]!;
+        int had = F.Count(it.DefId);
+        C.MoveItem(ContainerId.Loot, slot, ContainerId.Main, 255, 0);
+        F.Expect(s => s.Loot[slot] == null && F.Count(it.DefId) == had + it.Amount);
+    }
+
+    [Fact]
+    public void InvMoveBetweenMainAndBelt()
+    {
+        F.Give("wood", 50);
+        int from = Array.FindIndex(C.Main, i => i?.DefId == 400);
+        int to = Array.FindIndex(C.Belt, i => i == null);
+        C.MoveItem(ContainerId.Main, from, ContainerId.Belt, to, 20);
+        F.Expect(s => s.Belt[to]?.DefId == 400 && s.Belt[to]!.Amount == 20 && s.Main[from]!.Amount == 30);
+    }
+
+    [Fact]
+    public void DropThenUsePicksItBackUp()
+    {
+        F.Give("stones", 30);
+        int slot = Array.FindIndex(C.Main, i => i?.DefId == 401);
+        NetEntity? dropped = null;
+        C.EntitySpawned += e => { if (e.Kind == EntKind.WorldItem && e.Def == 401) dropped = e; };
+        C.Drop(ContainerId.Main, slot, 10);
+        F.Expect(s => dropped != null && F.Count(401) == 20);
+        bool gone = false;
+        C.EntityDestroyed += e => gone |= e.Id == dropped!.Id;
+        C.Use(dropped!.Id);
+        F.Expect(s => gone && F.Count(401) == 30);
+    }
+
+    [Fact]
+    public void ItemActionEatsOneMedical()
+    {
+        F.Give("bandage", 3);
+        var (c, slot) = F.Find(300);
+        C.ItemAction(c, slot, 1);
+        F.Expect(s => F.Count(300) == 2);
+    }
+
+    [Fact]
+    public void ItemActionSplitsAStack()
+    {
+        F.Give("wood", 40);
+        C.ItemAction(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == 400), 3);
+        F.Expect(s => s.Main.Count(i => i?.DefId == 400 && i.Amount == 20) == 2);
+    }
+
+    [Fact]
+    public void ItemActionUnloadsAGun()
+    {
+        F.Give("pistol.revolver", 1);
+        int slot = Array.FindIndex(C.Belt, i => i?.DefId == 30);
+        Assert.Equal(8, C.Belt[slot]!.Ammo);
+        C.ItemAction(ContainerId.Belt, slot, 2);
+        F.Expect(s => s.Belt[slot]?.Ammo == 0 && F.Count(101) == 8);
+    }
+
+    [Fact]
+    public void ModAttachRefusesWhatIsNoAttachment()
+    {
+        F.Give("pistol.revolver", 1);
+        F.Give("wood", 5);
+        C.ModAttach(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == 400), ContainerId.Belt, Array.FindIndex(C.Belt, i => i?.DefId == 30));
+        F.Expect(_ => F.Saw("That isn't a weapon attachment."));
+        Assert.Equal(5, F.Count(400));
+    }
+
+    [Fact]
+    public void AmmoPickSwitchesTheLoadedRound()
+    {
+        F.Give("pistol.revolver", 1);
+        int slot = Array.FindIndex(C.Belt, i => i?.DefId == 30);
+        F.Hold(slot);
+        C.AmmoPick(108);
+        F.Expect(_ => F.Saw("You have no HV Pistol Ammo."));
+        F.Give("ammo.pistol.hv", 20);
+        C.AmmoPick(108);
+        // The plain rounds come out into the pocket and the gun now takes HV rounds.
+        F.Expect(s => s.Belt[slot]?.AmmoDef == 108 && F.Count(101) == 8);
+    }
+
+    [Fact]
+    public void CraftMakesTheItemFromItsIngredients()
+    {
+        C.Craft(543, 1);
+        F.Expect(_ => F.Saw("Camp Fire: missing 100 Wood."));
+        F.Give("wood", 100);
+        C.Craft(543, 1);
+        F.Expect(_ => F.Count(400) == 0);
+        F.Expect(_ => F.Saw("Crafted Camp Fire") && F.Count(543) == 1);
+    }
+
+    [Fact]
+    public void CraftRefusesWhatHasNoRecipe()
+    {
+        C.Craft(400, 1);
+        F.Expect(_ => F.Saw("That can't be crafted."));
+    }
+}
+
+public class PlayBuildTests : IClassFixture<PlayFixture>
+{
+    readonly PlayFixture F;
+    readonly ClientSession C;
+    public PlayBuildTests(PlayFixture f) { F = f; C = f.C; F.Fresh(); }
+
+    /// <summary>Builds a piece on the house foundation's edge nearest this offset from its centre and returns it.</summary>
+    NetEntity BuildOnEdge(BlockType t, Vector3 offset)
+    {
+        var (found, _) = F.House();
+        F.Give("building.planner", 1);
+        F.Give("wood", 100);
+        F.Hold(F.Find(7).Item2);
+        F.AimAt(found.Pos + offset + new Vector3(0, 0.1f, 0));
+        NetEntity? made = null;
+        C.EntitySpawned += e => { if (e.Kind == EntKind.Block && e.Type == t) made = e; };
+        F.Pump(_ => false, 300);
+        C.Build(t, 0);
+        F.Expect(_ => made != null);
+        return made!;
+    }
+
+    [Fact]
+    public void BuildPlacesAFoundationAndADoorway()
+    {
+        var (found, door) = F.House();
+        Assert.Equal(BlockType.Foundation, found.Type);
+        Assert.Contains(C.Entities.Values, e => e.Type == BlockType.Doorway && e.Ref == found.Ref);
+        Assert.Equal(85, F.HouseWood);      // 50 for the foundation, 35 for the doorway
+    }
+
+    [Fact]
+    public void DeployHangsADoorThatUseOpens()
+    {
+        var (_, door) = F.House();
+        Assert.Equal(520, door.Def);
+        byte was = C.Entities[door.Id].State;
+        C.Use(door.Id);
+        F.Expect(s => s.Entities[door.Id].State != was);
+    }
+
+    [Fact]
+    public void DeployPlacesABoxThatOpens()
+    {
+        F.Give("box.wooden", 1);
+        F.Hold(F.Find(510).Item2);
+        F.AimAt(F.Spot + new Vector3(2, 0, 0));
+        NetEntity? box = null;
+        C.EntitySpawned += e => { if (e.Kind == EntKind.Deployable && e.Def == 510) box = e; };
+        F.Pump(_ => false, 300);
+        C.Deploy(F.Find(510).Item2, 0);
+        F.Expect(_ => box != null && F.Count(510) == 0);
+        C.Use(box!.Id);
+        F.Expect(s => s.LootEntity == box.Id && s.Loot.Length > 0);
+    }
+
+    [Fact]
+    public void RecyclerToggleLightsAnOpenRefinery()
+    {
+        // The loot panel's switch runs whatever machine is open; Rust's recyclers stand only in monuments.
+        F.Give("small.oil.refinery", 1);
+        F.Hold(F.Find(542).Item2);
+        F.AimAt(F.Spot + new Vector3(-2.2f, 0, 0));
+        NetEntity? refinery = null;
+        C.EntitySpawned += e => { if (e.Def == 542) refinery = e; };
+        F.Pump(_ => false, 300);
+        C.Deploy(F.Find(542).Item2, 0);
+        F.Expect(_ => refinery != null);
+        C.Use(refinery!.Id);
+        F.Expect(s => s.LootEntity == refinery.Id);
+        C.RecyclerToggle();
+        F.Expect(_ => F.Saw("The refinery needs wood to burn."));
+        F.Give("wood", 50);
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400);
+        C.RecyclerToggle();
+        F.Expect(s => s.Entities[refinery.Id].State == 3);
+    }
+
+    [Fact]
+    public void UpgradeRaisesTheGradeAndWantsItsCost()
+    {
+        var (found, _) = F.House();
+        F.Give("hammer", 1);
+        F.Give("wood", 300);
+        F.Hold(F.Find(6).Item2);
+        F.AimAt(found.Pos);
+        F.Retry(() => C.Upgrade(found.Id, Grade.Stone), _ => F.Saw("Need 300 Stones."));
+        C.Upgrade(found.Id, Grade.Wood);
+        F.Expect(s => s.Entities[found.Id].Grade == Grade.Wood && F.Count(400) == 100);
+    }
+
+    [Fact]
+    public void RotateTurnsAWall()
+    {
+        var wall = BuildOnEdge(BlockType.Wall, new Vector3(1.2f, 0, 0));
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        byte rot = wall.Rot;
+        F.Retry(() => C.Rotate(wall.Id), s => s.Entities[wall.Id].Rot == (rot ^ 2));
+    }
+
+    [Fact]
+    public void DemolishTakesAPieceDownWithARefund()
+    {
+        var low = BuildOnEdge(BlockType.LowWall, new Vector3(-1.2f, 0, 0));
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        int wood = F.Count(400);
+        bool gone = false;
+        C.EntityDestroyed += e => gone |= e.Id == low.Id;
+        C.Demolish(low.Id);
+        F.Expect(_ => gone && F.Count(400) > wood);
+    }
+
+    [Fact]
+    public void LockPlaceAsksForTheCodeAndLockCodeSetsIt()
+    {
+        var door = F.LockedDoor();
+        Assert.Contains("Code set: 1234. Anyone else must enter it to open this door.", F.LockNotices);
+        // The code's setter still opens it.
+        byte was = C.Entities[door.Id].State;
+        C.Use(door.Id);
+        F.Expect(s => s.Entities[door.Id].State != was);
+    }
+
+    [Fact]
+    public void WrongOrMalformedLockCodeIsAnswered()
+    {
+        var door = F.LockedDoor();
+        C.LockCode(door.Id, "12", false);
+        F.Expect(_ => F.Saw("The code is four digits."));
+        float hp = C.Health;
+        C.LockCode(door.Id, "9999", false);
+        F.Expect(_ => F.Saw("Wrong code."));
+        F.Expect(s => s.Health < hp);
+        F.Cmd("heal $me");
+    }
+}
+
+
+/// <summary>A flat file map with an Outpost (a safe zone with its workbench, repair bench and shop);
+/// the plane is over at once, so the match is playing.</summary>
+public sealed class OutpostFixture : PlayFixture
+{
+    const string Prefab = "assets/bundled/prefabs/autospawn/monument/medium/compound.prefab";
+
+    public ClientSession Bob => Others[0];
+
+    // Bob plays in Ann's team, so the match goes on while he is dead.
+    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "duo"; cfg.SafeZoneRearm = 0; }, Write),
+        StringPool.FromLines(new[] { "1 - " + Prefab }), f =>
+        {
+            f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
+            f.C.LobbyOp(LobbyOp.JoinTeam, 0);
+            f.Others[0].LobbyOp(LobbyOp.JoinTeam, 0);
+        }) { }
+
+    static void Write(string dir)
+    {
+        const int res = 129;
+        // 10 m above the sea everywhere.
+        short[] heights = Enumerable.Repeat((short)16711, res * res).ToArray();
+        var w = new RalleRex.MapIO.WorldData { size = 512 };
+        w.maps.Add(new RalleRex.MapIO.MapData { name = "terrain", data = System.Runtime.InteropServices.MemoryMarshal.AsBytes(heights.AsSpan()).ToArray() });
+        w.prefabs.Add(new RalleRex.MapIO.PrefabData
+        {
+            category = "Monument", id = 1,
+            position = new RalleRex.MapIO.VectorData { y = 10f },
+            rotation = new RalleRex.MapIO.VectorData(), scale = new RalleRex.MapIO.VectorData { x = 1f, y = 1f, z = 1f },
+        });
+        MapFileWriter.Write(Path.Combine(dir, "outpost.map"), w);
+        Directory.CreateDirectory(Path.Combine(dir, "data"));
+        File.WriteAllText(Path.Combine(dir, "data", "stringpool.txt"), "1 - " + Prefab + "\n");
+    }
+
+    /// <summary>Goes to the outpost and returns the nearest entity that matches.</summary>
+    public NetEntity At(Func<NetEntity, bool> which)
+    {
+        Tp(new Vector3(0, 0, 8));
+        NetEntity? e = null;
+        Expect(s => (e = s.Entities.Values.Where(which).OrderBy(x => Vector3.Distance(x.Pos, s.Predicted.Pos)).FirstOrDefault()) != null);
+        Tp(e!.Pos + new Vector3(0, 0, -1.5f));
+        Expect(s => Vector3.Distance(s.Predicted.Pos, e.Pos) < 2.5f);
+        return e;
+    }
+}
+
+public class PlayOutpostTests : IClassFixture<OutpostFixture>
+{
+    readonly OutpostFixture F;
+    readonly ClientSession C;
+    readonly ITestOutputHelper _out;
+    public PlayOutpostTests(OutpostFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+
+    [Fact]
+    public void CallBackHandsASkullToTheShop()
+    {
+        var shop = F.At(e => e.Kind == EntKind.Shop);
+        ushort bob = F.Bob.MyId;
+        C.CallBack(shop.Id, bob);
+        F.Expect(_ => F.Saw("Bob is still alive."));
+        F.Cmd($"kill {bob}");
+        C.CallBack(shop.Id, bob);
+        F.Expect(_ => F.Saw("You need Bob's skull."));
+        F.Cmd($"skull $me {bob}");
+        F.Expect(_ => F.Count(700) == 1);
+        string? said = null;
+        C.GameEventReceived += e => { if (e.Kind == EvKind.Announcement) said = e.Text; };
+        C.CallBack(shop.Id, bob);
+        // The skull is spent and Bob rides a Chinook back in.
+        F.Expect(_ => said == "Ann called Bob back: a Chinook is bringing them to the Outpost" && F.Count(700) == 0);
+        Assert.Contains("Bob", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+        Assert.Contains("InPlane", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+    }
+
+    [Fact]
+    public void ShopBuyFromAfarIsRefused()
+    {
+        var shop = F.At(e => e.Kind == EntKind.Shop);
+        F.Tp(shop.Pos + new Vector3(0, 0, -12));
+        F.Expect(s => Vector3.Distance(s.Predicted.Pos, shop.Pos) > 10);
+        C.ShopBuy(shop.Id, 0);
+        F.Expect(_ => F.Saw("Too far from the shop."));
+    }
+
+    [Fact]
+    public void RepairMendsTheItemOnTheBench()
+    {
+        F.Give("rock", 1);
+        var (_, slot) = F.Find(1);
+        F.Hold(slot);
+        // A few swings outside the safe zone (where it stays holstered) wear the rock.
+        F.Tp(new Vector3(0, 0, 150));
+        F.Expect(s => s.Predicted.Pos.Z > 140);
+        F.Aim.Buttons = Buttons.Fire;
+        F.Expect(s => s.Belt[slot]!.Condition < 1f);
+        F.Aim.Buttons = 0;
+        var bench = F.At(e => e.Def == 541);
+        C.Use(bench.Id);
+        F.Expect(s => s.LootEntity == bench.Id);
+        C.Repair();
+        F.Expect(_ => F.Saw("Put a worn weapon or tool on the bench."));
+        C.MoveItem(ContainerId.Belt, slot, ContainerId.Loot, 0, 1);
+        F.Expect(s => s.Loot[0]?.DefId == 1);
+        C.Repair();
+        F.Expect(s => s.Loot[0]?.Condition == 1f);
+        C.MoveItem(ContainerId.Loot, 0, ContainerId.Belt, slot, 1);
+        F.Expect(s => s.Belt[slot]?.DefId == 1);
+    }
+}
+
+public class PlayTrainingTests
+{
+    [Fact]
+    public void TrainPickHandsOutALoadedGun()
+    {
+        using var h = new ServerHarness("training:400", cfg => cfg.Mode = "training");
+        var c = h.Connect("Ann", s => s.State == SessionState.InGame);
+        var notices = new List<string>();
+        c.Notice += notices.Add;
+        ServerHarness.Pump(c, _ => false, 500);
+        h.Command("start now");
+        Assert.True(ServerHarness.Pump(c, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 10000));
+        h.Command($"tp {c.MyId} 0 0");
+        c.TrainPick(30);
+        Assert.True(ServerHarness.Pump(c, s => s.Belt.Any(i => i?.DefId == 30 && i.Ammo == 8) && s.Main.Concat(s.Belt).Any(i => i?.DefId == 101), 5000),
+            h.Command("players") + h.Command("status") + string.Join("|", notices) + string.Join(",", c.Main.Concat(c.Belt).Where(i => i != null).Select(i => i!.DefId)));
+        Assert.Contains(notices, n => n.StartsWith("Revolver: in slot ") && n.EndsWith(", loaded. Reloading is free here."));
+    }
+}
