@@ -47,6 +47,10 @@ public class PlaySocialTests
         uint id = a.Objects.Values.First(o => o.Snap.Kind == 4 && o.Snap.Def == (ushort)VehicleType.Sidecar).Snap.Id;
         h.Command($"fuel {id} 10");
         var start = a.Objects[id].Snap.Pos;
+        var far = a.Objects.Values.First(o => o.Snap.Kind == 4 && Vector3.Distance(o.Snap.Pos, start) > 50).Snap.Id;
+        a.Use(GameServer.VehicleRef | far);     // one of the map's own vehicles, far off
+        Assert.True(ServerHarness.Pump(a, _ => notes.Count > 0, 5000));
+        Assert.Equal("Too far away.", notes.Last());
 
         a.Use(GameServer.VehicleRef | id);     // mount: the driver's seat
         Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Driving && s.Objects[id].Snap.Driver == s.MyId, 5000));
@@ -141,6 +145,10 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(b, _ => heardB.Count > 0 && heardA.Count > 1, 5000, a));
         Assert.Equal([(a.MyId, "team only", true), (a.MyId, "hello all", false)], heardA);
         Assert.Equal([(a.MyId, "hello all", false)], heardB);
+        var notes = Notices(a);
+        for (int i = 0; i < 6; i++) a.Chat("spam " + i, team: false);   // more than the five at once
+        Assert.True(ServerHarness.Pump(a, _ => notes.Count > 0, 5000, b));
+        Assert.Equal("You are sending messages too fast.", notes[0]);
     }
 
     [Fact]
