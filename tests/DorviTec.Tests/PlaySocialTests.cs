@@ -68,7 +68,7 @@ public class PlaySocialTests
     }
 
     [Fact]
-    public void TeamOrderReachesTheTeamBot()
+    public void TeamOrderAndTradeReachTheTeamBot()
     {
         using var h = new ServerHarness(setup: c => c.Mode = "duo");
         var a = h.Connect("Anna", InGame);
@@ -82,6 +82,13 @@ public class PlaySocialTests
         a.Order(BotOrderKind.Move, new Vector3(20, 0, 20), 0);
         Assert.True(ServerHarness.Pump(a, _ => notes.Count > 0, 5000));
         Assert.Equal($"{bot.Name}: moving to the spot.", notes[0]);
+
+        // A trade with a bot of one's own side opens its inventory.
+        Assert.Equal("teleported", h.Command($"tp {bot.Id} 1 0"));
+        ServerHarness.Pump(a, _ => false, 400);
+        a.Order(BotOrderKind.Trade, a.Predicted.Pos, bot.Id);
+        Assert.True(ServerHarness.Pump(a, s => s.LootEntity != 0, 5000));
+        Assert.Equal($"{bot.Name}'s inventory", a.LootName);
     }
 
     [Fact]
