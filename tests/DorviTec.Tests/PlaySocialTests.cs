@@ -164,13 +164,16 @@ public class PlaySocialTests
         using var h = new ServerHarness();
         var a = h.Connect("Anna", InGame);
         var b = h.Connect("Bert", InGame);
+        var c = h.Connect("Cleo", InGame);
+        Assert.Equal("teleported", h.Command($"tp {c.MyId} 300 300"));   // far beyond the 60 m
         var heard = new List<(ushort From, ushort Seq, byte[] Data)>();
         b.VoiceReceived += (f, q, d) => heard.Add((f, q, d));
+        c.VoiceReceived += (f, q, d) => heard.Add((0, q, d));
         a.SendVoice(7, new byte[10]);   // not one codec block: dropped
         var block = Enumerable.Range(0, 243).Select(i => (byte)i).ToArray();
         a.SendVoice(8, block);
-        Assert.True(ServerHarness.Pump(b, _ => heard.Count > 0, 5000, a));
-        ServerHarness.Pump(b, _ => false, 300, a);
+        Assert.True(ServerHarness.Pump(b, _ => heard.Count > 0, 5000, a, c));
+        ServerHarness.Pump(b, _ => false, 300, a, c);
         Assert.Single(heard);
         Assert.Equal(a.MyId, heard[0].From);
         Assert.Equal(8, heard[0].Seq);
@@ -196,6 +199,11 @@ public class PlaySocialTests
         a.SendTattoos();
         Assert.True(ServerHarness.Pump(b, s => s.TattooOf(a.MyId, 1) != null, 5000, a));
         Assert.Equal(tattoo, b.TattooOf(a.MyId, 1));
+
+        // Someone who comes in afterwards gets what is worn.
+        var c = h.Connect("Cleo", s => InGame(s) && s.TattooOf(a.MyId, 1) != null, 10000);
+        Assert.Equal(4242u, c.SkinOf(a.MyId, rock));
+        Assert.Equal(tattoo, c.TattooOf(a.MyId, 1));
 
         // Bert has no pack for the skin: the server asks Anna for it and hands it on.
         byte[]? got = null;
