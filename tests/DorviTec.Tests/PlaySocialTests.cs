@@ -244,11 +244,14 @@ public class PlaySocialTests
         a.Admin("s3cret", "give Anna rock 3");
         Assert.True(ServerHarness.Pump(a, _ => notes.Count > 0, 5000));
         Assert.Equal("gave 3 Rock to Anna", notes[0]);
+        a.Admin("s3cret", "map ../../elsewhere.map");   // over the network only bare map names
+        Assert.True(ServerHarness.Pump(a, _ => notes.Count > 1, 5000));
+        Assert.StartsWith("over the network: a map's file name only", notes[1]);
         for (int i = 0; i < 6; i++) a.Admin("guess", "status");
-        Assert.True(ServerHarness.Pump(a, _ => notes.Count > 6, 5000));
-        Assert.All(notes.Skip(1), n => Assert.Equal("Admin: wrong password.", n));
-        a.Admin("s3cret", "status");   // the sixth wrong one locked the address for 2 s
         Assert.True(ServerHarness.Pump(a, _ => notes.Count > 7, 5000));
-        Assert.StartsWith("Admin: too many wrong passwords - try again in", notes[7]);
+        Assert.All(notes.Skip(2), n => Assert.Equal("Admin: wrong password.", n));
+        a.Admin("s3cret", "status");   // the sixth wrong one locked the address for 2 s
+        Assert.True(ServerHarness.Pump(a, _ => notes.Count > 8, 5000));
+        Assert.StartsWith("Admin: too many wrong passwords - try again in", notes[8]);
     }
 }
