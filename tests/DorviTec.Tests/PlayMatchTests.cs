@@ -1,0 +1,31 @@
+using DorviTec.Net;
+using Xunit;
+
+namespace DorviTec.Tests;
+
+/// <summary>End to end on loopback: what a client gets after and around a match (demo, mission videos, leaderboard, PvE missions).</summary>
+public class PlayMatchTests
+{
+    [Fact]
+    public void DemoOfTheMatchDownloadsAndPlays()
+    {
+        using var h = new ServerHarness();
+        // snapshots come once the server has the client's map-loaded message
+        var c = h.Connect("Viewer", s => s.State == SessionState.InGame && s.Last != null);
+        Assert.Equal("starting", h.Command("start now"));
+        Assert.True(ServerHarness.Pump(c, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 20000));
+        h.Command("end");
+        // the demo is offered a few seconds into the end screen; the client pulls it chunk by chunk
+        Assert.True(ServerHarness.Pump(c, s => s.DemoBytes > 0, 15000));
+        c.RequestDemo();
+        Assert.True(ServerHarness.Pump(c, s => s.DemoFileBytes != null, 10000));
+        Assert.EndsWith(".rrdemo", c.DemoName);
+
+        var viewer = new ClientSession();
+        Assert.Null(viewer.StartDemo(DemoFile.Load(c.DemoFileBytes!)));
+        Assert.True(ServerHarness.Pump(viewer, s => s.State == SessionState.InGame && s.Roster.ContainsKey(c.MyId), 20000));
+        // playback runs on: time goes by and the recorded world is streamed in
+        Assert.True(ServerHarness.Pump(viewer, s => s.DemoTime > 0.5f && s.Entities.Count > 0, 10000));
+        c.Disconnect();
+    }
+}
