@@ -28,4 +28,24 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(viewer, s => s.DemoTime > 0.5f && s.Entities.Count > 0, 10000));
         c.Disconnect();
     }
+
+    [Fact]
+    public void LeaderboardPageRanksTheFinishedMatch()
+    {
+        using var h = new ServerHarness();
+        var c = h.Connect("Ranker", s => s.State == SessionState.InGame && s.Last != null, setup: s => s.Token = "ranker-token");
+        Leaderboard? page = null;
+        c.LeaderboardReceived += b => page = b;
+        Assert.Equal("starting", h.Command("start now"));
+        Assert.True(ServerHarness.Pump(c, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 20000));
+        h.Command("end");
+        Assert.True(ServerHarness.Pump(c, s => s.Match.Phase == MatchPhase.Ended, 10000));
+        c.RequestLeaderboard(StatsBook.Sort.Kills);
+        Assert.True(ServerHarness.Pump(c, _ => page != null, 10000));
+        Assert.Equal(StatsBook.Sort.Kills, page!.Sort);
+        var row = Assert.Single(page.Rows);
+        Assert.Equal(("Ranker", 1, 1), (row.Name, row.Rank, row.Matches));
+        Assert.Equal(1, page.Me?.Rank);
+        c.Disconnect();
+    }
 }
