@@ -48,4 +48,52 @@ public class PlayMatchTests
         Assert.Equal(1, page.Me?.Rank);
         c.Disconnect();
     }
+
+    const string Hunt = """
+        { "format": 1, "id": "hunt", "name": "Hunt", "description": "Two guards.",
+          "stages": [
+            { "id": "fight", "objective": "Kill the guards",
+              "do": [ { "spawn": "scientist", "id": "guards", "count": 2, "at": { "pos": [0, 0, 0] } } ],
+              "until": { "dead": "guards" } } ] }
+        """;
+
+    static ServerHarness PveServer() => new(setup: cfg => cfg.Mode = "pve", files: dir =>
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "missions"));
+        File.WriteAllText(Path.Combine(dir, "missions", "hunt.json"), Hunt);
+    });
+
+    /// <summary>The live scientists as the server's "fix sci" lists them: id and position text.</summary>
+    static Dictionary<string, string> Scientists(ServerHarness h)
+        => System.Text.RegularExpressions.Regex.Matches(h.Command("fix sci"), @"sci #(\d+) pos (\S+ \S+ \S+)")
+            .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+
+    [Fact]
+    public void PveMissionStartsAndIsWonWhenItsScientistsDie()
+    {
+        using var h = PveServer();
+        var c = h.Connect("Hunter", s => s.State == SessionState.InGame && s.Last != null);
+        Assert.Equal("starting", h.Command("start now"));
+        Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true, Objective: "Kill the guards" }, 20000));
+        Assert.Equal(("hunt", 1), (c.Mission!.Id, (int)c.Mission.Stages));
+        var ids = Scientists(h).Keys.ToList();
+        Assert.Equal(2, ids.Count);
+        foreach (var id in ids) Assert.Equal("killed", h.Command("kill " + id));
+        // the last stage's condition holds: the mission is won and the match ends on it
+        Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 1 && s.Match.Phase == MatchPhase.Ended, 10000));
+    }
+
+    [Fact]
+    public void ScientistsMoveAndShootAPlayerNearby()
+    {
+        using var h = PveServer();
+        var c = h.Connect("Target", s => s.State == SessionState.InGame && s.Last != null);
+        h.Command("start now");
+        Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true }, 20000));
+        var before = Scientists(h);
+        Assert.Equal("teleported", h.Command("tp " + c.MyId + " 12 0"));
+        Assert.True(ServerHarness.Pump(c, s => s.Health < 100, 10000));
+        var after = Scientists(h);
+        Assert.Contains(before, kv => after.TryGetValue(kv.Key, out var pos) && pos != kv.Value);
+    }
 }
