@@ -57,10 +57,11 @@ public class PlayMatchTests
               "until": { "dead": "guards" } } ] }
         """;
 
-    static ServerHarness PveServer() => new(setup: cfg => cfg.Mode = "pve", files: dir =>
+    static ServerHarness PveServer(Action<string>? more = null) => new(setup: cfg => cfg.Mode = "pve", files: dir =>
     {
         Directory.CreateDirectory(Path.Combine(dir, "missions"));
         File.WriteAllText(Path.Combine(dir, "missions", "hunt.json"), Hunt);
+        more?.Invoke(Path.Combine(dir, "missions"));
     });
 
     /// <summary>The live scientists as the server's "fix sci" lists them: id and position text.</summary>
@@ -95,5 +96,19 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(c, s => s.Health < 100, 10000));
         var after = Scientists(h);
         Assert.Contains(before, kv => after.TryGetValue(kv.Key, out var pos) && pos != kv.Value);
+    }
+
+    [Fact]
+    public void MissionIntroVideoIsAnnouncedInTheLobbyAndDownloads()
+    {
+        // an Ogg file beside the mission, named <id>_intro.ogv, bigger than one 32 KB piece
+        var video = new byte[70000];
+        new Random(5).NextBytes(video);
+        "OggS"u8.CopyTo(video);
+        using var h = PveServer(dir => File.WriteAllBytes(Path.Combine(dir, "hunt_intro.ogv"), video));
+        var c = h.Connect("Watcher", s => s.MissionVideoPath != null, setup: s => { s.MissionVideoAuto = true; s.VideoCacheDir = Path.Combine(h.Dir, "client-videos"); });
+        Assert.Equal(("hunt", "hunt_intro.ogv"), (c.MissionVideoMission, c.MissionVideoName));
+        Assert.Equal(video, File.ReadAllBytes(c.MissionVideoPath!));
+        c.Disconnect();
     }
 }
