@@ -57,10 +57,20 @@ public class PlayMatchTests
               "until": { "dead": "guards" } } ] }
         """;
 
-    static ServerHarness PveServer(Action<string>? more = null) => new(setup: cfg => cfg.Mode = "pve", files: dir =>
+    const string Late = """
+        { "format": 1, "id": "late", "name": "Late",
+          "stages": [
+            { "id": "wait", "objective": "Hold on",
+              "do": [ { "marker": "Camp", "id": "camp", "at": { "pos": [0, 0, 0] } }, { "give": "wood:10" } ],
+              "until": { "timer": 1 }, "then": [ { "goto": "lose" } ] },
+            { "id": "skipped", "do": [ { "win": true } ] },
+            { "id": "lose", "do": [ { "fail": "Too slow" } ] } ] }
+        """;
+
+    static ServerHarness PveServer(Action<string>? more = null, string mission = Hunt) => new(setup: cfg => cfg.Mode = "pve", files: dir =>
     {
         Directory.CreateDirectory(Path.Combine(dir, "missions"));
-        File.WriteAllText(Path.Combine(dir, "missions", "hunt.json"), Hunt);
+        File.WriteAllText(Path.Combine(dir, "missions", "mission.json"), mission);
         more?.Invoke(Path.Combine(dir, "missions"));
     });
 
@@ -82,6 +92,20 @@ public class PlayMatchTests
         foreach (var id in ids) Assert.Equal("killed", h.Command("kill " + id));
         // the last stage's condition holds: the mission is won and the match ends on it
         Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 1 && s.Match.Phase == MatchPhase.Ended, 10000));
+    }
+
+    [Fact]
+    public void MissionStagesMarkGiveWaitJumpAndFail()
+    {
+        using var h = PveServer(mission: Late);
+        var c = h.Connect("Slow", s => s.State == SessionState.InGame && s.Last != null);
+        h.Command("start now");
+        Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true, Objective: "Hold on" } m && m.Markers.Count == 1
+            && s.Main.Concat(s.Belt).Sum(i => i?.DefId == 400 ? i.Amount : 0) == 10, 20000));
+        Assert.Equal("Camp", c.Mission!.Markers[0].Label);
+        // a second later the timer moves on; "then" jumps past the winning stage to the failing one
+        Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 2 && s.Match.Phase == MatchPhase.Ended, 10000));
+        Assert.Equal("Too slow", c.Mission!.EndText);
     }
 
     [Fact]
@@ -109,6 +133,25 @@ public class PlayMatchTests
         var c = h.Connect("Watcher", s => s.MissionVideoPath != null, setup: s => { s.MissionVideoAuto = true; s.VideoCacheDir = Path.Combine(h.Dir, "client-videos"); });
         Assert.Equal(("hunt", "hunt_intro.ogv"), (c.MissionVideoMission, c.MissionVideoName));
         Assert.Equal(video, File.ReadAllBytes(c.MissionVideoPath!));
+        c.Disconnect();
+    }
+
+    [Fact]
+    public void MissionIntroInAnotherFormatIsConvertedWithFfmpegThenOffered()
+    {
+        // needs ffmpeg on the PATH (Debian's ffmpeg), as the server itself does
+        using var h = PveServer(dir =>
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+            foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=10", "-t", "1", "-c:v", "mpeg4", Path.Combine(dir, "hunt_intro.mp4") })
+                psi.ArgumentList.Add(a);
+            using var ff = System.Diagnostics.Process.Start(psi)!;
+            Assert.True(ff.WaitForExit(20000) && ff.ExitCode == 0, ff.StandardError.ReadToEnd());
+        });
+        var c = h.Connect("Watcher", s => s.MissionVideoPath != null, 30000, s => { s.MissionVideoAuto = true; s.VideoCacheDir = Path.Combine(h.Dir, "client-videos"); });
+        Assert.Equal("hunt_intro.ogv", c.MissionVideoName);
+        Assert.True(File.Exists(Path.Combine(h.Dir, "missions", "hunt_intro.ogv")));
+        Assert.Equal("OggS"u8.ToArray(), File.ReadAllBytes(c.MissionVideoPath!)[..4]);
         c.Disconnect();
     }
 }
