@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using DorviTec.Net;
+using RalleRex.MapIO;
 using Xunit;
 
 namespace DorviTec.Tests;
@@ -14,6 +16,7 @@ public class PlayMatchTests
         var c = h.Connect("Viewer", s => s.State == SessionState.InGame && s.Last != null);
         Assert.Equal("starting", h.Command("start now"));
         Assert.True(ServerHarness.Pump(c, s => s.Match.Phase is MatchPhase.Plane or MatchPhase.Playing, 20000));
+        Assert.Equal("killed", h.Command("kill " + c.MyId));
         h.Command("end");
         // the demo is offered a few seconds into the end screen; the client pulls it chunk by chunk
         Assert.True(ServerHarness.Pump(c, s => s.DemoBytes > 0, 15000));
@@ -21,8 +24,14 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(c, s => s.DemoFileBytes != null, 10000));
         Assert.EndsWith(".rrdemo", c.DemoName);
 
+        var demo = DemoFile.Load(c.DemoFileBytes!);
+        Assert.Equal("Viewer", Assert.Single(demo.Header.Players).Name);
+        Assert.Equal(c.MyId, Assert.Single(demo.Header.Kills).Victim);
+        // kept on the server's disk too
+        Assert.Equal(c.DemoFileBytes, File.ReadAllBytes(Assert.Single(Directory.GetFiles(Path.Combine(h.Dir, h.Cfg.LogDir, "demos")))));
+
         var viewer = new ClientSession();
-        Assert.Null(viewer.StartDemo(DemoFile.Load(c.DemoFileBytes!)));
+        Assert.Null(viewer.StartDemo(demo));
         Assert.True(ServerHarness.Pump(viewer, s => s.State == SessionState.InGame && s.Roster.ContainsKey(c.MyId), 20000));
         // playback runs on: time goes by and the recorded world is streamed in
         Assert.True(ServerHarness.Pump(viewer, s => s.DemoTime > 0.5f && s.Entities.Count > 0, 10000));
@@ -92,6 +101,25 @@ public class PlayMatchTests
         foreach (var id in ids) Assert.Equal("killed", h.Command("kill " + id));
         // the last stage's condition holds: the mission is won and the match ends on it
         Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 1 && s.Match.Phase == MatchPhase.Ended, 10000));
+    }
+
+    [Fact]
+    public void PveMissionFromTheMapsOwnFolderLetsTheMatchStart()
+    {
+        short[] heights = new short[65 * 65];
+        Array.Fill(heights, (short)18000);
+        var world = new WorldData { size = 256 };
+        world.maps.Add(new MapData { name = "terrain", data = MemoryMarshal.AsBytes(heights.AsSpan()).ToArray() });
+        // the server's missions folder stays empty: the mission lives beside the map, in <map>.missions
+        using var h = new ServerHarness("flat.map", cfg => cfg.Mode = "pve", dir =>
+        {
+            MapFileWriter.Write(Path.Combine(dir, "flat.map"), world);
+            Directory.CreateDirectory(Path.Combine(dir, "flat.map.missions"));
+            File.WriteAllText(Path.Combine(dir, "flat.map.missions", "late.json"), Late);
+        });
+        Assert.Equal("adding 1 bots", h.Command("bots 1"));
+        Assert.Equal("starting", h.Command("start now"));
+        Assert.Contains("phase Plane", h.Command("status"));
     }
 
     [Fact]
