@@ -148,6 +148,11 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(c, s => s.Health < 100, 10000));
         var after = Scientists(h);
         Assert.Contains(before, kv => after.TryGetValue(kv.Key, out var pos) && pos != kv.Value);
+        // shot at from past their sight, they turn on the shooter and go after him
+        h.Command($"tp {c.MyId} 100 0");
+        var sci = after.Keys.First();
+        Assert.StartsWith("scientist #" + sci, h.Command($"fix scihit {c.MyId} {sci} 5"));
+        Assert.True(ServerHarness.Wait(() => h.Command("fix sci").Contains($"sci #{sci} pos") && h.Command("fix sci").Contains($"hunt {c.MyId}"), 5000), h.Command("fix sci"));
     }
 
     [Fact]
