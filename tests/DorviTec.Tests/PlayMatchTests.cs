@@ -101,11 +101,16 @@ public class PlayMatchTests
         Assert.Equal("starting", h.Command("start now"));
         Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true, Objective: "Kill the guards" }, 20000));
         Assert.Equal(("hunt", 1), (c.Mission!.Id, (int)c.Mission.Stages));
+        // a player joining the running mission steps in beside one of the crew on the ground
+        h.Command($"tp {c.MyId} 12 0");
+        var late = h.Connect("Late", s => s.Mission is { Active: true } && s.Last?.Self.Mode == MoveMode.Walk, 20000);
+        Assert.Equal("Kill the guards", late.Mission?.Objective);
+        Assert.True(MathX.Dist2D(late.Last!.Self.Pos, new System.Numerics.Vector3(12, 0, 0)) < 5);
         var ids = Scientists(h).Keys.ToList();
         Assert.Equal(2, ids.Count);
         foreach (var id in ids) Assert.Equal("killed", h.Command("kill " + id));
         // the last stage's condition holds: the mission is won and the match ends on it
-        Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 1 && s.Match.Phase == MatchPhase.Ended, 10000));
+        Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 1 && s.Match.Phase == MatchPhase.Ended, 10000, late));
     }
 
     [Fact]
