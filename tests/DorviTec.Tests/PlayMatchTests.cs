@@ -133,6 +133,15 @@ public class PlayMatchTests
     }
 
     [Fact]
+    public void PveServerWithoutMissionsRefusesToStart()
+    {
+        using var h = new ServerHarness(setup: cfg => cfg.Mode = "pve");
+        h.Command("bots 1");
+        Assert.StartsWith("not started: This PVE server has no mission files", h.Command("start now"));
+        Assert.Contains("phase Lobby", h.Command("status"));
+    }
+
+    [Fact]
     public void MissionStagesMarkGiveWaitJumpAndFail()
     {
         using var h = PveServer(mission: Late);
