@@ -102,6 +102,7 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true, Objective: "Kill the guards" }, 20000));
         Assert.Equal(("hunt", 1), (c.Mission!.Id, (int)c.Mission.Stages));
         // a player joining the running mission steps in beside one of the crew on the ground
+        h.Command($"god {c.MyId} on");
         h.Command($"tp {c.MyId} 12 0");
         var late = h.Connect("Late", s => s.Mission is { Active: true } && s.Last?.Self.Mode == MoveMode.Walk, 20000);
         Assert.Equal("Kill the guards", late.Mission?.Objective);
@@ -156,22 +157,23 @@ public class PlayMatchTests
     }
 
     [Fact]
-    public void ScientistsMoveAndShootAPlayerNearby()
+    public void ScientistsHuntAShooterAndShootAPlayerNearby()
     {
         using var h = PveServer();
         var c = h.Connect("Target", s => s.State == SessionState.InGame && s.Last != null);
         h.Command("start now");
         Assert.True(ServerHarness.Pump(c, s => s.Mission is { Active: true }, 20000));
+        // shot at from out of their sight, a guard turns on the shooter and goes after him
+        Assert.Equal("teleported", h.Command($"tp {c.MyId} 100 0"));
         var before = Scientists(h);
-        Assert.Equal("teleported", h.Command("tp " + c.MyId + " 12 0"));
-        Assert.True(ServerHarness.Pump(c, s => s.Health < 100, 10000));
-        var after = Scientists(h);
-        Assert.Contains(before, kv => after.TryGetValue(kv.Key, out var pos) && pos != kv.Value);
-        // shot at from past their sight, they turn on the shooter and go after him
-        h.Command($"tp {c.MyId} 100 0");
-        var sci = after.Keys.First();
+        var sci = before.Keys.First();
         Assert.StartsWith("scientist #" + sci, h.Command($"fix scihit {c.MyId} {sci} 5"));
-        Assert.True(ServerHarness.Wait(() => h.Command("fix sci").Contains($"sci #{sci} pos") && h.Command("fix sci").Contains($"hunt {c.MyId}"), 5000), h.Command("fix sci"));
+        string list = "";
+        Assert.True(ServerHarness.Wait(() => (list = h.Command("fix sci")).Contains($"hunt {c.MyId}"), 5000), list);
+        Assert.True(ServerHarness.Wait(() => Scientists(h)[sci] != before[sci], 5000));
+        // close by, they fire on him
+        Assert.Equal("teleported", h.Command($"tp {c.MyId} 12 0"));
+        Assert.True(ServerHarness.Pump(c, s => s.Health < 100, 10000));
     }
 
     [Fact]
