@@ -126,7 +126,7 @@ public class PlayMatchTests
         {
             MapFileWriter.Write(Path.Combine(dir, "flat.map"), world);
             Directory.CreateDirectory(Path.Combine(dir, "flat.map.missions"));
-            File.WriteAllText(Path.Combine(dir, "flat.map.missions", "late.json"), Late);
+            File.WriteAllText(Path.Combine(dir, "flat.map.missions", "hunt.json"), Hunt);
         });
         Assert.Equal("adding 1 bots", h.Command("bots 1"));
         Assert.Equal("starting", h.Command("start now"));
