@@ -35,8 +35,12 @@ public class PlayMatchTests
         Assert.True(ServerHarness.Pump(viewer, s => s.State == SessionState.InGame && s.Roster.ContainsKey(c.MyId), 20000));
         // playback runs on: time goes by and the recorded world is streamed in
         Assert.True(ServerHarness.Pump(viewer, s => s.DemoTime > 0.5f && s.Entities.Count > 0, 10000));
-        // seeking back replays from the start up to the tick asked for
         int seen = viewer.Entities.Count;
+        // played fast to its end, every recorded message is read without a fault
+        viewer.DemoSpeed = 20;
+        Assert.True(ServerHarness.Pump(viewer, s => s.DemoAtEnd, 10000));
+        Assert.DoesNotContain("demo:", viewer.Status);
+        // seeking back replays from the start up to the tick asked for
         viewer.DemoSeek(viewer.DemoFirstTick + 3);
         Assert.True(viewer.DemoTime < 0.5f);
         Assert.True(ServerHarness.Pump(viewer, s => s.Entities.Count == seen && s.Roster.ContainsKey(c.MyId), 5000), $"{viewer.Entities.Count} of {seen}");
