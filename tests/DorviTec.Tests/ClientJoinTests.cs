@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DorviTec.Net;
@@ -32,35 +33,19 @@ public class ClientJoinTests : IDisposable
         using var h = new ServerHarness(setup: c => c.HostToken = token);
 
         // The browser/LAN query and the rejoin check go to the game port as unconnected messages.
-        var got = new ConcurrentQueue<(string Tag, NetDataReader R)>();
-        var listener = new EventBasedNetListener();
-        listener.NetworkReceiveUnconnectedEvent += (_, r, _) => got.Enqueue((r.GetString(), new NetDataReader(r.GetRemainingBytes())));
-        var net = new NetManager(listener) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
-        net.Start();
-        try
-        {
-            var ask = new NetDataWriter();
-            ask.Put("DorviTec?");
-            net.SendUnconnectedMessage(ask, new IPEndPoint(IPAddress.Loopback, h.Port));
-            ask = new NetDataWriter();
-            ask.Put("DorviTec?rejoin");
-            ask.Put("00112233445566778899aabb");
-            net.SendUnconnectedMessage(ask, new IPEndPoint(IPAddress.Loopback, h.Port));
-            Assert.True(ServerHarness.Wait(() => { net.PollEvents(); return got.Count >= 2; }, 5000));
-            var status = got.Single(a => a.Tag == "DorviTec!").R;
-            Assert.Equal(42, status.GetInt());
-            Assert.Equal(h.Cfg.ServerName, status.GetString());
-            status.GetByte();
-            Assert.Equal("procedural_1000_1", status.GetString());
-            Assert.Equal(0, status.GetInt());
-            Assert.Equal(h.Cfg.MaxPlayers, status.GetInt());
-            Assert.Equal((byte)MatchPhase.Lobby, status.GetByte());
-            Assert.Equal(h.Port, status.GetInt());
-            var rejoin = got.Single(a => a.Tag == "DorviTec!rejoin").R;
-            Assert.Equal("00112233445566778899aabb", rejoin.GetString());
-            Assert.False(rejoin.GetBool());
-        }
-        finally { net.Stop(); }
+        var got = Unconnected(h.Port, "DorviTec?", "DorviTec?rejoin 00112233445566778899aabb");
+        var status = got["DorviTec!"];
+        Assert.Equal(42, status.GetInt());
+        Assert.Equal(h.Cfg.ServerName, status.GetString());
+        status.GetByte();
+        Assert.Equal("procedural_1000_1", status.GetString());
+        Assert.Equal(0, status.GetInt());
+        Assert.Equal(h.Cfg.MaxPlayers, status.GetInt());
+        Assert.Equal((byte)MatchPhase.Lobby, status.GetByte());
+        Assert.Equal(h.Port, status.GetInt());
+        var rejoin = got["DorviTec!rejoin"];
+        Assert.Equal("00112233445566778899aabb", rejoin.GetString());
+        Assert.False(rejoin.GetBool());
 
         // The query port answers RRQUERY with the status JSON.
         using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
@@ -176,7 +161,7 @@ public class ClientJoinTests : IDisposable
     public void LobbyReadyThenStartRunsTheMatchToResults()
     {
         using var h = new ServerHarness(setup: c => { c.LobbyCountdown = 1; c.ResultsSeconds = 30; });
-        var c = Joined(h, "Player");
+        var c = Joined(h, "Player", s => s.Token = "player-key");
         c.LobbyOp(LobbyOp.WorldLoaded);
         c.LobbyOp(LobbyOp.Ready);
         Assert.True(ServerHarness.Pump(c, s => s.Me?.Ready == true, 5000));
@@ -188,6 +173,14 @@ public class ClientJoinTests : IDisposable
         Assert.StartsWith("ended", h.Command("end"));
         Assert.True(ServerHarness.Pump(c, s => s.Match.Phase == MatchPhase.Ended && s.Results != null, 10000));
         Assert.Contains(c.Results!, r => r.Name == "Player");
+
+        // The rejoin check finds the player's body by the hash of its key: in the match and alive.
+        c.Disconnect();
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("player-key")))[..24].ToLowerInvariant();
+        var rejoin = Unconnected(h.Port, "DorviTec?rejoin " + hash)["DorviTec!rejoin"];
+        Assert.Equal(hash, rejoin.GetString());
+        Assert.True(rejoin.GetBool());
+        Assert.True(rejoin.GetBool());
     }
 
     [Fact]
@@ -209,6 +202,28 @@ public class ClientJoinTests : IDisposable
         _clients.Add(c);
         Assert.Equal(SessionState.InGame, c.State);
         return c;
+    }
+
+    /// <summary>Sends one unconnected message per query ("tag" or "tag argument") and returns each answer past its tag.</summary>
+    private static Dictionary<string, NetDataReader> Unconnected(int port, params string[] queries)
+    {
+        var got = new ConcurrentDictionary<string, NetDataReader>();
+        var listener = new EventBasedNetListener();
+        listener.NetworkReceiveUnconnectedEvent += (_, r, _) => got[r.GetString()] = new NetDataReader(r.GetRemainingBytes());
+        var net = new NetManager(listener) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
+        net.Start();
+        try
+        {
+            foreach (string q in queries)
+            {
+                var w = new NetDataWriter();
+                foreach (string part in q.Split(' ')) w.Put(part);
+                net.SendUnconnectedMessage(w, new IPEndPoint(IPAddress.Loopback, port));
+            }
+            Assert.True(ServerHarness.Wait(() => { net.PollEvents(); return got.Count >= queries.Length; }, 5000));
+        }
+        finally { net.Stop(); }
+        return new Dictionary<string, NetDataReader>(got);
     }
 
     private ClientSession Connecting(ServerHarness h, string name, Action<ClientSession> setup)
