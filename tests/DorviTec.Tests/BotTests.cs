@@ -8,6 +8,8 @@ using Xunit;
 namespace DorviTec.Tests;
 
 /// <summary>Bots through the server's console, and a BotBrain playing over a real ClientSession.</summary>
+// BotBrain's totals are process-wide: classes whose bots move them don't run side by side.
+[Collection("bots")]
 public class BotTests
 {
     /// <summary>A total from 'bots status', e.g. Total(s, "opened").</summary>

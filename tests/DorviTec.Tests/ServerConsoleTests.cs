@@ -6,6 +6,7 @@ using Xunit;
 namespace DorviTec.Tests;
 
 /// <summary>The console commands an admin types on the server's standard input.</summary>
+[Collection("bots")]
 public class ServerConsoleTests
 {
     [Fact]
