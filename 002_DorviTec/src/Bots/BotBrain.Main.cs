@@ -261,6 +261,8 @@ public sealed partial class BotBrain
         // An open box: take what is worth it, then close it.
         if (_b.LootEntity != 0) { Looting(now); return; }
         Chores(now, threat);
+        // Stuck below the ground (Progress sets the wish): up the nearest ladder that leads up.
+        if (now < _climbWanted && Underground(st) && ClimbOut(st, now)) return;
         if (Ordered(st, now)) return;
         if (TryBuild(now)) return;
         if (BoardVehicle(st, now)) return;
