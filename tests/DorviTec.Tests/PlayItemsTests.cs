@@ -368,7 +368,7 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
-    public void DeployPlacesABoxThatOpens()
+    public void DeployPlacesABoxThatOpensAndTheHammerTakesBackEmpty()
     {
         F.Give("box.wooden", 1);
         F.Hold(F.Find(510).Item2);
@@ -380,6 +380,19 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         F.Expect(_ => box != null && F.Count(510) == 0);
         C.Use(box!.Id);
         F.Expect(s => s.LootEntity == box.Id && s.Loot.Length > 0);
+        // A box with something in it stays; emptied, the hammer picks it back up.
+        F.Give("wood", 10);
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400);
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        C.Demolish(box.Id);
+        F.Expect(_ => F.Saw("Empty it first."));
+        C.MoveItem(ContainerId.Loot, 0, ContainerId.Main, 255, 0);
+        F.Expect(s => s.Loot[0] == null);
+        C.Demolish(box.Id);
+        F.Expect(s => !s.Entities.ContainsKey(box.Id) && F.Count(510) == 1);
     }
 
     [Fact]
