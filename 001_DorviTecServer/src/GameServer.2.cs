@@ -530,7 +530,7 @@ public sealed partial class GameServer : INetEventListener
                 }
 
                 // The reply shows the movement mode the hit left, not whether it killed.
-                ApplyDamage(dp, 10000f, null, 0, DamageType.Suicide, false, Vector3.UnitY);
+                ApplyDamage(dp, 10000f, null, 0, DamageType.Fall, false, Vector3.UnitY);
                 reply($"{dp.Name}: {dp.Move.Mode}");
                 break;
             }

@@ -488,14 +488,16 @@ public sealed class OutpostFixture : PlayFixture
     const string Prefab = "assets/bundled/prefabs/autospawn/monument/medium/compound.prefab";
 
     public ClientSession Bob => Others[0];
+    public ClientSession Cy => Others[1];
 
-    // Bob plays in Ann's team, so the match goes on while he is dead.
-    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "duo"; cfg.SafeZoneRearm = 0; }, Write),
+    // Bob and Cy play in Ann's team, so the match goes on while one of them is down or dead.
+    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "quad"; cfg.SafeZoneRearm = 0; }, Write),
         StringPool.FromLines(new[] { "1 - " + Prefab }), f =>
         {
             f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
+            f.Others.Add(f.H.Connect("Cy", s => s.State == SessionState.InGame));
             f.C.LobbyOp(LobbyOp.JoinTeam, 0);
-            f.Others[0].LobbyOp(LobbyOp.JoinTeam, 0);
+            foreach (var o in f.Others) o.LobbyOp(LobbyOp.JoinTeam, 0);
         }) { }
 
     static void Write(string dir)
@@ -554,6 +556,21 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         F.Expect(_ => said == "Ann called Bob back: a Chinook is bringing them to the Outpost" && F.Count(700) == 0);
         Assert.Contains("Bob", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
         Assert.Contains("InPlane", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+    }
+
+    [Fact]
+    public void UseOnADownedTeammateRevivesThem()
+    {
+        ushort cy = F.Cy.MyId;
+        F.Tp(new Vector3(0, 0, -20));
+        F.Cmd($"tp {cy} 1 -20");
+        Assert.Contains("Downed", F.Cmd($"down {cy}"));
+        F.Pump(_ => false, 300);
+        // Use aimed at a player (the player flag on the id), then Use held for six seconds.
+        F.Aim.Buttons = Buttons.Use;
+        C.Use(0x80000000u | cy);
+        F.Expect(_ => F.Cy.Predicted.Mode == MoveMode.Walk, 12000);
+        F.Aim.Buttons = 0;
     }
 
     [Fact]
