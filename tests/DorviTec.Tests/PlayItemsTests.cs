@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Numerics;
+using DorviTec.Bots;
 using DorviTec.Building;
 using DorviTec.Items;
 using DorviTec.Map;
@@ -571,6 +572,32 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         C.Use(0x80000000u | cy);
         F.Expect(_ => F.Cy.Predicted.Mode == MoveMode.Walk, 12000);
         F.Aim.Buttons = 0;
+    }
+
+    [Fact]
+    public void TradeMovesOffersAndTheSwitchAcceptsIt()
+    {
+        // Asked from both sides, a trade box opens for both; the loot panel's switch accepts.
+        var cy = F.Cy;
+        F.Tp(new Vector3(0, 0, -30));
+        F.Cmd($"tp {cy.MyId} 1 -30");
+        F.Give("wood", 20);
+        F.Pump(_ => false, 300);
+        C.Order(BotOrderKind.Trade, C.Predicted.Pos, cy.MyId);
+        F.Expect(_ => F.Saw("Asked Cy to trade."));
+        cy.Order(BotOrderKind.Trade, cy.Predicted.Pos, C.MyId);
+        F.Expect(s => s.LootEntity != 0 && cy.LootEntity == s.LootEntity && s.LootName.StartsWith("Trade"));
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 255, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400 && cy.Loot[0]?.DefId == 400);
+        var cyNotices = new List<string>();
+        cy.Notice += cyNotices.Add;
+        cy.MoveItem(ContainerId.Loot, 0, ContainerId.Main, 255, 0);
+        F.Expect(_ => cyNotices.Contains("That is the other player's offer: it is yours once you have both accepted."));
+        C.RecyclerToggle();
+        F.Expect(s => s.LootName.Contains("(ACCEPTED)"));
+        cy.RecyclerToggle();
+        F.Expect(s => F.Saw("Trade done.") && s.LootEntity == 0 && cy.Main.Concat(cy.Belt).Any(i => i?.DefId == 400 && i.Amount == 20));
     }
 
     [Fact]
