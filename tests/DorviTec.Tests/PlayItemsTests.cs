@@ -7,7 +7,6 @@ using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace DorviTec.Tests;
 
@@ -108,7 +107,6 @@ public class PlayFixture : IDisposable
     }
 
     public bool Saw(string text) { lock (Notices) return Notices.Contains(text); }
-    public bool WaitNotice(string text) => Pump(_ => Saw(text));
 
     /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
     public void Expect(Func<ClientSession, bool> done, int ms = 5000)
@@ -164,7 +162,7 @@ public class PlayFixture : IDisposable
         C.LockPlace(door.Id, slot);
         Assert.True(Pump(_ => prompt == (door.Id, true) && Count(551) == 0));
         C.LockCode(door.Id, "1234", true);
-        Assert.True(WaitNotice("Code set: 1234. Anyone else must enter it to open this door."));
+        Expect(_ => Saw("Code set: 1234. Anyone else must enter it to open this door."));
         lock (Notices) LockNotices.AddRange(Notices);
         return _lockedDoor = door;
     }
@@ -174,10 +172,9 @@ public class PlayFixture : IDisposable
 
 public class PlayItemsTests : IClassFixture<PlayFixture>
 {
-    readonly ITestOutputHelper _out;
     readonly PlayFixture F;
     readonly ClientSession C;
-    public PlayItemsTests(PlayFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+    public PlayItemsTests(PlayFixture f) { F = f; C = f.C; F.Fresh(); }
 
     /// <summary>The newest entity of this kind within 6 m, seen by the client.</summary>
     NetEntity? Near(EntKind k, Func<NetEntity, bool>? also = null)
@@ -535,8 +532,7 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
 {
     readonly OutpostFixture F;
     readonly ClientSession C;
-    readonly ITestOutputHelper _out;
-    public PlayOutpostTests(OutpostFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+    public PlayOutpostTests(OutpostFixture f) { F = f; C = f.C; F.Fresh(); }
 
     [Fact]
     public void CallBackHandsASkullToTheShop()
