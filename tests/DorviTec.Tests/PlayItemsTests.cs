@@ -111,7 +111,8 @@ public class PlayFixture : IDisposable
     /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
     public void Expect(Func<ClientSession, bool> done, int ms = 5000)
     {
-        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices));
+        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices) + "; near: "
+            + string.Join(", ", C.Entities.Values.Where(e => Vector3.Distance(e.Pos, C.Predicted.Pos) < 8).Select(e => $"{e.Kind}{e.Def} {e.Pos}")));
     }
 
     NetEntity? _foundation, _door, _lockedDoor;
@@ -131,12 +132,12 @@ public class PlayFixture : IDisposable
         Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
         Pump(_ => false, 300);
         C.Build(BlockType.Foundation, 0);
-        Assert.True(Pump(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null));
+        Expect(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null);
         Aim.Pitch = -0.3f;
         Pump(_ => false, 300);
         C.Build(BlockType.Doorway, 0);
         NetEntity? doorway = null;
-        Assert.True(Pump(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null));
+        Expect(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null);
         HouseWood = 200 - Count(400);
         Give("door.hinged.wood", 1);
         Hold(Find(520).Item2);
@@ -144,7 +145,7 @@ public class PlayFixture : IDisposable
         AimAt(C.Buildings.Buildings[blk.Building].ToWorld(BuildGeo.EdgeLocal(blk)) + new Vector3(0, 2.6f, 0));
         Pump(_ => false, 300);
         C.Deploy(Find(520).Item2, 0);
-        Assert.True(Pump(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null));
+        Expect(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null);
         C.EntitySpawned -= seen;
         Fresh();
         return (_foundation!, _door!);
@@ -160,9 +161,9 @@ public class PlayFixture : IDisposable
         (uint Door, bool Set)? prompt = null;
         C.LockPrompt += (d, set) => prompt = (d, set);
         C.LockPlace(door.Id, slot);
-        Assert.True(Pump(_ => prompt == (door.Id, true) && Count(551) == 0));
+        Expect(_ => prompt == (door.Id, true) && Count(551) == 0);
         C.LockCode(door.Id, "1234", true);
-        Expect(_ => Saw("Code set: 1234. Anyone else must enter it to open this door."));
+        Expect(_ => { lock (Notices) return Notices.Any(n => n.StartsWith("Code set: 1234.")); });
         lock (Notices) LockNotices.AddRange(Notices);
         return _lockedDoor = door;
     }
@@ -496,7 +497,12 @@ public sealed class OutpostFixture : PlayFixture
             f.Others.Add(f.H.Connect("Cy", s => s.State == SessionState.InGame));
             f.C.LobbyOp(LobbyOp.JoinTeam, 0);
             foreach (var o in f.Others) o.LobbyOp(LobbyOp.JoinTeam, 0);
-        }) { }
+        })
+    {
+        // Outside the safe zone, where building is allowed.
+        Spot = new Vector3(0, 10, -150);
+        Tp(Spot);
+    }
 
     static void Write(string dir)
     {
@@ -594,6 +600,21 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         F.Expect(s => s.LootName.Contains("(ACCEPTED)"));
         cy.RecyclerToggle();
         F.Expect(s => F.Saw("Trade done.") && s.LootEntity == 0 && cy.Main.Concat(cy.Belt).Any(i => i?.DefId == 400 && i.Amount == 20));
+    }
+
+    [Fact]
+    public void ATeammateEntersTheCodeOnceToOpen()
+    {
+        var door = F.LockedDoor();
+        var cy = F.Cy;
+        F.Cmd($"tp {cy.MyId} {F.Spot.X.ToString(CultureInfo.InvariantCulture)} {F.Spot.Z.ToString(CultureInfo.InvariantCulture)}");
+        (uint Door, bool Set)? prompt = null;
+        cy.LockPrompt += (d, set) => prompt = (d, set);
+        byte was = C.Entities[door.Id].State;
+        cy.Use(door.Id);
+        F.Expect(_ => prompt == (door.Id, false));
+        cy.LockCode(door.Id, "1234", false);
+        F.Expect(s => s.Entities[door.Id].State != was);
     }
 
     [Fact]
