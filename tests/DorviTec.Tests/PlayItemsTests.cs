@@ -1,12 +1,12 @@
 using System.Globalization;
 using System.Numerics;
+using DorviTec.Bots;
 using DorviTec.Building;
 using DorviTec.Items;
 using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace DorviTec.Tests;
 
@@ -107,12 +107,12 @@ public class PlayFixture : IDisposable
     }
 
     public bool Saw(string text) { lock (Notices) return Notices.Contains(text); }
-    public bool WaitNotice(string text) => Pump(_ => Saw(text));
 
     /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
     public void Expect(Func<ClientSession, bool> done, int ms = 5000)
     {
-        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices));
+        if (!Pump(done, ms)) lock (Notices) Assert.Fail("notices: " + string.Join(" | ", Notices) + "; near: "
+            + string.Join(", ", C.Entities.Values.Where(e => Vector3.Distance(e.Pos, C.Predicted.Pos) < 8).Select(e => $"{e.Kind}{e.Def} {e.Pos}")));
     }
 
     NetEntity? _foundation, _door, _lockedDoor;
@@ -132,12 +132,12 @@ public class PlayFixture : IDisposable
         Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
         Pump(_ => false, 300);
         C.Build(BlockType.Foundation, 0);
-        Assert.True(Pump(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null));
+        Expect(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null);
         Aim.Pitch = -0.3f;
         Pump(_ => false, 300);
         C.Build(BlockType.Doorway, 0);
         NetEntity? doorway = null;
-        Assert.True(Pump(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null));
+        Expect(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null);
         HouseWood = 200 - Count(400);
         Give("door.hinged.wood", 1);
         Hold(Find(520).Item2);
@@ -145,7 +145,7 @@ public class PlayFixture : IDisposable
         AimAt(C.Buildings.Buildings[blk.Building].ToWorld(BuildGeo.EdgeLocal(blk)) + new Vector3(0, 2.6f, 0));
         Pump(_ => false, 300);
         C.Deploy(Find(520).Item2, 0);
-        Assert.True(Pump(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null));
+        Expect(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null);
         C.EntitySpawned -= seen;
         Fresh();
         return (_foundation!, _door!);
@@ -161,9 +161,9 @@ public class PlayFixture : IDisposable
         (uint Door, bool Set)? prompt = null;
         C.LockPrompt += (d, set) => prompt = (d, set);
         C.LockPlace(door.Id, slot);
-        Assert.True(Pump(_ => prompt == (door.Id, true) && Count(551) == 0));
+        Expect(_ => prompt == (door.Id, true) && Count(551) == 0);
         C.LockCode(door.Id, "1234", true);
-        Assert.True(WaitNotice("Code set: 1234. Anyone else must enter it to open this door."));
+        Expect(_ => { lock (Notices) return Notices.Any(n => n.StartsWith("Code set: 1234.")); });
         lock (Notices) LockNotices.AddRange(Notices);
         return _lockedDoor = door;
     }
@@ -173,10 +173,9 @@ public class PlayFixture : IDisposable
 
 public class PlayItemsTests : IClassFixture<PlayFixture>
 {
-    readonly ITestOutputHelper _out;
     readonly PlayFixture F;
     readonly ClientSession C;
-    public PlayItemsTests(PlayFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+    public PlayItemsTests(PlayFixture f) { F = f; C = f.C; F.Fresh(); }
 
     /// <summary>The newest entity of this kind within 6 m, seen by the client.</summary>
     NetEntity? Near(EntKind k, Func<NetEntity, bool>? also = null)
@@ -368,7 +367,7 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
-    public void DeployPlacesABoxThatOpens()
+    public void DeployPlacesABoxThatOpensAndTheHammerTakesBackEmpty()
     {
         F.Give("box.wooden", 1);
         F.Hold(F.Find(510).Item2);
@@ -380,6 +379,19 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         F.Expect(_ => box != null && F.Count(510) == 0);
         C.Use(box!.Id);
         F.Expect(s => s.LootEntity == box.Id && s.Loot.Length > 0);
+        // A box with something in it stays; emptied, the hammer picks it back up.
+        F.Give("wood", 10);
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400);
+        F.Give("hammer", 1);
+        F.Hold(F.Find(6).Item2);
+        C.Demolish(box.Id);
+        F.Expect(_ => F.Saw("Empty it first."));
+        C.MoveItem(ContainerId.Loot, 0, ContainerId.Main, 255, 0);
+        F.Expect(s => s.Loot[0] == null);
+        C.Demolish(box.Id);
+        F.Expect(s => !s.Entities.ContainsKey(box.Id) && F.Count(510) == 1);
     }
 
     [Fact]
@@ -475,15 +487,22 @@ public sealed class OutpostFixture : PlayFixture
     const string Prefab = "assets/bundled/prefabs/autospawn/monument/medium/compound.prefab";
 
     public ClientSession Bob => Others[0];
+    public ClientSession Cy => Others[1];
 
-    // Bob plays in Ann's team, so the match goes on while he is dead.
-    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "duo"; cfg.SafeZoneRearm = 0; }, Write),
+    // Bob and Cy play in Ann's team, so the match goes on while one of them is down or dead.
+    public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "quad"; cfg.SafeZoneRearm = 0; }, Write),
         StringPool.FromLines(new[] { "1 - " + Prefab }), f =>
         {
             f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
+            f.Others.Add(f.H.Connect("Cy", s => s.State == SessionState.InGame));
             f.C.LobbyOp(LobbyOp.JoinTeam, 0);
-            f.Others[0].LobbyOp(LobbyOp.JoinTeam, 0);
-        }) { }
+            foreach (var o in f.Others) o.LobbyOp(LobbyOp.JoinTeam, 0);
+        })
+    {
+        // Outside the safe zone, where building is allowed.
+        Spot = new Vector3(0, 10, -150);
+        Tp(Spot);
+    }
 
     static void Write(string dir)
     {
@@ -519,8 +538,7 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
 {
     readonly OutpostFixture F;
     readonly ClientSession C;
-    readonly ITestOutputHelper _out;
-    public PlayOutpostTests(OutpostFixture f, ITestOutputHelper o) { F = f; C = f.C; _out = o; F.Fresh(); }
+    public PlayOutpostTests(OutpostFixture f) { F = f; C = f.C; F.Fresh(); }
 
     [Fact]
     public void CallBackHandsASkullToTheShop()
@@ -541,6 +559,62 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         F.Expect(_ => said == "Ann called Bob back: a Chinook is bringing them to the Outpost" && F.Count(700) == 0);
         Assert.Contains("Bob", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
         Assert.Contains("InPlane", F.Cmd("players").Split('\n').Single(l => l.Contains("Bob")));
+    }
+
+    [Fact]
+    public void UseOnADownedTeammateRevivesThem()
+    {
+        ushort cy = F.Cy.MyId;
+        F.Tp(new Vector3(0, 0, -20));
+        F.Cmd($"tp {cy} 1 -20");
+        Assert.Contains("Downed", F.Cmd($"down {cy}"));
+        F.Pump(_ => false, 300);
+        // Use aimed at a player (the player flag on the id), then Use held for six seconds.
+        F.Aim.Buttons = Buttons.Use;
+        C.Use(0x80000000u | cy);
+        F.Expect(_ => F.Cy.Predicted.Mode == MoveMode.Walk, 12000);
+        F.Aim.Buttons = 0;
+    }
+
+    [Fact]
+    public void TradeMovesOffersAndTheSwitchAcceptsIt()
+    {
+        // Asked from both sides, a trade box opens for both; the loot panel's switch accepts.
+        var cy = F.Cy;
+        F.Tp(new Vector3(0, 0, -30));
+        F.Cmd($"tp {cy.MyId} 1 -30");
+        F.Give("wood", 20);
+        F.Pump(_ => false, 300);
+        C.Order(BotOrderKind.Trade, C.Predicted.Pos, cy.MyId);
+        F.Expect(_ => F.Saw("Asked Cy to trade."));
+        cy.Order(BotOrderKind.Trade, cy.Predicted.Pos, C.MyId);
+        F.Expect(s => s.LootEntity != 0 && cy.LootEntity == s.LootEntity && s.LootName.StartsWith("Trade"));
+        var (c, slot) = F.Find(400);
+        C.MoveItem(c, slot, ContainerId.Loot, 255, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 400 && cy.Loot[0]?.DefId == 400);
+        var cyNotices = new List<string>();
+        cy.Notice += cyNotices.Add;
+        cy.MoveItem(ContainerId.Loot, 0, ContainerId.Main, 255, 0);
+        F.Expect(_ => cyNotices.Contains("That is the other player's offer: it is yours once you have both accepted."));
+        C.RecyclerToggle();
+        F.Expect(s => s.LootName.Contains("(ACCEPTED)"));
+        cy.RecyclerToggle();
+        F.Expect(s => F.Saw("Trade done.") && s.LootEntity == 0 && cy.Main.Concat(cy.Belt).Any(i => i?.DefId == 400 && i.Amount == 20));
+    }
+
+    [Fact]
+    public void ATeammateEntersTheCodeOnceToOpen()
+    {
+        var door = F.LockedDoor();
+        var cy = F.Cy;
+        F.Cmd($"tp {cy.MyId} {F.Spot.X.ToString(CultureInfo.InvariantCulture)} {F.Spot.Z.ToString(CultureInfo.InvariantCulture)}");
+        (uint Door, bool Set)? prompt = null;
+        cy.LockPrompt += (d, set) => prompt = (d, set);
+        byte was = C.Entities[door.Id].State;
+        cy.Use(door.Id);
+        F.Expect(_ => prompt == (door.Id, false));
+        cy.LockCode(door.Id, "1234", false);
+        F.Expect(s => s.Entities[door.Id].State != was);
     }
 
     [Fact]
