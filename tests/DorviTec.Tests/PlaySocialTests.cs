@@ -142,7 +142,7 @@ public class PlaySocialTests
         var a = h.Connect("Anna", InGame);
         var b = h.Connect("Bert", InGame);
         a.LobbyOp(LobbyOp.JoinTeam, 0); b.LobbyOp(LobbyOp.JoinTeam, 1);
-        Assert.True(ServerHarness.Pump(a, s => s.Roster.Values.Count(e => e.Team >= 0) == 2 && s.ServerTickEst > 60, 5000, b));
+        Assert.True(ServerHarness.Pump(a, s => s.Roster.Values.Count(e => e.Team >= 0) == 2 && s.Last?.Tick > 60, 5000, b));
         var heardA = new List<(ushort, string, bool)>();
         var heardB = new List<(ushort, string, bool)>();
         a.GameEventReceived += e => { if (e.Kind == EvKind.Chat) heardA.Add((e.A, e.Text, e.Flags == 1)); };
@@ -165,7 +165,9 @@ public class PlaySocialTests
         var a = h.Connect("Anna", InGame);
         var b = h.Connect("Bert", InGame);
         var c = h.Connect("Cleo", InGame);
+        StartOnFoot(h, a, b, c);   // in the lobby a player is kept on the lobby spot
         Assert.Equal("teleported", h.Command($"tp {c.MyId} 300 300"));   // far beyond the 60 m
+        Assert.True(ServerHarness.Pump(c, s => s.Last?.Self.Pos.X > 250, 5000, a, b));
         var heard = new List<(ushort From, ushort Seq, byte[] Data)>();
         b.VoiceReceived += (f, q, d) => heard.Add((f, q, d));
         c.VoiceReceived += (f, q, d) => heard.Add((0, q, d));
@@ -186,7 +188,7 @@ public class PlaySocialTests
         using var h = new ServerHarness();
         var a = h.Connect("Anna", InGame);
         var b = h.Connect("Bert", InGame);
-        Assert.True(ServerHarness.Pump(a, s => s.ServerTickEst > 60, 5000, b));   // past the 1.5 s between skin changes
+        Assert.True(ServerHarness.Pump(a, s => s.Last?.Tick > 60, 5000, b));   // past the 1.5 s between skin changes
         ushort rock = ItemDefs.Get("rock")!.Id;
         var pack = Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray();
         a.MySkins[rock] = 4242;
