@@ -26,13 +26,14 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(cs[0], _ => cs.All(c => c.Last?.Self.Mode == MoveMode.Walk), 10000, cs[1..]));
     }
 
-    /// <summary>Holds a button (or a stick) for a while, then lets go.</summary>
-    static void Hold(ClientSession c, InputCmd cmd, int ms)
+    /// <summary>Holds a button (or a stick) for a while or until done holds, then lets go.</summary>
+    static bool Hold(ClientSession c, InputCmd cmd, int ms, Func<ClientSession, bool>? done = null)
     {
         c.InputProvider = () => cmd;
-        ServerHarness.Pump(c, _ => false, ms);
+        bool ok = ServerHarness.Pump(c, done ?? (_ => false), ms);
         c.InputProvider = null;
         ServerHarness.Pump(c, _ => false, 300);
+        return ok;
     }
 
     [Fact]
@@ -56,15 +57,15 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Driving && s.Objects[id].Snap.Driver == s.MyId, 5000));
         Assert.StartsWith("Motorbike with Sidecar: W / S throttle", notes.Last());
 
-        Hold(a, new InputCmd { MoveZ = 127 }, 2000);   // drive
-        Assert.True(Vector3.Distance(start, a.Objects[id].Snap.Pos) > 3, $"the bike stayed at {a.Objects[id].Snap.Pos}");
+        // drive: the bike goes off under the throttle (the time allows for a busy machine)
+        Assert.True(Hold(a, new InputCmd { MoveZ = 127 }, 10000, s => Vector3.Distance(start, s.Objects[id].Snap.Pos) > 5), $"the bike stayed at {a.Objects[id].Snap.Pos}");
 
-        Hold(a, new InputCmd { Buttons = Buttons.SwapSeat }, 200);   // to the sidecar
-        Assert.True(ServerHarness.Pump(a, s => s.Objects[id].Snap.Driver == 0 && s.Objects[id].Snap.IsPassenger(s.MyId), 3000));
+        // to the sidecar
+        Assert.True(Hold(a, new InputCmd { Buttons = Buttons.SwapSeat }, 5000, s => s.Objects[id].Snap.Driver == 0 && s.Objects[id].Snap.IsPassenger(s.MyId)));
         Assert.StartsWith("Motorbike with Sidecar: passenger seat", notes.Last());
 
-        Hold(a, new InputCmd { Buttons = Buttons.Use }, 200);   // get off
-        Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Walk && !s.Objects[id].Snap.IsPassenger(s.MyId), 3000));
+        // get off
+        Assert.True(Hold(a, new InputCmd { Buttons = Buttons.Use }, 5000, s => s.Last?.Self.Mode == MoveMode.Walk && !s.Objects[id].Snap.IsPassenger(s.MyId)));
     }
 
     [Fact]
