@@ -26,6 +26,13 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(cs[0], _ => cs.All(c => c.Last?.Self.Mode == MoveMode.Walk), 10000, cs[1..]));
     }
 
+    /// <summary>Waits until the server's clock has gone on by n ticks (30 a second).</summary>
+    static void PassTicks(ClientSession c, uint n, params ClientSession[] others)
+    {
+        uint from = c.Last!.Tick;
+        Assert.True(ServerHarness.Pump(c, s => s.Last!.Tick >= from + n, 5000, others));
+    }
+
     /// <summary>Holds a button (or a stick) for a while or until done holds, then lets go.</summary>
     static bool Hold(ClientSession c, InputCmd cmd, int ms, Func<ClientSession, bool>? done = null)
     {
@@ -86,7 +93,7 @@ public class PlaySocialTests
 
         // A trade with a bot of one's own side opens its inventory.
         Assert.Equal("teleported", h.Command($"tp {bot.Id} 1 0"));
-        ServerHarness.Pump(a, _ => false, 400);
+        PassTicks(a, 12);   // orders come at most every 0.3 s
         a.Order(BotOrderKind.Trade, a.Predicted.Pos, bot.Id);
         Assert.True(ServerHarness.Pump(a, s => s.LootEntity != 0, 5000));
         Assert.Equal($"{bot.Name}'s inventory", a.LootName);
@@ -104,7 +111,7 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(a, _ => na.Count > 0, 5000, b));
         Assert.Equal("Solo: there are no bots on your side to tell.", na[0]);
 
-        ServerHarness.Pump(a, _ => false, 400, b);   // orders come at most every 0.3 s
+        PassTicks(a, 12, b);   // orders come at most every 0.3 s
         a.Order(BotOrderKind.Trade, a.Predicted.Pos, b.MyId);
         Assert.True(ServerHarness.Pump(a, _ => na.Count > 1 && nb.Count > 0, 5000, b));
         Assert.Equal("Asked Bert to trade.", na[1]);
