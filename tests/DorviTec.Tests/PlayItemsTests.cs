@@ -100,6 +100,8 @@ public class PlayFixture : IDisposable
         if (C.LootEntity != 0) C.CloseLoot();
         Aim = default;
         Tp(Spot);
+        // The server has our new (default) view before anything is dropped in front of us.
+        Pump(_ => false, 200);
         for (int i = 0; i < C.Main.Length; i++) if (C.Main[i] != null) C.Drop(ContainerId.Main, i, 0);
         for (int i = 0; i < C.Belt.Length; i++) if (C.Belt[i] != null) C.Drop(ContainerId.Belt, i, 0);
         Assert.True(Pump(s => s.Main.All(i => i == null) && s.Belt.All(i => i == null)));
@@ -130,7 +132,7 @@ public class PlayFixture : IDisposable
         Action<NetEntity> seen = e => made.Add(e);
         C.EntitySpawned += seen;
         Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
-        Pump(_ => false, 300);
+        Pump(_ => false, 600);
         C.Build(BlockType.Foundation, 0);
         Expect(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null);
         Aim.Pitch = -0.3f;
