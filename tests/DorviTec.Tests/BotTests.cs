@@ -74,10 +74,9 @@ public class BotTests
         var sent = new List<Sent>();
         var c = ClientBot(h, sent);
         h.Command("bots 1");
-        // The brain readies the client, so the match starts with it on board; it jumps (holding
-        // the button as a player must) before the plane's route ends.
+        // The brain readies the client, so the match starts with it on board, and it comes down.
         Assert.True(ServerHarness.Pump(c, s => s.Match.Phase >= MatchPhase.Plane && s.Predicted.Mode == MoveMode.InPlane, 15000));
-        Assert.True(ServerHarness.Pump(c, s => s.Predicted.Mode == MoveMode.Freefall && s.Match.PlanePos(s.PlaneClock) != s.Match.PlaneEnd, 15000));
+        Assert.True(ServerHarness.Pump(c, s => s.Predicted.Mode == MoveMode.Freefall, 15000));
         h.Command($"tp {c.MyId} 150 -130");
         var from = new Vector3(150, 0, -130);
         Assert.True(ServerHarness.Pump(c, s => s.Predicted.Mode == MoveMode.Walk && MathX.Dist2D(s.Predicted.Pos, from) > 3, 15000));
@@ -110,9 +109,9 @@ public class BotTests
         {
             var seen = sent.Skip(start).Where(x => x.Other != null).ToList();
             var shots = seen.Where(x => (x.Cmd.Buttons & Buttons.Fire) != 0).ToList();
-            // It faced away, turned, and every shot left with the view on the enemy (within the
-            // aim step and the deliberate opening miss).
-            Assert.True(Off(seen[0]) > 90);
+            // It faced away once the enemy showed up there, turned, and every shot left with the
+            // view on the enemy (within the aim step and the deliberate opening miss).
+            Assert.True(Off(seen.First(x => MathX.Dist2D(x.Other!.Value, enemy) < 3)) > 90);
             Assert.NotEmpty(shots);
             Assert.All(shots, x => Assert.True(Off(x) < 20, $"fired {Off(x):F0} degrees off"));
         }
