@@ -487,13 +487,16 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
 public sealed class OutpostFixture : PlayFixture
 {
     const string Prefab = "assets/bundled/prefabs/autospawn/monument/medium/compound.prefab";
+    // A gas station out of the safe zone, with the recycler and the computer station the shipped monument table gives it.
+    const string Station = "assets/bundled/prefabs/autospawn/monument/small/gas_station_1.prefab";
+    public static readonly Vector3 StationAt = new(-150, 10, 0);
 
     public ClientSession Bob => Others[0];
     public ClientSession Cy => Others[1];
 
     // Bob and Cy play in Ann's team, so the match goes on while one of them is down or dead.
     public OutpostFixture() : base(new ServerHarness("outpost.map", cfg => { cfg.PlaneSpeed = 100000; cfg.Mode = "quad"; cfg.SafeZoneRearm = 0; }, Write),
-        StringPool.FromLines(new[] { "1 - " + Prefab }), f =>
+        StringPool.FromLines(new[] { "1 - " + Prefab, "2 - " + Station }), f =>
         {
             f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
             f.Others.Add(f.H.Connect("Cy", s => s.State == SessionState.InGame));
@@ -506,7 +509,7 @@ public sealed class OutpostFixture : PlayFixture
         Tp(Spot);
     }
 
-    static void Write(string dir)
+    internal static void Write(string dir)
     {
         const int res = 129;
         // 10 m above the sea everywhere.
@@ -519,15 +522,21 @@ public sealed class OutpostFixture : PlayFixture
             position = new RalleRex.MapIO.VectorData { y = 10f },
             rotation = new RalleRex.MapIO.VectorData(), scale = new RalleRex.MapIO.VectorData { x = 1f, y = 1f, z = 1f },
         });
+        w.prefabs.Add(new RalleRex.MapIO.PrefabData
+        {
+            category = "Monument", id = 2,
+            position = new RalleRex.MapIO.VectorData { x = StationAt.X, y = StationAt.Y, z = StationAt.Z },
+            rotation = new RalleRex.MapIO.VectorData(), scale = new RalleRex.MapIO.VectorData { x = 1f, y = 1f, z = 1f },
+        });
         MapFileWriter.Write(Path.Combine(dir, "outpost.map"), w);
         Directory.CreateDirectory(Path.Combine(dir, "data"));
-        File.WriteAllText(Path.Combine(dir, "data", "stringpool.txt"), "1 - " + Prefab + "\n");
+        File.WriteAllText(Path.Combine(dir, "data", "stringpool.txt"), "1 - " + Prefab + "\n2 - " + Station + "\n");
     }
 
     /// <summary>Goes to the outpost and returns the nearest entity that matches.</summary>
-    public NetEntity At(Func<NetEntity, bool> which)
+    public NetEntity At(Func<NetEntity, bool> which, Vector3? near = null)
     {
-        Tp(new Vector3(0, 0, 8));
+        Tp(near ?? new Vector3(0, 0, 8));
         NetEntity? e = null;
         Expect(s => (e = s.Entities.Values.Where(which).OrderBy(x => Vector3.Distance(x.Pos, s.Predicted.Pos)).FirstOrDefault()) != null);
         Tp(e!.Pos + new Vector3(0, 0, -1.5f));
@@ -627,6 +636,23 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         F.Expect(s => Vector3.Distance(s.Predicted.Pos, shop.Pos) > 10);
         C.ShopBuy(shop.Id, 0);
         F.Expect(_ => F.Saw("Too far from the shop."));
+    }
+
+    [Fact]
+    public void RecyclerTurnsACampFireBackIntoWood()
+    {
+        var recycler = F.At(e => e.Kind == EntKind.Container && e.Sub == (byte)LootKind.Recycler, OutpostFixture.StationAt);
+        C.Use(recycler.Id);
+        F.Expect(s => s.LootEntity == recycler.Id && s.Loot.Length == 12);
+        F.Give("campfire", 1);
+        var (c, slot) = F.Find(543);
+        C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == 543);
+        C.RecyclerToggle();
+        // Half the 100 wood of its recipe comes out, and the recycler stops once its input is empty.
+        F.Expect(s => s.Loot[0] == null && s.Loot.Skip(6).Sum(i => i?.DefId == 400 ? i.Amount : 0) == 50 && s.Entities[recycler.Id].State == 1, 8000);
+        C.MoveItem(ContainerId.Loot, Array.FindIndex(C.Loot, i => i?.DefId == 400), ContainerId.Main, 255, 0);
+        F.Expect(_ => F.Count(400) == 50);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Numerics;
 using DorviTec.Bots;
 using DorviTec.Items;
+using DorviTec.Map;
 using DorviTec.Net;
 using DorviTec.Physics;
 using DorviTec.Server;
@@ -243,6 +244,33 @@ public class PlaySocialTests
         Assert.True(ServerHarness.Pump(a, s => s.Spectating == b.MyId, 5000, b, c));
         a.Spectate(-1);
         Assert.True(ServerHarness.Pump(a, s => s.Spectating == c.MyId, 5000, b, c));
+    }
+
+    [Fact]
+    public void ComputerStationShowsItsCamerasInTurn()
+    {
+        // The gas station on this map has a computer station and two CCTV cameras from the shipped monument table.
+        using var h = new ServerHarness("outpost.map", cfg => cfg.PlaneSpeed = 100000, OutpostFixture.Write);
+        var a = h.Connect("Anna", InGame, setup: s => s.Pool = StringPool.FromLines(File.ReadLines(Path.Combine(h.Dir, "data", "stringpool.txt"))));
+        var seen = new List<GameEvent>();
+        a.GameEventReceived += e => { if (e.Kind == EvKind.Station) seen.Add(e); };
+        Assert.Equal("starting", h.Command("start now"));
+        Assert.Equal("teleported", h.Command($"tp {a.MyId} -154 3"));
+        NetEntity? station = null;
+        Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Walk
+            && (station = s.Entities.Values.FirstOrDefault(e => e.Kind == EntKind.Gadget && e.Sub == (byte)GadgetKind.ComputerStation)) != null, 10000));
+        a.Use(station!.Id);
+        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 1, 5000));
+        Assert.Equal(1, seen[0].Flags);   // entered, on the first camera
+        a.Station(1);
+        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 2, 5000));
+        Assert.Equal(2, seen[1].Flags);   // the second camera
+        a.Station(1);
+        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 3, 5000));
+        Assert.Equal(1, seen[2].Flags);   // round to the first again
+        a.Station(3);
+        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 4, 5000));
+        Assert.Equal(0, seen[3].Flags);   // left
     }
 
     [Fact]
