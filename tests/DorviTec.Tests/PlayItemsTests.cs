@@ -295,6 +295,22 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
+    public void ModAttachFitsASightAndModDetachTakesItOff()
+    {
+        F.Give("pistol.revolver", 1);
+        F.Give("weapon.mod.simplesight", 2);
+        ushort sight = ItemDefs.Get("weapon.mod.simplesight")!.Id;
+        int gun = Array.FindIndex(C.Belt, i => i?.DefId == 30);
+        C.ModAttach(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == sight), ContainerId.Belt, gun);
+        F.Expect(s => s.Belt[gun]?.Mods is [var m] && m == sight && F.Count(sight) == 1);
+        // The sight slot is taken: the second sight stays in the pocket.
+        C.ModAttach(ContainerId.Main, Array.FindIndex(C.Main, i => i?.DefId == sight), ContainerId.Belt, gun);
+        F.Expect(_ => F.Saw("The Revolver already has Simple Handmade Sight there."));
+        C.ModDetach(ContainerId.Belt, gun, 0);
+        F.Expect(s => s.Belt[gun]?.DefId == 30 && s.Belt[gun]!.Mods == null && F.Count(sight) == 2);
+    }
+
+    [Fact]
     public void AmmoPickSwitchesTheLoadedRound()
     {
         F.Give("pistol.revolver", 1);
@@ -630,6 +646,20 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
     }
 
     [Fact]
+    public void ShopBuyIsPaidInScrap()
+    {
+        var shop = F.At(e => e.Kind == EntKind.Shop);
+        var offer = Shops.OffersOf(C.Map!, (ShopKind)shop.Sub, shop.Pos)[0];
+        var item = ItemDefs.Get(offer.Item)!;
+        ushort scrap = ItemDefs.Get("scrap")!.Id;
+        C.ShopBuy(shop.Id, 0);
+        F.Expect(_ => F.Saw($"You need {offer.Price} Scrap for {offer.Amount} {item.Name} (you have 0)."));
+        F.Give("scrap", offer.Price + 3);
+        C.ShopBuy(shop.Id, 0);
+        F.Expect(_ => F.Count(item.Id) == offer.Amount && F.Count(scrap) == 3);
+    }
+
+    [Fact]
     public void RepairMendsTheItemOnTheBench()
     {
         F.Give("rock", 1);
@@ -648,8 +678,12 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         F.Expect(_ => F.Saw("Put a worn weapon or tool on the bench."));
         C.MoveItem(ContainerId.Belt, slot, ContainerId.Loot, 0, 1);
         F.Expect(s => s.Loot[0]?.DefId == 1);
+        // The rock's recipe is 10 stones; a lightly worn rock costs one of them back.
         C.Repair();
-        F.Expect(s => s.Loot[0]?.Condition == 1f);
+        F.Expect(_ => F.Saw("Not enough materials: you need 1 Stones more."));
+        F.Give("stones", 5);
+        C.Repair();
+        F.Expect(s => s.Loot[0]?.Condition == 1f && F.Count(401) == 4 && F.Saw("Repaired Rock (1 Stones)."));
         C.MoveItem(ContainerId.Loot, 0, ContainerId.Belt, slot, 1);
         F.Expect(s => s.Belt[slot]?.DefId == 1);
     }
