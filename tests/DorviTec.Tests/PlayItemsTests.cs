@@ -34,6 +34,9 @@ public class PlayFixture : IDisposable
         });
         C.Notice += n => { lock (Notices) Notices.Add(n); };
         C.InputProvider = () => Aim;
+        // The world is built (as the example client says): otherwise for 90 s the server's rules for
+        // players still loading parachute us back into a safe zone.
+        C.LobbyOp(LobbyOp.WorldLoaded);
         beforeStart?.Invoke(this);
         ServerHarness.Pump(C, _ => false, 500, Others.ToArray());
         H.Command("start now");
@@ -109,6 +112,14 @@ public class PlayFixture : IDisposable
     }
 
     public bool Saw(string text) { lock (Notices) return Notices.Contains(text); }
+
+    /// <summary>Pumps until the server has applied every input sent so far: it runs queued inputs after
+    /// the messages of its tick, so an older input would otherwise land after a message sent next.</summary>
+    public void Applied()
+    {
+        uint seq = C.LastInput.Seq;
+        Expect(s => s.Last != null && s.Last.LastSeq >= seq);
+    }
 
     /// <summary>Pumps until done holds; fails with the notices seen so far.</summary>
     public void Expect(Func<ClientSession, bool> done, int ms = 5000)
@@ -517,7 +528,7 @@ public sealed class OutpostFixture : PlayFixture
             f.Others.Add(f.H.Connect("Bob", s => s.State == SessionState.InGame));
             f.Others.Add(f.H.Connect("Cy", s => s.State == SessionState.InGame));
             f.C.LobbyOp(LobbyOp.JoinTeam, 0);
-            foreach (var o in f.Others) o.LobbyOp(LobbyOp.JoinTeam, 0);
+            foreach (var o in f.Others) { o.LobbyOp(LobbyOp.WorldLoaded); o.LobbyOp(LobbyOp.JoinTeam, 0); }
         })
     {
         // Outside the safe zone, where building is allowed.
@@ -565,7 +576,21 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
 {
     readonly OutpostFixture F;
     readonly ClientSession C;
-    public PlayOutpostTests(OutpostFixture f) { F = f; C = f.C; F.Fresh(); }
+    public PlayOutpostTests(OutpostFixture f)
+    {
+        F = f; C = f.C; F.Fresh();
+        // Cy stands again if an earlier test left them downed (vanishing gets a downed player up).
+        if (F.Cy.Predicted.Mode == MoveMode.Downed) { F.Cmd($"vanish {F.Cy.MyId} on"); F.Cmd($"vanish {F.Cy.MyId} off"); }
+    }
+
+    /// <summary>Teleports Cy and waits until Cy's own client stands there.</summary>
+    void CyTo(Vector3 at)
+    {
+        F.Cmd(string.Format(CultureInfo.InvariantCulture, "tp {0} {1} {2}", F.Cy.MyId, at.X, at.Z));
+        F.Expect(_ => Near(F.Cy.Predicted.Pos, at) && F.Cy.Predicted.Mode == MoveMode.Walk);
+    }
+
+    static bool Near(Vector3 a, Vector3 b) => Vector2.Distance(new(a.X, a.Z), new(b.X, b.Z)) < 0.6f;
 
     [Fact]
     public void CallBackHandsASkullToTheShop()
@@ -593,14 +618,19 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
     {
         ushort cy = F.Cy.MyId;
         F.Tp(new Vector3(0, 0, -20));
-        F.Cmd($"tp {cy} 1 -20");
+        CyTo(new Vector3(1, 0, -20));
         Assert.Contains("Downed", F.Cmd($"down {cy}"));
-        F.Pump(_ => false, 300);
-        // Use aimed at a player (the player flag on the id), then Use held for six seconds.
+        F.Expect(_ => F.Cy.Predicted.Mode == MoveMode.Downed);
+        // Use aimed at a player (the player flag on the id), then Use held for six seconds (180 inputs);
+        // an input from before Use was held would cancel the revive, so the server has them all first.
         F.Aim.Buttons = Buttons.Use;
+        F.Applied();
+        uint from = C.LastInput.Seq;
         C.Use(0x80000000u | cy);
-        F.Expect(_ => F.Cy.Predicted.Mode == MoveMode.Walk, 12000);
+        // Bounded by the inputs the server applied, not by wall time: a busy server ticks slower.
+        F.Pump(s => F.Cy.Predicted.Mode == MoveMode.Walk || s.Last!.LastSeq > from + 300, 20000);
         F.Aim.Buttons = 0;
+        Assert.Equal(MoveMode.Walk, F.Cy.Predicted.Mode);
     }
 
     [Fact]
@@ -609,9 +639,9 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         // Asked from both sides, a trade box opens for both; the loot panel's switch accepts.
         var cy = F.Cy;
         F.Tp(new Vector3(0, 0, -30));
-        F.Cmd($"tp {cy.MyId} 1 -30");
+        CyTo(new Vector3(1, 0, -30));
         F.Give("wood", 20);
-        F.Pump(_ => false, 300);
+        F.Expect(s => Near(s.Predicted.Pos, new Vector3(0, 0, -30)));
         C.Order(BotOrderKind.Trade, C.Predicted.Pos, cy.MyId);
         F.Expect(_ => F.Saw("Asked Cy to trade."));
         cy.Order(BotOrderKind.Trade, cy.Predicted.Pos, C.MyId);
@@ -634,7 +664,9 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
     {
         var door = F.LockedDoor();
         var cy = F.Cy;
-        F.Cmd($"tp {cy.MyId} {F.Spot.X.ToString(CultureInfo.InvariantCulture)} {F.Spot.Z.ToString(CultureInfo.InvariantCulture)}");
+        // Ann steps back so the two are not pushed apart from one point.
+        F.Tp(F.Spot + new Vector3(0, 0, -3));
+        CyTo(F.Spot);
         (uint Door, bool Set)? prompt = null;
         cy.LockPrompt += (d, set) => prompt = (d, set);
         byte was = C.Entities[door.Id].State;
