@@ -95,6 +95,7 @@ public class PlayFixture : IDisposable
     {
         Aim.Slot = (byte)slot;
         Pump(_ => false, 300);
+        Applied();
     }
 
     /// <summary>Back on the spot with empty hands, no loot open and no notices.</summary>
@@ -105,6 +106,7 @@ public class PlayFixture : IDisposable
         Tp(Spot);
         // The server has our new (default) view before anything is dropped in front of us.
         Pump(_ => false, 200);
+        Applied();
         for (int i = 0; i < C.Main.Length; i++) if (C.Main[i] != null) C.Drop(ContainerId.Main, i, 0);
         for (int i = 0; i < C.Belt.Length; i++) if (C.Belt[i] != null) C.Drop(ContainerId.Belt, i, 0);
         Assert.True(Pump(s => s.Main.All(i => i == null) && s.Belt.All(i => i == null)));
@@ -144,10 +146,12 @@ public class PlayFixture : IDisposable
         C.EntitySpawned += seen;
         Aim.Yaw = MathF.PI; Aim.Pitch = -0.5f;
         Pump(_ => false, 600);
+        Applied();
         C.Build(BlockType.Foundation, 0);
         Expect(_ => (_foundation = made.FirstOrDefault(e => e.Type == BlockType.Foundation)) != null);
         Aim.Pitch = -0.3f;
         Pump(_ => false, 300);
+        Applied();
         C.Build(BlockType.Doorway, 0);
         NetEntity? doorway = null;
         Expect(_ => (doorway = made.FirstOrDefault(e => e.Type == BlockType.Doorway)) != null);
@@ -157,6 +161,7 @@ public class PlayFixture : IDisposable
         var blk = C.Buildings.Blocks[doorway!.Id];
         AimAt(C.Buildings.Buildings[blk.Building].ToWorld(BuildGeo.EdgeLocal(blk)) + new Vector3(0, 2.6f, 0));
         Pump(_ => false, 300);
+        Applied();
         C.Deploy(Find(520).Item2, 0);
         Expect(_ => (_door = made.FirstOrDefault(e => e.Def == 520)) != null);
         C.EntitySpawned -= seen;
@@ -371,6 +376,7 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         NetEntity? made = null;
         C.EntitySpawned += e => { if (e.Kind == EntKind.Block && e.Type == t) made = e; };
         F.Pump(_ => false, 300);
+        F.Applied();
         C.Build(t, 0);
         F.Expect(_ => made != null);
         return made!;
@@ -404,6 +410,7 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         NetEntity? box = null;
         C.EntitySpawned += e => { if (e.Kind == EntKind.Deployable && e.Def == 510) box = e; };
         F.Pump(_ => false, 300);
+        F.Applied();
         C.Deploy(F.Find(510).Item2, 0);
         F.Expect(_ => box != null && F.Count(510) == 0);
         C.Use(box!.Id);
@@ -433,6 +440,7 @@ public class PlayBuildTests : IClassFixture<PlayFixture>
         NetEntity? refinery = null;
         C.EntitySpawned += e => { if (e.Def == 542) refinery = e; };
         F.Pump(_ => false, 300);
+        F.Applied();
         C.Deploy(F.Find(542).Item2, 0);
         F.Expect(_ => refinery != null);
         C.Use(refinery!.Id);
