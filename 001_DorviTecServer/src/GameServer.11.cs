@@ -454,7 +454,7 @@ public sealed partial class GameServer : INetEventListener
             case GadgetKind.ComputerStation:
                 if (g.Cameras.Length == 0) { Notice(p, "No cameras are connected to this station."); break; }
                 // one user per station
-                if (_entities.Values.Any(o => o.Kind == EntKind.Gadget && o.Id != e.Id) && Players.Values.Any(o => o.Station == e && o != p))
+                if (Players.Values.Any(o => o.Station == e && o != p))
                 { Notice(p, "Someone is using this station."); break; }
                 // The position and health saved here are what StationKeep measures against.
                 p.Station = e; p.StationCam = 0; p.StationAt = p.Move.Pos; p.StationHp = p.Health;

@@ -316,9 +316,9 @@ public sealed partial class GameServer : INetEventListener
         if (def == null) return;
         switch (action)
         {
-            case 1: // EAT: one medical item is taken from the stack
+            case 1: // EAT: one medical or food item is taken from the stack
                 // A cooldown between two eats, so holding the key does not use a whole stack.
-                if (def.Cat == ItemCat.Medical && def.Med != null)
+                if (def.Cat is ItemCat.Medical or ItemCat.Food && def.Med != null)
                 {
                     if (Time < MoveGuardOf(p).NextEat) return;
                     MoveGuardOf(p).NextEat = Time + EatCooldown;

@@ -183,11 +183,11 @@ public sealed partial class GameServer : INetEventListener
         Log.Game($"{p.Name} healed {other.Name} with {def.Name}");
     }
 
-    /// <summary>A kick: BUTTON.FIRE while standing on the ground, not crouched or prone, with
+    /// <summary>A kick: BUTTON.KICK while standing on the ground, not crouched or prone, with
     /// no attack, reload or use going on.</summary>
     bool TryKick(ServerPlayer p, Buttons pressed)
     {
-        if ((pressed & Buttons.Fire) == 0) return false;
+        if ((pressed & Buttons.Kick) == 0) return false;
         if (p.Move.Mode != MoveMode.Walk || !p.Move.Grounded || p.Move.ProneT > 0 || p.Move.Crouched) return false;
         if (p.SimTime < p.NextKick || p.SimTime < p.NextAttack || p.ReloadEnd > 0 || p.UseEnd > 0) return false;
         // next kick after 1 s, next attack after 0.5 s, both scaled by stamina

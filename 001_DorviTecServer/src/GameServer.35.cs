@@ -345,7 +345,7 @@ public sealed partial class GameServer : INetEventListener
         bool loaded = false;
         // Only the six input slots, 0 to 5, count. An empty recycler does not start and gives no
         // notice.
-        for (int i = 0; i < 6 && !loaded; i++) loaded = e.Items != null && e.Items[i] != null;
+        for (int i = 0; i < 6 && !loaded; i++) loaded = e.Items != null && e.Items[i] != null && Recycling.Recyclable(e.Items[i].Def);
         if (loaded) RecyclerSwitch(e, true);
     }
 
@@ -383,7 +383,7 @@ public sealed partial class GameServer : INetEventListener
             int slot = -1;
             for (int i = 0; i < 6; i++)
             {
-                if (e.Items[i] != null) { slot = i; break; }
+                if (e.Items[i] != null && Recycling.Recyclable(e.Items[i].Def)) { slot = i; break; }
             }
             if (slot < 0) { RecyclerSwitch(e, false); continue; }
             var item = e.Items[slot];

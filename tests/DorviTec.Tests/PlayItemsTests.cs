@@ -274,12 +274,18 @@ public class PlayItemsTests : IClassFixture<PlayFixture>
     }
 
     [Fact]
-    public void ItemActionEatsOneMedical()
+    public void ItemActionEatsOneMedicalOrFood()
     {
         F.Give("bandage", 3);
         var (c, slot) = F.Find(300);
         C.ItemAction(c, slot, 1);
         F.Expect(s => F.Count(300) == 2);
+        F.Cmd("fix food $me 100 100");
+        F.Expect(s => s.Calories < 101);
+        F.Give("apple", 3);
+        (c, slot) = F.Find(310);
+        // Retried past the cooldown that the bandage started.
+        F.Retry(() => C.ItemAction(c, slot, 1), s => F.Count(310) == 2 && s.Calories > 120);
     }
 
     [Fact]
@@ -695,11 +701,42 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
     }
 
     [Fact]
+    public void OneFirePressShootsOnceAndAKickPressKicks()
+    {
+        F.Give("pistol.revolver", 1);
+        var (_, slot) = F.Find(30);
+        F.Hold(slot);
+        F.Pump(_ => false, 1000);
+        F.Aim.Buttons = Buttons.Fire;
+        F.Applied();
+        F.Aim.Buttons = 0;
+        F.Expect(s => s.Belt[slot]?.Ammo == 7);
+        F.Pump(_ => false, 1000);
+        Assert.Equal(7, C.Belt[slot]!.Ammo);
+        // A kick is heard by a player nearby, and leaves the gun loaded.
+        var seen = new List<GameEvent>();
+        var bob = F.Bob;
+        bob.GameEventReceived += e => { if (e.Kind == EvKind.Attack && e.A == C.MyId) seen.Add(e); };
+        F.Cmd(string.Format(CultureInfo.InvariantCulture, "tp {0} {1} {2}", bob.MyId, F.Spot.X + 3, F.Spot.Z));
+        F.Aim.Buttons = Buttons.Kick;
+        F.Expect(_ => seen.Any(e => e.Def == 19));
+        F.Aim.Buttons = 0;
+        Assert.Equal(7, C.Belt[slot]!.Ammo);
+    }
+
+    [Fact]
     public void RecyclerTurnsACampFireBackIntoWood()
     {
         var recycler = F.At(e => e.Kind == EntKind.Container && e.Sub == (byte)LootKind.Recycler, OutpostFixture.StationAt);
         C.Use(recycler.Id);
         F.Expect(s => s.LootEntity == recycler.Id && s.Loot.Length == 12);
+        // Wood is not recycled: alone it does not start the recycler, and it stays in its slot.
+        F.Give("wood", 3);
+        C.MoveItem(F.Find(400).Item1, F.Find(400).Item2, ContainerId.Loot, 1, 0);
+        F.Expect(s => s.Loot[1]?.Amount == 3);
+        C.RecyclerToggle();
+        F.Pump(_ => false, 500);
+        Assert.NotEqual(3, C.Entities[recycler.Id].State);
         F.Give("campfire", 1);
         var (c, slot) = F.Find(543);
         C.MoveItem(c, slot, ContainerId.Loot, 0, 0);
@@ -707,7 +744,8 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         C.RecyclerToggle();
         // Half the 100 wood of its recipe comes out, and the recycler stops once its input is empty.
         F.Expect(s => s.Loot[0] == null && s.Loot.Skip(6).Sum(i => i?.DefId == 400 ? i.Amount : 0) == 50 && s.Entities[recycler.Id].State == 1, 8000);
-        C.MoveItem(ContainerId.Loot, Array.FindIndex(C.Loot, i => i?.DefId == 400), ContainerId.Main, 255, 0);
+        Assert.Equal(3, C.Loot[1]?.Amount);
+        C.MoveItem(ContainerId.Loot, Array.FindIndex(C.Loot, 6, i => i?.DefId == 400), ContainerId.Main, 255, 0);
         F.Expect(_ => F.Count(400) == 50);
     }
 

@@ -252,16 +252,22 @@ public class PlaySocialTests
         // The gas station on this map has a computer station and two CCTV cameras from the shipped monument table.
         using var h = new ServerHarness("outpost.map", cfg => cfg.PlaneSpeed = 100000, OutpostFixture.Write);
         var a = h.Connect("Anna", InGame, setup: s => s.Pool = StringPool.FromLines(File.ReadLines(Path.Combine(h.Dir, "data", "stringpool.txt"))));
+        var b = h.Connect("Ben", InGame);
         var seen = new List<GameEvent>();
         a.GameEventReceived += e => { if (e.Kind == EvKind.Station) seen.Add(e); };
+        var bens = Notices(b);
         Assert.Equal("starting", h.Command("start now"));
         Assert.Equal("teleported", h.Command($"tp {a.MyId} -154 3"));
+        Assert.Equal("teleported", h.Command($"tp {b.MyId} -154 4"));
         NetEntity? station = null;
-        Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Walk
-            && (station = s.Entities.Values.FirstOrDefault(e => e.Kind == EntKind.Gadget && e.Sub == (byte)GadgetKind.ComputerStation)) != null, 10000));
+        Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Walk && b.Last?.Self.Mode == MoveMode.Walk
+            && (station = s.Entities.Values.FirstOrDefault(e => e.Kind == EntKind.Gadget && e.Sub == (byte)GadgetKind.ComputerStation)) != null, 10000, b));
         a.Use(station!.Id);
-        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 1, 5000));
+        Assert.True(ServerHarness.Pump(a, _ => seen.Count == 1, 5000, b));
         Assert.Equal(1, seen[0].Flags);   // entered, on the first camera
+        // the only station on the map takes one user
+        b.Use(station.Id);
+        Assert.True(ServerHarness.Pump(b, _ => bens.Contains("Someone is using this station."), 5000, a));
         a.Station(1);
         Assert.True(ServerHarness.Pump(a, _ => seen.Count == 2, 5000));
         Assert.Equal(2, seen[1].Flags);   // the second camera
