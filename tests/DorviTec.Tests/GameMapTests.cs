@@ -121,7 +121,77 @@ public class GameMapTests
             Assert.Equal(45f, p.Euler.Y);
             Assert.Equal(-5f, Assert.Single(m.Roads)[0].Z);
             Assert.Empty(m.Rails);
-            Assert.NotNull(m.Extras);
+            Assert.False(m.Extras!.Any);
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>Adds the extras' four entries: a loot profile "crates" (2 cans of beans a roll), a vending profile
+    /// "shop" (2 apples for 5 wood), two kits (a hoodie worn, a hatchet in belt slot 2, 3 cans of tuna; then another)
+    /// and an APC net of three nodes with one interest point.</summary>
+    internal static void AddExtras(WorldData w)
+    {
+        var loot = new PdLootCollection();
+        loot.Profiles.Add(new PdLootProfile
+        {
+            Filename = "crates", RefreshMin = 2, RefreshMax = 3,
+            Items = { new PdLootItem { Shortname = "can.beans", Minimum = 2, Maximum = 2, SkinId = 5, ItemName = "Beans", MinCondition = 0.5f } },
+        });
+        var vend = new PdVendCollection();
+        vend.Profiles.Add(new PdVendProfile { Filename = "shop", Items = { new PdVendItem { Sell = "apple", SellAmount = 2, Currency = "wood", CurrencyAmount = 5, MaxStock = 0 } } });
+        var kits = new PdKitCollection();
+        kits.Profiles.Add(new PdKitProfile
+        {
+            Filename = "spawn", Wear = { new PdKitItem { Shortname = "hoodie" } },
+            Belt = { new PdKitItem { Shortname = "hatchet", Slot = 2 } }, Main = { new PdKitItem { Shortname = "can.tuna", Amount = 3 } },
+        });
+        kits.Profiles.Add(new PdKitProfile { Filename = "other", Main = { new PdKitItem { Shortname = "apple" } } });
+        var paths = new PdServerPaths();
+        paths.Apc.Add(new PdApcNet
+        {
+            Nodes = { new PdApcNode { Position = new VectorData { x = 30f, z = 10f } }, new PdApcNode { Position = new VectorData { x = 30f, z = 40f } }, new PdApcNode { Position = new VectorData { x = 60f, z = 40f } } },
+            InterestNodes = { new PdApcInterest { Position = new VectorData { x = 45f, z = 45f }, NearestNode = 2 } },
+        });
+        w.maps.Add(new MapData { name = GameMap.LootEntry, data = PdProto.Write(loot) });
+        w.maps.Add(new MapData { name = GameMap.VendingEntry, data = PdProto.Write(vend) });
+        w.maps.Add(new MapData { name = GameMap.KitsEntry, data = PdProto.Write(kits) });
+        w.maps.Add(new MapData { name = GameMap.PathsEntry, data = PdProto.Write(paths) });
+    }
+
+    [Fact]
+    public void ExtrasAreReadFromTheMapsEntries()
+    {
+        var w = new WorldData { size = 256 };
+        w.maps.Add(new MapData { name = "terrain", data = new byte[5 * 5 * 2] });
+        AddExtras(w);
+        string path = Path.Combine(Path.GetTempPath(), "gamemap_" + Guid.NewGuid().ToString("N") + ".map");
+        try
+        {
+            MapFileWriter.Write(path, w);
+            MapExtras x = GameMap.Load(path, null).Extras!;
+            ExtLootProfile lp = x.Loot["crates"];
+            Assert.Equal((1, 1, 2, 3), (lp.AmountMin, lp.AmountMax, lp.RefreshMin, lp.RefreshMax));
+            ExtLootItem li = Assert.Single(lp.Items);
+            Assert.Equal(("can.beans", 2, 2, 5UL, "Beans", 0.5f, 1f), (li.Short, li.Min, li.Max, li.X!.Skin, li.X.Name, li.X.CondMin, li.X.Cond));
+            ExtVendItem vi = Assert.Single(x.Vending["shop"].Items);
+            Assert.Equal(("apple", 2, "wood", 5, 0, 1), (vi.Sell, vi.SellAmount, vi.Currency, vi.CurrencyAmount, vi.X!.Stock, vi.X.Refill));
+            // The first kit, each item with where it goes and its slot.
+            Assert.Equal(new[] { ("wear", "hoodie", 0, 1), ("belt", "hatchet", 2, 1), ("main", "can.tuna", 0, 3) },
+                x.Loadout!.Items.Select(i => (i.Where, i.Short, i.Slot, i.Amount)));
+            // Positions mirrored in z, as the prefabs' are.
+            ExtApcPath apc = Assert.Single(x.ApcPaths);
+            Assert.Equal(new System.Numerics.Vector3(30f, 0f, -40f), apc.Nodes[1]);
+            Assert.Equal(new System.Numerics.Vector3(45f, 0f, -45f), Assert.Single(apc.Interest));
+
+            // A missing entry, and one that won't decode, leave their parts empty.
+            w.maps.RemoveAll(m => m.name is GameMap.LootEntry or GameMap.PathsEntry);
+            w.maps.Find(m => m.name == GameMap.KitsEntry)!.data = new byte[] { 0xFF, 0xFF, 0xFF };
+            MapFileWriter.Write(path, w);
+            x = GameMap.Load(path, null).Extras!;
+            Assert.Empty(x.Loot);
+            Assert.Empty(x.ApcPaths);
+            Assert.Null(x.Loadout);
+            Assert.Single(x.Vending);
         }
         finally { File.Delete(path); }
     }

@@ -812,3 +812,55 @@ public class PlayTrainingTests
         Assert.Contains(notices, n => n.StartsWith("Revolver: in slot ") && n.EndsWith(", loaded. Reloading is free here."));
     }
 }
+
+public class PlayMapExtrasTests
+{
+    [Fact]
+    public void MapExtrasRollTheCrateGiveTheKitAndStockTheVendingMachine()
+    {
+        string[] pool = { "1 - assets/bundled/prefabs/radtown/crate_basic.prefab", "2 - assets/prefabs/deployable/vendingmachine/npcvendingmachines/npcvendingmachine_food.prefab" };
+        using var h = new ServerHarness("extras.map", cfg => cfg.PlaneSpeed = 100000, dir =>
+        {
+            var w = new RalleRex.MapIO.WorldData { size = 512 };
+            // 10 m above the sea everywhere.
+            w.maps.Add(new RalleRex.MapIO.MapData { name = "terrain", data = System.Runtime.InteropServices.MemoryMarshal.AsBytes(Enumerable.Repeat((short)16711, 129 * 129).ToArray().AsSpan()).ToArray() });
+            GameMapTests.AddExtras(w);
+            // The crate's category names the loot profile, the vending machine's its vending profile.
+            foreach (var (id, cat, x) in new[] { (1u, "Decor:crates", 20f), (2u, "Decor:shop", -20f) })
+                w.prefabs.Add(new RalleRex.MapIO.PrefabData
+                {
+                    category = cat, id = id, position = new RalleRex.MapIO.VectorData { x = x, y = 10f },
+                    rotation = new RalleRex.MapIO.VectorData(), scale = new RalleRex.MapIO.VectorData { x = 1f, y = 1f, z = 1f },
+                });
+            MapFileWriter.Write(Path.Combine(dir, "extras.map"), w);
+            Directory.CreateDirectory(Path.Combine(dir, "data"));
+            File.WriteAllLines(Path.Combine(dir, "data", "stringpool.txt"), pool);
+        });
+        Assert.True(ServerHarness.Wait(() => DorviTec.Server.Log.Recent.Any(l => l.Contains("map extras: 1 loot containers on a profile")
+            && l.EndsWith("1 loot profiles | 1 vending profiles | 1 APC paths | a loadout")), 5000));
+        var c = h.Connect("Ann", s => s.State == SessionState.InGame, setup: s => s.Pool = StringPool.FromLines(pool));
+        c.LobbyOp(LobbyOp.WorldLoaded);
+        ServerHarness.Pump(c, _ => false, 500);
+        h.Command("start now");
+        // The kit: worn, in the belt and in the pockets.
+        Assert.True(ServerHarness.Pump(c, s => s.Wear.Any(i => i?.DefId == 210) && s.Belt.Any(i => i?.DefId == 2) && s.Main.Concat(s.Belt).Any(i => i?.DefId == 312 && i.Amount == 3), 10000));
+        NetEntity Near(EntKind kind, float x)
+        {
+            Assert.Equal("teleported", h.Command($"tp {c.MyId} {x} -1.5"));
+            NetEntity? e = null;
+            Assert.True(ServerHarness.Pump(c, s => s.Predicted.Pos.Z < -1 && (e = s.Entities.Values.FirstOrDefault(n => n.Kind == kind && MathF.Abs(n.Pos.X - x) < 0.5f && MathF.Abs(n.Pos.Z) < 0.5f)) != null, 10000));
+            return e!;
+        }
+        // The crate rolled from its profile.
+        var crate = Near(EntKind.Container, 20);
+        c.Use(crate.Id);
+        Assert.True(ServerHarness.Pump(c, s => s.LootEntity == crate.Id && s.Loot.Any(i => i?.DefId == 311 && i.Amount == 2), 5000));
+        c.CloseLoot();
+        // The vending machine sells its profile's apples for wood.
+        var shop = Near(EntKind.Shop, -20);
+        h.Command($"give {c.MyId} wood 5");
+        Assert.True(ServerHarness.Pump(c, s => s.Main.Concat(s.Belt).Any(i => i?.DefId == 400), 5000));
+        c.ShopBuy(shop.Id, 0);
+        Assert.True(ServerHarness.Pump(c, s => s.Main.Concat(s.Belt).Sum(i => i?.DefId == 310 ? i.Amount : 0) == 2 && !s.Main.Concat(s.Belt).Any(i => i?.DefId == 400), 5000));
+    }
+}

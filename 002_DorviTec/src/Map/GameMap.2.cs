@@ -152,7 +152,7 @@ public sealed partial class GameMap
         }
         RailNet = RailNetwork.Build(Rails, PrefabRails.For(this));
         Objects = MapObjectSet.FromWorld(world, Size);
-        Extras = new MapExtras();
+        Extras = ReadExtras(world);
         if (Heights is { Length: > 0 } h)
         {
             short lo = short.MaxValue, hi = short.MinValue;
@@ -160,6 +160,64 @@ public sealed partial class GameMap
             MinHeight = ToMetres(lo);
             MaxHeight = ToMetres(hi);
         }
+    }
+
+    /// <summary>The map entries holding the extras' loot, vending, kit and path collections, named like <see cref="MapObjectSet.EntryName"/>.</summary>
+    public const string LootEntry = "rallerex.loot", VendingEntry = "rallerex.vending", KitsEntry = "rallerex.kits", PathsEntry = "rallerex.paths";
+
+    // The extras the map's entries hold: loot and vending profiles by their file name, the first kit, the APC nets.
+    // A missing entry, or one that won't decode, leaves its part empty.
+    private static MapExtras ReadExtras(WorldData? w)
+    {
+        var x = new MapExtras();
+        if (w == null) return x;
+        if (PdProto.Read<PdLootCollection>(Entry(w, LootEntry)!) is { } loot)
+            foreach (PdLootProfile p in loot.Profiles)
+            {
+                var lp = x.Loot[p.Filename] = new ExtLootProfile
+                {
+                    Name = p.Filename, RespawnMin = p.RespawnMin, RespawnMax = p.RespawnMax, RefreshMin = p.RefreshMin,
+                    RefreshMax = p.RefreshMax, AmountMin = p.AmountMin, AmountMax = p.AmountMax,
+                };
+                foreach (PdLootItem i in p.Items)
+                    lp.Items.Add(new ExtLootItem
+                    {
+                        Short = i.Shortname ?? "", Min = i.Minimum, Max = i.Maximum, Weight = i.Weight, Blueprint = i.Blueprint,
+                        X = new ExtItemDetails { Name = i.ItemName ?? "", Text = i.ItemText ?? "", Skin = i.SkinId, CondMin = i.MinCondition, Cond = i.MaxCondition },
+                    });
+            }
+        if (PdProto.Read<PdVendCollection>(Entry(w, VendingEntry)!) is { } vend)
+            foreach (PdVendProfile p in vend.Profiles)
+            {
+                var vp = x.Vending[p.Filename] = new ExtVendProfile { Name = p.Filename };
+                foreach (PdVendItem i in p.Items)
+                    vp.Items.Add(new ExtVendItem
+                    {
+                        Sell = i.Sell ?? "", SellAmount = i.SellAmount, SellBp = i.SellBp, Currency = i.Currency ?? "scrap",
+                        CurrencyAmount = i.CurrencyAmount, CurrencyBp = i.CurrencyBp, Weight = i.Weight,
+                        X = new ExtItemDetails { Stock = i.MaxStock, Refill = i.RefillAmount, RefillDelay = i.RefillDelay },
+                    });
+            }
+        if (PdProto.Read<PdKitCollection>(Entry(w, KitsEntry)!)?.Profiles.FirstOrDefault() is { } kit)
+        {
+            x.Loadout = new ExtLoadout();
+            foreach (var (where, items) in new[] { ("wear", kit.Wear), ("belt", kit.Belt), ("main", kit.Main) })
+                foreach (PdKitItem i in items)
+                    x.Loadout.Items.Add(new ExtLoadoutItem
+                    {
+                        Where = where, Short = i.Shortname ?? "", Amount = i.Amount, Slot = i.Slot, Skin = i.SkinId,
+                        X = new ExtItemDetails { Cond = i.Condition },
+                    });
+        }
+        if (PdProto.Read<PdServerPaths>(Entry(w, PathsEntry)!) is { } paths)
+            foreach (PdApcNet net in paths.Apc)
+            {
+                var ap = new ExtApcPath();
+                foreach (PdApcNode n in net.Nodes) ap.Nodes.Add(Mirror(n.Position));
+                foreach (PdApcInterest n in net.InterestNodes) ap.Interest.Add(Mirror(n.Position));
+                x.ApcPaths.Add(ap);
+            }
+        return x;
     }
 
     private static float ToMetres(float units) => -500f + units / 32766f * 1000f;
