@@ -143,14 +143,7 @@ public sealed partial class BotBrain
     private bool FallFollow(MoveState st)
     {
         if (!HumanInPlay(out BotMate human) || human.Mode == MoveMode.InPlane) return false;
-        Vector3 to = human.Pos - st.Pos;
-        to.Y = 0f;
-        float dist = to.Length();
-        // Under 0.1 m the direction is unreliable, so the yaw is kept.
-        if (dist > 0.1f) _yaw = MathF.Atan2(-to.X, -to.Z);
-        _mz = (sbyte)(dist > 6f ? 127 : 0);
-        // Dives nose-down only in freefall within 90 m of the human.
-        _pitch = st.Mode == MoveMode.Freefall && dist < 90f ? -1.2f : 0f;
+        FallTo(st, human.Pos);
         Doing = "falling after the team";
         return true;
     }

@@ -373,14 +373,16 @@ public sealed partial class BotBrain
         Doing = "plane";
     }
 
-    /// <summary>Glides toward the landing spot, diving once within 90 m of it, as FallFollow does toward the human.</summary>
+    /// <summary>Glides toward a spot (the landing spot, or the human for FallFollow), diving once within 90 m of it.</summary>
     void FallTo(MoveState st, Vector3 at)
     {
-        var to = at - st.Pos;
+        Vector3 to = at - st.Pos;
         to.Y = 0f;
         float dist = to.Length();
+        // Under 0.1 m the direction is unreliable, so the yaw is kept.
         if (dist > 0.1f) _yaw = MathF.Atan2(-to.X, -to.Z);
         _mz = (sbyte)(dist > 6f ? 127 : 0);
+        // Dives nose-down only in freefall within 90 m of the spot.
         _pitch = st.Mode == MoveMode.Freefall && dist < 90f ? -1.2f : 0f;
         Doing = "falling to the landing spot";
     }
