@@ -110,10 +110,12 @@ public class BotTests
             var seen = sent.Skip(start).Where(x => x.Other != null).ToList();
             var shots = seen.Where(x => (x.Cmd.Buttons & Buttons.Fire) != 0).ToList();
             // It faced away once the enemy showed up there, turned, and every shot left with the
-            // view on the enemy (within the aim step and the deliberate opening miss).
+            // view on the enemy: within the aim window, the enemy's steps since the bot looked, and
+            // the deliberate opening miss (metres, so wider in degrees once the shot enemy comes closer).
             Assert.True(Off(seen.First(x => MathX.Dist2D(x.Other!.Value, enemy) < 3)) > 90);
             Assert.NotEmpty(shots);
-            Assert.All(shots, x => Assert.True(Off(x) < 20, $"fired {Off(x):F0} degrees off"));
+            float Allowed(Sent x) => MathF.Atan2(BotDifficultyRules.OpeningMissFull(BotTier.Easy, 0), MathX.Dist2D(x.Me, x.Other!.Value)) * 180 / MathF.PI + BotAimRules.ShotOnAim + 6;
+            Assert.All(shots, x => Assert.True(Off(x) < Allowed(x), $"fired {Off(x):F0} degrees off, {Allowed(x):F0} allowed"));
         }
     }
 }
