@@ -258,7 +258,7 @@ public sealed partial class GameServer : INetEventListener
         // Rounds above the weapon's magazine size after the change go back to the inventory.
         int cap1 = gun.Weapon?.MagSize ?? 0;
         if (gun.Ammo > cap1)
-        { p.Inv.Give(new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap1, 0)); gun.Ammo = cap1; }
+        { GiveOrDrop(p, new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap1, 0)); gun.Ammo = cap1; }
         if (mc == ContainerId.Loot || gc == ContainerId.Loot)
             foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
     }
@@ -283,7 +283,7 @@ public sealed partial class GameServer : INetEventListener
         {
             int cap = g.Weapon?.MagSize ?? 0;
             if (g.Ammo > cap && g.Def?.Weapon != null)
-            { p.Inv.Give(new Item(AmmoTypes.Loaded(g), g.Ammo - cap, 0)); g.Ammo = cap; }
+            { GiveOrDrop(p, new Item(AmmoTypes.Loaded(g), g.Ammo - cap, 0)); g.Ammo = cap; }
         }
         if (gc == ContainerId.Loot || tc == ContainerId.Loot)
             foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
@@ -301,9 +301,18 @@ public sealed partial class GameServer : INetEventListener
         // The reload the weapon was mid-way through is void: the mod map changed under it.
         if (gc == ContainerId.Belt && gs == p.ActiveSlot) p.ReloadEnd = -1;
         int cap = gun.Weapon?.MagSize ?? 0;
-        if (gun.Ammo > cap) { p.Inv.Give(new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap, 0)); gun.Ammo = cap; }
+        if (gun.Ammo > cap) { GiveOrDrop(p, new Item(AmmoTypes.Loaded(gun), gun.Ammo - cap, 0)); gun.Ammo = cap; }
         if (p.Inv.Give(mod) > 0) DropItem(mod, p.Move.Pos + MathX.FlatForward(p.Yaw) * 0.9f + new Vector3(0, 0.5f, 0));
         if (gc == ContainerId.Loot) foreach (var lp in p.Looting!.Looters) SendContainer(lp, p.Looting);
+    }
+
+    /// <summary>Gives the item to the player; what does not fit lands in front of them.</summary>
+    private void GiveOrDrop(ServerPlayer p, Item it)
+    {
+        int left = p.Inv.Give(it);
+        if (left <= 0) return;
+        it.Amount = left;
+        DropItem(it, p.Move.Pos + MathX.FlatForward(p.Yaw) * 0.9f + new Vector3(0, 0.5f, 0));
     }
 
     /// <summary>The item context actions: eat, unload and split.</summary>
