@@ -239,8 +239,8 @@ public sealed partial class GameServer : INetEventListener
                     }
                     if (!p.God) p.Inv.Take(fuse.Id, 1);
                 }
-                else if (n.FuseLeft > CullMinDist)
-                    p.Inv.Give(new Item(fuse.Id));  // out before it has burnt itself out: it can still be used
+                else if (n.FuseLeft > 0)
+                    GiveOrDrop(p, new Item(fuse.Id));  // out before it has burnt itself out: it can still be used
                 break;
         }
 
