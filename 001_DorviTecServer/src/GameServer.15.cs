@@ -442,7 +442,7 @@ public sealed partial class GameServer : INetEventListener
     {
         // StopListing disposes and nulls _query. The pending ReceiveAsync then throws
         // ObjectDisposedException, which ends the loop.
-        while (Running || _query is not null)
+        while (Running && _query is not null)
         {
             try
             {
