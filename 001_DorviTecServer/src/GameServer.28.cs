@@ -329,7 +329,7 @@ public sealed partial class GameServer : INetEventListener
                 if (names.Count > 0) _mVars[varName] = names[(int)(_mRng.Next() * names.Count) % names.Count];
             }
             // value: a literal — {"set":"taken","value":false} for flags the script waits on
-            else if (o["value"] is JsonValue lit) _mVars[varName] = lit.TryGetValue<string>(out var s) ? s : (object)(double)lit;
+            else if (o["value"] is JsonValue lit) _mVars[varName] = lit.TryGetValue<string>(out var s) ? s : lit.TryGetValue<bool>(out var bv) ? bv : (object)(double)lit;
             // place: a spot computed now, anchored to a named point, monument or thing
             else if (o["place"] != null) { if (PlaceOf(o["place"], true) is { } pl) _mVars[varName] = pl; }
             // from + names: another variable's value mapped through a name table, or kept as it is
