@@ -306,7 +306,7 @@ public sealed partial class GameServer : INetEventListener
             int spots = (int)(tierSpots * Cfg.LootDensity);
             // Tries are capped at six per wanted spot, so 10 spots allow up to 60 tries. A density
             // that rounds to zero spots skips the monument.
-            for (int a = 0; a < spots * 6 && spots > 0; a++)
+            for (int a = 0, cap = spots * 6; a < cap && spots > 0; a++)
             {
                 float ang = rng.Next() * MathF.PI * 2, d = mon.Radius * 0.9f * MathF.Sqrt(rng.Next());
                 float x = mon.Pos.X + MathF.Cos(ang) * d, z = mon.Pos.Z + MathF.Sin(ang) * d;
