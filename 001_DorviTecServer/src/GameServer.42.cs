@@ -141,7 +141,7 @@ public sealed partial class GameServer : INetEventListener
             // interior cover the same turf the ground floor used to.
             foreach (var pc in pieces.Where(p => p.T == BlockType.Foundation))
             {
-                if (pieces.Any(q => q.L > pc.L && BuildGeo.DiagonalTriangle(q.Rot, q.T) < 0)) continue;
+                if (pieces.Any(q => q.I == pc.I && q.K == pc.K && q.L > pc.L && BuildGeo.DiagonalTriangle(q.Rot, q.T) < 0)) continue;
                 var at = blds.ToWorld(BuildGeo.CellLocal(pc.I, pc.K, pc.L) + new Vector3(rng.Range(-0.9f, .9f), 0.02f, rng.Range(-.9f, .9f)));
                 // Dividing by LootDensity makes higher density spawn more. At density 2, a roll of
                 // 0.5 gives 0.25, which means a scatter. At zero density the result is infinity or
