@@ -80,8 +80,8 @@ public sealed partial class GameServer
         {
             var self = P;
             var d = v.Def;
-            bool enemy = v.Driver is { } dr && dr.Team != self.Team;
-            foreach (var p in v.Passengers) enemy |= p != null && p.Team != self.Team;
+            bool enemy = v.Driver is { } dr && dr != self && (self.Team < 0 || dr.Team != self.Team);
+            foreach (var p in v.Passengers) enemy |= p != null && p != self && (self.Team < 0 || p.Team != self.Team);
             return new BotVehicle
             {
                 Id = v.Obj.Id, Type = d.Type, Pos = v.State.Pos, Yaw = v.State.Yaw, Speed = v.State.Speed,
