@@ -165,9 +165,12 @@ public sealed partial class GameServer : INetEventListener
             if (f.Phase == 0)
             {
                 // A waypoint counts as reached within 25 units. Passing the last one switches to
-                // dropping.
+                // dropping, or to leaving when there is nothing to drop.
                 if (dist < 25f && ++f.At >= f.Way.Count)
-                    f.Phase = 1;
+                {
+                    f.Phase = f.Drops.Count > 0 ? 1 : 2;
+                    f.LeaveAt = Time;
+                }
             }
             else if (f.Phase == 1)
             {
