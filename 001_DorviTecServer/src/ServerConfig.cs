@@ -170,7 +170,10 @@ public sealed class ServerConfig
         // An overlay of {"port":28300} changes only Port: MaxPlayers stays 100 and every zone
         // field not named keeps its value. Unknown keys are skipped, and a value of the wrong type
         // throws JsonException.
-        return JsonSerializer.Deserialize<ServerConfig>(baseNode, Json) ?? c;
+        var result = JsonSerializer.Deserialize<ServerConfig>(baseNode, Json);
+        if (result is null) return c;
+        result.HostToken = c.HostToken;
+        return result;
     }
 
     /// <summary>Recursive overwrite onto the same tree: objects present on both sides merge, anything else is replaced.</summary>
