@@ -413,7 +413,7 @@ public sealed partial class BotBrain
         return false;
     }
 
-    /// <summary>True while a team order is in force, except while the bot is out finding loot for the player.</summary>
+    /// <summary>True while a team order is in force, except while the bot brings the loot it found back to the player.</summary>
     private bool OffLeash(double now)
     {
         var k = Order(now).Kind;
@@ -600,7 +600,7 @@ public sealed partial class BotBrain
         var best = from; float bestScore = float.MaxValue;
         for (int i = 0; i < 16; i++)
         {
-            float a = i * MathF.Tau / RecallBoxAhead;
+            float a = i * MathF.Tau / 16;
             // Sixteen candidate points, 14 m past the edge.
             var q = z.Pos + new Vector3(MathF.Cos(a), 0, MathF.Sin(a)) * (z.Radius + 14f);
             q.Y = _b.Map.Height(q.X, q.Z);
