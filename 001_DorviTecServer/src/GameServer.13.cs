@@ -357,7 +357,7 @@ public sealed partial class GameServer : INetEventListener
                     if (free < 0) { tgt = p.Inv.Main; free = Array.FindIndex(tgt.Slots, x => x == null); }
                     if (free < 0) { Notice(p, "No free slot to split into."); return; }
                     item.Amount -= half; cont.Version++;
-                    tgt[free] = new Item(item.DefId, half, 0);
+                    tgt[free] = new Item(item.DefId, half, 0) { Mods = item.Mods?.ToList(), Condition = item.Condition, AmmoDef = item.AmmoDef };
                 }
                 break;
         }
@@ -378,7 +378,7 @@ public sealed partial class GameServer : INetEventListener
         var item = cont[slot]; if (item == null) return;
         if (amount <= 0 || amount >= item.Amount) cont[slot] = null;
         else { item.Amount -= amount; cont.Version++;
-               item = new Item(item.DefId, amount, 0); }
+               item = new Item(item.DefId, amount, 0) { Mods = item.Mods?.ToList(), Condition = item.Condition, AmmoDef = item.AmmoDef }; }
         if (c == ContainerId.Belt && slot == p.ActiveSlot) { p.ReloadEnd = -1; p.UseEnd = -1; } // a mid-reload MUST NOT complete into the next stack
         if (c == ContainerId.Loot)
         {

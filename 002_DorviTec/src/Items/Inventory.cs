@@ -387,7 +387,7 @@ namespace DorviTec.Items
             {
                 // Whole stack, or peel some off (right-drag).
                 if (amount == moving.Amount) { src[srcSlot] = null; dst[dstSlot] = moving; }
-                else { moving.Amount -= amount; src.Version++; dst[dstSlot] = new Item(moving.DefId, amount); }
+                else { moving.Amount -= amount; src.Version++; dst[dstSlot] = new Item(moving.DefId, amount) { Mods = moving.Mods?.ToList(), Condition = moving.Condition, AmmoDef = moving.AmmoDef }; }
                 return true;
             }
             // Same kind: top up the stack.
