@@ -320,9 +320,10 @@ public sealed partial class IoNet
         // the last pass produced.
         for (var pass = 0; pass < 24; pass++)
         {
-            // Senders register their frequency during Compute. A receiver computed before its
-            // sender in Nodes only sees it on the next pass.
+            // Senders with a live input register their frequency before Compute, so a receiver
+            // computed before its sender in Nodes still sees it.
             _live.Clear();
+            foreach (var n in Nodes) if (n.Kind == IoKind.RfSend && In(n, 0) > 0) _live.Add(n.Frequency);
             foreach (var n in Nodes) Compute(n);
             var moved = false;
             // Prev is cleared every pass, so a wire that stopped carrying power drops that input
@@ -341,6 +342,7 @@ public sealed partial class IoNet
             if (!moved) break;
         }
         _live.Clear();
+        foreach (var n in Nodes) if (n.Kind == IoKind.RfSend && In(n, 0) > 0) _live.Add(n.Frequency);
         // One more Compute so OutPow and Powered match the settled inputs, including when the pass
         // cap was reached.
         foreach (var n in Nodes) Compute(n);
