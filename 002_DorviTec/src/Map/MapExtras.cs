@@ -179,7 +179,7 @@ public sealed class ExtLootProfile
     {
         var got = new List<(ExtLootItem, int)>();
         // When AmountMax is at or below AmountMin, the count is exactly AmountMin.
-        int n = AmountMax > AmountMin ? AmountMin + rng.Range(0, AmountMax - AmountMin) : AmountMin;
+        int n = AmountMax > AmountMin ? AmountMin + rng.Range(0, AmountMax - AmountMin + 1) : AmountMin;
         var pool = new List<ExtLootItem>(Items);
         // Items are drawn without replacement, so a roll never repeats an item and stops early
         // once the pool runs out. Each remaining item is equally likely.
@@ -188,7 +188,7 @@ public sealed class ExtLootProfile
             int k = rng.Range(0, pool.Count);
             var it = pool[k];
             pool.RemoveAt(k);
-            int amt = it.Max > it.Min ? it.Min + rng.Range(0, it.Max - it.Min) : it.Min;
+            int amt = it.Max > it.Min ? it.Min + rng.Range(0, it.Max - it.Min + 1) : it.Min;
             // An amount below 1, from a zero or negative Min, becomes 1.
             got.Add((it, Math.Max(1, amt)));
         }
