@@ -43,6 +43,6 @@ public static class MapGrid
     public static string NameAt(GameMap map, float x, float z)
     {
         var (col, row) = Of(map, x, z);
-        return Name(col, row);
+        return Name(col, Cells(map.Size) - 1 - row);
     }
 }
