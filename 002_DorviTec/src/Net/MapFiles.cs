@@ -157,6 +157,7 @@ public sealed class MapFileWriter : IDisposable
             if (_ahead.Count < 1_000_000) _ahead[offset] = data.Length;
             else _gap = true; // stop hashing incrementally; the whole-file check still decides
         }
+        else _gap = true; // bytes behind the edge may differ from what was hashed
     }
 
     public bool Finish(string expectedSha1)
