@@ -173,6 +173,14 @@ public class GameMapTests
             Assert.Equal((1, 1, 2, 3), (lp.AmountMin, lp.AmountMax, lp.RefreshMin, lp.RefreshMax));
             ExtLootItem li = Assert.Single(lp.Items);
             Assert.Equal(("can.beans", 2, 2, 5UL, "Beans", 0.5f, 1f), (li.Short, li.Min, li.Max, li.X!.Skin, li.X.Name, li.X.CondMin, li.X.Cond));
+            // A roll reaches the top of each range: the count's and the item's.
+            var two = new ExtLootProfile { AmountMin = 1, AmountMax = 2 };
+            two.Items.Add(new ExtLootItem { Short = "wood", Min = 1, Max = 2 });
+            two.Items.Add(new ExtLootItem { Short = "stones", Min = 1, Max = 2 });
+            var rng = new Rng(7);
+            var rolls = Enumerable.Range(0, 40).Select(_ => two.Roll(rng)).ToList();
+            Assert.Contains(rolls, r => r.Count == 2);
+            Assert.Contains(rolls, r => r.Any(g => g.N == 2));
             ExtVendItem vi = Assert.Single(x.Vending["shop"].Items);
             Assert.Equal(("apple", 2, "wood", 5, 0, 1), (vi.Sell, vi.SellAmount, vi.Currency, vi.CurrencyAmount, vi.X!.Stock, vi.X.Refill));
             // The first kit, each item with where it goes and its slot.
@@ -194,6 +202,19 @@ public class GameMapTests
             Assert.Single(x.Vending);
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void RadioReceiverHearsASenderListedAfterIt()
+    {
+        var net = new IoNet();
+        var recv = new IoNode { Kind = IoKind.RfReceive, Frequency = 5 };
+        var send = new IoNode { Kind = IoKind.RfSend, Frequency = 5 };
+        var gen = new IoNode { Kind = IoKind.Generator, Amount = 10, Out = new[] { (send, 0) }, OutPow = new int[1] };
+        net.Nodes.AddRange(new[] { recv, gen, send });
+        net.Step(0f);
+        Assert.True(send.Powered);
+        Assert.True(recv.Powered);
     }
 
     [Fact]

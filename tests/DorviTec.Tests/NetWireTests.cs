@@ -117,4 +117,19 @@ public class NetWireTests
         SamePlayer(Runner, play.Players[7], lights: false);
         SamePlayer(Gunner, play.Players[300], lights: false);
     }
+
+    [Fact]
+    public void AMapChunkWrittenAgainIsCheckedAsItLiesOnDisk()
+    {
+        string target = Path.Combine(Path.GetTempPath(), "mapfile_" + Guid.NewGuid().ToString("N") + ".map");
+        byte[] first = { 1, 2, 3, 4 }, again = { 9, 9 };
+        using (var w = new DorviTec.Net.MapFileWriter(target, 4))
+        {
+            w.Write(0, first);
+            w.Write(0, again);
+            // The file now holds 9 9 3 4, and that is what its hash must be checked against.
+            Assert.True(w.Finish(MapFiles.Hex(System.Security.Cryptography.SHA1.HashData(new byte[] { 9, 9, 3, 4 }))));
+        }
+        File.Delete(target);
+    }
 }
