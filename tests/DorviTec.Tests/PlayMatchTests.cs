@@ -79,7 +79,7 @@ public class PlayMatchTests
         { "format": 1, "id": "late", "name": "Late",
           "stages": [
             { "id": "wait", "objective": "Hold on",
-              "do": [ { "marker": "Camp", "id": "camp", "at": { "pos": [0, 0, 0] } }, { "give": "wood:10" } ],
+              "do": [ { "marker": "Camp", "id": "camp", "at": { "pos": [0, 0, 0] } }, { "give": "wood:10" }, { "set": "camped", "value": true } ],
               "until": { "timer": 1 }, "then": [ { "goto": "lose" } ] },
             { "id": "skipped", "do": [ { "win": true } ] },
             { "id": "lose", "do": [ { "fail": "Too slow" } ] } ] }
@@ -158,6 +158,8 @@ public class PlayMatchTests
         // a second later the timer moves on; "then" jumps past the winning stage to the failing one
         Assert.True(ServerHarness.Pump(c, s => s.Mission?.Result == 2 && s.Match.Phase == MatchPhase.Ended, 10000));
         Assert.Equal("Too slow", c.Mission!.EndText);
+        // every action ran, the flag set from a literal too
+        Assert.DoesNotContain(DorviTec.Server.Log.Recent, l => l.Contains("mission late: action"));
     }
 
     [Fact]
