@@ -1,6 +1,6 @@
 // Stand-in for the game client run headless as the collision baker: RoyaleServer starts it (ROYALE_BAKER) as
 // `<exe> --headless [--path <project>] -- --bake <full map path>` when a file map's `.col` sidecar is missing or
-// stale (GameServer.5.cs, AutoBakeIfNeeded), and judges success only by the sidecar being current afterwards.
+// stale (GameServer.BansAndBradley.cs, AutoBakeIfNeeded), and judges success only by the sidecar being current afterwards.
 // It writes `<map>.col` through the library's own PrefabColliders, stamped with the map's hash, holding the map's
 // own placed objects (MapObjectSet.AddToBake). Rust's prefab meshes, doors and ladders come from the game's
 // assets, which only the real client has, so this bake holds none of them, and it leaves a `.pop` file as it is.

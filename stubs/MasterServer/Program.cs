@@ -1,9 +1,9 @@
 // Stand-in for the web services outside this repository that RoyaleServer (001) talks to:
-//  - the master server's listing: POST <master_url>?heartbeat=1 with the status JSON (GameServer.15.cs, Heartbeat);
+//  - the master server's listing: POST <master_url>?heartbeat=1 with the status JSON (GameServer.LocksAndMapExtras.cs, Heartbeat);
 //  - the demo upload after a match: POST demo_upload.php beside master_url, X-RR-Port / X-RR-Name (GameServer.Net.cs, DemoUpload);
-//  - the leaderboard ledger: POST <leaderboard_url>?report=1, HMAC-signed (GameServer.35.cs, SendStatsReport; StatsReport.Sign);
-//  - the shared ban list: GET <ban_list_url> (GameServer.5.cs, TickSharedBans);
-//  - the web host clients fetch file maps from: map_url / map_col_url / map_pop_url with {hash} (GameServer.16.cs, SendMapUrls;
+//  - the leaderboard ledger: POST <leaderboard_url>?report=1, HMAC-signed (GameServer.Machines.cs, SendStatsReport; StatsReport.Sign);
+//  - the shared ban list: GET <ban_list_url> (GameServer.BansAndBradley.cs, TickSharedBans);
+//  - the web host clients fetch file maps from: map_url / map_col_url / map_pop_url with {hash} (GameServer.Lobby.cs, SendMapUrls;
 //    ClientSession.TryHttpMap).
 // Usage: MasterServer <port> <folder> [leaderboard_key]
 // It listens on http://127.0.0.1:<port>/ only. What is posted is kept in <folder> (heartbeat.json, reports.jsonl,
