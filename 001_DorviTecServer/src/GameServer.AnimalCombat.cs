@@ -50,9 +50,9 @@ public sealed partial class GameServer : INetEventListener
         if (Time < a.SteerUntil) want += a.Steer;           // stepping around a wall the old way kept hitting
         a.Yaw = TurnTo(a.Yaw, want, d.TurnRate * (a.Speed > d.WalkSpeed * 1.5f ? 1.5f : 1f) * dt);
         float turn = MathF.Abs(MathX.WrapAngle(want - a.Yaw));
-        // Sharp turns cost speed. Over 1.2 rad it uses the OrderInterval factor, over 0.5 rad it
+        // Sharp turns cost speed. Over 1.2 rad it uses the 0.3 factor, over 0.5 rad it
         // uses 0.7; at a turn of 0.8 rad, speed 4 becomes 2.8.
-        float spd = a.Speed * (turn > 1.2f ? OrderInterval : turn > .5f ? .7f : 1f);
+        float spd = a.Speed * (turn > 1.2f ? 0.3f : turn > .5f ? .7f : 1f);
 
         Vector3 fwd = MathX.FlatForward(a.Yaw);
         // Probing is the costly check, so it runs at most every 0.2 s.
@@ -66,8 +66,8 @@ public sealed partial class GameServer : INetEventListener
             {
                 // The first blocked probe picks an open side. Later blocked probes in the same
                 // window flip it and scale it by DoorStepMax.
-                if (Time >= a.SteerUntil) { a.Steer = OpenSide(a, look); a.SteerUntil = Time + DoorCloseTime; }
-                else a.Steer = -a.Steer * DoorStepMax;
+                if (Time >= a.SteerUntil) { a.Steer = OpenSide(a, look); a.SteerUntil = Time + 1.2; }
+                else a.Steer = -a.Steer * 1.3f;
                 // Past 2.6 rad of steer it gives up on going round. The goal becomes 6 units
                 // straight back and is held for 3 seconds.
                 if (MathF.Abs(a.Steer) > 2.6f) { a.Goal = a.Pos - fwd * 6; a.Steer = 0; a.SteerUntil = 0; a.GoalUntil = Time + 3; }
@@ -76,7 +76,7 @@ public sealed partial class GameServer : INetEventListener
         }
         Vector3 at = a.Pos + fwd * spd * dt;
         // Bad ground ahead: no move this tick, and it steers to one side for a second.
-        if (!AnimalFootOk(a, at)) { a.SteerUntil = Time + 1; a.Steer = _rng.Chance(.5f) ? DoorStepMax : -1.3f; return; }
+        if (!AnimalFootOk(a, at)) { a.SteerUntil = Time + 1; a.Steer = _rng.Chance(.5f) ? 1.3f : -1.3f; return; }
         float depth = SolidDepth(a, at, fwd);
         // A step is refused only if it does not lessen the overlap. An animal already inside a box
         // may still move out of it, and the 1e-4 keeps float noise from reading as "no deeper".
@@ -199,7 +199,7 @@ public sealed partial class GameServer : INetEventListener
         AnimalDef d = a.D;
         // Bites are never less than half a second apart.
         a.NextAttack = Time + MathF.Max(.5f, d.AttackRate);
-        a.AttackUntil = Time + PoolLiftAfter;
+        a.AttackUntil = Time + 0.6;
         float dmg = DamageModel.Player(d.Damage, HitArea.Head, 1f, t.Inv, DamageType.Melee);
         Vector3 push = t.Move.Pos - a.Pos; push.Y = 0;
         // When the two are stacked, the push falls back to +Z.
@@ -221,7 +221,7 @@ public sealed partial class GameServer : INetEventListener
         AnimalDef d = s.D;
         Vector3 fwd = MathX.FlatForward(yaw);
         // The whole corpse is the target once it has been shot down; alive, it's the ribs.
-        float rr = s.Dead ? MathF.Max(SwingStrike, d.Height * .4f) : MathF.Max(.15f, d.Height * .42f);
+        float rr = s.Dead ? MathF.Max(0.2f, d.Height * .4f) : MathF.Max(.15f, d.Height * .42f);
         float seg = MathF.Max(0, d.Length * .5f - rr * .6f);
         Vector3 middle = pos + new Vector3(0, s.Dead ? rr * .9f : d.Height * .62f, 0);
         return (middle - fwd * seg, middle + fwd * seg, rr);
@@ -303,7 +303,7 @@ public sealed partial class GameServer : INetEventListener
         // The hammer is absorbed by the animal and deals no damage.
         if (it.DefId == ItemDefs.Hammer) return true;
         float dmg = w.DamageTypes != null ? w.DamageTypes.Sum() : w.Damage;
-        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = -dir, Flags = 1 }, at, SciHealth);
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = -dir, Flags = 1 }, at, 60f);
         DamageAnimal(s, dmg, p, at, dir);
         return true;
     }
@@ -354,7 +354,7 @@ public sealed partial class GameServer : INetEventListener
     void HarvestCorpse(ServerPlayer p, Item it, SAnimal s, Vector3 at)
     {
         RGather? flesh = AnimalHarvest.Flesh(it.DefId == 0 ? null : it.Def);
-        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = Vector3.UnitY, Flags = 1 }, at, SciHealth);
+        EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Dir = Vector3.UnitY, Flags = 1 }, at, 60f);
         if (flesh == null)
         { Notice(p, $"Use a rock or a sharp tool (hatchet, pickaxe, machete, knife...) to harvest the {s.D.Name.ToLowerInvariant()}."); return; }
         if (!AnimalHarvest.Hit(s.D, s.Left, ref s.GatherHp, flesh, _gathered)) return;
@@ -386,7 +386,7 @@ public sealed partial class GameServer : INetEventListener
         {
             if (Vector3.DistanceSquared(s.Pos, view) > 220f * 220f) continue;
             _animalSnaps.Add(new AnimalSnap { Id = s.Id, Type = s.D.Type, Anim = s.Anim, Pos = s.Pos, Yaw = s.Yaw, Target = s.Target?.Id ?? 0,
-                Hp = (byte)Math.Clamp((int)MathF.Round((s.Dead ? AnimalHarvest.Fraction(s.D, s.GatherHp) : s.Health / s.D.Health) * TrainingFuel), s.Dead ? 1 : 0, 255) });
+                Hp = (byte)Math.Clamp((int)MathF.Round((s.Dead ? AnimalHarvest.Fraction(s.D, s.GatherHp) : s.Health / s.D.Health) * 255f), s.Dead ? 1 : 0, 255) });
             if (_animalSnaps.Count >= 120) break;
         }
         // Animals out of range go away, and an empty list is the news that they did; but no
@@ -411,7 +411,7 @@ public sealed partial class GameServer : INetEventListener
             ServerPlayer? near = a.Length > 2 ? Find(a[2]) : Players.Values.FirstOrDefault(x => x.Alive && !x.Npc);
             SAnimal? best = near == null ? null : _animals.Where(x => !x.Dead).OrderBy(x => Vector3.Distance(x.Pos, near.Move.Pos)).FirstOrDefault();
             // near is non-null past the first test, since best is null whenever near is.
-            if (best == null || Vector3.Distance(best.Pos, near!.Move.Pos) > SciHealth) { reply("no animal near"); return; }
+            if (best == null || Vector3.Distance(best.Pos, near!.Move.Pos) > 60f) { reply("no animal near"); return; }
             KillAnimal(best, null);
             reply($"killed the {best.D.Name.ToLowerInvariant()} (#{best.Id})");
             return;

@@ -317,7 +317,7 @@ public sealed partial class GameServer : INetEventListener
             if (!Map.IsLand(p.X, p.Z) || !InHabitat(d, p.X, p.Z)) continue;
             // Keep 30 m clear of every safe zone's edge.
             if (Map.SafeZones.Any(z => Vector3.Distance(z.Pos, p) < z.Radius + 30)) continue;
-            if (Map.Monuments.Any(m => Vector3.Distance(m.Pos, p) < m.Radius * 0.8f + RockDps)) continue;
+            if (Map.Monuments.Any(m => Vector3.Distance(m.Pos, p) < m.Radius * 0.8f + 10f)) continue;
             if (!AnimalCanStand(p, d)) continue;
             if (NearHouse(new(p.X, p.Z), 6)) continue;
             if (StructureAt(p, d.Radius + 1)) continue;
@@ -446,7 +446,7 @@ public sealed partial class GameServer : INetEventListener
             }
             else if (d.Temper == AnimalTemper.Timid && nearD < d.Sense * (near.LastInput.Has(Buttons.Sprint) ? 1f : 0.6f) && !near.Move.Crouched)
             { a.FleeFrom = near.Move.Pos; a.FleeUntil = Time + _rng.Range(5f, 9f); a.Anim = AnimalAnim.Run; a.Speed = d.RunSpeed; return; }
-            else if (d.Temper == AnimalTemper.Defensive && nearD < 3.5f && _rng.Chance(SwingStrike))
+            else if (d.Temper == AnimalTemper.Defensive && nearD < 3.5f && _rng.Chance(0.2f))
             { t = a.Target = near; a.AngryUntil = Time + 8; }
         }
 
@@ -464,7 +464,7 @@ public sealed partial class GameServer : INetEventListener
         {
             // After reaching a goal, the animal pauses half the time.
             if (a.Speed > 0 && _rng.Chance(0.5f))
-            { a.Speed = 0; a.Anim = AnimalAnim.Idle; a.GoalUntil = Time + _rng.Range(3, RockDps); a.Goal = a.Pos; }
+            { a.Speed = 0; a.Anim = AnimalAnim.Idle; a.GoalUntil = Time + _rng.Range(3, 10f); a.Goal = a.Pos; }
             else
             {
                 for (int k = 0; k < 6; k++)
@@ -478,7 +478,7 @@ public sealed partial class GameServer : INetEventListener
                     if (StructureAt(g, d.Radius + 0.5f)) continue;
                     a.Goal = g; break;
                 }
-                a.GoalUntil = Time + _rng.Range(RockDps, 25);
+                a.GoalUntil = Time + _rng.Range(10f, 25);
                 a.Speed = d.WalkSpeed; a.Anim = AnimalAnim.Walk;
             }
         }

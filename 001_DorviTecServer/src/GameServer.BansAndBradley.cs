@@ -119,7 +119,7 @@ public sealed partial class GameServer : INetEventListener
             var aim = Vector3.Normalize(who.Move.Pos + new Vector3(0, who.Move.Crouched ? 0.7f : 1.1f, 0)
                     + who.Move.Vel * (bestD / MathF.Max(1, w.ProjectileSpeed)) - eye);
             uint fseed = (uint)_rng.NextU64();
-            EventAll(new GameEvent { Kind = EvKind.Shot, A = 0, Def = gun!.Id, Pos = eye, Dir = aim, Seed = fseed, Value = 3f }, eye, TrackPerTrain, null, null);
+            EventAll(new GameEvent { Kind = EvKind.Shot, A = 0, Def = gun!.Id, Pos = eye, Dir = aim, Seed = fseed, Value = 3f }, eye, 900f, null, null);
             _projectiles.Add(new Projectile
             {
                 Pos = eye, Vel = Spread.Apply(aim, 3f, fseed, 0, null) * Ballistics.Speed(w, fseed, 0),
@@ -325,7 +325,7 @@ public sealed partial class GameServer : INetEventListener
         if (a.Length > 2 && a[2] == "off") { RemoveBradley(); return "bradley removed"; }
         if (a.Length > 2 && a[2] == "status")
             return _bradley == null ? "no bradley"
-                : $"phase {_phase} pos {_bradley.Pos.X:F0},{_bradley.Pos.Z:F0} hp {_bradley.Health:F0} target {_bradley.Target?.Name ?? "none"} seen {Time - _bradley.TargetSeen:F1}s ago path {_bradley.Path.Count} next coax {_bradley.NextCoax - Time:F1} los {World.LineOfSight(_bradley.Pos + new Vector3(0, 2.7f, 0), p.Move.Pos + new Vector3(0, DoorStepMax, 0), _bradley.Obj.Id)} safe {ProtectingSafeZone(p.Move.Pos)?.Name ?? "no"} alive {p.Alive} inmatch {p.InMatch} mode {p.Move.Mode}";
+                : $"phase {_phase} pos {_bradley.Pos.X:F0},{_bradley.Pos.Z:F0} hp {_bradley.Health:F0} target {_bradley.Target?.Name ?? "none"} seen {Time - _bradley.TargetSeen:F1}s ago path {_bradley.Path.Count} next coax {_bradley.NextCoax - Time:F1} los {World.LineOfSight(_bradley.Pos + new Vector3(0, 2.7f, 0), p.Move.Pos + new Vector3(0, 1.3f, 0), _bradley.Obj.Id)} safe {ProtectingSafeZone(p.Move.Pos)?.Name ?? "no"} alive {p.Alive} inmatch {p.InMatch} mode {p.Move.Mode}";
         if (a.Length > 2 && a[2] == "hit") { if (_bradley == null) return "no bradley"; DamageBradley(float.Parse(a[3], System.Globalization.CultureInfo.InvariantCulture), p, _bradley.Pos); return $"health {(_bradley?.Health ?? 0):F0}"; }
         RemoveBradley();
         var ring = DorviTec.Vehicles.BradleyPatrol.Ring(Map, World, p.Move.Pos, 45, _bradScratch, 14, 10);
@@ -396,8 +396,8 @@ public sealed partial class GameServer : INetEventListener
             {
                 if (p.Npc || !p.Alive || !p.InMatch || p.Move.Mode is MoveMode.Swim or MoveMode.VineClimb or MoveMode.Driving) continue;
                 float d = Vector3.Distance(p.Move.Pos, b.Pos);
-                if (d > CullMinDist || d >= bestD || ProtectingSafeZone(p.Move.Pos) != null) continue; // the turret only reaches this far, and a protected body is not in the game to be shot
-                if (!World.LineOfSight(eye, p.Move.Pos + new Vector3(0, DoorStepMax, 0), b.Obj.Id)) continue;
+                if (d > 100f || d >= bestD || ProtectingSafeZone(p.Move.Pos) != null) continue; // the turret only reaches this far, and a protected body is not in the game to be shot
+                if (!World.LineOfSight(eye, p.Move.Pos + new Vector3(0, 1.3f, 0), b.Obj.Id)) continue;
                 best = p; bestD = d;
             }
             if (best != null) { b.Target = best; b.TargetSeen = Time; }
@@ -407,7 +407,7 @@ public sealed partial class GameServer : INetEventListener
         {
             ServerPlayer t = b.Target;
             if (!t.Alive || !t.InMatch
-                || Time - b.TargetSeen > DigForget || Vector3.Distance(t.Move.Pos, b.Pos) > 120.00001f) // out of reach or unseen for long enough: drop them
+                || Time - b.TargetSeen > 45d || Vector3.Distance(t.Move.Pos, b.Pos) > 120.00001f) // out of reach or unseen for long enough: drop them
                 b.Target = null;
         }
 

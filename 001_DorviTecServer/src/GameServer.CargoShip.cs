@@ -55,7 +55,7 @@ public sealed partial class GameServer : INetEventListener
             var s = cg.V.State;
             // 9.5 - 3 puts the cut 6.5 m above the ship's Y, so boats above that are on the deck.
             if (boatPos.Y > s.Pos.Y + 9.5f - 3f) { continue; } // up on the deck
-            if (CargoShipData.HullDistance(s.Pos, s.Yaw, boatPos) > SafeZoneBuildMargin) { continue; }
+            if (CargoShipData.HullDistance(s.Pos, s.Yaw, boatPos) > 12f) { continue; }
             var (ladder, dist) = CargoShipData.NearestLadder(s.Pos, s.Yaw, boatPos);
             if (dist > 30f) { continue; }
             // Outboard of the deck edge, on the water: the F on these rungs climbs.
@@ -178,7 +178,7 @@ public sealed partial class GameServer : INetEventListener
                 if (o.Def.Class != VehicleClass.Water || ReferenceEquals(o, v)) { continue; }
                 var oDr = o.Driver;
                 if (oDr == null || oDr.Bot) { continue; }
-                if (CargoShipData.HullDistance(v.State.Pos, v.State.Yaw, o.State.Pos) > SafeZoneBuildMargin) { continue; }
+                if (CargoShipData.HullDistance(v.State.Pos, v.State.Yaw, o.State.Pos) > 12f) { continue; }
                 if (_cargoHintAt.TryGetValue(oDr.Id, out var hintAt) && Time - hintAt < 20d) { continue; }
                 _cargoHintAt[oDr.Id] = Time;
                 Notice(oDr, "You are beside the cargo ship: F gets you out of the boat at its nearest side ladder (then F on the ladder, W climbs).");
@@ -192,15 +192,15 @@ public sealed partial class GameServer : INetEventListener
         // The wrapped delta turns carried entities the short way round.
         float yawDelta = MathX.WrapAngle(v.State.Yaw - at.Yaw);
         // ToList takes the list before any MoveEntity call changes cells.
-        foreach (var e in EntitiesNear(at.Pos, LoadProtectSeconds).ToList())
+        foreach (var e in EntitiesNear(at.Pos, 90f).ToList())
         {
             if (e.Kind is not (EntKind.Container or EntKind.WorldItem or EntKind.Collectible or EntKind.Deployable))
             {
                 continue;
             }
             // World entities are never carried. The deck test uses a point lifted by
-            // OrderInterval.
-            if (e.Net.World || !CargoShipData.OnDeck(at.Pos, at.Yaw, e.Net.Pos + new Vector3(0f, OrderInterval, 0f))) { continue; }
+            // 0.3.
+            if (e.Net.World || !CargoShipData.OnDeck(at.Pos, at.Yaw, e.Net.Pos + new Vector3(0f, 0.3f, 0f))) { continue; }
             var np = CargoShipData.ToWorld(v.State.Pos, v.State.Yaw, CargoShipData.ToLocal(at.Pos, at.Yaw, e.Net.Pos));
             MoveEntity(e, np, MathX.WrapAngle(e.Net.Yaw + yawDelta));
         }
@@ -274,7 +274,7 @@ public sealed partial class GameServer : INetEventListener
         var dock = HarborDock(harbor, monRadius);
         // With no quay points, the bow only has to come within max(SciHealth, r) of the harbor
         // centre.
-        if (dock.Count == 0) { return MathX.Dist2D(bowPlanted, harbor) <= MathF.Max(SciHealth, r); }
+        if (dock.Count == 0) { return MathX.Dist2D(bowPlanted, harbor) <= MathF.Max(60f, r); }
         float nearest = float.MaxValue;
         foreach (var q in dock) { nearest = MathF.Min(nearest, MathX.Dist2D(bowPlanted, q)); }
         // A ship stopped by a grounding in the last 6 s gets twice the reach, so a bow that struck

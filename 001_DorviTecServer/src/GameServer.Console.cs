@@ -35,7 +35,7 @@ public sealed partial class GameServer : INetEventListener
                       $"({Map.Size} m) | phase {_phase} | players {Players.Count} ({Players.Values.Count(p => p.Bot)} bots), alive {Players.Values.Count(p => p.Alive)}, " +
                       $"teams alive {AliveTeams().Count()} | entities {_entities.Count} | tick avg {AvgTickMs:F2} ms max {MaxTickMs:F2} ms" +
                       (_zone != null
-                          ? $" | zone phase {_zone.State.Phase + 1}/{_zone.PhaseCount} t={_zone.ZoneTime / SciHealth:F1}min match {(Time - _matchStart) / 60.0:F1}min kills {_zone.EnemyKills}"
+                          ? $" | zone phase {_zone.State.Phase + 1}/{_zone.PhaseCount} t={_zone.ZoneTime / 60f:F1}min match {(Time - _matchStart) / 60.0:F1}min kills {_zone.EnemyKills}"
                           : ""));
                 break;
             case "players":
@@ -169,7 +169,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     for (var t = 0f; t < sec; t += 1f)
                         _zone.Update(1f);
-                    reply($"zone advanced to {_zone.ZoneTime / SciHealth:F1} min");
+                    reply($"zone advanced to {_zone.ZoneTime / 60f:F1} min");
                 }
 
                 // The index is checked against _safeState and then used on Map.SafeZones, so both
@@ -186,8 +186,8 @@ public sealed partial class GameServer : INetEventListener
                 var st = _zone.State;
                 reply(
                     $"phase {st.Phase + 1}/{_zone.PhaseCount} {(st.Shrinking ? "shrinking" : "waiting")} r={st.CurRadius:F0}->{st.NextRadius:F0} " +
-                    $"dps={st.Dps} speed={st.Speed:F2}x zone={_zone.ZoneTime / SciHealth:F1}min " +
-                    $"real={_zone.Elapsed / SciHealth:F1}min next in {st.SecondsToNext:F0}s, " +
+                    $"dps={st.Dps} speed={st.Speed:F2}x zone={_zone.ZoneTime / 60f:F1}min " +
+                    $"real={_zone.Elapsed / 60f:F1}min next in {st.SecondsToNext:F0}s, " +
                     $"kill bonus {_zone.KillBonus:F0}s x {_zone.EnemyKills}");
                 break;
             case "give":
@@ -486,7 +486,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     // Turning god mode on also heals and stops bleeding. Turning it off leaves
                     // health as it is.
-                    gp2.Health = CullMinDist;
+                    gp2.Health = 100f;
                     gp2.Bleeding = false;
                 }
 
@@ -548,7 +548,7 @@ public sealed partial class GameServer : INetEventListener
                     break;
                 }
 
-                hp2.Health = CullMinDist;
+                hp2.Health = 100f;
                 hp2.Bleeding = false;
                 reply("healed");
                 break;
@@ -657,7 +657,7 @@ public sealed partial class GameServer : INetEventListener
                                 detail.Append('\n').Append(
                                     $"  sunk {bestD:F2} m: {ItemDefs.Get(it.Net.Def)?.Name} at {p.X:F1},{p.Y:F2},{p.Z:F1} on {best.Type} L{best.L}");
                         }
-                        else if (bestD > OrderInterval)
+                        else if (bestD > 0.3f)
                             over++;
                     }
 
@@ -695,7 +695,7 @@ public sealed partial class GameServer : INetEventListener
                                              MathF.Abs(h.Y - p.Y) < 2.5f))
                             continue;
                         probed++;
-                        var r = BotNav.RoutesIn(World, p, Time, RockDps);
+                        var r = BotNav.RoutesIn(World, p, Time, 10f);
                         // More than 2.4 m above the terrain counts as an upper floor.
                         var elevated = p.Y - Map.Height(p.X, p.Z) > 2.4f;
                         if (elevated)

@@ -30,7 +30,7 @@ public sealed partial class GameServer : INetEventListener
                 // A great snow patch at (or next to) an Arctic Research base
                 var a = _snowAnchors[(int)(rng.Next() * _snowAnchors.Count) % _snowAnchors.Count];
                 // The patch lies between TurretRange and TurretRange + 60 m from the anchor.
-                float ang = rng.Next() * MathF.PI * 2, d = TurretRange + rng.Next() * 60f;
+                float ang = rng.Next() * MathF.PI * 2, d = 70f + rng.Next() * 60f;
                 p = new Vector3(a.X + MathF.Cos(ang) * d, 0, a.Z + MathF.Sin(ang) * d);
                 // A normal Y of 0.94 rejects slopes steeper than about 20 degrees.
                 if (!Map.IsLand(p.X, p.Z) || Map.Normal(p.X, p.Z).Y < 0.94f) continue;
@@ -273,11 +273,11 @@ public sealed partial class GameServer : INetEventListener
             float ang = rng.Next() * MathF.PI * 2, d = z.Radius * 0.6f * MathF.Sqrt(rng.Next());
             float x = z.Pos.X + MathF.Cos(ang) * d, zz = z.Pos.Z + MathF.Sin(ang) * d;
             float ground = Map.Height(x, zz), sea = Map.WaterLevel(x, zz);
-            float y = World.GroundHeight(x, zz, 0.8f, MathF.Max(ground, sea) + SafeZoneBuildMargin, tmp);
+            float y = World.GroundHeight(x, zz, 0.8f, MathF.Max(ground, sea) + 12f, tmp);
             // With water the spot must sit at least 0.5 m above it; without water, no more than 1
             // m below the terrain.
             if (y < (sea > float.MinValue ? sea + 0.5f : ground - 1f)) continue;       // it would spawn under the water or the  land
-            if (World.MeshBlocks(new Vector3(x, y, zz), y + SwingStrike, y + 1.8f, 0.9f)) continue;
+            if (World.MeshBlocks(new Vector3(x, y, zz), y + 0.2f, y + 1.8f, 0.9f)) continue;
             // This flag is set when a collider blocks the spot: a box that reaches between
             // SwingStrike and 1.8 m above y and overlaps the 0.9 m circle. The spot is returned
             // only when no box does.
@@ -286,7 +286,7 @@ public sealed partial class GameServer : INetEventListener
             foreach (var b0 in tmp)
             {
                 var b = b0;
-                if (b.Bottom < y + 1.8f && b.Top > y + SwingStrike && ColliderWorld.CircleOverlapsBox(ref b, x, zz, 0.9f)) { clear = true; break; }
+                if (b.Bottom < y + 1.8f && b.Top > y + 0.2f && ColliderWorld.CircleOverlapsBox(ref b, x, zz, 0.9f)) { clear = true; break; }
             }
             if (!clear) return new Vector3(x, y, zz);
         }
@@ -312,7 +312,7 @@ public sealed partial class GameServer : INetEventListener
             // The sentries are alerted when the current edge comes within the safe zone's radius
             // plus HeavySciHealth. From zone phase 1 on, they are also alerted when the next
             // circle won't fully hold the safe zone.
-            bool incoming = z.CurRadius - dCur < s.Radius + HeavySciHealth || (z.NextRadius > 0 && Vector2.Distance(new Vector2(s.Pos.X, s.Pos.Z), z.NextCenter) + s.Radius > z.NextRadius && z.Phase >= 1);
+            bool incoming = z.CurRadius - dCur < s.Radius + 150f || (z.NextRadius > 0 && Vector2.Distance(new Vector2(s.Pos.X, s.Pos.Z), z.NextCenter) + s.Radius > z.NextRadius && z.Phase >= 1);
             // State only moves forward: 0 quiet, 1 siren, 2 hostile. Zones below 2 still protect
             // crafting.
             if (st == 0 && incoming)

@@ -98,7 +98,7 @@ public sealed partial class GameServer : INetEventListener
         // A missing def or a MeleeMul of 0 falls through to the protection path.
         float m = e.Kind == EntKind.Deployable ? ItemDefs.Get(e.Net.Def)?.Deploy?.MeleeMul ?? 0 : 0;
         if (m > 0) return (w.DamageTypes != null ? RDmg.Total(w.DamageTypes) : w.Damage) * m;
-        return StructureDamage(e, w.DamageTypes, w.Damage * OrderInterval);
+        return StructureDamage(e, w.DamageTypes, w.Damage * 0.3f);
     }
     float StructureDamage(SEntity e, float[]? types, float legacy)
     {
@@ -191,7 +191,7 @@ public sealed partial class GameServer : INetEventListener
             (_mode == GameMode.Solo || (Modes.HasDowned(_mode) && Players.Values.Any(o => o != v && o.Team == v.Team && o.Alive && o.Move.Mode != MoveMode.Downed))))
         {
             v.Move.Mode = MoveMode.Downed; v.Move.Crouched = false;
-            v.DownedHp = CullMinDist; v.KnockCount++;
+            v.DownedHp = 100f; v.KnockCount++;
             v.Knocker = attacker?.Id ?? v.LastAttacker;
             // Pending heals, reloads, uses and revives are cancelled, so none completes while
             // downed.

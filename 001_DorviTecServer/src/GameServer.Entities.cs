@@ -102,7 +102,7 @@ public sealed partial class GameServer : INetEventListener
             bool bag = e.Kind == EntKind.Container && e.Net.Sub == (byte)LootKind.Ground;
             if (e.Kind != EntKind.WorldItem && !bag) continue;
             float lift = e.Kind == EntKind.WorldItem ? 0.05f : 0f;
-            Vector3 rest = RestPos(e.Net.Pos + new Vector3(0f, 0.05f, 0f), bag ? 0.35f : SwingStrike);
+            Vector3 rest = RestPos(e.Net.Pos + new Vector3(0f, 0.05f, 0f), bag ? 0.35f : 0.2f);
             // Items only ever fall here, never rise; the 3 cm margin skips moves too small to
             // send.
             if (rest.Y + lift >= e.Net.Pos.Y - 0.03f) continue;
@@ -189,7 +189,7 @@ public sealed partial class GameServer : INetEventListener
     private bool ByCampfire(Vector3 p)
     {
         foreach (SEntity e in EntitiesNear(p, 4f))
-            if (Climate.IsHeatEntity(e.Net) && Vector3.DistanceSquared(e.Net.Pos, p) < HazardCell) return true;
+            if (Climate.IsHeatEntity(e.Net) && Vector3.DistanceSquared(e.Net.Pos, p) < 16f) return true;
         return false;
     }
 
@@ -357,7 +357,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var inv = new ItemContainer(1);
         inv[0] = it;
-        Vector3 rest = RestPos(pos, SwingStrike);
+        Vector3 rest = RestPos(pos, 0.2f);
         var n = new NetEntity
         {
             Kind = EntKind.WorldItem, Pos = rest + new Vector3(0f, 0.05f, 0f), Yaw = _rng.Next() * MathF.Tau,
@@ -399,7 +399,7 @@ public sealed partial class GameServer : INetEventListener
                     if (e.Items != null)
                     {
                         foreach (Item it in e.Items.Items.ToList())
-                            DropItem(it, e.Net.Pos + new Vector3(_rng.Range(-0.8f, 0.8f), OrderInterval, _rng.Range(-0.8f, 0.8f)));
+                            DropItem(it, e.Net.Pos + new Vector3(_rng.Range(-0.8f, 0.8f), 0.3f, _rng.Range(-0.8f, 0.8f)));
                     }
                     DestroyEntity(e, 1);
                     return;
@@ -489,7 +489,7 @@ public sealed partial class GameServer : INetEventListener
                 && Vector3.Distance(p.Move.Pos, e.Net.Pos) < 6f
                 && World.LineOfSight(origin, p.Move.Pos + new Vector3(0f, 1f, 0f), e.Id));
             if (target == null) continue;
-            e.NextFire = Time + PoolLiftAfter;
+            e.NextFire = Time + 0.6;
             e.Ammo--;
             Vector3 dir = Vector3.Normalize(target.Move.Pos + new Vector3(0f, 1f, 0f) - origin);
             Dictionary<string, float>? values = ItemDefs.Get("guntrap")?.R?.Deploy?.Values;
@@ -567,7 +567,7 @@ public sealed partial class GameServer : INetEventListener
             float x = zone.NextCenter.X + MathF.Cos(angle) * dist;
             float z = zone.NextCenter.Y + MathF.Sin(angle) * dist;
             if (!this.Map.IsLand(x, z)) continue;
-            var start = new Vector3(x, this.Map.Height(x, z) + AnimalWake, z);
+            var start = new Vector3(x, this.Map.Height(x, z) + 320f, z);
             _objects.Add(new SObject { Id = NextId(), Def = 0, Kind = 2, Pos = start, Vel = new Vector3(0f, -6f, 0f) });
             EventAll(new GameEvent { Kind = EvKind.AirdropIncoming, Pos = new Vector3(x, this.Map.Height(x, z), z) },
                 null, 0f, null, null);

@@ -479,7 +479,7 @@ public sealed partial class GameServer : INetEventListener
         // The drop height is taken from the ground or the water, whichever is higher.
         float y = MathF.Max(Map.Height(sp.X, sp.Y), Map.WaterLevel(sp.X, sp.Y));
         p.Move.Mode = MoveMode.Parachute;
-        p.Move.Pos = new Vector3(sp.X, y + LobbyRadius, sp.Y);
+        p.Move.Pos = new Vector3(sp.X, y + 140f, sp.Y);
         p.Move.Vel = Vector3.Zero;
         p.Move.ChuteCut = false; p.Move.ChuteT = 1f; p.Move.AirPeakY = p.Move.Pos.Y;
         p.Move.Grounded = false;

@@ -104,9 +104,9 @@ public sealed partial class GameServer : INetEventListener
         // rings come first. ring * 0.21 shifts the start angle on each ring.
         for (var ring = 14f; ring <= 60f; ring += 4f)
         {
-            for (var i = 0; i < RigCrates; i++)
+            for (var i = 0; i < 16; i++)
             {
-                var a = i * MathF.Tau / HazardCell + ring * 0.21f;
+                var a = i * MathF.Tau / 16f + ring * 0.21f;
                 var x = center.X + MathF.Cos(a) * ring;
                 var z = center.Z + MathF.Sin(a) * ring;
                 if (!JunkRoom(x, z, 3.6f, out var p))
@@ -137,7 +137,7 @@ public sealed partial class GameServer : INetEventListener
         for (var tries = 0; tries < 600 && spots.Count < count; tries++)
         {
             var a = _mRng.Next() * MathF.Tau;
-            var d = HazardCell + _mRng.Next() * far;
+            var d = 16f + _mRng.Next() * far;
             if (!JunkRoom(center.X + MathF.Cos(a) * d, center.Z + MathF.Sin(a) * d, 3.2f, out var p)
                 || spots.Concat(keepOff).Any(q => MathX.Dist2D(q, p) < 10f))
             {
@@ -482,8 +482,8 @@ public sealed partial class GameServer : INetEventListener
             }
 
             // The roof is taken as 1.9 above the wreck's origin. A wreck whose roof is further
-            // than DoorStepMax from the magnet's height cannot be picked up.
-            if (MathF.Abs(tip.Y - (w.State.Pos.Y + 1.9f)) > DoorStepMax)
+            // than 1.3 from the magnet's height cannot be picked up.
+            if (MathF.Abs(tip.Y - (w.State.Pos.Y + 1.9f)) > 1.3f)
             {
                 tooHigh = true;
             }

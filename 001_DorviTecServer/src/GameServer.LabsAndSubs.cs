@@ -298,7 +298,7 @@ public sealed partial class GameServer : INetEventListener
         bool found = false;
         foreach (var o in new[] { right * 1.7f, -right * 1.7f, -fwd * 3.4f, fwd * 2.6f })    // starboard, port, astern, then ahead
         {
-            Vector3 q = vs.Pos + o + new Vector3(0f, OrderInterval, 0f);
+            Vector3 q = vs.Pos + o + new Vector3(0f, 0.3f, 0f);
             float ground = World.GroundHeight(q.X, q.Z, 0.35f, q.Y + 0.5f, _probe);
             if (q.Y < ground + 0.1f) q.Y = ground + 0.1f;
             // Over deep water the spot is kept below the surface.

@@ -225,7 +225,7 @@ public sealed partial class GameServer : INetEventListener {
             // Kbps times 125 gives bytes/s, banked per 1/30 s tick. Example: 800 Kbps is 100,000
             // B/s, about 3,333 B per tick, so one 32 KB turn every ~10 ticks. Banking is capped at
             // the larger of 64 KB or RotateCooldown seconds' worth.
-            _mapBudget = Math.Min(_mapBudget + bytesPerSecond * (1f / 30f), Math.Max(64 * 1024, bytesPerSecond * RotateCooldown));
+            _mapBudget = Math.Min(_mapBudget + bytesPerSecond * (1f / 30f), Math.Max(64 * 1024, bytesPerSecond * 0.25));
         }
         bool progressed = true;
         while (progressed && _mapPumping.Count > 0) {
@@ -471,7 +471,7 @@ public sealed partial class GameServer : INetEventListener {
                 }
             }
         }
-        p.Health = CullMinDist;
+        p.Health = 100f;
     }
     void EnterLobby() {
         MissionClear();
@@ -510,7 +510,7 @@ public sealed partial class GameServer : INetEventListener {
         if (p.MapReady && p.Connected && !p.Bot) {
             PlaceInLobby(p);
         }
-        p.Health = CullMinDist;
+        p.Health = 100f;
         p.HealPending = 0;
         p.Bleeding = false;
         p.Inv.Clear();

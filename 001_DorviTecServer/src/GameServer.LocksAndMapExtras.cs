@@ -192,7 +192,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var d = ItemDefs.Get(shortName);
         if (d is null) return null;
-        var it = new Item(d.Id, Math.Clamp(amount, 1, Math.Max(1, d.MaxStack) * CarrierYawTicks), d.Weapon?.MagSize ?? 0);
+        var it = new Item(d.Id, Math.Clamp(amount, 1, Math.Max(1, d.MaxStack) * 64), d.Weapon?.MagSize ?? 0);
         if (x is not null && d.Weapon is not null && x.AmmoAmount > 0)
             it.Ammo = Math.Min(d.Weapon.MagSize, x.AmmoAmount);
         return it;
@@ -300,7 +300,7 @@ public sealed partial class GameServer : INetEventListener
                 // and no live non-NPC player is within range.
                 if (b.RespawnAt == 0) b.RespawnAt = Time + _rng.Range(b.RespawnMin, MathF.Max(b.RespawnMin, b.RespawnMax)) * 60.0;
                 else if (Time >= b.RespawnAt && !Players.Values.Any(q =>
-                             q.Alive && !q.Npc && Vector3.DistanceSquared(q.Move.Pos, b.Prefab.Pos) < TrackPerTrain))
+                             q.Alive && !q.Npc && Vector3.DistanceSquared(q.Move.Pos, b.Prefab.Pos) < 900f))
                 {
                     b.RespawnAt = 0;
                     MakeProfileBox(b, _rng);
@@ -392,10 +392,10 @@ public sealed partial class GameServer : INetEventListener
             if (n.P is not null && n.P.Alive && Players.ContainsKey(n.P.Id)) continue;
             // As with loot, 0 means unscheduled, so the first pass only sets the time. This delay
             // is in seconds, with no minutes conversion.
-            if (n.RespawnAt == 0) { n.RespawnAt = Time + _rng.Range(MathF.Max(RockDps, n.S.RespawnMin), MathF.Max(RockDps, n.S.RespawnMax)); continue; }
+            if (n.RespawnAt == 0) { n.RespawnAt = Time + _rng.Range(MathF.Max(10f, n.S.RespawnMin), MathF.Max(10f, n.S.RespawnMax)); continue; }
             if (Time < n.RespawnAt) continue;
             // Not where a player can see them appear.
-            if (Players.Values.Any(q => q.Alive && !q.Npc && Vector3.DistanceSquared(q.Move.Pos, n.S.Pos) < TrackPerTrain)) continue;
+            if (Players.Values.Any(q => q.Alive && !q.Npc && Vector3.DistanceSquared(q.Move.Pos, n.S.Pos) < 900f)) continue;
             // The dead or missing NPC is removed from both _scientists and Players before its
             // replacement is made, so it is never counted twice.
             if (n.P is not null) { _scientists.RemoveAll(s => s.P == n.P); Players.Remove(n.P.Id); }
@@ -429,7 +429,7 @@ public sealed partial class GameServer : INetEventListener
         foreach (var m in Extras!.Vehicles)
         {
             if (VehicleOfPath(m.Prefab) is not { } vt) continue;
-            AddVehicle(VehicleDefs.Get(vt), m.Pos + Vector3.UnitY * OrderInterval, MapExtras.YawOf(m.Euler.Y));
+            AddVehicle(VehicleDefs.Get(vt), m.Pos + Vector3.UnitY * 0.3f, MapExtras.YawOf(m.Euler.Y));
             n++;
         }
         return n;

@@ -189,7 +189,7 @@ public sealed partial class GameServer : INetEventListener
             float water = Map.WaterLevel(pf.Pos.X, pf.Pos.Z);
             // The product is truncated; for example, 2.7 gives 2 crates. A result of 0 means no
             // tries at all.
-            int want = (int)(HazardCell * Cfg.LootDensity), placed = 0;
+            int want = (int)(16f * Cfg.LootDensity), placed = 0;
             for (int at = 0; at < want * 30 && placed < want; at++) {
                 float ang = rng.Next() * MathF.Tau;
                 // The square root spreads points evenly over the 42 m disc instead of bunching

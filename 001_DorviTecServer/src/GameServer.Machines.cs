@@ -149,7 +149,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     float a = ringYaw + k * (MathF.PI * 2f / 3f);
                     // Each charge starts 3 units above the ring point and is settled by RestPos.
-                    var pos = RestPos(new Vector3(at.X + MathF.Cos(a) * DieselRing, at.Y + 3f, at.Z + MathF.Sin(a) * DieselRing), SwingStrike);
+                    var pos = RestPos(new Vector3(at.X + MathF.Cos(a) * DieselRing, at.Y + 3f, at.Z + MathF.Sin(a) * DieselRing), 0.2f);
                     AddEntity(new NetEntity { Kind = EntKind.Collectible, Pos = pos, Yaw = rng.Next() * MathF.PI * 2f, Name = "assets/content/structures/excavator/prefabs/diesel_collectable.prefab", Def = def.Id, Amount = 1, Team = -1, World = true }, null);
                     fuel++;
                 }

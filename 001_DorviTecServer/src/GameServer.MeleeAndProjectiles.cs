@@ -17,7 +17,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var from = p.Eye;
         var dir = MathX.Forward(cmd.Yaw, cmd.Pitch);
-        float attackRadius = w.RMelee?.AttackRadius ?? OrderInterval;
+        float attackRadius = w.RMelee?.AttackRadius ?? 0.3f;
         float meleeRange = w.Reach + attackRadius;
         uint rw = RewindTicks(p);
         ServerPlayer victim = null; float vDist = meleeRange + 0.4f; HitArea hb = default;
@@ -65,7 +65,7 @@ public sealed partial class GameServer : INetEventListener
         // Resource nodes get their own smoke from Gather, so none is sent here.
         if (e == null || e.Kind != EntKind.Node)
             EventAll(new GameEvent { Kind = EvKind.Impact, Pos = rh.Point, Dir = rh.Normal, Flags = 4, Def = MeleeMaterial(e, rh.Terrain) },
-                     rh.Point, SciHealth, null);
+                     rh.Point, 60f, null);
 
         if (rh.Terrain) { DigHit(p, rh.Point); return; }
         // A ray hit with no entity behind it may be a pre-placed tree; only wood-gathering weapons
@@ -85,7 +85,7 @@ public sealed partial class GameServer : INetEventListener
             // World-owned buildings match no case and take no melee damage.
             case EntKind.Building when !ent.Net.World:
                 DamageEntity(ent, StructureDamage(ent, w.DamageTypes,
-                    w.Damage * w.BuildingMul * RockDps * DamageModel.MeleeGradeMul((int)ent.Net.Grade)), p, rh.Point);
+                    w.Damage * w.BuildingMul * 10f * DamageModel.MeleeGradeMul((int)ent.Net.Grade)), p, rh.Point);
                 break;
             case EntKind.Container:
             case EntKind.Deployable:
@@ -196,7 +196,7 @@ public sealed partial class GameServer : INetEventListener
         if (given > 0) DropItem(new Item(ItemDefs.Wood, given), p.Move.Pos + MathX.FlatForward(p.Yaw));
         Event(p, new GameEvent { Kind = EvKind.Gather, Def = ItemDefs.Wood, Value = wanted - given, Pos = at });
         EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Flags = 2, Def = (ushort)NodeType.Tree, A = HitStyle(p) },
-                 at, SciHealth, null);
+                 at, 60f, null);
         return true;
     }
     /// <summary>How the hit chips: pickaxe/icepick/jackhammer→dust (2), blades→split (1), else pieces (0).</summary>
@@ -225,7 +225,7 @@ public sealed partial class GameServer : INetEventListener
         if (left > 0) DropItem(new Item(res, left), p.Move.Pos + MathX.FlatForward(p.Yaw));
         Event(p, new GameEvent { Kind = EvKind.Gather, Def = res, Value = want - left, Pos = at });
         EventAll(new GameEvent { Kind = EvKind.Impact, Pos = at, Flags = 2, Def = node.Net.Sub, A = HitStyle(p) },
-                 at, SciHealth, null);
+                 at, 60f, null);
         if (node.Net.Health <= 0)
         {
             if (type == NodeType.Tree) FellTreeEntity(node, p);
@@ -242,7 +242,7 @@ public sealed partial class GameServer : INetEventListener
         if (Time - e.LastDamaged < 8) { Notice(p, "Recently damaged - can't repair yet."); return; }
         if (e.Net.Health >= e.Net.MaxHealth) return;
         // One hit heals at most SwingStrike of max health and never past max.
-        float healAmt = MathF.Min(e.Net.MaxHealth - e.Net.Health, e.Net.MaxHealth * SwingStrike);
+        float healAmt = MathF.Min(e.Net.MaxHealth - e.Net.Health, e.Net.MaxHealth * 0.2f);
         if (e.Kind == EntKind.Building)
         {
             // Only buildings cost materials, checked in full before any are taken; deployables
@@ -274,7 +274,7 @@ public sealed partial class GameServer : INetEventListener
             // On a hit the projectile is removed; otherwise position and distance advance only
             // after the sweep, so each sweep starts at the previous position.
             if (StepProjectile(pr, pr.Pos, dir, len)) _projectiles.RemoveAt(i);
-            else { if (pr.Obj != null) pr.Obj.Pos = pr.Pos + step + pr.Obj.Vel * MathF.Max(0, 1 - (float)((Time - pr.Obj.Fuse) / RotateCooldown)); pr.Pos += step; pr.Traveled += len; }
+            else { if (pr.Obj != null) pr.Obj.Pos = pr.Pos + step + pr.Obj.Vel * MathF.Max(0, 1 - (float)((Time - pr.Obj.Fuse) / 0.25)); pr.Pos += step; pr.Traveled += len; }
         }
     }
 
@@ -376,7 +376,7 @@ public sealed partial class GameServer : INetEventListener
                 {
                     // Detonation is pulled back SwingStrike along the flight so it happens in
                     // front of the surface.
-                    Explode(rh.Hit ? rh.Point - dir * SwingStrike : o.Pos,
+                    Explode(rh.Hit ? rh.Point - dir * 0.2f : o.Pos,
                             o.Shell ?? ItemDefs.Get(o.Def)?.Explosive ?? ItemDefs.Get(ItemDefs.Rockets).Explosive,
                             o.Owner, o.Shell != null ? (ushort)0 : o.Def, 0);
                     _objects.RemoveAt(i);

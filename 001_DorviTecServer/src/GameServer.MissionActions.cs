@@ -104,7 +104,7 @@ public sealed partial class GameServer : INetEventListener
     {
         var water = Map.WaterLevel(centre.X, centre.Z);
         if (water <= Map.Height(centre.X, centre.Z) + 2f)
-            return RandomNear(_mRng, new Vector2(centre.X, centre.Z), MathF.Max(RockDps, radius * 0.4f)) ?? centre;
+            return RandomNear(_mRng, new Vector2(centre.X, centre.Z), MathF.Max(10f, radius * 0.4f)) ?? centre;
         var anchor = centre + new Vector3(0, 30, 0);
         float best = float.MinValue; int seen = 0;
         for (int i = 0; i < 400; i++)

@@ -276,7 +276,7 @@ public sealed partial class GameServer : INetEventListener
         if (f == null || !f.Mission || !f.Landed || _mResult != 0 || _phase != MatchPhase.Playing) return;
         p.Ride = null;
         f.Riders.Remove(p);
-        Vector3 at = _mBoardedFrom.Remove(p.Id, out var was) ? was : f.LandAt + new Vector3(4, OrderInterval, 0);
+        Vector3 at = _mBoardedFrom.Remove(p.Id, out var was) ? was : f.LandAt + new Vector3(4, 0.3f, 0);
         // The player starts airborne 0.1 above the spot, with AirPeakY set to that height.
         p.Move = new MoveState { Mode = MoveMode.Walk, Pos = at + new Vector3(0, 0.1f, 0), Grounded = false, AirPeakY = at.Y + 0.1f };
         _mDirty = true;
@@ -499,7 +499,7 @@ public sealed partial class GameServer : INetEventListener
             // Empty files and files over 64 MiB (67,108,864 bytes) are rejected, which also keeps
             // the length within the int used below.
             if (fi.Length <= 0 || fi.Length > 64 * 1024 * 1024)
-            { WarnVideo($"mission {id}: the intro video {name} is {fi.Length / 1048576} MB, more than the {CarrierYawTicks} MB a video may be: no video"); return null; }
+            { WarnVideo($"mission {id}: the intro video {name} is {fi.Length / 1048576} MB, more than the 64 MB a video may be: no video"); return null; }
             using (var fs = File.OpenRead(path))
             {
                 var magic = new byte[4];

@@ -76,7 +76,7 @@ public sealed partial class GameServer : INetEventListener
            p = MissionOpenSpot(new(mm.Pos.X, mm.Pos.Z), MathF.Max(30f, mm.Radius * .8f)); }
          // After 12 misses, any monument may be used, including ones filtered out above.
          if (!p.HasValue) { Log.Warn($"mission {_missionId}: no open ground found at any monument for {o.ToJsonString()}"); var mm = Map.Monuments[(int)(_mRng.Next() * Map.Monuments.Count) % Map.Monuments.Count];
-             var q = RandomNear(_mRng, new(mm.Pos.X, mm.Pos.Z), MathF.Max(RockDps, mm.Radius * .4f)); p = q ?? mm.Pos; }
+             var q = RandomNear(_mRng, new(mm.Pos.X, mm.Pos.Z), MathF.Max(10f, mm.Radius * .4f)); p = q ?? mm.Pos; }
          snap = false;                               // the spot above is already on open ground
      }
      else if (o["monument"] is JsonValue mv && mv.TryGetValue<string>(out var monName))

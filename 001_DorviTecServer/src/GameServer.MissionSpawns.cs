@@ -59,7 +59,7 @@ public sealed partial class GameServer
                 {
                     // Only one Bradley exists; the old one goes before a new place is tried.
                     RemoveBradley();
-                    var fit = BradleyPatrol.Ring(Map, World, pos, LoadProtectSeconds, _bradScratch);
+                    var fit = BradleyPatrol.Ring(Map, World, pos, 90f, _bradScratch);
                     // A ring of fewer than 3 points is not used for a patrol.
                     if (fit.Count >= 3) PlaceBradley(fit, "the mission's place");
                 }
@@ -219,7 +219,7 @@ public sealed partial class GameServer
             if (PlaceOf(place, true) is not Vector3 spot) { Log.Warn($"mission {_missionId}: {t.Id} has no place to stand"); return; }
             Vector3 at = MissionSciSpot(spot, place, t.Id);
             ServerPlayer sc = AddScientist(at, heavy, (string?)o["gun"],
-                (float?)o["health"] ?? 0f, (float?)o["roam"] ?? ((bool?)o["hold"] == false ? HazardCell : 5f), _mRng,
+                (float?)o["health"] ?? 0f, (float?)o["roam"] ?? ((bool?)o["hold"] == false ? 16f : 5f), _mRng,
                 OnDeck(at) || MissionIndoors(at));
             MissionWear(sc, o);
             // Only the first scientist of the group gets the carried items.
@@ -356,7 +356,7 @@ public sealed partial class GameServer
                 if (stand == null)
                     at.Y = MathF.Max(World.GroundHeight(at.X, at.Z, 0.4f, at.Y + 1f, _probe), Map.WaterLevel(at.X, at.Z));
                 dropped.Npcs.Add(AddScientist(at, heavy, (string?)f.DropSpec["gun"], (float?)f.DropSpec["health"] ?? 0f,
-                    RockDps, _mRng, OnDeck(at)));
+                    10f, _mRng, OnDeck(at)));
             }
             _mThings[f.DropId] = dropped;
             // Cleared so a repeated unload adds no second group; only the dirty flag is set again.

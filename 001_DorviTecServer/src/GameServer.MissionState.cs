@@ -21,7 +21,7 @@ public sealed partial class GameServer : INetEventListener
         if (_mission == null || _mResult != 0) return;
         // Checks run at most once per RotateCooldown. MissionBought resets _mCheckAt to 0 so a
         // purchase is evaluated on the next tick.
-        if (Time < _mCheckAt) return; _mCheckAt = Time + RotateCooldown;
+        if (Time < _mCheckAt) return; _mCheckAt = Time + 0.25;
 
         MissionTickB(); MissionTickC(); MissionTickD();
 

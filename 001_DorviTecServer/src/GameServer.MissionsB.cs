@@ -93,7 +93,7 @@ public sealed partial class GameServer : INetEventListener
         if (what == "doors")
         {
             var near = _entities.Values.Where(e => e.Kind == EntKind.MapDoor).ToList();
-            var hand = LabHandDoors(pool.Top, LoadProtectSeconds).ToList();
+            var hand = LabHandDoors(pool.Top, 90f).ToList();
             int opened = 0;
             // "open" in the fourth word also fails the pool-index parse, so the nearest pool is
             // used.
@@ -107,7 +107,7 @@ public sealed partial class GameServer : INetEventListener
         {
             if (p.Vehicle is not null) Dismount(p);
             var dirs = new List<Box>();
-            foreach (var d in LabHandDoors(pool.Top, LoadProtectSeconds).OrderBy(d => d.Id))
+            foreach (var d in LabHandDoors(pool.Top, 90f).OrderBy(d => d.Id))
             {
                 // The door's forward and side vectors in XZ. At yaw 0 these are (0,0,1) and
                 // (1,0,0).
@@ -118,7 +118,7 @@ public sealed partial class GameServer : INetEventListener
                     // Each step covers half the listed distance: 0.4 m in front or behind, 0.35 m
                     // to the sides.
                     var step = d.Net.Pos + dir * (dist * 0.5f);
-                    step.Y = World.GroundHeight(step.X, step.Z, OrderInterval, d.Net.Pos.Y + 0.6f, dirs);
+                    step.Y = World.GroundHeight(step.X, step.Z, 0.3f, d.Net.Pos.Y + 0.6f, dirs);
                     // A spot is skipped if it is outside the lab, has no room to stand, or lies
                     // more than 2.2 m above or below the door.
                     if (!UnderwaterLab.Inside(Map, step) || PlayerMovement.StandingBlocked(World, step) || MathF.Abs(step.Y - d.Net.Pos.Y) > 2.2f) continue;
@@ -178,7 +178,7 @@ public sealed partial class GameServer : INetEventListener
         var target = what switch
         {
             "under" => pool.Berth + new Vector3(2.5f, -0.5f, 0),
-            "floor" => UnderwaterLab.ReachableFloor(Map, World, pool, TurretRange, 40, 5f).DefaultIfEmpty(pool.Stand).First(),
+            "floor" => UnderwaterLab.ReachableFloor(Map, World, pool, 70f, 40, 5f).DefaultIfEmpty(pool.Stand).First(),
             _ => pool.Stand
         };
         var after = target;

@@ -104,7 +104,7 @@ namespace DorviTec.Server
                 if (crane == null || junkyard is not { } jy || Shredder(jy) is not { } sh) { reply("no crane, or no junkyard with a shredder on this map"); return; }
                 // Magnet height is the hopper's height above terrain plus TradeReach plus 1.9,
                 // clamped to 1.2..12.5 m. Example: a hopper 3 m up gives 4.9 + TradeReach.
-                crane.State.Stamina = Math.Clamp(sh.Item1.Y - Map.Height(sh.Item1.X, sh.Item1.Z) + TradeReach + 1.9f, 1.2f, 12.5f);
+                crane.State.Stamina = Math.Clamp(sh.Item1.Y - Map.Height(sh.Item1.X, sh.Item1.Z) + 4.5f + 1.9f, 1.2f, 12.5f);
                 TraverseTo(crane, sh.Item1, null);
                 var held0 = _cranes[crane].Held;
                 // Move a held wreck straight to 1.9 m under the magnet, in both State and Obj, so
@@ -120,7 +120,7 @@ namespace DorviTec.Server
                 int made = 0;
                 for (int i = 0; i < n; i++)
                 {
-                    if (RingSpot(p.Move.Pos, 45f, TurretRange) is not { } site) continue;
+                    if (RingSpot(p.Move.Pos, 45f, 70f) is not { } site) continue;
                     var sci = AddScientist(site, false, null, 0f, 8f, _rng, false);
                     MissionNpcOptions(null, new JsonObject { ["attack"] = true }, sci);
                     made++;
@@ -233,11 +233,11 @@ namespace DorviTec.Server
         Vector3 StandBeside(IoNode n)
         {
             var u = n.UseAt;
-            float floor = World.GroundHeight(u.X, u.Z, 0.4f, u.Y + SwingStrike, _probe);
-            // Within 3 m above the probed floor, stand on the floor; otherwise hang DoorStepMax
+            float floor = World.GroundHeight(u.X, u.Z, 0.4f, u.Y + 0.2f, _probe);
+            // Within 3 m above the probed floor, stand on the floor; otherwise hang 1.3
             // below the use point. Example: use point at 10 with floor 8.5 gives feet at 8.5; with
-            // floor 2 gives 10 - DoorStepMax.
-            float feet = u.Y - floor < 3f ? floor : u.Y - DoorStepMax;
+            // floor 2 gives 10 - 1.3.
+            float feet = u.Y - floor < 3f ? floor : u.Y - 1.3f;
             return new Vector3(u.X, feet, u.Z);
         }
 
@@ -273,7 +273,7 @@ namespace DorviTec.Server
                 // flare and wreck sit on a roof rather than under it.
                 s.Impact.Y = MathF.Max(Map.Height(s.Impact.X, s.Impact.Z), World.GroundHeight(s.Impact.X, s.Impact.Z, 0.4f, s.Impact.Y + 2f, _probe));
                 s.Landed = true;
-                EventAll(new GameEvent { Kind = EvKind.MissionStrike, Pos = s.Impact + new Vector3(0, SwingStrike, 0), Flags = 3 }, s.Impact, 1500f);
+                EventAll(new GameEvent { Kind = EvKind.MissionStrike, Pos = s.Impact + new Vector3(0, 0.2f, 0), Flags = 3 }, s.Impact, 1500f);
                 var loot = Loot.RollTier("tier_second", _mRng);
                 s.Wreck = CreateContainer(LootKind.Military, RestPos(s.Impact + new Vector3(2.5f, 1f, 0f), 0.4f), _mRng.Next() * MathF.PI * 2,
                     "Satellite wreckage", Math.Max(12, loot.Count), loot);

@@ -46,8 +46,8 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
         {
             // Cheap bounding-box test before the per-metre sampling below. It skips lines that are
             // not prefab lines or that lie wholly outside TurretRange of the piece.
-            if (!ln.Prefab || ln.Max.X < t.Pos.X - TurretRange || ln.Min.X > t.Pos.X + TurretRange ||
-                ln.Max.Z < t.Pos.Z - TurretRange || ln.Min.Z > t.Pos.Z + TurretRange) continue;
+            if (!ln.Prefab || ln.Max.X < t.Pos.X - 70f || ln.Min.X > t.Pos.X + 70f ||
+                ln.Max.Z < t.Pos.Z - 70f || ln.Min.Z > t.Pos.Z + 70f) continue;
             // Samples the line every unit of length. A sample is kept when it is within 70 m
             // across and 3 m in height of the piece.
             for (float f = 0; f <= ln.Length; f++)
@@ -261,7 +261,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
                     if (made >= tn) break;
                     // The used list spans all stations, so stations that share tunnel pieces do
                     // not stack scientists. HazardCell is compared against squared distance.
-                    if (used.Any(u => Vector3.DistanceSquared(u, spot) < HazardCell)) continue;
+                    if (used.Any(u => Vector3.DistanceSquared(u, spot) < 16f)) continue;
                     var sci = AddScientist(spot, heavy, (string?)o["gun"], (float?)o["health"] ?? 0, 4f, _mRng, ledge: true);
                     mtc.Npcs.Add(sci);
                     used.Add(spot); made++;

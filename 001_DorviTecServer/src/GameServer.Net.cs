@@ -397,7 +397,7 @@ namespace DorviTec.Server
                 LastDemoSeconds = info.Duration;
                 // The file name uses local time, while the header's start time is UTC.
                 LastDemoName = $"{DateTime.Now:yyyyMMdd_HHmmss}_{Clean(_mapName)}_{Modes.Name(_mode).ToLowerInvariant()}{".rrdemo"}";
-                Log.Game($"demo: {LastDemoName}, {bytes.Length / 1024.0:F0} KB for {info.Duration / SciHealth:F1} min " +
+                Log.Game($"demo: {LastDemoName}, {bytes.Length / 1024.0:F0} KB for {info.Duration / 60f:F1} min " +
                          $"({d.Records} records, {d.RawBytes / 1024.0:F0} KB before compression, {bytes.Length * 8.0 / Math.Max(1, info.Duration) / 1000:F1} kbit/s)");
                 DemoSave(bytes);
                 DemoAnnounce();

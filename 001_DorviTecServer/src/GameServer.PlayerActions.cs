@@ -291,8 +291,8 @@ public sealed partial class GameServer : INetEventListener
         }
         TickCrafting(p, dt);
         if (p.Bleeding && Unhurt(p)) { p.Bleeding = false; p.BleedRate = 0; }
-        // Bleeding never drains slower than OrderInterval per second, whatever BleedRate says.
-        if (p.Bleeding) ApplyDamage(p, MathF.Max(OrderInterval, p.BleedRate) * dt, null, 0, DamageType.Bleed, false, Vector3.Zero);
+        // Bleeding never drains slower than 0.3 per second, whatever BleedRate says.
+        if (p.Bleeding) ApplyDamage(p, MathF.Max(0.3f, p.BleedRate) * dt, null, 0, DamageType.Bleed, false, Vector3.Zero);
         TickBurn(p, dt);
         TickEdgeRadiation(p, dt);
         TickRadiation(p, dt);

@@ -123,7 +123,7 @@ namespace DorviTec.Server
             {
                 return;
             }
-            string hash = r.GetString(CarrierYawTicks);
+            string hash = r.GetString(64);
             if (string.IsNullOrEmpty(hash))
             {
                 return;
@@ -316,7 +316,7 @@ namespace DorviTec.Server
             _rockStuck[p.Id] = stuck;
             if (!(stuck < 1f))
             {
-                float dps = ((p.Move.Mode == MoveMode.Downed) ? 30f : RockDps);
+                float dps = ((p.Move.Mode == MoveMode.Downed) ? RockDownedDps : RockDps);
                 // Turns a per-second rate into one check's share: three ticks of 1/30 s, so 30 dps
                 // while crawling costs 3 health per check.
                 float damage = dps * 3f * 0.033333335f;
@@ -607,7 +607,7 @@ namespace DorviTec.Server
                 float d = (float)k * 0.7f;
                 // Probes 0.7 and 1.4 m along the move. A floor more than 1.3 m below the feet
                 // counts as a ledge.
-                if (World.GroundHeight(p.Move.Pos.X + dir.X * d, p.Move.Pos.Z + dir.Z * d, OrderInterval, p.Move.Pos.Y + 0.8f, _probe) < p.Move.Pos.Y - 1.3f)
+                if (World.GroundHeight(p.Move.Pos.X + dir.X * d, p.Move.Pos.Z + dir.Z * d, 0.3f, p.Move.Pos.Y + 0.8f, _probe) < p.Move.Pos.Y - 1.3f)
                 {
                     return true;
                 }

@@ -39,7 +39,7 @@ public sealed partial class GameServer
             // searched for a shooting spot.
             bool indoors = m.Name.Contains("underwater", StringComparison.OrdinalIgnoreCase) || MissionIndoors(home);
             string? problem = indoors ? null : SciSpotProblem(reach, home);
-            Vector3? spot = !indoors && problem == null ? reach.ShotFrom(home, 3f, SciHealth, 300) : null;
+            Vector3? spot = !indoors && problem == null ? reach.ShotFrom(home, 3f, 60f, 300) : null;
             string verdict = indoors ? "lab" : problem == null ? "ok" : "BAD (" + problem + ")";
             yield return string.Create(inv, $"sci #{s.P.Id} {home.X:F1} {home.Y:F1} {home.Z:F1} {Path.GetFileNameWithoutExtension(m.Name)} {verdict}" +
                 $"{(spot.HasValue ? string.Create(inv, $" shot-from {spot.Value.X:F1} {spot.Value.Y:F1} {spot.Value.Z:F1} ({Vector3.Distance(spot.Value, home):F1} m)") : "")}");

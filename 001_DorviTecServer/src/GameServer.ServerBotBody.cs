@@ -160,7 +160,7 @@ public sealed partial class GameServer
             // Outputs are reset so a miss always returns 0 and the default position.
             entity = 0; pos = default;
             // Only LobbyRadius around near is searched, and the first match wins.
-            foreach (var e in _g.EntitiesNear(near, LobbyRadius))
+            foreach (var e in _g.EntitiesNear(near, 140f))
             {
                 bool mine = false;
                 // On a corpse of this sub type, every slot is checked. Ownership is read from the

@@ -108,7 +108,7 @@ public sealed partial class GameServer : INetEventListener
         _dummies.Clear();
         var f = RangeForward;
         var rt = RangeRight;
-        foreach (var (near, side) in new[] { (15f, 0f), (30f, 4f), (SciHealth, 0f), (LoadProtectSeconds, 6f) })
+        foreach (var (near, side) in new[] { (15f, 0f), (30f, 4f), (60f, 0f), (90f, 6f) })
         {
             // Dummies stand to the right of the lane at 6.5 m plus near/12 plus side. The second
             // value is also the patrol half-width, and 0 means the dummy stands still.
@@ -162,7 +162,7 @@ public sealed partial class GameServer : INetEventListener
                 s.WanderUntil = Time + 15;
             }
             var seek = s.WanderTo - p.Move.Pos; seek.Y = 0;
-            if (seek.Length() > OrderInterval) { inp.Yaw = MathF.Atan2(-seek.X, -seek.Z); inp.MoveZ = 55; }
+            if (seek.Length() > 0.3f) { inp.Yaw = MathF.Atan2(-seek.X, -seek.Z); inp.MoveZ = 55; }
         }
         p.Inputs.Enqueue(inp);
     }
@@ -367,13 +367,13 @@ public sealed partial class GameServer : INetEventListener
         float Depth(float x, float z) { float w = Map.WaterLevel(x, z); return w > float.MinValue ? w - Map.Height(x, z) : -1f; }
         // Rings every 4 m, with at least 12 points or about one per 6 m of circumference. At r =
         // 40 that gives 41 points.
-        for (float r = 4f; r < TrackPerTrain; r += 4f)
+        for (float r = 4f; r < 900f; r += 4f)
             for (int i = Math.Max(12, (int)(r * MathF.Tau / 6f)), k = 0; k < i; k++)
             {
                 float a = k * MathF.Tau / i;
                 var dir = new Vector3(MathF.Cos(a), 0, MathF.Sin(a));
                 var pt = from + dir * r;
-                if (!Map.InBounds(pt.X, pt.Z, SciHealth) || Depth(pt.X, pt.Z) < depth) continue;
+                if (!Map.InBounds(pt.X, pt.Z, 60f) || Depth(pt.X, pt.Z) < depth) continue;
                 // a point with a wide margin, so the channel has some room to run in
                 bool clear = true;
                 for (int j = 0; j < 8 && clear; j++)

@@ -22,7 +22,7 @@ public sealed partial class GameServer : INetEventListener
         if (rn.Lines.Count == 0) return null;
         var b = PlaceOf(o["rail"]) ?? PlaceOf(new System.Text.Json.Nodes.JsonObject { ["players"] = "centre" }) ?? Vector3.Zero;
         // max is always at least min + 1, so min 500 with max 300 becomes 501.
-        float tmin = ((float?)o["min"]) ?? 500, tmax = MathF.Max(tmin + 1, ((float?)o["max"]) ?? TrackPerTrain);
+        float tmin = ((float?)o["min"]) ?? 500, tmax = MathF.Max(tmin + 1, ((float?)o["max"]) ?? 900f);
         if (!rn.Nearest(b, out var li, out _)) return null;
         var spots = new List<Vector3>();
         var far = default(Vector3?);
@@ -263,7 +263,7 @@ public sealed partial class GameServer : INetEventListener
             Vector3? tgt = null;
             int looked = 0;
             // Rings grow by 1.5 m from 3 m, each with at least 12 points; a 10 m ring has 25.
-            for (float rr = 3f; rr <= SatelliteSpeed && tgt is null; rr += 1.5f)
+            for (float rr = 3f; rr <= 55f && tgt is null; rr += 1.5f)
                 for (int i = Math.Max(12, (int)(rr * 2.5f)), k = 0; k < i && tgt is null; k++)
                 {
                     float a = k * MathF.PI * 2 / i;
@@ -305,14 +305,14 @@ public sealed partial class GameServer : INetEventListener
         {
             // Points 0-7 sit 0.73 m out and points 8-15 sit R out. Point RigCrates sits at the
             // centre.
-            float a = k % 8 * MathF.PI / 4, d = k == RigCrates ? 0 : k < 8 ? .73f : R;
+            float a = k % 8 * MathF.PI / 4, d = k == 16 ? 0 : k < 8 ? .73f : R;
             float x = p.X + MathF.Cos(a) * d, z = p.Z + MathF.Sin(a) * d;
-            if (k < 8 || k == RigCrates)
+            if (k < 8 || k == 16)
             {
                 // The inner points and the RigCrates point must be within 0.25 m of p's height.
                 if (MathF.Abs(MathF.Max(Map.Height(x, z), World.GroundHeight(x, z, 0.05f, p.Y + 0.5f, _probe)) - p.Y) > 0.25f) return false;
             }
-            if (World.Raycast(new Vector3(x, p.Y + .9f, z), Vector3.UnitY, SciHealth, ColLayer.All, 0, false).Hit) return false;
+            if (World.Raycast(new Vector3(x, p.Y + .9f, z), Vector3.UnitY, 60f, ColLayer.All, 0, false).Hit) return false;
         }
         return true;
     }

@@ -57,7 +57,7 @@ public partial class GameServer
         float water = Map.WaterLevel(spot.X, spot.Z);
         // float.MinValue means no water. They swim when the surface is more than DoorStepMax above
         // the spot.
-        bool swim = water > float.MinValue && water - spot.Y > DoorStepMax;
+        bool swim = water > float.MinValue && water - spot.Y > 1.3f;
         p.Move.Pos = spot;
         p.Move.Vel = Vector3.Zero;
         p.Move.Mode = swim ? MoveMode.Swim : MoveMode.Walk;

@@ -78,7 +78,7 @@ public sealed partial class GameServer : INetEventListener
             int n = mon.Tier switch { 0 => 2, 1 => 3, 2 => 5, _ => 6 };
             for (int i = 0; i < n; i++)
                 if (TryPlaceHouse(rng, new Vector2(mon.Pos.X, mon.Pos.Z),
-                                  proc ? MathF.Max(40f, mon.Radius) : TurretRange, mon.Tier,
+                                  proc ? MathF.Max(40f, mon.Radius) : 70f, mon.Tier,
                                   proc ? 0f : mon.Radius * 0.9f + 8f))
                     houses++;
             int crates = _rustLootMonuments.Contains(mon) ? 0               // Rust's list only: no vanilla crates
@@ -98,7 +98,7 @@ public sealed partial class GameServer : INetEventListener
             int cluster = Math.Min(targetHouses, rng.Range(3, 6));        // neighbourhoods, like town grids
             int added = 0;
             for (int i = 0; i < cluster; i++)
-                if (TryPlaceHouse(rng, new Vector2(c.X, c.Z), TurretRange, rng.Chance(0.2f) ? 1 : 0, 0f))
+                if (TryPlaceHouse(rng, new Vector2(c.X, c.Z), 70f, rng.Chance(0.2f) ? 1 : 0, 0f))
                     added++;
             // A cluster that places nothing still takes one off the target, so the loop always
             // moves toward zero. With a target of 10 and four failed tries, the target drops to 9.
@@ -207,7 +207,7 @@ public sealed partial class GameServer : INetEventListener
     private float LandKm2()
     {
         int land = 0, total = 0;
-        float step = Map.Size / AoiCell;
+        float step = Map.Size / 64f;
         // Terrain is sampled at the centre of each cell of an AoiCell × AoiCell grid.
         for (float x = -Map.Half + step / 2; x < Map.Half; x += step)
             for (float z = -Map.Half + step / 2; z < Map.Half; z += step)
@@ -302,7 +302,7 @@ public sealed partial class GameServer : INetEventListener
         {
             if (_rustLootMonuments.Contains(mon)) continue;       // the list spawns whole (SpawnRustLoot)
             // For example, a tier 1 monument at density 1 wants 10 spots.
-            int tierSpots = mon.Tier switch { 0 => 6, 1 => 10, 2 => RigCrates, _ => 22 };
+            int tierSpots = mon.Tier switch { 0 => 6, 1 => 10, 2 => 16, _ => 22 };
             int spots = (int)(tierSpots * Cfg.LootDensity);
             // Tries are capped at six per wanted spot, so 10 spots allow up to 60 tries. A density
             // that rounds to zero spots skips the monument.

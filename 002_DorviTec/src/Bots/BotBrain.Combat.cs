@@ -78,7 +78,7 @@ public sealed partial class BotBrain
         if (sprint && !tight) _btn |= Buttons.Sprint;
         // In tight spots there is no jumping, and no forward input unless the view rests on the
         // floor close by.
-        if (tight) { jump = false; if (!ViewOn(FloorNear)) _mz = 0; }
+        if (tight) { jump = false; if (!ViewOn(15f)) _mz = 0; }
         if (_nav.VaultNow && st.Grounded && !swim) { _btn |= Buttons.Crouch; if (ViewOn(10f)) jump = true; }
         if (!jump && !tight && st.Grounded && !swim)
         {

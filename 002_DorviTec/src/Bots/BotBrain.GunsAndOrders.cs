@@ -297,7 +297,7 @@ public sealed partial class BotBrain
         if (o.Kind == BotOrderKind.None) { _lootReturning = false; return false; }
         // A new order is told apart by its time stamp. It resets the loot trip, gives it
         // NoWayFirstSeconds before heading back, and drops the loot goal.
-        if (o.At != _orderSeen) { _orderSeen = o.At; _lootReturning = false; _lootBackAt = now + NoWayFirstSeconds; _goal = 0; }
+        if (o.At != _orderSeen) { _orderSeen = o.At; _lootReturning = false; _lootBackAt = now + 60; _goal = 0; }
         switch (o.Kind)
         {
             case BotOrderKind.Move:
@@ -305,7 +305,7 @@ public sealed partial class BotBrain
             {
                 // Hold goes to the exact point. Move fans each bot 2.5 m out.
                 var spot = o.Kind == BotOrderKind.Hold ? o.Pos : OrderSpot(o.Pos, 2.5f);
-                if (MathX.Dist2D(st.Pos, spot) > OtherFloor)
+                if (MathX.Dist2D(st.Pos, spot) > 2f)
                 {
                     MoveTo(spot, true, 1.2f, false, false);
                     _lastMz = _mz;
@@ -547,7 +547,7 @@ public sealed partial class BotBrain
         while (_routeNext < path.Count && MathX.Dist2D(st.Pos, path[_routeNext]) < (floor ? 1.6f : 4.5f) && (!floor || MathF.Abs(st.Pos.Y - path[_routeNext].Y) < 1.2f)) { _routeNext++; _routeMoved = now; }
         if (_routeNext >= path.Count) return false; // already at the goal
         // Too far from the next waypoint: the route is dropped and searched again next call.
-        if (MathX.Dist2D(st.Pos, path[_routeNext]) > RecallBoxAhead) { _route = null; return false; }
+        if (MathX.Dist2D(st.Pos, path[_routeNext]) > 16f) { _route = null; return false; }
         // 18 s without passing a waypoint drops the route.
         if (now - _routeMoved > 18) { _routeMoved = now; _route = null; if (++_routeStalls >= 3) { _routeStalls = 0; blocked = true; } return false; }
         wp = path[_routeNext]; return true;

@@ -246,7 +246,7 @@ public sealed partial class BotBrain
             if (_route != null && !_route.Done)
             {
                 _rcCheckAt = now + 10;
-                MoveTo(_rcShopPos, false, OtherFloor);
+                MoveTo(_rcShopPos, false, 2f);
                 _lastMz = _mz;
                 Doing = "carrying a skull to a shop";
                 return true;
@@ -284,7 +284,7 @@ public sealed partial class BotBrain
                 _rcDetourUntil = now + 14;
             }
         }
-        MoveTo(now < _rcDetourUntil ? _rcDetour : _rcShopPos, true, OtherFloor, _rcSwim || st.Mode == MoveMode.Swim);
+        MoveTo(now < _rcDetourUntil ? _rcDetour : _rcShopPos, true, 2f, _rcSwim || st.Mode == MoveMode.Swim);
         _lastMz = _mz;
         Doing = "carrying a skull to a shop";
         return true;

@@ -422,7 +422,7 @@ public sealed partial class BotBrain
         if (_boardSkip.TryGetValue(vehicle.Id, out double skipUntil) && skipUntil > now) return false;
         VehicleDef def = VehicleDefs.Get(vehicle.Type);
         float dist = VehicleDefs.DistanceTo(vehicle.Pos, vehicle.Yaw, def, st.Pos);
-        float reach = def.Radius + OtherFloor;
+        float reach = def.Radius + 2f;
         if (dist > 32f) return false;
         if (def.Class == VehicleClass.Water && !BotTeamRules.BoatReachable(_b.Map, st.Pos, vehicle.Pos, reach))
         {

@@ -185,7 +185,7 @@ public sealed class BotNav
         byte flags = 0;
         var map = w.Map;
         // Water counts only when it stands more than 0.9 m above the ground.
-        if (map.WaterLevel(x, z) > h + PortalApproach) flags |= Water;   // the deep-water bands, never the wading ones
+        if (map.WaterLevel(x, z) > h + 0.9f) flags |= Water;   // the deep-water bands, never the wading ones
         // A window is walked through like a door: its cell reads the window's own height,
         // and the portal's own boxes do not block the cell.
         bool onPortal = w.PortalAt(x, z, refY, out var planePortal);

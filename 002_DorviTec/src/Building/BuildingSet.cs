@@ -356,7 +356,7 @@ public sealed partial class BuildingSet
             float horiz = new Vector2(at.X - eye.X, at.Z - eye.Z).Length();
             // Reach grows from 0.3 to 1.3 as the target moves from 1.5 to 4.5 units out. Example:
             // topH 10, botH 9, horiz 3 gives reach 0.8, bottom 10.8, under the cap of 11.65.
-            float reach = 0.3f + Math.Clamp((horiz - SupportHeadroom) / 3f, 0f, 1f);
+            float reach = 0.3f + Math.Clamp((horiz - 1.5f) / 3f, 0f, 1f);
             // Without a hit the foundation is not lowered below the aim point.
             float bottom = MathF.Max(topH + reach, aim.Hit ? float.MinValue : at.Y);
             // The cap keeps the lowest corner under 3 units of drop, less a 0.35 margin.
@@ -521,8 +521,8 @@ public sealed partial class BuildingSet
             {
                 // Probes sit at -1.5, 0 and 1.5 on each axis, then at steps of 0.75 for the 5x5
                 // grid. Both passes feed top and bottom.
-                var o = new Vector3((i % side * 2f / (side - 1) - 1f) * SupportHeadroom, 0,
-                    (i / side * 2f / (side - 1) - 1f) * SupportHeadroom);
+                var o = new Vector3((i % side * 2f / (side - 1) - 1f) * 1.5f, 0,
+                    (i / side * 2f / (side - 1) - 1f) * 1.5f);
                 Vector3 p = MathX.RotY(o, yaw);
                 float x = at.X + p.X, z = at.Z + p.Z;
                 float h = world.SupportHeight(x, z, maxY);

@@ -250,14 +250,13 @@ public static class Traversal
                 var d = tg.pos - cur;
                 var xz = new Vector3(d.X, 0f, d.Z);
                 var l = xz.Length();
-                // ZipMoveSpeed doubles here as the minimum flat leg length, so every leg spans 12
-                // to 200 m horizontally.
-                if (l < ZipMoveSpeed || l > 200f) continue;
+                // Every leg spans 12 to 200 m horizontally.
+                if (l < 12f || l > 200f) continue;
                 var drop = cur.Y - tg.pos.Y;
                 // A closed target needs at least 1 m of drop and an open one at least ZipEaseIn,
                 // and no leg may drop more than 0.6 of its flat length. A 50 m leg may therefore
                 // drop between 1 and 30 m.
-                if (drop < (tg.open ? ZipEaseIn : 1f) || drop > l * 0.6f) continue;
+                if (drop < (tg.open ? 0.3f : 1f) || drop > l * 0.6f) continue;
                 // A dot product of 0.94 allows about 20° off the launch facing. dir is never
                 // updated, so every later leg must also stay on the launch axis, not just on the
                 // previous leg's heading.
@@ -311,7 +310,7 @@ public static class Traversal
         // The rider's chest sits 2 m below the cable end point.
         var chest = end.Y - 2f;
         var floor = world is not null
-            ? world.GroundHeight(end.X, end.Z, 0.35f, end.Y - ZipEaseIn, scratch)
+            ? world.GroundHeight(end.X, end.Z, 0.35f, end.Y - 0.3f, scratch)
             : map.Height(end.X, end.Z);
         var water = map.WaterLevel(end.X, end.Z);
         // float.MinValue means there is no water here. Otherwise, water more than 1 m above the
@@ -336,7 +335,7 @@ public static class Traversal
             var g = MathF.Max(map.Height(p.X, p.Z), map.WaterLevel(p.X, p.Z));
             // The rider hangs 2 m below the cable, with a further ZipEaseIn of margin. A sample
             // with the cable at 20 m therefore needs ground and water below 17.7 m.
-            if (p.Y - 2f - ZipEaseIn < g) return false;
+            if (p.Y - 2f - 0.3f < g) return false;
         }
         return true;
     }

@@ -133,7 +133,7 @@ public static class PatrolHeliData
         Vector3 to = goal - pos;
         float d = to.Length();
         Vector3 want = d < 0.01f ? Vector3.Zero
-            : to / d * MathF.Min(maxSpeed, MathF.Sqrt(MinClearance * d) * 0.85f);
+            : to / d * MathF.Min(maxSpeed, MathF.Sqrt(18f * d) * 0.85f);
         Vector3 diff = want - vel; float len = diff.Length();
         float step = Accel * dt;
         return len <= step ? want : vel + diff / len * step;

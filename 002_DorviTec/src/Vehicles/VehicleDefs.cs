@@ -419,7 +419,7 @@ public static class VehicleDefs
         // Boats read the map's water level. Everything else looks for water at its current height.
         float water = d.Class == VehicleClass.Water ? map.WaterLevel(p.X, p.Z) : world.WaterAt(new Vector3(p.X, v.Pos.Y, p.Z), 0.5f);
         float terrain = map.Height(p.X, p.Z);
-        float ground = world.GroundHeight(p.X, p.Z, 0.5f, v.Pos.Y + CraneDrop, new List<Box>());
+        float ground = world.GroundHeight(p.X, p.Z, 0.5f, v.Pos.Y + 1.2f, new List<Box>());
         if (d.Class == VehicleClass.Water)
         {
             // A boat needs BoatFloatDepth (0.45 m) of water over the terrain. Otherwise it stops
@@ -492,14 +492,14 @@ public static class VehicleDefs
 
         // Pitch compares terrain 1.2 m ahead and behind, across a 2.4 m base. A 0.6 m difference
         // gives atan(0.25), about 0.245 rad.
-        float front = map.Height(p.X + fwd.X * CraneDrop, p.Z + fwd.Z * CraneDrop);
-        float back = map.Height(p.X - fwd.X * CraneDrop, p.Z - fwd.Z * CraneDrop);
+        float front = map.Height(p.X + fwd.X * 1.2f, p.Z + fwd.Z * 1.2f);
+        float back = map.Height(p.X - fwd.X * 1.2f, p.Z - fwd.Z * 1.2f);
         if (d.Class != VehicleClass.Water && p.Y < map.Height(p.X, p.Z) - 1f)
         {
             // Below the terrain surface: pitch to the collider floor instead.
             var scratch = new List<Box>();
-            front = world.GroundHeight(p.X + fwd.X * CraneDrop, p.Z + fwd.Z * CraneDrop, 0.3f, p.Y + CraneDrop, scratch);
-            back = world.GroundHeight(p.X - fwd.X * CraneDrop, p.Z - fwd.Z * CraneDrop, 0.3f, p.Y + CraneDrop, scratch);
+            front = world.GroundHeight(p.X + fwd.X * 1.2f, p.Z + fwd.Z * 1.2f, 0.3f, p.Y + 1.2f, scratch);
+            back = world.GroundHeight(p.X - fwd.X * 1.2f, p.Z - fwd.Z * 1.2f, 0.3f, p.Y + 1.2f, scratch);
             // When the collider samples are more than 2 m from the body, both are zeroed so the
             // pitch target goes flat.
             if (MathF.Abs(front - p.Y) > 2f || MathF.Abs(back - p.Y) > 2f) front = back = 0f;
@@ -522,7 +522,7 @@ public static class VehicleDefs
     {
         // A craft still rising is never grounded; otherwise it must be within 0.15 m of the floor.
         if (v.Climb > 0.01f) return false;
-        float ground = world.GroundHeight(v.Pos.X, v.Pos.Z, CraneDrop, v.Pos.Y + 1.5f, new List<Box>());
+        float ground = world.GroundHeight(v.Pos.X, v.Pos.Z, 1.2f, v.Pos.Y + 1.5f, new List<Box>());
         return v.Pos.Y - ground < 0.15f;
     }
 
@@ -559,7 +559,7 @@ public static class VehicleDefs
     {
         Vector3 body = ClosestOnBody(s.Pos, s.Yaw, d, eye);
         Vector3 seat = SeatPos(in s);
-        foreach (Vector3 target in new[] { body + new Vector3(0f, 0.6f, 0f), body + new Vector3(0f, CraneDrop, 0f), body + new Vector3(0f, 2f, 0f), seat, seat + new Vector3(0f, ScrapHeliDeckY, 0f) })
+        foreach (Vector3 target in new[] { body + new Vector3(0f, 0.6f, 0f), body + new Vector3(0f, 1.2f, 0f), body + new Vector3(0f, 2f, 0f), seat, seat + new Vector3(0f, 0.80f, 0f) })
         {
             Vector3 ray = target - eye;
             float len = ray.Length();
@@ -654,7 +654,7 @@ public static class VehicleDefs
             }
             float m = map.Height(off.X, off.Z);
             if (deck < m - 1f) m = float.MinValue;
-            float h = MathF.Max(m, world.GroundHeight(off.X, off.Z, 0.4f, deck + CraneDrop, scratch));
+            float h = MathF.Max(m, world.GroundHeight(off.X, off.Z, 0.4f, deck + 1.2f, scratch));
             if (h > deck + 0.5f) return null;
             off.Y = h;
             float w = world.WaterAt(off, 1f);
@@ -662,7 +662,7 @@ public static class VehicleDefs
             return PlayerMovement.StandingBlocked(world, off) ? null : off;
         }
 
-        float[] sides = { 0.25f, ScrapHeliDeckY, BoatPushDistance, 2.6f };
+        float[] sides = { 0.25f, 0.80f, 1.6f, 2.6f };
         var alongs = new List<float> { along };
         // This gives spots every 1.5 m along the deck (-4.5 to 4.5 for HalfLength 5.5) plus the
         // seat's own place. Duplicates are dropped and the rest are tried nearest first.
@@ -893,9 +893,9 @@ public static class VehicleDefs
 
     static float[] HullRows(VehicleDef d) => d.Type == VehicleType.MagnetCrane ? CraneRows : d.Class switch
     {
-        VehicleClass.Water => d.Type == VehicleType.RHIB ? new[] { 0.6f, CraneDrop, 2.1f } : d.Type == VehicleType.Kayak ? new[] { 0.30f, 0.70f } : new[] { 0.4f, 1f },
+        VehicleClass.Water => d.Type == VehicleType.RHIB ? new[] { 0.6f, 1.2f, 2.1f } : d.Type == VehicleType.Kayak ? new[] { 0.30f, 0.70f } : new[] { 0.4f, 1f },
         VehicleClass.Air => d.Tall > 3.5f ? new[] { 1f, 2.1f, 3.1f } : new[] { 1f, 2.1f },
-        VehicleClass.Animal => new[] { 0.9f, BoatPushDistance },
+        VehicleClass.Animal => new[] { 0.9f, 1.6f },
         _ => new[] { 0.7f, 1.3f },
     };
 
