@@ -90,7 +90,7 @@ public sealed partial class GameServer : INetEventListener
     public const double RotateWindow = 600d;
     const double RotateCooldown = 0.25;
     const int CarrierYawTicks = 64;
-    RouteFlight _route47;
+    RouteFlight _ch47Route;
     double _crateEvTick;
     public readonly ServerConfig Cfg;
     public readonly string BaseDir;
@@ -554,14 +554,14 @@ public sealed partial class GameServer : INetEventListener
         {
             string body = r.Next(10) switch
             {
-                0 or 1 or 2 => Pick(NameA) + Pick(NameB),
-                3 => Pick(NameA) + "_" + Pick(NameB),
-                4 => Pick(NameB) + Pick(NameB),
-                5 => Pick(NameSolo) + (r.Next(2) == 0 ? "_" : "") + Pick(NameB).ToLowerInvariant(),
-                6 => Cap(Pick(NameSolo)) + Pick(NameB),
-                7 => "The" + Pick(NameA) + Pick(NameB),
+                0 or 1 or 2 => Pick(NameAdjectives) + Pick(NameNouns),
+                3 => Pick(NameAdjectives) + "_" + Pick(NameNouns),
+                4 => Pick(NameNouns) + Pick(NameNouns),
+                5 => Pick(NameSolo) + (r.Next(2) == 0 ? "_" : "") + Pick(NameNouns).ToLowerInvariant(),
+                6 => Cap(Pick(NameSolo)) + Pick(NameNouns),
+                7 => "The" + Pick(NameAdjectives) + Pick(NameNouns),
                 8 => Pick(NameSolo),
-                _ => Pick(NameB) + "Of" + Pick(NameB),
+                _ => Pick(NameNouns) + "Of" + Pick(NameNouns),
             };
             body = Leet(body);
             string num = Num();

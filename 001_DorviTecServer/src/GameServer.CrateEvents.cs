@@ -77,13 +77,13 @@ public sealed partial class GameServer : INetEventListener
 
     void ResetCh47Route()
     {
-        if (_route47 != null)
-            _objects.Remove(_route47.Obj);
-        _route47 = null;
+        if (_ch47Route != null)
+            _objects.Remove(_ch47Route.Obj);
+        _ch47Route = null;
         _dropCrates.Clear();
         // -2 means the first flight is scheduled on the next live tick. -1 means the route is off.
         // A positive value is the launch time.
-        _route47Next = ExtrasOn && Extras.Ch47 != null ? -2 : -1;
+        _ch47RouteNext = ExtrasOn && Extras.Ch47 != null ? -2 : -1;
     }
 
     void TickCh47Route()
@@ -92,18 +92,18 @@ public sealed partial class GameServer : INetEventListener
         // it), and never below the node's own height.
         float Alt(Vector3 at) => MathF.Max(at.Y, MathF.Max(Map.Height(at.X, at.Z), 0f) + 30f);
 
-        if (_route47Next == -1d && _route47 == null && _dropCrates.Count == 0)
+        if (_ch47RouteNext == -1d && _ch47Route == null && _dropCrates.Count == 0)
             return;
         if (_phase != MatchPhase.Playing)
             return;
 
         ExtCh47Route? route = Extras?.Ch47;
-        if (route != null && _route47Next == -2d)
-            _route47Next = Time + MathF.Max(0.2f, Cfg.Ch47FirstMinutes) * 60f;
+        if (route != null && _ch47RouteNext == -2d)
+            _ch47RouteNext = Time + MathF.Max(0.2f, Cfg.Ch47FirstMinutes) * 60f;
 
-        if (route != null && _route47 == null && _route47Next > 0d && Time >= _route47Next)
+        if (route != null && _ch47Route == null && _ch47RouteNext > 0d && Time >= _ch47RouteNext)
         {
-            _route47Next = Time + MathF.Max(1f, route.RespawnMinutes) * 60f;
+            _ch47RouteNext = Time + MathF.Max(1f, route.RespawnMinutes) * 60f;
             var flight = new RouteFlight();
             Vector3 first = route.Nodes[0];
             var outward = new Vector3(first.X, 0f, first.Z);
@@ -131,11 +131,11 @@ public sealed partial class GameServer : INetEventListener
 
             flight.Obj = new SObject { Id = NextId(), Def = 0, Kind = 3, Pos = start };
             _objects.Add(flight.Obj);
-            _route47 = flight;
+            _ch47Route = flight;
             Announce($"A Chinook is flying in with {route.Crates} locked crate{(route.Crates == 1 ? "" : "s")}.");
         }
 
-        RouteFlight? f = _route47;
+        RouteFlight? f = _ch47Route;
         if (f != null)
         {
             Vector3 target;
@@ -217,7 +217,7 @@ public sealed partial class GameServer : INetEventListener
                 if (Time - f.LeaveAt > 40d || !Map.InBounds(f.Obj.Pos.X, f.Obj.Pos.Z, -200f))
                 {
                     _objects.Remove(f.Obj);
-                    _route47 = null;
+                    _ch47Route = null;
                 }
             }
         }
@@ -263,7 +263,7 @@ public sealed partial class GameServer : INetEventListener
         return false;
     }
 
-    public (bool, int) Ch47RouteState() => (_route47 != null, _dropCrates.Count);
+    public (bool, int) Ch47RouteState() => (_ch47Route != null, _dropCrates.Count);
 
     float CrateEvSeconds(CrateEv ev)
         => ev.E.HackMinutes > 0f ? ev.E.HackMinutes * 60f : MathF.Max(10f, Cfg.CrateEventSeconds);

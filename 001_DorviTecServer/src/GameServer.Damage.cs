@@ -352,13 +352,13 @@ public sealed partial class GameServer : INetEventListener
             // Parked means no driver, no passengers and no movement for over 15 ticks.
             if (veh != null && veh.Driver == null && !veh.AnyPassenger && Tick - veh.MovedTick > 15 && (Tick + o.Id) % 10 != 0) continue;   // parked: refresh every 10th tick
             // A dud is always sent as kind 7.
-            _snapObjects.Add(veh != null ? VehicleSnap(veh) : o.Kind == 5 ? Kind5Snap(o) : new ObjSnap { Id = o.Id, Def = o.Def, Kind = o.Dud ? (byte)7 : o.Kind, Pos = o.Pos });
+            _snapObjects.Add(veh != null ? VehicleSnap(veh) : o.Kind == 5 ? TurretSnap(o) : new ObjSnap { Id = o.Id, Def = o.Def, Kind = o.Dud ? (byte)7 : o.Kind, Pos = o.Pos });
         }
         // Fill order = priority.
         _snapPlayers.Sort((a, b) => Prio(b) - Prio(a));
         // Both lists sort highest priority first, so packet filling reaches far, low-priority
         // entries last.
-        _snapObjects.Sort((a, b) => Prio2(b) - Prio2(a));
+        _snapObjects.Sort((a, b) => ObjPrio(b) - ObjPrio(a));
         // Every packet is kept within the peer's largest unreliable size.
         int maxSnap = to.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
         int p = 0, ob = 0;

@@ -19,7 +19,7 @@ public sealed partial class GameServer : INetEventListener
         => (s.Hp != 0 ? 10000 : 0) - (int)MathF.Min(9999f, Vector3.Distance(s.Pos, _snap.Self.Pos));
 
     // An object row's priority: nearest the recipient first.
-    int Prio2(ObjSnap o) => -(int)MathF.Min(9999f, Vector3.Distance(o.Pos, _snap.Self.Pos));
+    int ObjPrio(ObjSnap o) => -(int)MathF.Min(9999f, Vector3.Distance(o.Pos, _snap.Self.Pos));
 
     // ---------- admin report text
 

@@ -162,10 +162,10 @@ public sealed partial class GameServer : INetEventListener
         // Every attempt failed; nothing has been left spawned.
         return false;
     }
-    static readonly string[] NameA = { "Silent", "Toxic", "Salty", "Lazy", "Angry", "Sneaky", "Crispy", "Greasy", "Lucky", "Feral",
+    static readonly string[] NameAdjectives = { "Silent", "Toxic", "Salty", "Lazy", "Angry", "Sneaky", "Crispy", "Greasy", "Lucky", "Feral",
         "Rusty","Naked","Sweaty","Drunk","Grumpy","Shady","Frosty","Dirty","Mad","Sleepy","Cursed","Based","Tiny","Big","Dark",
         "Turbo","Captain","Uncle","Lord","Doctor","Mr","Sir","Baby","Old","Ghost","Iron","Wild","Noob","Pro","Dank" };
-    static readonly string[] NameB = { "Wolf", "Viper", "Goblin", "Potato", "Reaper", "Badger", "Raccoon", "Sniper", "Bandit", "Nomad",
+    static readonly string[] NameNouns = { "Wolf", "Viper", "Goblin", "Potato", "Reaper", "Badger", "Raccoon", "Sniper", "Bandit", "Nomad",
         "Hermit","Roamer","Raider","Farmer","Looter","Camper","Zerg","Gremlin","Moose","Otter","Pickle","Toaster","Hatchet","Pumpkin",
         "Scrap","Sulfur","Bean","Noodle","Wizard","Shark","Crow","Mantis","Biscuit","Waffle","Taco","Kebab","Hobo","Goose","Yeti",
         "Panda","Ferret","Hornet","Rocket","Bolty","Tommy","Spoon","Wrench","Cobra" };
@@ -203,7 +203,7 @@ public sealed partial class GameServer : INetEventListener
     /// A quaternion with y = 1 and w = 0 is a half turn about Y.
     /// </summary>
     static readonly Quaternion HangarFacing = new(0f, 1f, 0f, 0f);
-    static readonly string[] MissionConditionsA = { "vehicle", "driving", "lifted", "shredded" };
+    static readonly string[] MissionConditionsVehicles = { "vehicle", "driving", "lifted", "shredded" };
     static readonly ExplosiveDef SatelliteBlast = new() { PlayerDamage = 120, Radius = 16f, MinRadius = 4f, BuildingDamage = 0 };
     static readonly Vector3[] DishLocal = { new(56.25f, 6.03f, 7.06f), new(-54.75f, 5.92f, 7.06f), new(-12.68f, 5.41f, -42.55f) };
     static readonly Vector3[] RustStationNpc = { new(12.07f, 1.6f, -38.05f), new(29.45f, 1.6f, -44.64f), new(18.44f, 1.6f, -30.69f), new(11.08f, 1.6f, -45.57f) };
@@ -226,8 +226,8 @@ public sealed partial class GameServer : INetEventListener
         new(0.51f, 0.13f, 26.4f), new(0.32f, 0.13f, 34.6f), new(-8.05f, 0.13f, 23.73f), new(-8.24f, 0.13f, 31.93f),
         new(8.61f, 0.13f, 25.94f), new(8.42f, 0.13f, 34.14f),
     };
-    static readonly string[] MissionActionsB = { "scatter" };
-    static readonly string[] MissionConditionsB = { "deposited", "running", "mining", "vehicle" };
+    static readonly string[] MissionActionsExcavators = { "scatter" };
+    static readonly string[] MissionConditionsExcavators = { "deposited", "running", "mining", "vehicle" };
     static readonly JsonSerializerOptions MissionJson = new() { ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
     static readonly HashSet<string> MissionActions = new(MissionFiles.ActionWords);
     static readonly HashSet<string> MissionConditions = new(MissionFiles.ConditionWords);

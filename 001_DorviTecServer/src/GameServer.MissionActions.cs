@@ -277,8 +277,8 @@ public sealed partial class GameServer : INetEventListener
         if (id.EndsWith(".drop")) id = id[..^5] + ".drop";
         if (!_mThings.TryGetValue(id, out var t)) return null;
         if (t.Veh is { } tv) return _vehicles.Contains(tv) ? tv.State.Pos : null; // a destroyed map vehicle has no position
-        if (MissionThingPosC(t) is { } mc) return mc;
-        if (MissionThingPosB(t) is { } mb) return mb;
+        if (MissionThingPosUplinks(t) is { } mc) return mc;
+        if (MissionThingPosExcavators(t) is { } mb) return mb;
         if (t.Kind == "bradley") return _bradley?.Pos;
         if (t.Kind == "patrol_heli") return _heli?.Pos;
         // Raised 9.5 m from the ship's origin.
@@ -312,9 +312,9 @@ public sealed partial class GameServer : INetEventListener
     {
         if (o["if"] is { } cond && !MissionTest(cond)) return; // conditional action
         _mDirty = true;                 // server_state goes out after the action list, once per tick
-        if (MissionActionD(o)) return;
-        if (MissionActionC(o)) return;
-        if (MissionActionB(o)) return;
+        if (MissionActionUnderground(o)) return;
+        if (MissionActionUplinks(o)) return;
+        if (MissionActionExcavators(o)) return;
         if (o["call"] is JsonValue nc && (string)nc == "ch47") { MissionCh47(o); return; }
         if (o["spawn"] is JsonValue spv) { MissionSpawn((string)spv, o); return; }
         if (o["set"] is JsonValue v && v.TryGetValue<string>(out var varName))

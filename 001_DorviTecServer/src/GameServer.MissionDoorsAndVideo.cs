@@ -22,10 +22,10 @@ public sealed partial class GameServer : INetEventListener
         if (o["not"] != null) return !MissionTest(o["not"]);
         // These tests are tried first, in this order; the first non-null result decides the
         // clause, and null passes it on to the keys below.
-        if (MissionTestD(o) is { } rd) return rd;
-        if (MissionTestC(o) is { } rc) return rc;
-        if (MissionTestA(o) is { } ra) return ra;
-        if (MissionTestB(o) is { } rb) return rb;
+        if (MissionTestUnderground(o) is { } rd) return rd;
+        if (MissionTestUplinks(o) is { } rc) return rc;
+        if (MissionTestVehicles(o) is { } ra) return ra;
+        if (MissionTestExcavators(o) is { } rb) return rb;
         if (o["timer"] is JsonValue t) return Time - _mStageAt >= (double)t!;
         if (o["all_dead"] != null)
         {

@@ -26,10 +26,10 @@ public sealed partial class GameServer : INetEventListener
      Vector3? p = null; bool snap = (bool?)o["ground"] ?? true;
      // The special forms are tried first, in this order, and the first that finds a spot wins
      // outright, skipping radius, ring, ground snap and yaw.
-     if (MissionPlaceD(o) is Vector3 mine) return mine;
-     if (MissionPlaceC(o) is Vector3 going) return going;
+     if (MissionPlaceUnderground(o) is Vector3 mine) return mine;
+     if (MissionPlaceUplinks(o) is Vector3 going) return going;
      if (PlaceMore(o) is Vector3 more) return more;
-     if (MissionPlaceB(o, random) is Vector3 busy) return busy;
+     if (MissionPlaceExcavators(o, random) is Vector3 busy) return busy;
      if (o["pos"] != null) p = V(o["pos"]);
      else if (o["unity"] != null) { var u = V(o["unity"]); p = new(u.X, u.Y, -u.Z); }   // Unity is left-handed: negate Z
      else if (o["entity"] is JsonValue ev && ev.TryGetValue<string>(out var carrier))

@@ -23,7 +23,7 @@ public sealed partial class GameServer : INetEventListener
         // purchase is evaluated on the next tick.
         if (Time < _mCheckAt) return; _mCheckAt = Time + 0.25;
 
-        MissionTickB(); MissionTickC(); MissionTickD();
+        MissionTickExcavators(); MissionTickUplinks(); MissionTickUnderground();
 
         // Squads that come back once they are wiped out.
         foreach (var t in _mThings.Values)
@@ -237,7 +237,7 @@ public sealed partial class GameServer : INetEventListener
                 }
             });
         s = TextMore(s);
-        s = MissionTextB(s);
+        s = MissionTextExcavators(s);
         if (s.Contains(".left}"))
             foreach (var t in _mThings.Values)
                 if (t.CrateSeconds > 0)

@@ -277,16 +277,16 @@ public sealed partial class GameServer : INetEventListener
         return RailPoint(mon, point) ?? JunkPoint(mon, point);
     }
 
-    private static void MissionWordsA()
+    private static void MissionWordsVehicles()
     {
-        MissionConditions.UnionWith(MissionConditionsA);
+        MissionConditions.UnionWith(MissionConditionsVehicles);
     }
 
     /// <summary>
     /// null means the object holds none of these conditions, so another test can take it. A named
     /// thing with a vehicle comes before a vehicle type.
     /// </summary>
-    private bool? MissionTestA(JsonObject o)
+    private bool? MissionTestVehicles(JsonObject o)
     {
         if (o["vehicle"] is JsonValue vehicle)
         {

@@ -197,15 +197,15 @@ public sealed partial class GameServer : INetEventListener
         return $"{p.Name} {(what == "under" ? "in the sea under" : what == "floor" ? "on a floor of the lab at" : "beside / on")} the moon pool at {after.X.ToString("F1", inv)} {after.Y.ToString("F2", inv)} {after.Z.ToString("F1", inv)}";
     }
 
-    private static void MissionWordsB() { MissionActions.UnionWith(MissionActionsB); MissionConditions.UnionWith(MissionConditionsB); }
+    private static void MissionWordsExcavators() { MissionActions.UnionWith(MissionActionsExcavators); MissionConditions.UnionWith(MissionConditionsExcavators); }
 
-    private bool MissionActionB(JsonObject o)
+    private bool MissionActionExcavators(JsonObject o)
     {
         // Keys are tried in this order and the first match wins. A true result marks the action as
         // handled.
         if (o["scatter"] is JsonValue sc && sc.TryGetValue<string>(out var scatter)) { MissionScatter(scatter, o); return true; }
         if (o["spawn"] is JsonValue sp && sp.TryGetValue<string>(out var spawn) && spawn == "submarine") { MissionSpawnSubmarine(o); return true; }
-        if (o["remove"] is JsonValue rm && rm.TryGetValue<string>(out var remove)) { MissionRemoveB(remove); return false; }
+        if (o["remove"] is JsonValue rm && rm.TryGetValue<string>(out var remove)) { MissionRemoveExcavators(remove); return false; }
         return false;
     }
 }

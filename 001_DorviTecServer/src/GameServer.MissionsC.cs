@@ -137,7 +137,7 @@ namespace DorviTec.Server
         }
 
         // MissionActions: spawn/remove for the moving parts (trains, uplinks, satellites)
-        bool MissionActionC(JsonObject o)
+        bool MissionActionUplinks(JsonObject o)
         {
             if (o["spawn"] is JsonValue sv && sv.TryGetValue<string>(out string kind) &&
                 kind is "train" or "uplink" or "satellite")
@@ -152,12 +152,12 @@ namespace DorviTec.Server
                 return true;
             }
             // A remove runs but still reports false, as do unknown actions.
-            if (o["remove"] is JsonValue rv && rv.TryGetValue<string>(out string gone)) MissionRemoveC(gone);
+            if (o["remove"] is JsonValue rv && rv.TryGetValue<string>(out string gone)) MissionRemoveUplinks(gone);
             return false;
         }
 
         // MissionTest: the swiped perimeter, the armed fuses, an object's cargo, a pass landing
-        bool? MissionTestC(JsonObject o)
+        bool? MissionTestUplinks(JsonObject o)
         {
             if (o["swiped"] is { } sw)
             {
@@ -191,8 +191,8 @@ namespace DorviTec.Server
             return null;
         }
 
-        Vector3? MissionPlaceC(JsonObject o) { if (o["rail"] != null) return RailPlace(o); return default; }
-        Vector3? MissionThingPosC(MissionThing t)
+        Vector3? MissionPlaceUplinks(JsonObject o) { if (o["rail"] != null) return RailPlace(o); return default; }
+        Vector3? MissionThingPosUplinks(MissionThing t)
         {
             if (t.Kind != "satellite") return default;
             return _mSats.TryGetValue(t.Id, out var sat) ? sat.Impact : null;
@@ -255,7 +255,7 @@ namespace DorviTec.Server
             if (_mission != null && _mResult == 0) _mCheckAt = 0;
         }
 
-        void MissionTickC()
+        void MissionTickUplinks()
         {
             foreach (var (id, s) in _mSats)
             {
@@ -287,7 +287,7 @@ namespace DorviTec.Server
         }
 
         // the mission's own scenery: uplink boxes, satellites, trains
-        void MissionClearC()
+        void MissionClearUplinks()
         {
             // Boxes already destroyed elsewhere are skipped.
             foreach (var list in _mUplinks.Values) foreach (var b in list) if (_entities.ContainsKey(b.Id)) DestroyEntity(b, 0);
@@ -300,7 +300,7 @@ namespace DorviTec.Server
         }
 
         // take a part's own thing out at the next phase (or its own end)
-        void MissionRemoveC(string id)
+        void MissionRemoveUplinks(string id)
         {
             if (_mUplinks.Remove(id, out var bags))
             {

@@ -155,7 +155,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
     //   {"underground":"station"}
     //     at the station picked by "pick", which defaults to random;
     //   "point": "track" (the default), "platform" or "entrance"
-    private Vector3? MissionPlaceD(JsonObject o)
+    private Vector3? MissionPlaceUnderground(JsonObject o)
     {
         if (o["thrown"] is JsonValue um && (bool?)o["surface"] is true) {
             var rd = ItemDefs.Get((string)um!);
@@ -183,7 +183,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
 
     // Whether a thrown item of the given kind lies above ground, optionally
     // within a radius of a place.
-    private bool? MissionTestD(JsonObject o)
+    private bool? MissionTestUnderground(JsonObject o)
     {
         if (o["thrown"] is JsonValue ject && (bool?)o["surface"] is true)
         {
@@ -203,7 +203,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
         // instead.
         return null;
     }
-    private bool MissionActionD(JsonObject o)
+    private bool MissionActionUnderground(JsonObject o)
     {
         // False means this is not a station_crews action, so other handlers can take it.
         if (o["spawn"] is not JsonValue sp || (string?)sp != "station_crews") return false;
@@ -314,7 +314,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
         return pick;
     }
     // When every scientist of a marked crew is dead, its station marker comes down.
-    private void MissionTickD()
+    private void MissionTickUnderground()
     {
         // a cleared station takes its marker down too, so the map does not keep pointing at nothing
         for (int i = _uCrewMarks.Count - 1; i >= 0; i--)
@@ -326,7 +326,7 @@ private List<Vector3> UTunnelSpots(UStation st, float within = 440f)
                 _uCrewMarks.RemoveAt(i);
             }
     }
-    private void MissionClearD() => _uCrewMarks.Clear();
+    private void MissionClearUnderground() => _uCrewMarks.Clear();
     // Put a player beside a living mission scientist, for checking a crew in place.
     // `tunnel` picks one from the tunnel crews; anything else one from the station crews.
     private string UndergroundTp(ServerPlayer? p, string which)

@@ -316,7 +316,7 @@ namespace DorviTec.Server
                 _demo.Frame(Tick, ps);
                 var os = _demoObjects; os.Clear();
                 foreach (var o in _objects) os.Add(o.Vehicle != null ? VehicleSnap(o.Vehicle)
-                    : o.Kind is 5 ? Kind5Snap(o)
+                    : o.Kind is 5 ? TurretSnap(o)
                     : new ObjSnap { Id = o.Id, Def = o.Def, Kind = o.Dud ? (byte)7 : o.Kind, Pos = o.Pos });
                 _demo.Objects(Tick, os);
             }

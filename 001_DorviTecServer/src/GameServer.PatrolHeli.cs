@@ -426,7 +426,7 @@ public sealed partial class GameServer : INetEventListener
         Running = !h.Dying,
     };
 
-    ObjSnap Kind5Snap(SObject o)
+    ObjSnap TurretSnap(SObject o)
     {
         if (_heli != null && ReferenceEquals(o, _heli.Obj)) return HeliSnap(_heli);
         if (_bradley != null && ReferenceEquals(o, _bradley.Obj)) return BradleySnap(_bradley);

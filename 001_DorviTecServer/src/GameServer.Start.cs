@@ -53,7 +53,7 @@ public sealed partial class GameServer : INetEventListener
     private readonly Dictionary<long, List<Vector3>> _harborDocks = new();
     private readonly Dictionary<uint, float[]> _carrierYaw = new();
     private readonly List<uint> _carrierGone = new();
-    private double _route47Next = -1;
+    private double _ch47RouteNext = -1;
     private readonly List<DropCrate> _dropCrates = new();
     private readonly List<CrateEv> _crateEvents = new();
 

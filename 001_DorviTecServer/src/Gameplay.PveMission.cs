@@ -14,7 +14,7 @@ namespace DorviTec.Server;
 public sealed partial class GameServer
 {
     /// <summary>Excavator and submarine conditions: fuel deposited, engine running, mining, or a mission submarine at a place. Null when the condition is none of these.</summary>
-    private bool? MissionTestB(JsonObject o)
+    private bool? MissionTestExcavators(JsonObject o)
     {
         if (o["deposited"] is JsonValue deposited && deposited.TryGetValue(out string? dItem))
         {
@@ -54,7 +54,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>Mission text with the excavator's counters filled in.</summary>
-    private string MissionTextB(string s)
+    private string MissionTextExcavators(string s)
     {
         if (!s.Contains(".excavator}")) return s;
         var x = ExcavatorFor(null);
@@ -64,7 +64,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>Where a mission refers to: a machine bit (engine, controls, output pile, guard spot) or a lab spot, scattered within a radius when random.</summary>
-    private Vector3? MissionPlaceB(JsonObject o, bool random)
+    private Vector3? MissionPlaceExcavators(JsonObject o, bool random)
     {
         Vector3? spot = null;
         if (o["machine"] != null)
@@ -107,7 +107,7 @@ public sealed partial class GameServer
         return at;
     }
 
-    private Vector3? MissionThingPosB(MissionThing t)
+    private Vector3? MissionThingPosExcavators(MissionThing t)
     {
         if (t.Kind != "submarine" || !_mSubs.TryGetValue(t.Id, out var ms)) return null;
         // Undriven submarines are preferred, then the one closest to the berth. With none left in
@@ -119,7 +119,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>Why a mission cannot run on this map (nothing is reported when it can).</summary>
-    private void MissionCanRunB(JsonObject o, Action<string> no)
+    private void MissionCanRunExcavators(JsonObject o, Action<string> no)
     {
         // A machine counts only as a plain value. Deposited, running and mining conditions also
         // need the excavator.
@@ -139,7 +139,7 @@ public sealed partial class GameServer
         }
     }
 
-    private void MissionClearB()
+    private void MissionClearExcavators()
     {
         foreach (var (_, netId, _) in _mScatter)
             if (_entities.TryGetValue(netId, out var e)) DestroyEntity(e, 0);
@@ -151,7 +151,7 @@ public sealed partial class GameServer
         _excGuardSpots.Clear();
     }
 
-    private void MissionRemoveB(string id)
+    private void MissionRemoveExcavators(string id)
     {
         foreach (var s in _mScatter.Where(s => s.Id == id).ToList())
         {
@@ -164,7 +164,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>Scatter pick-ups a player took are gone.</summary>
-    private void MissionTickB()
+    private void MissionTickExcavators()
     {
         // Going backwards lets RemoveAt run without skipping the next entry.
         for (int i = _mScatter.Count - 1; i >= 0; i--)
@@ -210,8 +210,8 @@ public sealed partial class GameServer
     {
         var list = new List<JsonObject>();
         MissionDefaults.Restore(MissionsDir);
-        MissionWordsA();
-        MissionWordsB();
+        MissionWordsVehicles();
+        MissionWordsExcavators();
         var dirs = new List<string> { MissionsDir };
         // Map-specific missions live in a folder named after the map path with ".missions" added.
         if (!string.IsNullOrEmpty(_mapPath) && Directory.Exists(_mapPath + ".missions")) dirs.Add(_mapPath + ".missions");
@@ -374,9 +374,9 @@ public sealed partial class GameServer
         foreach (var t in _mThings.Values)
             if (t.Ship != null) RemoveCargoShip(t.Ship);
         MissionClearMore();
-        MissionClearB();
-        MissionClearC();
-        MissionClearD();
+        MissionClearExcavators();
+        MissionClearUplinks();
+        MissionClearUnderground();
         _mBought.Clear();
         _mObjectiveSent = "";
         _mThrown.Clear();
