@@ -48,7 +48,7 @@ public sealed partial class GameServer : INetEventListener
                 : !InReach(p, e.Net.Pos + new Vector3(0, 0.3f, 0), 3.2f, id,
                     Items.Refining.IsRefinery(e.Net) || Items.PumpJack.IsPumpJack(e.Net) ? 1.7f
                         : e.Net.World && e.Net.State == 1 && e.Kind == EntKind.Deployable ? 1.5f : 1,
-                    (uint)(e.Kind == EntKind.Deployable ? e.Net.Ref : 0), 1.4f))
+                    e.Kind == EntKind.Deployable ? e.Net.Ref : 0, 1.4f))
         { Notice(p, "Too far away."); return; }
 
         switch (e.Kind)

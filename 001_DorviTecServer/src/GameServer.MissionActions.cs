@@ -335,7 +335,7 @@ public sealed partial class GameServer : INetEventListener
             // from + names: another variable's value mapped through a name table, or kept as it is
             else if (o["from"] is JsonValue fr && o["names"] is JsonObject names)
                 _mVars[varName] = (_mVars.TryGetValue((string)fr, out var kv) && kv is string k2) && names[k2] is JsonValue nv
-                    ? (string)nv : (string?)((_mVars.TryGetValue((string)fr, out var kv2) ? kv2 as string : null)) ?? "";
+                    ? (string)nv : (_mVars.TryGetValue((string)fr, out var kv2) ? kv2 as string : null) ?? "";
         }
         else if (o["say"] is JsonValue say)
             Announce(Text((string)say));

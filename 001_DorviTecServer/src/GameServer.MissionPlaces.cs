@@ -56,7 +56,7 @@ public sealed partial class GameServer : INetEventListener
          if (live.Count == 0) return null;
          // A plain mean: players at X=0 and X=10 give X=5. Y is averaged too and then grounded
          // unless "ground" is false.
-         p = new((float)live.Average(p0 => p0.Move.Pos.X), (float)live.Average(p0 => p0.Move.Pos.Y), (float)live.Average(p0 => p0.Move.Pos.Z));
+         p = new(live.Average(p0 => p0.Move.Pos.X), live.Average(p0 => p0.Move.Pos.Y), live.Average(p0 => p0.Move.Pos.Z));
      }
      else if (o["random_monument"] is JsonObject rm)
      {   // a random monument of at least `tier_min`, not one named in `exclude` and not in a safe zone

@@ -160,7 +160,7 @@ public sealed partial class GameServer
                 string ck = (string?)o["kind"] ?? "elite";
                 string cloot = (string?)o["loot"] ?? "highest";
                 // With no yaw from the place, the crate gets a random turn.
-                float cyaw = float.IsNaN(_mPlaceYaw) ? (float)(_mRng.Next() * MathF.PI * 2) : _mPlaceYaw;
+                float cyaw = float.IsNaN(_mPlaceYaw) ? _mRng.Next() * MathF.PI * 2 : _mPlaceYaw;
                 LootKind ckind = ck switch { "military" => LootKind.Military, "normal" => LootKind.Crate, _ => LootKind.Elite };
                 // "highest" applies only to locked crates; "second" applies to any kind. Any other
                 // case rolls by kind, so kind "military" with the default "highest" rolls

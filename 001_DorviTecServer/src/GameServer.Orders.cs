@@ -26,7 +26,7 @@ public sealed partial class GameServer
         if (spots == null) { spots = new List<Vector3> { dish[0].Pos }; }
         var name = (string?)o["name"] ?? UplinkName;
         // Each box gets a random yaw.
-        var boxes = spots.Select(sp => CreateContainer(LootKind.Storage, sp, (float)_mRng.Next() * MathF.PI * 2f, name, 12)).ToList();
+        var boxes = spots.Select(sp => CreateContainer(LootKind.Storage, sp, _mRng.Next() * MathF.PI * 2f, name, 12)).ToList();
         _mUplinks[t.Id] = boxes;
         t.Entity = boxes[0];
         if (o["marker"] is JsonValue mk) for (var i = 0; i < boxes.Count; i++) _mMarkers.Add(new MissionMarker
@@ -40,7 +40,7 @@ public sealed partial class GameServer
     private bool SpawnSatellite(MissionThing t, JsonObject o)
     {
         if (PlaceOf(o["at"], true) is not Vector3 impact) { Log.Warn($"mission {_missionId}: the satellite {t.Id} has no place"); return false; }
-        var ang = (float)_mRng.Next() * MathF.PI * 2f;
+        var ang = _mRng.Next() * MathF.PI * 2f;
         // how far off straight down it falls
         const float downEdge = 0.18f;
         // A sideways part of 0.18 against -1 down tilts the path about 10° off vertical, in a

@@ -370,7 +370,7 @@ public sealed partial class GameServer : INetEventListener
                     || PlaceOf(o["at"], true) is not { } at)
                 { Log.Warn($"mission {_missionId}: vehicle {t.Id} has no type or no place"); return true; }
                 // NaN means no yaw was given for the place.
-                float yaw = float.IsNaN(_mPlaceYaw) ? (float)_mRng.Next() * 6.2831855f : _mPlaceYaw;
+                float yaw = float.IsNaN(_mPlaceYaw) ? _mRng.Next() * 6.2831855f : _mPlaceYaw;
                 // The nearest existing vehicle of the type, by horizontal distance, is reused.
                 // Only vehicles created here join _mVehicles, so the mission's end removes only
                 // those.

@@ -142,7 +142,7 @@ public sealed partial class GameServer
                 if (o == me || o.Vanish) continue;
                 bool human = !o.Bot && o.Connected;
                 // A mate following a bot does not count as its player - the whole team has to live
-                // on that one bot, so dying cannot end a match that is still being played (#19).
+                // on that one bot, so dying cannot end a match that is still being played.
                 if (human && o.Following != 0 && o.Move.Mode is MoveMode.Dead or MoveMode.Spectate or MoveMode.Downed
                     && _g.Players.TryGetValue(o.Following, out var lead) && lead.Bot && lead.Team == o.Team && lead.Alive)
                     human = false;

@@ -521,8 +521,8 @@ public sealed partial class GameServer : INetEventListener
         {
             SkyInit();
             // The clock runs from the later of the match start and the last change of the sky.
-            var elapsed = (double)(_phase >= MatchPhase.Countdown && _phase != MatchPhase.Ended
-                ? Math.Max(0, Time - Math.Max(_skySetAt, _matchStart)) : 0);
+            var elapsed = _phase >= MatchPhase.Countdown && _phase != MatchPhase.Ended
+                ? Math.Max(0, Time - Math.Max(_skySetAt, _matchStart)) : 0;
             return SkyRules.HourAt(_skyStart, _skyDayLength, elapsed);
         }
     }

@@ -19,7 +19,7 @@ public static class WeaponMods
     {
         var g = gun?.Def;
         if (!IsMod(mod)) return "That isn't a weapon attachment.";
-        if (Capacity(g) <= 0) return $"The {g?.Name ?? (object)"item"} takes no attachments.";
+        if (Capacity(g) <= 0) return $"The {g?.Name ?? "item"} takes no attachments.";
         int slot = mod!.R!.Slots;
         // Bit 8 is refused on this one gun even if its ModSlots would allow it.
         if ((slot & 8) != 0 && g!.Short == "shotgun.waterpipe") return $"The {g.Name} takes no sights.";

@@ -320,8 +320,7 @@ public sealed class DigField
     {
         // A cell counts at its shallowest corner, because corners are shared with neighbouring
         // cells that may be deeper.
-        var a = CellVertices(x, z).Min(LevelAt);
-        return a;
+        return CellVertices(x, z).Min(LevelAt);
     }
 
     /// <summary>

@@ -126,7 +126,7 @@ public sealed partial class IoNet
             var n = new IoNode
             {
                 Kind = kind, Class = kind.ToString(), Name = Path.GetFileNameWithoutExtension(rec.Path), Path = rec.Path,
-                PrefabId = (uint)(rec.Match?.Id ?? 0), Pos = rec.Pos, FromMap = true, Host = rec.Match,
+                PrefabId = rec.Match?.Id ?? 0, Pos = rec.Pos, FromMap = true, Host = rec.Match,
                 Level = Math.Clamp(rec.AccessLevel, 0, 2), Frequency = rec.Frequency, Target = rec.CounterTarget,
                 Passthrough = rec.CounterPassthrough,
                 DoorAction = rec.DoorEffect < 0 ? 1 : rec.DoorEffect,

@@ -280,7 +280,7 @@ public static class CargoShipData
         // every probe.
         for (float r = 180f; r <= 2600f; r += 60f)
         {
-            float a0 = (float)rng.Next() * (2f * MathF.PI);
+            float a0 = rng.Next() * (2f * MathF.PI);
             for (int k = 0; k < 24; k++)
             {
                 float a = a0 + k * (2f * MathF.PI / 24f);
