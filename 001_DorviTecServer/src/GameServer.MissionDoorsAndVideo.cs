@@ -498,7 +498,7 @@ public sealed partial class GameServer : INetEventListener
             var fi = new FileInfo(path);
             // Empty files and files over 64 MiB (67,108,864 bytes) are rejected, which also keeps
             // the length within the int used below.
-            if (fi.Length <= 0 || fi.Length > 64 * 1024 * 1024)
+            if (fi.Length <= 0 || fi.Length > MaxMissionVideoBytes)
             { WarnVideo($"mission {id}: the intro video {name} is {fi.Length / 1048576} MB, more than the 64 MB a video may be: no video"); return null; }
             using (var fs = File.OpenRead(path))
             {

@@ -285,7 +285,7 @@ namespace DorviTec.Server
         {
             // Staggered by player id so the rock checks for different players fall on different
             // ticks.
-            if (World == null || (Tick + p.Id) % 3 != 0)
+            if (World == null || (Tick + p.Id) % RockCheckTicks != 0)
             {
                 return;
             }
@@ -319,7 +319,7 @@ namespace DorviTec.Server
                 float dps = ((p.Move.Mode == MoveMode.Downed) ? RockDownedDps : RockDps);
                 // Turns a per-second rate into one check's share: three ticks of 1/30 s, so 30 dps
                 // while crawling costs 3 health per check.
-                float damage = dps * 3f * 0.033333335f;
+                float damage = dps * RockCheckTicks * 0.033333335f;
                 // Logs once per whole second stuck: the integer part of the time changes only on
                 // the check that crosses a second boundary, e.g. 1.9 to 2.0.
                 if ((int)(stuck / 1f) != (int)((stuck - 0.10000001f) / 1f))
