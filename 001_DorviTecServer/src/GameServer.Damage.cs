@@ -296,7 +296,7 @@ public sealed partial class GameServer : INetEventListener
         var mine = SpecTarget(to);
         // A spectator sees the watched player's vitals instead of their own.
         if (mine != null) { snap.Health = mine.Move.Mode == MoveMode.Downed ? mine.DownedHp : mine.Health; snap.HealPending = mine.HealPending; snap.Calories = mine.Calories; snap.Hydration = mine.Hydration; snap.Oxygen = mine.Oxygen; }
-        snap.SelfFlags = Flags(to) | (watched != null ? (PFlags)SkinPackPiece : PFlags.None);
+        snap.SelfFlags = Flags(to) | (watched != null ? PFlags.Watching : PFlags.None);
         // A reviver sees the target's progress, not their own.
         snap.ReviveProgress = to.ReviveTarget != 0 && Players.TryGetValue(to.ReviveTarget, out var rt) ? rt.ReviveProgress : to.ReviveProgress;
         snap.Spectating = watched?.Id ?? to.Spectating; snap.ActiveSlot = (byte)to.ActiveSlot;

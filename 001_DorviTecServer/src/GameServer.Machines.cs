@@ -388,9 +388,12 @@ public sealed partial class GameServer : INetEventListener
             if (slot < 0) { RecyclerSwitch(e, false); continue; }
             var item = e.Items[slot];
             var output = Recycling.Yield(item.Def, _rng);
-            // Nothing is consumed unless every yielded stack fits. Otherwise the recycler stops
+            // Nothing is consumed unless every yielded stack fits, all of them together: each is
+            // checked and put in turn into a copy of the output slots. Otherwise the recycler stops
             // with its input intact.
-            if (!output.All(o => HasRoom(e.Items, o.Item1, o.Item2))) { RecyclerSwitch(e, false); continue; }
+            var trial = new ItemContainer(e.Items.Size);
+            for (int i = 6; i < trial.Size; i++) trial[i] = e.Items[i]?.Clone();
+            if (!output.All(o => { bool fits = HasRoom(trial, o.Item1, o.Item2); Put(trial, o.Item1, o.Item2); return fits; })) { RecyclerSwitch(e, false); continue; }
             if (--item.Amount <= 0) e.Items[slot] = null;
             else e.Items.Version++;
             foreach (var (def, amount) in output) Put(e.Items, def, amount);
@@ -414,8 +417,8 @@ public sealed partial class GameServer : INetEventListener
                 amount -= add;
                 into.Version++;
             }
-            // Put reports no remainder that finds no slot; the caller checks Fits before calling
-            // it.
+            // Put reports no remainder that finds no slot; the caller checks HasRoom on a copy
+            // before calling it.
             for (int i = 6; i < into.Size && amount > 0; i++)
             {
                 if (into[i] != null) continue;

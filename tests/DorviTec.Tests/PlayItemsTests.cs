@@ -747,6 +747,17 @@ public class PlayOutpostTests : IClassFixture<OutpostFixture>
         Assert.Equal(3, C.Loot[1]?.Amount);
         C.MoveItem(ContainerId.Loot, Array.FindIndex(C.Loot, 6, i => i?.DefId == 400), ContainerId.Main, 255, 0);
         F.Expect(_ => F.Count(400) == 50);
+        // Gears yield scrap and metal fragments, two stacks: with one output slot free the gear stays.
+        for (int i = 6; i < 11; i++) C.MoveItem(F.Find(400).Item1, F.Find(400).Item2, ContainerId.Loot, i, 1);
+        F.Expect(s => s.Loot.Skip(6).Count(i => i?.DefId == 400) == 5);
+        F.Give("gears", 1);
+        ushort gears = ItemDefs.Get("gears")!.Id;
+        C.MoveItem(F.Find(gears).Item1, F.Find(gears).Item2, ContainerId.Loot, 0, 0);
+        F.Expect(s => s.Loot[0]?.DefId == gears);
+        C.RecyclerToggle();
+        F.Expect(s => s.Entities[recycler.Id].State == 3);
+        F.Expect(s => s.Entities[recycler.Id].State == 1, 8000);
+        Assert.Equal(gears, C.Loot[0]?.DefId);
     }
 
     [Fact]

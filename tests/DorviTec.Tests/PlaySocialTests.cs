@@ -47,7 +47,8 @@ public class PlaySocialTests
     [Fact]
     public void VehicleMountDriveSwapSeatDismount()
     {
-        using var h = new ServerHarness();
+        // The plane is gone at once, so the match is on and a rider may fire.
+        using var h = new ServerHarness(setup: c => c.PlaneSpeed = 100000);
         var a = h.Connect("Anna", InGame);
         var notes = Notices(a);
         StartOnFoot(h, a);
@@ -64,6 +65,7 @@ public class PlaySocialTests
         a.Use(GameServer.VehicleRef | id);     // mount: the driver's seat
         Assert.True(ServerHarness.Pump(a, s => s.Last?.Self.Mode == MoveMode.Driving && s.Objects[id].Snap.Driver == s.MyId, 5000));
         Assert.StartsWith("Motorbike with Sidecar: W / S throttle", notes.Last());
+        Assert.False(ClientInputRules.AttackAllowed(a));    // the driver steers and does not fire
 
         // drive: the bike goes off under the throttle (the time allows for a busy machine)
         Assert.True(Hold(a, new InputCmd { MoveZ = 127 }, 10000, s => Vector3.Distance(start, s.Objects[id].Snap.Pos) > 5), $"the bike stayed at {a.Objects[id].Snap.Pos}");
@@ -71,6 +73,7 @@ public class PlaySocialTests
         // to the sidecar
         Assert.True(Hold(a, new InputCmd { Buttons = Buttons.SwapSeat }, 5000, s => s.Objects[id].Snap.Driver == 0 && s.Objects[id].Snap.IsPassenger(s.MyId)));
         Assert.StartsWith("Motorbike with Sidecar: passenger seat", notes.Last());
+        Assert.True(ClientInputRules.AttackAllowed(a));
 
         // get off
         Assert.True(Hold(a, new InputCmd { Buttons = Buttons.Use }, 5000, s => s.Last?.Self.Mode == MoveMode.Walk && !s.Objects[id].Snap.IsPassenger(s.MyId)));

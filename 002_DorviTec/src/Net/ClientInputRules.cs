@@ -26,7 +26,7 @@ public static class ClientInputRules
 	private static bool Live(ClientSession s) => s.Match != null
 		&& s.Match.Phase == MatchPhase.Playing && s.Health > 0;
 	public static bool AttackAllowed(ClientSession s) => Live(s)
-		&& (s.Predicted.Mode is MoveMode.Walk or MoveMode.Driving
+		&& (s.Predicted.Mode is MoveMode.Walk
 			|| Passenger(s));
 	/// <summary>The left button's one meaning on every path, whichever thing the player holds in hand.</summary>
 	public static bool LeftMouseFires(ClientSession s, bool placer) => (Live(s) && (DrivesCrane(s) || DrivesCargoShip(s))) || (!placer && AttackAllowed(s));
